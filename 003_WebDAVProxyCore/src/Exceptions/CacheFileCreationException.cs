@@ -1,0 +1,11 @@
+using System;
+
+namespace WebDAVProxyCore.Exceptions
+{
+    public class CacheFileCreationException : Exception
+    {
+        public CacheFileCreationException(Exception ex) : base(ex.Message, ex)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using TALRORO.Common;
+using System.Collections.Concurrent;
+
+namespace WebDAVProxyCore.Util
+{
+    internal class OfficeFileUploader
+    {
+    }
+}

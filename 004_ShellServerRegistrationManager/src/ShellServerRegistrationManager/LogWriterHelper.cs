@@ -1,0 +1,10 @@
+namespace ShellServerRegistrationManager
+{
+    public sealed class LogWriterHelper
+    {
+        LogWriterHelper()
+        {
+        }
+        public static readonly LogWriter logWriter = new LogWriter();
+    }
+}

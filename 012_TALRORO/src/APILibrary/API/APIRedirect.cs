@@ -1,0 +1,46 @@
+using System;
+using TALRORO.WindowsPhoneDataEntities.MOD;
+using TALRORO.Common;
+using TALRORO.Common.Util;
+
+namespace TALRORO.APILibrary.API
+{
+    public class APIRedirect : APIBase < bool>
+    {
+
+        public override void SendRequestToServer()
+        {
+            string url = GetBaseUrlWithSessionID(APIURLsPool.API_Redirect);
+
+            BeginSendRequest(url, "");
+        }
+
+        protected override void EndRequestToServer(FuncResult<bool> fRet)
+        {
+            if ( fRet.Result )
+            {
+                string strValue = "";
+                if (mapResults.TryGetValue("RETURN_WEBAPPURL", out strValue))
+                {
+                    string host = string.Empty;
+                    int i2 = strValue.IndexOf("://");
+                    if (i2 > 0)
+                    {
+                        host = strValue.Substring(i2 + 3);
+                    }
+                    else
+                    {
+                        host = strValue;
+                    }
+                    WellaNoSystem.Instance.Host = host;
+                }
+                else
+                {
+                    fRet.Result = false;
+                    fRet.Description = DictUtil.GetResource("API.ServerUnknowError");
+                }
+            }
+            ActionCallback?.Invoke(fRet);
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using TALRORO.Common.Util;
+using TALRORO.WindowsPhoneDataEntities.MOD;
+using System.Threading;
+using TALRORO.Common;
+
+namespace TALRORO.APILibrary.API
+{
+    /// <summary>
+    /// 验证SessionID，是否有效
+    /// </summary>
+    public class APIVerifySessionID : APIGetCustomerInfo
+    {
+
+        string _sesID = "";
+
+        System.Threading.ManualResetEvent mre = new System.Threading.ManualResetEvent(false);
+
+        public APIVerifySessionID(string sesID)
+        {
+            _verifySession = true;
+            this._sesID = sesID;
+        }
+
+
+        /// <returns> 用户信息,如果验证失败，则返回NULL </returns>
+        public ICustomers Verify()
+        {
+                   SendRequestToServer();
+            mre.WaitOne();
+          
+            return cust;
+        }
+
+
+
+        public override void SendRequestToServer()
+        {
+            string url = GetBaseUrlWithoutSessionID(APIURLsPool.API_GetCustomerInfo, false);
+
+            string baseUrl = "action=refresh&sesID=" + _sesID;
+
+            BeginSendRequest(url + "&" + baseUrl, "");
+        }
+
+        protected override void EndRequestToServer(FuncResult<bool> fRet)
+        {
+            base.EndRequestToServer(fRet);
+            mre.Set();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TALRORO.WindowsPhoneDataEntities.MOD
+{
+    public class Settings : BindableBase
+    {
+        public bool ENABLETHIRDSSO { get; set; }
+    }
+}
