@@ -55,7 +55,7 @@ namespace TALRORO
 
             ToolStripMenuItem copyURLMenuItem = new ToolStripMenuItem();
             copyURLMenuItem.Text = Localization.LocalizationService.Instance.GetString("ShellMenuGetFileDropBox");
-            copyURLMenuItem.Image = global::Resource.DropboxMenu;
+            copyURLMenuItem.Image = Resource.DropboxMenu;
             copyURLMenuItem.Click += (object sender, EventArgs args) =>
             {
                 GetDropboxURLAction();
@@ -75,7 +75,7 @@ namespace TALRORO
 
             ToolStripMenuItem openDropboxURLMenuItem = new ToolStripMenuItem();
             openDropboxURLMenuItem.Text = Localization.LocalizationService.Instance.GetString("ShellMenuOpenTrueDropBoxPage");
-            openDropboxURLMenuItem.Image = global::Resource.DropboxMenu;
+            openDropboxURLMenuItem.Image = Resource.DropboxMenu;
             openDropboxURLMenuItem.Click += (object sender, EventArgs args) =>
             {
                 OpenDropboxULRAction();
@@ -92,7 +92,7 @@ namespace TALRORO
 
             ToolStripMenuItem manageDropBoxesMenuItem = new ToolStripMenuItem();
             manageDropBoxesMenuItem.Text = Localization.LocalizationService.Instance.GetString("ShellMenuManageDropBoxes");
-            manageDropBoxesMenuItem.Image = global::Resource.DropboxMenu;
+            manageDropBoxesMenuItem.Image = Resource.DropboxMenu;
             manageDropBoxesMenuItem.Click += (object sender, EventArgs args) =>
             {
                 ManageDropBoxesAction();

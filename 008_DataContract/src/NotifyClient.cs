@@ -173,9 +173,8 @@ namespace DataContract
 
         public DataContract.Command.CommandBase SendMessageWithAnswer(DataContract.Command.CommandBase t, string sesID, int timeout)
         {
-            SendMessageWithSession(t, sesID, timeout);
             SyncAwaiter sa = new SyncAwaiter();
-            var msg = sa.Wait(sesID, timeout);
+            var msg = sa.Wait(sesID, timeout, () => SendMessageWithSession(t, sesID, timeout));
             if (msg == null)
             {
                 return null;
@@ -449,19 +448,17 @@ namespace DataContract
             return false;
         }
 
-        public BinaryMessage Wait(string sesID, int timtout)
+        public BinaryMessage Wait(string sesID, int timtout, Action send = null)
         {
             if (dictWaiters.TryAdd(sesID, this))
             {
-                if (timtout > 0)
+                send?.Invoke();
+                var ret = mre.WaitOne(timtout > 0 ? timtout : Timeout.Infinite);
+                SyncAwaiter deleted = null;
+                dictWaiters.TryRemove(sesID, out deleted);
+                if (!ret)
                 {
-                    var ret = mre.WaitOne(timtout);
-                    SyncAwaiter deleted = null;
-                    dictWaiters.TryRemove(sesID, out deleted);
-                    if (!ret)
-                    {
-                        throw new TimeoutException("Waitting for an answer timedout.");
-                    }
+                    throw new TimeoutException("Waitting for an answer timedout.");
                 }
                 return result;
             }

@@ -65,6 +65,7 @@ public static class LocalizationLanguages
             ["in"] = "in",
             ["hi"] = "in",
             ["hi-in"] = "in",
+            ["in-id"] = "id",
             ["pt"] = "pt",
             ["pt-br"] = "pt",
             ["fr"] = "fr",

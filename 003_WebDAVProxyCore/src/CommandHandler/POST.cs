@@ -1,3 +1,5 @@
+using WebDAVProxyCore.Http;
+
 namespace WebDAVProxyCore.CommandHandler
 {
     public class POST : CommandHandlerBase
@@ -5,7 +7,7 @@ namespace WebDAVProxyCore.CommandHandler
         protected override void Process()
         {
             string requestPath = _request.RequestPath;
-            Util.LogUtil.LogInfo("PUT " + requestPath);
+            Util.LogUtil.LogInfo("POST " + requestPath);
 
             CustStream inStream = new CustStream(_request);
             byte[] buffer = new byte[256 * 1024];

@@ -31,7 +31,7 @@ namespace WebDAVProxyCore.StorageProvider
 
         EnumCreateDirResult CreateDirectory(string parentPath, string name);
 
-        bool Move(string srcPath, string dest, int processID = 0, bool replace = false, bool overwrite = false, bool bFolder = false);
+        bool Move(string srcPath, string dest, int processID = 0, bool replace = false, bool overwrite = false, bool bFolder = false, bool isSilent = false, bool isIgnoreFinder = false);
 
         List<ObjItem> GetSubFileFolderList(string parentpath, bool bGetPathListUnderThread = false, string searchPattern = null);
 

@@ -99,6 +99,16 @@ namespace WebDAVProxyCore.Util
             }
         }
 
+        public static void LogFileSystem(String msg)
+        {
+            LogInfo("[FileSystem] " + msg);
+        }
+
+        public static void FileLock(String msg)
+        {
+            LogInfo("[FileLock] " + msg);
+        }
+
         public static void WriteErrMsgIntoEventViewer(String errMsg)
         {
             try

@@ -124,7 +124,7 @@ namespace ShellServerRegistrationManager
             try
             {
                 bool isUnregister = string.Equals(apiName, "DllUnregisterServer", StringComparison.OrdinalIgnoreCase);
-                string regsvr32Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe");
+                string regsvr32Path = Environment.GetEnvironmentVariable("REGSVR32_PATH") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe");
                 string arguments = isUnregister
                     ? "/s /u \"" + dllPath + "\""
                     : "/s \"" + dllPath + "\"";

@@ -31,6 +31,7 @@ namespace DataContract.Command
     {
         Stop = 0,
         Pause,
-        Resume
+        Resume,
+        TransferCancel
     }
 }

@@ -84,7 +84,31 @@ namespace DataContract.Command
         NeedReopenFile,
         ShowOverwriteMessage,
         ErrorPasswordMessage,
-        CheckIfLockedFileIsClosed
+        CheckIfLockedFileIsClosed,
+        File,
+        Disconnect,
+        MessageBox,
+        MessageBoxError,
+        CloudFileChanged,
+        ShowWarning,
+        ShowMessage,
+        UpdateQueueItem,
+        ActionCloudConflict,
+        ActionNewLocalFileFailed,
+        SelfLock,
+        SelfUnLock,
+        UnLock
 
+    }
+
+    /// <summary>
+    /// Values of TransferItem.Status; 0 is idle, the other names are the in-progress state.
+    /// </summary>
+    public static class TransferStatus
+    {
+        public const int IDLE = 0;
+        public const int TransferInProgress = 1;
+        public const int InProgress = TransferInProgress;
+        public const int Running = TransferInProgress;
     }
 }

@@ -2,7 +2,6 @@ using TALRORO.APILibrary.API;
 using TALRORO.APILibrary.MOD;
 using TALRORO.Common;
 using TALRORO.Common.APIUtil;
-using TALRORO.Common.Classes;
 using TALRORO.Common.Enums;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
@@ -792,14 +791,14 @@ namespace TALRORO.APILibrary
 
         public void APIUpload(string parentpath, List<UploadFileInfo> files, Action<ProgressInfo> funcProgress, bool isOverwrite, Action<FuncResult<long>> completeCallback)
         {
-            new APIUpload(parentpath, files, null, false) { ActionCallback = completeCallback }.SendRequestToServer();
+            new APIUpload(parentpath, files, funcProgress, isOverwrite) { ActionCallback = completeCallback }.SendRequestToServer();
         }
         public void ThreadAPIUpload(string parentpath, List<UploadFileInfo> files, Action<ProgressInfo> funcProgress, bool isOverwrite, Action<FuncResult<long>> completeCallback)
         {
             MyThreadPool.QueueUserWorkItem(
                 delegate ()
                 {
-                    APIUpload(parentpath, files, null, false, completeCallback);
+                    APIUpload(parentpath, files, funcProgress, isOverwrite, completeCallback);
                 }
                 );
         }

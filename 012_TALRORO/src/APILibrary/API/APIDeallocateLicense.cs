@@ -59,6 +59,11 @@ namespace TALRORO.APILibrary.API
                         fRet.Description = DictUtil.GetResource("API.Successful");
                     }
                 }
+                else
+                {
+                    fRet.Result = false;
+                    fRet.Description = DictUtil.GetResource("API.ServerUnknowError");
+                }
             }
             else
             {

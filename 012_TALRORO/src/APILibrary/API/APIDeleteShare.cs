@@ -33,7 +33,7 @@ namespace TALRORO.APILibrary.API
                     if (ret == "1")
                     {
                         fres2.Result = false;
-                        fres2.Description = "API.NotLogOn.";
+                        fres2.Description = DictUtil.GetResource("API.NotLogOn");
                     }
                     else if (ret == "2")
                     {
@@ -44,6 +44,11 @@ namespace TALRORO.APILibrary.API
                     {
                         fres2.Result = false;
                         fres2.Description = "ShareID is invalid.";
+                    }
+                    else if (ret != "0")
+                    {
+                        fres2.Result = false;
+                        fres2.Description = DictUtil.GetResource("API.Error");
                     }
                     else
                     {

@@ -39,6 +39,7 @@ namespace TALRORO.APILibrary.API
 					}
 					else
 					{
+						fRet.ObjValue = true;
 						try
 						{
 							cust.CustomerID = StringUtil.StrToLong(mapResults["RETURN_CUSTOMERID"], 0);

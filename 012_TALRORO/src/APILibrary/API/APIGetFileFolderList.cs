@@ -67,12 +67,12 @@ namespace TALRORO.APILibrary.API
 			}
 			if (LastModifyTimeUTC != DateTime.MinValue)
 			{
-				param += "&lastModifyTimeInUTC=" + LastModifyTimeUTC.ToString("MM/dd/yyyy HH:mm:ss");
+				param += "&lastModifyTimeInUTC=" + LastModifyTimeUTC.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 			}
 			param = param + "&wellanozip=true&Base64Encode=false";
 			if (_sharePerm > 0)
 			{
-				param += "&perm=" + _sharePerm.ToString();
+				param += "&perm=" + _sharePerm.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			}
 			fullURL = url + "&" + param;
 			dtReqStart = DateTime.Now;

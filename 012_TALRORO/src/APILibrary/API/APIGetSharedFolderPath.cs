@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TALRORO.WindowsPhoneDataEntities.EnumConstant;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.APILibrary.MOD;
 using System.Windows;
@@ -144,7 +143,7 @@ namespace TALRORO.APILibrary.API
         }
         public override void SendRequestToServer()
         {
-            String UrlToSend = string.Format("{0}path={1}", GetBaseUrlWithSessionID(APIURLsPool.API_GetPublishUrl), StringUtil.GetAPIEscapeDataString(this.cameraID));
+            String UrlToSend = string.Format("{0}&path={1}", GetBaseUrlWithSessionID(APIURLsPool.API_GetPublishUrl), StringUtil.GetAPIEscapeDataString(this.cameraID));
             BeginSendRequest(
                 UrlToSend, "");
         }

@@ -170,7 +170,7 @@ namespace TALRORO.APILibrary.API
                                 item.searchAble = mapResults[prefix + "SEARCHABLE" + _retrunIndex];
                                 item.ObjID = StringUtil.StrToLong(mapResults[prefix + "OBJID" + _retrunIndex]);
                                 item.ObjType = StringUtil.StrToInt(mapResults[prefix + "OBJTYPEID" + _retrunIndex]);
-                                item.permissionID = StringUtil.StrToInt(mapResults[prefix + "PERMISSIONID" + _retrunIndex]);
+                                item.permissionID = StringUtil.StrToDouble(mapResults[prefix + "PERMISSIONID" + _retrunIndex]);
                                 item.accessTimes = StringUtil.StrToLong(mapResults[prefix + "ACCESSTIMES" + _retrunIndex]);
                                 item.ObjPath = mapResults[prefix + "OBJPATH" + _retrunIndex];
                                 if (item.ObjPath.EndsWith("\\"))

@@ -82,7 +82,7 @@ namespace TALRORO.APILibrary.API
                             obj.SubFolderCount = StringUtil.StrToInt(mapResults[strHead + "SUBFOLDERSCOUNT" + subIndex], 0);
                             obj.ModifyTime = StringUtil.StrToDate(mapResults[strHead + "MODIFYTIME" + subIndex]).ToLocalTime();
                             obj.ShareID = StringUtil.StrToLong(mapResults[strHead + "SHAREID" + subIndex], 0);//当前目录所在的共享ID
-                            obj.Permission = StringUtil.StrToInt(mapResults[strHead + "PERMISSIONID" + subIndex], 0);//1是readonly,当前目录的权限
+                            obj.Permission = StringUtil.StrToDouble(mapResults[strHead + "PERMISSIONID" + subIndex], 0);//1是readonly,当前目录的权限
                             obj.Md5Code = mapResults[strHead + "MD5CODE" + subIndex] ?? "";
                             obj.CreatorID = StringUtil.StrToLong(mapResults[strHead + "CREATEID" + subIndex], 0);//创建者的ID
                             obj.CreateTime = StringUtil.StrToDate(mapResults[strHead + "CREATETIME" + subIndex]).ToLocalTime();//创建时间

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.Common.Util;
 
-using TALRORO.WindowsPhoneDataEntities.DTO;
 using TALRORO.Common;
 
 namespace TALRORO.APILibrary.API
@@ -55,7 +54,7 @@ namespace TALRORO.APILibrary.API
             }
 
 
-            var apiURL = "https://www.wellano.com" + apiPath;
+            var apiURL = WellaNoSystem.Instance.UrlBase + apiPath;
 
 
             var api = new APIUpload(mParentPath, files, fileUploadProgress, overwrite);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.Common.Util;
-using TALRORO.WindowsPhoneDataEntities.DTO;
 using TALRORO.Common;
 
 namespace TALRORO.APILibrary.API
@@ -57,7 +56,7 @@ namespace TALRORO.APILibrary.API
             {
                 apiPath += "&append=true";
             }
-            var apiURL = "https://www.wellano.com" + apiPath;
+            var apiURL = WellaNoSystem.Instance.UrlBase + apiPath;
 
             BeginSendRequest(apiURL, "",
                            mFiles, null, mFuncUpdateProgress, "");

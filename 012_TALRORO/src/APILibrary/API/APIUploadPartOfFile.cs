@@ -239,7 +239,7 @@ namespace TALRORO.APILibrary.API
                                     }
                                     if (minBlock)
                                     {
-                                        uploadedPos = uploadPart.Offset + uploadBlockSize;
+                                        uploadedPos = uploadPart.Offset + uploadPart.UncompressedContentLength;
                                     }
                                 }
                                 LogUtil.LogInfo($"Upload Block; minBlock={minBlock} --- " +
@@ -580,7 +580,7 @@ namespace TALRORO.APILibrary.API
                         var fsPos = f.FileStreamReader.Position;
                         //将进度修正为原状
                         if (fileUploadProgress != null)
-                            fileUploadProgress(new ProgressInfo() { DoneSize = -1 * fsPos });
+                            fileUploadProgress(new ProgressInfo() { DoneThisTime = -1 * fsPos });
                         // Rewinds the block stream so the retry sends it again from its first
                         // byte.
                         f.FileStreamReader.Seek(0, SeekOrigin.Begin);

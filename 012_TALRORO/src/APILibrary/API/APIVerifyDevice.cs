@@ -15,6 +15,7 @@ namespace TALRORO.APILibrary.API
         public APIVerifyDevice(string sessionID, string deviceID)
         { 
             this.SessionID=sessionID;
+            this.SesID = sessionID;
             this.DeviceID=deviceID;
         }
 

@@ -12,6 +12,7 @@ namespace TALRORO.APILibrary.API
     {
 
         string _sesID = "";
+        bool _verified = false;
 
         System.Threading.ManualResetEvent mre = new System.Threading.ManualResetEvent(false);
 
@@ -28,7 +29,7 @@ namespace TALRORO.APILibrary.API
                    SendRequestToServer();
             mre.WaitOne();
           
-            return cust;
+            return _verified ? cust : null;
         }
 
 
@@ -45,6 +46,7 @@ namespace TALRORO.APILibrary.API
         protected override void EndRequestToServer(FuncResult<bool> fRet)
         {
             base.EndRequestToServer(fRet);
+            _verified = fRet.Result;
             mre.Set();
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using TALRORO.APILibrary.DataBase;
 using TALRORO.APILibrary.MOD;
 
 namespace TALRORO.APILibrary.API
@@ -88,7 +87,7 @@ namespace TALRORO.APILibrary.API
                             ObjItem.SubFolderCount = StringUtil.StrToInt(mapResults[strKy + "SUBFOLDERSCOUNT" + strPostFix], 0);
                             ObjItem.ModifyTime = StringUtil.StrToDate((strVal = mapResults[strKy + "MODIFYTIME" + strPostFix])).ToLocalTime();
                             ObjItem.ShareID = StringUtil.StrToLong(mapResults[strKy + "SHAREID" + strPostFix], 0);
-                            ObjItem.Permission = StringUtil.StrToInt(mapResults[strKy + "PERMISSIONID" + strPostFix], 0);
+                            ObjItem.Permission = StringUtil.StrToDouble(mapResults[strKy + "PERMISSIONID" + strPostFix], 0);
                             ObjItem.Md5Code = mapResults[strKy + "MD5CODE" + strPostFix] ?? "";
                             ObjItem.CreatorID = StringUtil.StrToLong(mapResults[strKy + "CREATEID" + strPostFix], 0);
                             ObjItem.CreateTime = StringUtil.StrToDate(mapResults[strKy + "CREATETIME" + strPostFix]).ToLocalTime();
@@ -252,7 +251,7 @@ namespace TALRORO.APILibrary.API
                                 ObjItem.SubFolderCount = StringUtil.StrToInt(mapResults[strKy + "SUBFOLDERSCOUNT" + strPostFix], 0);
                                 ObjItem.ModifyTime = StringUtil.StrToDate((strVal = mapResults[strKy + "MODIFYTIME" + strPostFix])).ToLocalTime();
                                 ObjItem.ShareID = StringUtil.StrToLong(mapResults[strKy + "SHAREID" + strPostFix], 0);
-                                ObjItem.Permission = StringUtil.StrToInt(mapResults[strKy + "PERMISSIONID" + strPostFix], 0);
+                                ObjItem.Permission = StringUtil.StrToDouble(mapResults[strKy + "PERMISSIONID" + strPostFix], 0);
                                 ObjItem.Md5Code = mapResults[strKy + "MD5CODE" + strPostFix] ?? "";
                                 ObjItem.CreatorID = StringUtil.StrToLong(mapResults[strKy + "CREATEID" + strPostFix], 0);
                                 ObjItem.CreateTime = StringUtil.StrToDate(mapResults[strKy + "CREATETIME" + strPostFix]).ToLocalTime();

@@ -139,7 +139,7 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         public bool IsFreePlan
         {
             get { return this.isFreePlan; }
-            set { SetProperty(ref isFreePlan, value, "isFreePlan"); }
+            set { SetProperty(ref isFreePlan, value, "IsFreePlan"); }
         }
 
         private string userTypeWithTrial;

@@ -1,0 +1,13 @@
+namespace WebDAVProxyCore.CommandHandler.Entity
+{
+    public enum EnumCreateDirResult
+    {
+        Successful,
+
+        Conflict,
+
+        SystemReserved,
+
+        PermissionDenied,
+    }
+}

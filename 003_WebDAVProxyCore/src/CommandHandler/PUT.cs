@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using TALRORO.WindowsPhoneDataEntities.MOD;
+using WebDAVProxyCore.CommandHandler.Entity;
+using WebDAVProxyCore.Http;
+using WebDAVProxyCore.Util;
+
+namespace WebDAVProxyCore.CommandHandler
+{
+    public class PUT : CommandHandlerBase
+    {
+        protected override void Process()
+        {
+            string requestPath = _request.RequestPath;
+            LogUtil.LogInfo("PUT " + requestPath);
+
+            ObjItem existing = storageProvider.GetInfoWithCache(requestPath);
+            if (existing != null && existing.ObjType == 0)
+            {
+                _response.Output409("Cannot write a folder");
+                return;
+            }
+            if (storageProvider.GetInfoWithCache(Utility.GetParentPath(requestPath)) == null)
+            {
+                _response.Output409("Parent folder does not exist");
+                return;
+            }
+            LockInfo blocking = GetBlockingLock(requestPath);
+            if (blocking != null)
+            {
+                _response.HttpStatusCode = 423;
+                _response.HttpStatusDescription = "Locked-" + blocking.LockOwner;
+                _response.AddHeader("Content-Length", "0");
+                _response.OutputHeader("");
+                return;
+            }
+
+            bool hasBody = _request.ContentLength > 0 || _request.Headers.ContainsKey("Transfer-Encoding");
+            Stream body = hasBody ? new CustStream(_request) : new MemoryStream();
+            if (hasBody && string.Compare(_request.ReadHeadValue("Content-Encoding"), "gzip", true) == 0)
+            {
+                body = new GZipStream(body, CompressionMode.Decompress);
+            }
+
+            bool ok;
+            using (body)
+            {
+                ok = storageProvider.Put(requestPath, body, null);
+            }
+            if (!ok)
+            {
+                _response.Output503();
+                return;
+            }
+
+            ObjItem stored = storageProvider.GetInfoWithCache(requestPath);
+            if (stored != null && Utility.AllowToLockFile(TALRORO.Common.Util.FileSystemUtil.GetFileExtension(requestPath), _request.GetConstructDataSet(_request.WindowsSSID)))
+            {
+                AddLastModifiedHeader(stored.ModifyTime, requestPath);
+                LogUtil.LogInfo("PUT " + requestPath + " set cookie: last modified.");
+            }
+            if (existing == null)
+            {
+                _response.HttpStatusCode = 201;
+                _response.HttpStatusDescription = "Created";
+                _response.AddHeader("Location", GetFullPath(requestPath));
+                _response.OutputHeader(string.Empty);
+            }
+            else
+            {
+                _response.Output204();
+            }
+        }
+    }
+}

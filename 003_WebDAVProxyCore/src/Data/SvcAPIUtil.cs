@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using TALRORO.APILibrary;
+using TALRORO.APILibrary.API;
+using TALRORO.WindowsPhoneDataEntities.MOD;
+
+namespace WebDAVProxyCore.Data
+{
+    /// <summary>
+    /// The cloud calls the service makes, as synchronous calls over the API classes, for one customer
+    /// (whose rows of the local DB the listings refresh). Cloud paths use '\'.
+    /// </summary>
+    public class SvcAPIUtil
+    {
+        /// <summary>Longest wait for a call that transfers no file.</summary>
+        public static int CallTimeoutMs = 120000;
+
+        private readonly long custID;
+
+        public SvcAPIUtil(long custId)
+        {
+            custID = custId;
+        }
+
+        /// <summary>
+        /// Sends the call and waits for its result; a call that does not answer in time gives a failed result.
+        /// </summary>
+        public static FuncResult<T> RunSync<T>(APIBase<T> api, int timeoutMs = -1)
+        {
+            FuncResult<T> result = null;
+            using (ManualResetEvent done = new ManualResetEvent(false))
+            {
+                api.ActionCallback = r =>
+                {
+                    result = r;
+                    try
+                    {
+                        done.Set();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
+                };
+                api.SendRequestToServer();
+                if (!done.WaitOne(timeoutMs < 0 ? CallTimeoutMs : timeoutMs))
+                {
+                    return new FuncResult<T> { Result = false, status = -1, Description = "Timed out" };
+                }
+            }
+            return result ?? new FuncResult<T> { Result = false, status = -1, Description = "No result" };
+        }
+
+        public FuncResult<List<ObjItemBase>> APIGetFolderFileList(string path)
+        {
+            return RunSync(new APIGetFileFolderList(path, 2, false, 0, 3000));
+        }
+
+        /// <summary>
+        /// Lists a folder from the server and stores the listing in the local DB; changed tells whether
+        /// the DB differed from it.
+        /// </summary>
+        public List<ObjItemBase> RefreshListFromServer(string path, bool force, out bool changed)
+        {
+            changed = false;
+            FuncResult<List<ObjItemBase>> ret = APIGetFolderFileList(path);
+            if (ret == null || !ret.Result || ret.ObjValue == null)
+                return null;
+            foreach (ObjItemBase item in ret.ObjValue)
+            {
+                item.CustomerID = custID;
+            }
+            try
+            {
+                changed = new DBUtil(custID).MergeUpdates(ret.ObjValue, path);
+            }
+            catch (Exception ex)
+            {
+                Util.LogUtil.LogError("RefreshListFromServer " + path + ": " + ex.Message);
+            }
+            return ret.ObjValue;
+        }
+
+        public FuncResult<ObjItemBase> APIGetFileDetailSync(string path)
+        {
+            return RunSync(new APIGetFileDetail(path));
+        }
+
+        public FuncResult<ObjItemBase> APIGetFolderDetailSync(string path)
+        {
+            return RunSync(new APIGetFolderDetail(path));
+        }
+
+        public FuncResult<bool> APIDelete(string path, bool isFolder)
+        {
+            return RunSync(new APIDelete(path, isFolder));
+        }
+
+        public FuncResult<bool> APICreateFolder(string parentPath, string name)
+        {
+            ObjItemBase parent = new ObjItemBase();
+            parent.ObjPath = parentPath;
+            return RunSync(new APINewEditFolder(parent, name));
+        }
+
+        public FuncResult<bool> APIRenameFolder(string path, string newName)
+        {
+            ObjItemBase obj = new ObjItemBase();
+            obj.ObjPath = path;
+            obj.ObjName = newName;
+            return RunSync(new APIRenameFolder(obj, newName));
+        }
+
+        /// <summary>
+        /// Renames a file and/or sets its modify time (obj.ModifyTime).
+        /// </summary>
+        public FuncResult<bool> APIEditFile(ObjItemBase obj, string newName, bool overwrite)
+        {
+            return RunSync(new APINewEditFile(obj, newName, overwrite ? "true" : "false"));
+        }
+
+        public FuncResult<bool> APICopy(string path, bool isFolder, string destFolderPath, bool isMove, bool overwrite)
+        {
+            return RunSync(new APICopy(isFolder ? "" : path, isFolder ? path : "", destFolderPath, isMove, overwrite));
+        }
+
+        public FuncResult<ObjItemBase> APIDownloadFile(ObjItemBase item, Stream target, Action<ProgressInfo> progress)
+        {
+            APIDownloadFile api = new APIDownloadFile(item, target, "", progress);
+            api.ToDisposeFStream = false;
+            return RunSync(api, int.MaxValue);
+        }
+
+        /// <summary>
+        /// Uploads a whole local file into a cloud folder under the given name.
+        /// </summary>
+        public FuncResult<long> APIUploadFile(string parentPath, string name, string localFile, DateTime modifyTime, Action<ProgressInfo> progress, bool overwrite)
+        {
+            using (FileStream fs = new FileStream(localFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                UploadFileInfo info = new UploadFileInfo();
+                info.FileName = name;
+                info.FilePath = localFile;
+                info.FileStreamReader = fs;
+                info.Offset = 0;
+                info.Filesize = fs.Length;
+                info.CreateTime = modifyTime;
+                info.ModifyTime = modifyTime;
+                List<UploadFileInfo> files = new List<UploadFileInfo> { info };
+                return RunSync(new APIUpload(parentPath, files, progress, overwrite), int.MaxValue);
+            }
+        }
+
+        public FuncResult<AccountBalance> APIGetAccountBalance()
+        {
+            FuncResult<AccountBalance> result = null;
+            using (ManualResetEvent done = new ManualResetEvent(false))
+            {
+                APIUtil.Instance.APIGetAccountBalance(r =>
+                {
+                    result = r;
+                    try
+                    {
+                        done.Set();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
+                });
+                done.WaitOne(CallTimeoutMs);
+            }
+            return result ?? new FuncResult<AccountBalance> { Result = false, status = -1, Description = "No result" };
+        }
+
+        /// <summary>
+        /// Locks ("lock") or unlocks ("unlock") a cloud file; duration in minutes.
+        /// </summary>
+        public FuncResult<LockItemInfo> APIEditLockUnlockFileEx(string action, string path, string lockType, string lockScope, int duration, string lockOwner, string lockToken, string byClientApp)
+        {
+            return RunSync(new APILockUnlockFile(action, path, lockType, lockScope, duration, lockOwner, lockToken, byClientApp));
+        }
+
+        public FuncResult<List<LockItemInfo>> APIGetLockPathList(string parentPath, bool isRecursive)
+        {
+            return RunSync(new APIGetLockPathList(parentPath, isRecursive));
+        }
+
+        /// <summary>
+        /// Lock states of several paths, given as "path1|path2|".
+        /// </summary>
+        public FuncResult<List<LockItemInfo>> APIQueryLocksByClientApp(string paths)
+        {
+            return RunSync(new APIQueryLocksByClientApp(paths));
+        }
+    }
+}

@@ -1,0 +1,183 @@
+/*
+ * The drive service's start. It runs as a console program on every system: a Windows service would
+ * need the ServiceBase package, which this build does not take in. Settings come from a settings file
+ * (key=value lines; WebDAVProxyCoreSvc.settings beside the program, or --settings FILE) and then from
+ * the arguments, which win:
+ *   --port N        the local HTTP port (default 40960)
+ *   --urlbase URL   the cloud server's address (WellaNoSystem.Instance.UrlBase)
+ *   --cache DIR     the local cache folder
+ * It starts the HTTP server (ServiceMgr), gives EXECUTE its drive mapper (the Dokan drives where the
+ * Dokan library loads, else the WebDAV-redirector mapper, where the desktop app maps the drive), reads
+ * the console commands of DokanManager (mount X:, unmount X:, list, exit) and stops cleanly on
+ * Ctrl+C or SIGTERM.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using DokanFS;
+using DriveProxyCore.Command.MapDrive;
+using TALRORO.Common;
+using TALRORO.Common.Util;
+using WebDAVProxyCore;
+using WebDAVProxyCore.Command;
+using WebDAVProxyCoreSvc.Command.MapDrive;
+
+namespace WebDAVProxyCoreSvc
+{
+    public static class Program
+    {
+        public const string SettingsFileName = "WebDAVProxyCoreSvc.settings";
+
+        public static int Main(string[] args)
+        {
+            Dictionary<string, string> settings;
+            try
+            {
+                settings = ReadSettings(args);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                Console.Error.WriteLine("Usage: WebDAVProxyCoreSvc [--settings FILE] [--port N] [--urlbase URL] [--cache DIR]");
+                return 2;
+            }
+
+            int port = 0;
+            if (settings.TryGetValue("port", out string portText) && !int.TryParse(portText, out port))
+            {
+                Console.Error.WriteLine("Bad port: " + portText);
+                return 2;
+            }
+            if (settings.TryGetValue("urlbase", out string urlBase))
+            {
+                WellaNoSystem.Instance.UrlBase = urlBase;
+            }
+            if (settings.TryGetValue("cache", out string cacheRoot))
+            {
+                WebDAVCacheDir.SetCacheRootPath(cacheRoot);
+            }
+
+            var stopped = new ManualResetEventSlim(false);
+            Console.CancelKeyPress += (s, e) =>
+            {
+                e.Cancel = true;
+                stopped.Set();
+            };
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
+            {
+                ctx.Cancel = true;
+                stopped.Set();
+            }))
+            {
+                IDriveMapper driveMapper = CreateDriveMapper();
+                EXECUTE.DriveMapper = driveMapper;
+                var serviceMgr = new ServiceMgr();
+                serviceMgr.StartService(port);
+                Console.WriteLine($"WebDAVProxyCoreSvc listening on 127.0.0.1:{WebDAVProxyCore.Server.HttpServer.Port}, cloud server {WellaNoSystem.Instance.UrlBase}, drive mapper {driveMapper.GetType().Name}");
+
+                var console = new Thread(() => ReadConsoleCommands(driveMapper as WindowsDriveMapper, stopped)) { IsBackground = true, Name = "ConsoleCommands" };
+                console.Start();
+
+                stopped.Wait();
+                Console.WriteLine("Stopping...");
+                (driveMapper as WindowsDriveMapper)?.DokanManager?.UnmountAllDrives();
+                serviceMgr.StopServie();
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The Dokan drive mapper where the Dokan library (dokan2) loads; else the WebDAV-redirector one.
+        /// </summary>
+        public static IDriveMapper CreateDriveMapper()
+        {
+            if (NativeLibrary.TryLoad("dokan2.dll", typeof(DokanNet.Dokan).Assembly, null, out IntPtr handle))
+            {
+                NativeLibrary.Free(handle);
+                return new WindowsDriveMapper();
+            }
+            return new MapDrive();
+        }
+
+        /// <summary>
+        /// DokanManager's console verbs, one a line; "exit" stops the service.
+        /// </summary>
+        private static void ReadConsoleCommands(WindowsDriveMapper driveMapper, ManualResetEventSlim stopped)
+        {
+            DokanManager consoleManager = null;
+            string line;
+            while (!stopped.IsSet && (line = Console.ReadLine()) != null)
+            {
+                string[] parts = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0)
+                {
+                    continue;
+                }
+                string command = parts[0].ToLowerInvariant();
+                if (command == "exit")
+                {
+                    stopped.Set();
+                    return;
+                }
+                if (command == "help")
+                {
+                    Console.WriteLine("Commands: mount <drive>:, unmount <drive>:, list, exit");
+                    continue;
+                }
+                if (driveMapper == null)
+                {
+                    Console.WriteLine("No Dokan drives here: the desktop app maps the drive.");
+                    continue;
+                }
+                if (consoleManager == null)
+                {
+                    consoleManager = driveMapper.DokanManager ?? new DokanManager(WellaNoSystem.Instance.Customer != null ? WellaNoSystem.Instance.Customer.CustomerID : 0, true);
+                }
+                consoleManager.HandleCommand(command, parts);
+            }
+        }
+
+        /// <summary>
+        /// The settings file's key=value lines, then the --key value arguments over them.
+        /// </summary>
+        public static Dictionary<string, string> ReadSettings(string[] args)
+        {
+            var fromArgs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (!args[i].StartsWith("--") || i + 1 >= args.Length)
+                {
+                    throw new ArgumentException("Bad argument: " + args[i]);
+                }
+                fromArgs[args[i].Substring(2)] = args[++i];
+            }
+
+            var settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            string file = fromArgs.TryGetValue("settings", out string named) ? named : Path.Combine(AppContext.BaseDirectory, SettingsFileName);
+            if (File.Exists(file))
+            {
+                foreach (string raw in File.ReadAllLines(file))
+                {
+                    string line = raw.Trim();
+                    int eq = line.IndexOf('=');
+                    if (line.Length == 0 || line.StartsWith("#") || eq <= 0)
+                    {
+                        continue;
+                    }
+                    settings[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                }
+            }
+            else if (named != null)
+            {
+                throw new FileNotFoundException("Settings file not found: " + named);
+            }
+            foreach (var pair in fromArgs)
+            {
+                settings[pair.Key] = pair.Value;
+            }
+            return settings;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TALRORO.Common.Enums
+{
+    public enum EnumCameraType
+    {
+        CameraType_None = 0
+    }
+}

@@ -1,0 +1,7 @@
+namespace TALRORO.Common.Enums
+{
+    public enum EnumPasswordType
+    {
+        PasswordType_Login = 0
+    }
+}

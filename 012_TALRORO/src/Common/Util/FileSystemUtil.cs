@@ -1,0 +1,50 @@
+namespace TALRORO.Common.Util
+{
+    /// <summary>
+    /// Path helpers for cloud paths (backslash separated; "\" is the user's root, "\\" the shared root).
+    /// </summary>
+    public static class FileSystemUtil
+    {
+        private static readonly char[] Separators = { '\\', '/' };
+
+        /// <summary>
+        /// The folder that holds a path: "\a\b" gives "\a", "\a" gives "\", "\\user\a" gives "\\user".
+        /// </summary>
+        public static string GetParnetFolderPath(string path)
+        {
+            if (string.IsNullOrEmpty(path) || path == "\\" || path == "\\\\")
+            {
+                return path ?? string.Empty;
+            }
+            string p = path.TrimEnd(Separators);
+            int idx = p.LastIndexOfAny(Separators);
+            if (idx < 0)
+            {
+                return string.Empty;
+            }
+            if (idx == 0)
+            {
+                return p.Substring(0, 1);
+            }
+            if (idx == 1 && p.StartsWith("\\\\"))
+            {
+                return "\\\\";
+            }
+            return p.Substring(0, idx);
+        }
+
+        /// <summary>
+        /// The last part of a path.
+        /// </summary>
+        public static string GetFileNameFromPath(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                return string.Empty;
+            }
+            string p = path.TrimEnd(Separators);
+            int idx = p.LastIndexOfAny(Separators);
+            return idx < 0 ? p : p.Substring(idx + 1);
+        }
+    }
+}
