@@ -46,5 +46,24 @@ namespace TALRORO.Common.Util
             int idx = p.LastIndexOfAny(Separators);
             return idx < 0 ? p : p.Substring(idx + 1);
         }
+
+        /// <summary>
+        /// The extension of a file name or path with its dot (".docx"); empty when it has none.
+        /// </summary>
+        public static string GetFileExtension(string path)
+        {
+            string name = GetFileNameFromPath(path);
+            int idx = name.LastIndexOf('.');
+            return idx < 0 ? string.Empty : name.Substring(idx);
+        }
+
+        /// <summary>
+        /// Whether the file is an Excel workbook (Excel allows shorter paths than other programs).
+        /// </summary>
+        public static bool IsExcelFormat(string fileName)
+        {
+            string ext = GetFileExtension(fileName).ToLowerInvariant();
+            return ext == ".xls" || ext == ".xlsx" || ext == ".xlsm" || ext == ".xlsb" || ext == ".xlt" || ext == ".xltx" || ext == ".xltm" || ext == ".csv";
+        }
     }
 }

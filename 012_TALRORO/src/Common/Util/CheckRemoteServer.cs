@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+
+namespace TALRORO.Common.Util
+{
+    /// <summary>
+    /// Whether the cloud server can be reached; answers are remembered for a short while.
+    /// </summary>
+    public static class CheckRemoteServer
+    {
+        public static TimeSpan AnswerLifetime = TimeSpan.FromSeconds(30);
+        public static int ConnectTimeoutMs = 3000;
+
+        private static readonly ConcurrentDictionary<string, Tuple<bool, DateTime>> answers = new ConcurrentDictionary<string, Tuple<bool, DateTime>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// True when a TCP connection to the host ("name" or "name:port"; the port of UrlBase, else 80)
+        /// succeeds, i.e. the service may work with the cloud rather than its cache alone.
+        /// </summary>
+        public static bool IfWorkwithCache(string host)
+        {
+            if (string.IsNullOrEmpty(host))
+                return false;
+            Tuple<bool, DateTime> known;
+            if (answers.TryGetValue(host, out known) && DateTime.Now - known.Item2 < AnswerLifetime)
+                return known.Item1;
+
+            string name = host;
+            int port = 80;
+            Uri baseUri;
+            if (Uri.TryCreate(WellaNoSystem.Instance.UrlBase, UriKind.Absolute, out baseUri))
+                port = baseUri.Port;
+            int colon = host.LastIndexOf(':');
+            if (colon > 0 && int.TryParse(host.Substring(colon + 1), out int p))
+            {
+                name = host.Substring(0, colon);
+                port = p;
+            }
+            bool ok = false;
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    ok = client.ConnectAsync(name, port).Wait(ConnectTimeoutMs) && client.Connected;
+                }
+            }
+            catch (Exception)
+            {
+                ok = false;
+            }
+            answers[host] = Tuple.Create(ok, DateTime.Now);
+            return ok;
+        }
+    }
+}
