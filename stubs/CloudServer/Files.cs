@@ -383,10 +383,13 @@ namespace CloudStub
         }
 
         /// <summary>Upload_dropbox.aspx: a logged-on user uploads into a drop box's folder (and Subfolder
-        /// below it), with the rights to add but not to replace.</summary>
+        /// below it), with the rights to add but not to replace. The box is the one of dropboxID, else the
+        /// caller's own box whose folder has the name sent as Name (the client sends its application's ID).</summary>
         Answer UploadDropBox(Req r)
         {
-            var box = Store.Data.DropBoxes.FirstOrDefault(d => d.Id == r["dropboxID"]);
+            var box = Store.Data.DropBoxes.FirstOrDefault(d => d.Id == r["dropboxID"])
+                ?? Store.Data.DropBoxes.FirstOrDefault(d => d.OwnerId == r.User.Id &&
+                    string.Equals(Store.GetById(d.NodeId)?.Name, r["Name"], StringComparison.OrdinalIgnoreCase));
             var folder = box == null ? null : Store.GetById(box.NodeId);
             if (folder == null) return Fail(2, "The drop box does not exist.");
             string sub = Store.Norm(r["Subfolder"]);

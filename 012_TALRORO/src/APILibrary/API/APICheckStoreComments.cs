@@ -5,8 +5,8 @@ using TALRORO.WindowsPhoneDataEntities.MOD;
 namespace TALRORO.APILibrary.API
 {
     /// <summary>
-    /// Asks whether the user should be asked to rate this version in the app store
-    /// (RETURN_STATUS 0: ask).
+    /// Asks whether the user should be asked to rate this version in the app store: true until
+    /// the comments are done (RETURN_ISDONE, set through APIDoneStoreComments).
     /// </summary>
     public class APICheckStoreComments : APIBase<bool>
     {
@@ -32,7 +32,9 @@ namespace TALRORO.APILibrary.API
         protected override void GetValueFromServer(FuncResult<bool> fres)
         {
             base.GetValueFromServer(fres);
-            fres.ObjValue = true;
+            string value;
+            mapResults.TryGetValue("RETURN_ISDONE", out value);
+            fres.ObjValue = !StringUtil.StrToBool(value, false);
         }
     }
 }

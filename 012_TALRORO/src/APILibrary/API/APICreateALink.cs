@@ -5,7 +5,8 @@ using TALRORO.WindowsPhoneDataEntities.MOD;
 namespace TALRORO.APILibrary.API
 {
     /// <summary>
-    /// Creates (or finds) the public link of a file or folder: RETURN_SHAREID and RETURN_SHAREURL.
+    /// Creates (or finds) the public link of a file or folder: RETURN_SHAREID and RETURN_PUBLISHURL,
+    /// the keys of the publish page (APIGetPublishUrl).
     /// </summary>
     public class APICreateALink : APIBase<ShareListDetail>
     {
@@ -39,7 +40,7 @@ namespace TALRORO.APILibrary.API
                 link.StatusDescr = value;
             if (mapResults.TryGetValue("RETURN_SHAREID", out value))
                 link.ShareID = StringUtil.StrToLong(value, 0);
-            if (mapResults.TryGetValue("RETURN_SHAREURL", out value))
+            if (mapResults.TryGetValue("RETURN_PUBLISHURL", out value))
                 link.ShareURL = value;
             fres.ObjValue = link;
         }

@@ -65,12 +65,18 @@ namespace TALRORO.Common.Encryption
 
         public static byte[] DeriveKey(string password, byte[] salt)
         {
-            return Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password ?? ""), salt, 100000, HashAlgorithmName.SHA256, 32);
+            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password ?? ""), salt, 100000, HashAlgorithmName.SHA256))
+            {
+                return kdf.GetBytes(32);
+            }
         }
 
         public static byte[] KeyCheck(byte[] key)
         {
-            return HMACSHA256.HashData(key, CheckText);
+            using (HMACSHA256 hmac = new HMACSHA256(key))
+            {
+                return hmac.ComputeHash(CheckText);
+            }
         }
 
         public override void Write(byte[] buffer, int offset, int count)
@@ -119,7 +125,7 @@ namespace TALRORO.Common.Encryption
                 if (string.IsNullOrEmpty(password))
                     break;
                 byte[] key = DeriveKey(password, salt);
-                if (CryptographicOperations.FixedTimeEquals(KeyCheck(key), check))
+                if (SameBytes(KeyCheck(key), check))
                 {
                     aes = Aes.Create();
                     aes.Mode = CipherMode.ECB;
@@ -130,6 +136,14 @@ namespace TALRORO.Common.Encryption
                 }
             }
             throw new EncKeyIncorrectException("The decryption key is incorrect.");
+        }
+
+        private static bool SameBytes(byte[] a, byte[] b)
+        {
+            int diff = a.Length ^ b.Length;
+            for (int i = 0; i < a.Length && i < b.Length; i++)
+                diff |= a[i] ^ b[i];
+            return diff == 0;
         }
 
         private void NextKeyStream()

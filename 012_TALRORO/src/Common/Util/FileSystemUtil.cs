@@ -65,5 +65,39 @@ namespace TALRORO.Common.Util
             string ext = GetFileExtension(fileName).ToLowerInvariant();
             return ext == ".xls" || ext == ".xlsx" || ext == ".xlsm" || ext == ".xlsb" || ext == ".xlt" || ext == ".xltx" || ext == ".xltm" || ext == ".csv";
         }
+
+        /// <summary>
+        /// Deletes a local file, clearing a read-only flag first; a failure is logged, not thrown.
+        /// </summary>
+        public static void DeleteFile(string path)
+        {
+            try
+            {
+                if (System.IO.File.Exists(path))
+                {
+                    System.IO.File.SetAttributes(path, System.IO.FileAttributes.Normal);
+                    System.IO.File.Delete(path);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                LogUtil.LogError("DeleteFile " + path + ": " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Creates a local folder and any missing parents; a failure is logged, not thrown.
+        /// </summary>
+        public static void CreateDirectoryRecursively(string path)
+        {
+            try
+            {
+                System.IO.Directory.CreateDirectory(path);
+            }
+            catch (System.Exception ex)
+            {
+                LogUtil.LogError("CreateDirectoryRecursively " + path + ": " + ex.Message);
+            }
+        }
     }
 }

@@ -36,6 +36,23 @@ namespace TALRORO.Common.Util
             set { logFilePath = value; }
         }
 
+        /// <summary>
+        /// Whether lines are written at all.
+        /// </summary>
+        public static bool IsEnabled { get; set; } = true;
+
+        /// <summary>
+        /// Makes the log file's folder ready.
+        /// </summary>
+        public static void Start()
+        {
+            string dir = Path.GetDirectoryName(LogFilePath);
+            if (!string.IsNullOrEmpty(dir))
+            {
+                Directory.CreateDirectory(dir);
+            }
+        }
+
         public static void LogInfo(string msg)
         {
             Write("INFO", msg);
@@ -82,6 +99,10 @@ namespace TALRORO.Common.Util
 
         private static void Write(string level, string msg)
         {
+            if (!IsEnabled)
+            {
+                return;
+            }
             string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + msg;
             try
             {

@@ -11,7 +11,8 @@ namespace TALRORO.Common.Util
         public static string SoftwareName { get; set; }
 
         /// <summary>
-        /// Non-service mode: set by the program, else when TALRORO_NONSERVICEMODE is "true".
+        /// Non-service mode: set by the program, else TALRORO_NONSERVICEMODE ("true"/"false"), else
+        /// everywhere but Windows (where the service runs under its own account).
         /// </summary>
         public static bool? NonServiceMode { get; set; }
 
@@ -19,7 +20,10 @@ namespace TALRORO.Common.Util
         {
             if (NonServiceMode.HasValue)
                 return NonServiceMode.Value;
-            return string.Compare(Environment.GetEnvironmentVariable("TALRORO_NONSERVICEMODE"), "true", true) == 0;
+            string value = Environment.GetEnvironmentVariable("TALRORO_NONSERVICEMODE");
+            if (!string.IsNullOrEmpty(value))
+                return string.Compare(value, "true", true) == 0;
+            return Environment.OSVersion.Platform != PlatformID.Win32NT;
         }
     }
 }

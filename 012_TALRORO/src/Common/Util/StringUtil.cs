@@ -187,5 +187,44 @@ namespace TALRORO.Common.Util
             }
             return s.Substring(0, maxLen - 3) + "...";
         }
+
+        /// <summary>
+        /// The same conversions for a value of any type, e.g. a cell read from the local DB; null
+        /// gives the default.
+        /// </summary>
+        public static int StrToInt(this object o, int def = 0)
+        {
+            return o == null ? def : StrToInt(Convert.ToString(o, CultureInfo.InvariantCulture), def);
+        }
+
+        public static long StrToLong(object o, long def = 0)
+        {
+            return o == null ? def : StrToLong(Convert.ToString(o, CultureInfo.InvariantCulture), def);
+        }
+
+        public static double StrToDouble(object o, double def = 0)
+        {
+            return o == null ? def : StrToDouble(Convert.ToString(o, CultureInfo.InvariantCulture), def);
+        }
+
+        public static DateTime StrToDate(object o)
+        {
+            return o is DateTime ? (DateTime)o : StrToDate(Convert.ToString(o, CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// Reads a date written by DateToStringUSFormat (local time, as written); DateTime.MinValue
+        /// when it cannot be read.
+        /// </summary>
+        public static DateTime USDateStringToDate(string s)
+        {
+            DateTime dt;
+            if (!string.IsNullOrEmpty(s) && DateTime.TryParseExact(s.Trim(), DateFormats, CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out dt))
+            {
+                return dt;
+            }
+            return DateTime.MinValue;
+        }
     }
 }

@@ -28,7 +28,7 @@ namespace TALRORO.Common.Util
             }
             if (string.IsNullOrEmpty(root))
             {
-                Environment.SpecialFolder folder = OperatingSystem.IsWindows()
+                Environment.SpecialFolder folder = Environment.OSVersion.Platform == PlatformID.Win32NT
                     ? Environment.SpecialFolder.CommonApplicationData
                     : Environment.SpecialFolder.LocalApplicationData;
                 root = Path.Combine(Environment.GetFolderPath(folder), "WellaNo", "CloudDrive");

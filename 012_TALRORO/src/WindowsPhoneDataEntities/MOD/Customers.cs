@@ -9,6 +9,11 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
     /// </summary>
     public class Customers : BindableBase, ICustomers
     {
+        /// <summary>
+        /// How often a logon is tried before it is given up.
+        /// </summary>
+        public const int MaximumRetry = 3;
+
         #region Const Define
 
         private const string StrCellPhoneNUmberView = "CellPhoneNUmberView";

@@ -21,6 +21,7 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
 
     public enum SyncStatus
     {
+        SYNCED = 0,
         PUT = 100,
         PUT_OVERWRITE = 101,
         DELETED = 200,
