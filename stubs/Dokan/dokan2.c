@@ -320,10 +320,12 @@ EXPORT void DokanMapKernelToUserCreateFileFlags(uint32_t desiredAccess, uint32_t
     }
     if (outDesiredAccess) {
         uint32_t a = desiredAccess;
-        if ((a & FILE_GENERIC_READ_) == FILE_GENERIC_READ_) a = (a & ~FILE_GENERIC_READ_) | GENERIC_READ_;
-        if ((a & FILE_GENERIC_WRITE_) == FILE_GENERIC_WRITE_) a = (a & ~FILE_GENERIC_WRITE_) | GENERIC_WRITE_;
-        if ((a & FILE_GENERIC_EXECUTE_) == FILE_GENERIC_EXECUTE_) a = (a & ~FILE_GENERIC_EXECUTE_) | GENERIC_EXECUTE_;
-        if ((a & FILE_ALL_ACCESS_) == FILE_ALL_ACCESS_) a = (a & ~FILE_ALL_ACCESS_) | GENERIC_ALL_;
+        int r = (a & FILE_GENERIC_READ_) == FILE_GENERIC_READ_, w = (a & FILE_GENERIC_WRITE_) == FILE_GENERIC_WRITE_;
+        int x = (a & FILE_GENERIC_EXECUTE_) == FILE_GENERIC_EXECUTE_, all = (a & FILE_ALL_ACCESS_) == FILE_ALL_ACCESS_;
+        if (r) a = (a & ~FILE_GENERIC_READ_) | GENERIC_READ_;
+        if (w) a = (a & ~FILE_GENERIC_WRITE_) | GENERIC_WRITE_;
+        if (x) a = (a & ~FILE_GENERIC_EXECUTE_) | GENERIC_EXECUTE_;
+        if (all) a = (a & ~FILE_ALL_ACCESS_) | GENERIC_ALL_;
         *outDesiredAccess = a;
     }
 }

@@ -23,6 +23,7 @@ namespace RegSvr32
             bool silent = args.Any(a => a.Equals("/s", StringComparison.OrdinalIgnoreCase));
             bool unregister = args.Any(a => a.Equals("/u", StringComparison.OrdinalIgnoreCase));
             string dllPath = args.FirstOrDefault(a => !a.Equals("/s", StringComparison.OrdinalIgnoreCase) && !a.Equals("/u", StringComparison.OrdinalIgnoreCase));
+            string api = unregister ? "DllUnregisterServer" : "DllRegisterServer";
             if (dllPath == null)
             {
                 Report(silent, "Usage: regsvr32 [/s] [/u] <dll>");
@@ -66,11 +67,11 @@ namespace RegSvr32
             catch (Exception ex)
             {
                 Exception inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-                Report(silent, (unregister ? "DllUnregisterServer" : "DllRegisterServer") + " in " + dllPath + " failed: " + inner.Message);
+                Report(silent, api + " in " + dllPath + " failed: " + inner.Message);
                 return 5;
             }
 
-            Report(silent, (unregister ? "DllUnregisterServer" : "DllRegisterServer") + " in " + dllPath + " succeeded.");
+            Report(silent, api + " in " + dllPath + " succeeded.");
             return 0;
         }
 

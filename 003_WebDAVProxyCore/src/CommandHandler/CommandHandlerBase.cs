@@ -61,7 +61,7 @@ namespace WebDAVProxyCore.CommandHandler
             long custID = request.ReqUserID;
             if (custID <= 0 && ds != null)
             {
-                if (string.IsNullOrEmpty(ds.sessionID))
+                if (string.IsNullOrEmpty(ds.sessionID) && ds.IsNameOrPasswordExist)
                 {
                     ds.login();
                 }

@@ -79,11 +79,11 @@ namespace WebDAVProxyCore.CommandHandler
             long endRange = -1L;
             this.GetRequestRange(out startRange2, out endRange);
 
-            if (startRange2 > 0 && endRange <= 0)
+            if (startRange2 >= 0 && (endRange < 0 || endRange >= obj.ObjSize))
             {
                 endRange = obj.ObjSize - 1;
             }
-            if (startRange2 > 0)
+            if (startRange2 >= 0)
             {
                 startRange = startRange2;
                 countRange = endRange - startRange + 1;
@@ -327,7 +327,7 @@ namespace WebDAVProxyCore.CommandHandler
                 if (m.Success)
                 {
                     startRange = StringUtil.StrToLong(m.Groups[1].Value);
-                    endRange = StringUtil.StrToLong(m.Groups[2].Value);
+                    endRange = StringUtil.StrToLong(m.Groups[2].Value, -1L);
                 }
             }
         }

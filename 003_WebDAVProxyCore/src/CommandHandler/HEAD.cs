@@ -1,4 +1,3 @@
-using TALRORO.APILibrary.APIEntity.Common;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using System;
 using WebDAVProxyCore.StorageProvider;

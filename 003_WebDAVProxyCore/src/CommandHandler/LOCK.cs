@@ -116,8 +116,10 @@ namespace WebDAVProxyCore.CommandHandler
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogUtil.LogError(ex);
+                this._response.Output503();
                 return;
             }
 
@@ -171,7 +173,7 @@ namespace WebDAVProxyCore.CommandHandler
                 token = token.Trim(new char[] { '{', '}' });
             }
 
-            string timeInfo = _request.Headers["Timeout"] != null ? _request.Headers["Timeout"] : "";
+            string timeInfo = _request.ReadHeadValue("Timeout");
             string[] ary = StringUtil.StrToStrArray(timeInfo, '-');
             int seconds = 0;
             if (ary != null && ary.Length == 2)
@@ -300,7 +302,7 @@ namespace WebDAVProxyCore.CommandHandler
         private void RefreshLock()
         {
             int lockExpiresInSeconds;
-            string timeInfo = this._request.Headers["Timeout"] != null ? this._request.Headers["Timeout"] : "";
+            string timeInfo = this._request.ReadHeadValue("Timeout");
             timeInfo = timeInfo.ToLower();
             int i = timeInfo.IndexOf("second-");
             if (i >= 0)

@@ -161,7 +161,7 @@ namespace WebDAVProxyCore.CommandHandler
             }
             else
             {
-                int depth = StringUtil.StrToInt(_request.Headers["Depth"]);  //0,1, infinity
+                int depth = StringUtil.StrToInt(_request.ReadHeadValue("Depth"));  //0,1, infinity
   
                 prop.Append(OutputWebdavFolder(curFolder, orginalURL));
                 if (depth == 1)

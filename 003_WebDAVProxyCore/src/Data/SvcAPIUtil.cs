@@ -58,8 +58,9 @@ namespace WebDAVProxyCore.Data
         }
 
         /// <summary>
-        /// Lists a folder from the server and stores the listing in the local DB; changed tells whether
-        /// the DB differed from it.
+        /// Lists a folder from the server and brings the folder's rows of the local DB in step with it:
+        /// rows of items gone or changed are replaced; rows with local changes not yet sent (SyncStatus
+        /// other than SYNCED) stay. changed tells whether the DB differed.
         /// </summary>
         public List<ObjItemBase> RefreshListFromServer(string path, bool force, out bool changed)
         {
@@ -67,13 +68,39 @@ namespace WebDAVProxyCore.Data
             FuncResult<List<ObjItemBase>> ret = APIGetFolderFileList(path);
             if (ret == null || !ret.Result || ret.ObjValue == null)
                 return null;
-            foreach (ObjItemBase item in ret.ObjValue)
-            {
-                item.CustomerID = custID;
-            }
             try
             {
-                changed = new DBUtil(custID).MergeUpdates(ret.ObjValue, path);
+                DBUtil db = new DBUtil(custID);
+                Dictionary<string, ObjItemBase> fresh = new Dictionary<string, ObjItemBase>(StringComparer.OrdinalIgnoreCase);
+                foreach (ObjItemBase item in ret.ObjValue)
+                {
+                    item.CustomerID = custID;
+                    fresh[item.ObjName ?? ""] = item;
+                }
+                FuncResult<List<ObjItemBase>> stored = db.GetObjItemsByParentPathSync(path);
+                foreach (ObjItemBase row in stored != null && stored.ObjValue != null ? stored.ObjValue : new List<ObjItemBase>())
+                {
+                    ObjItemBase item;
+                    bool known = fresh.TryGetValue(row.ObjName ?? "", out item);
+                    if (row.SyncStatus != SyncStatus.SYNCED)
+                    {
+                        fresh.Remove(row.ObjName ?? "");
+                        continue;
+                    }
+                    if (known && item.ObjType == row.ObjType && item.ObjSize == row.ObjSize
+                        && item.ModifyTime.Ticks / TimeSpan.TicksPerSecond == row.ModifyTime.Ticks / TimeSpan.TicksPerSecond)
+                    {
+                        fresh.Remove(row.ObjName ?? "");
+                        continue;
+                    }
+                    db.DeleteItemByPath(row.ObjPath, null);
+                    changed = true;
+                }
+                if (fresh.Count > 0)
+                {
+                    db.AddListForUpdateDB(new List<ObjItemBase>(fresh.Values), false, r => { });
+                    changed = true;
+                }
             }
             catch (Exception ex)
             {
@@ -85,11 +112,6 @@ namespace WebDAVProxyCore.Data
         public FuncResult<ObjItemBase> APIGetFileDetailSync(string path)
         {
             return RunSync(new APIGetFileDetail(path));
-        }
-
-        public FuncResult<ObjItemBase> APIGetFolderDetailSync(string path)
-        {
-            return RunSync(new APIGetFolderDetail(path));
         }
 
         public FuncResult<bool> APIDelete(string path, bool isFolder)
@@ -104,14 +126,6 @@ namespace WebDAVProxyCore.Data
             return RunSync(new APINewEditFolder(parent, name));
         }
 
-        public FuncResult<bool> APIRenameFolder(string path, string newName)
-        {
-            ObjItemBase obj = new ObjItemBase();
-            obj.ObjPath = path;
-            obj.ObjName = newName;
-            return RunSync(new APIRenameFolder(obj, newName));
-        }
-
         /// <summary>
         /// Renames a file and/or sets its modify time (obj.ModifyTime).
         /// </summary>
@@ -120,9 +134,12 @@ namespace WebDAVProxyCore.Data
             return RunSync(new APINewEditFile(obj, newName, overwrite ? "true" : "false"));
         }
 
-        public FuncResult<bool> APICopy(string path, bool isFolder, string destFolderPath, bool isMove, bool overwrite)
+        /// <summary>
+        /// Copies (or moves) a file or folder into destFolderPath, under newName when given.
+        /// </summary>
+        public FuncResult<bool> APICopy(string path, bool isFolder, string destFolderPath, bool isMove, bool overwrite, string newName = null)
         {
-            return RunSync(new APICopy(isFolder ? "" : path, isFolder ? path : "", destFolderPath, isMove, overwrite));
+            return RunSync(new APICopy(isFolder ? "" : path, isFolder ? path : "", destFolderPath, isMove, overwrite, newName));
         }
 
         public FuncResult<ObjItemBase> APIDownloadFile(ObjItemBase item, Stream target, Action<ProgressInfo> progress)

@@ -5,7 +5,6 @@ using System.Text;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using WebDAVProxyCore.HttpSocket;
 using WebDAVProxyCore.Util;
 using System.Net;
 using TALRORO.Common;
@@ -367,13 +366,14 @@ namespace WebDAVProxyCore.Http
 		public string ReadWholeBodyContent()
 		{
 			StringBuilder content = new StringBuilder();
-			if (ContentLength > 0)
+			if (ContentLength > 0 || httpChunkBody != null)
 			{
 				byte[] buffer = new byte[128 * 1024];
+				Stream chunked = httpChunkBody != null && String.Compare(ReadHeadValue("Content-Encoding"), "gzip", true) != 0 ? new CustStream(this) : null;
 
 				while (!WellaNoSystem.Instance.IsShuttingDown)
 				{
-					int c = ReadBodyContent(buffer, 0, buffer.Length);
+					int c = chunked != null ? chunked.Read(buffer, 0, buffer.Length) : ReadBodyContent(buffer, 0, buffer.Length);
 					if (c <= 0)
 						break;
 

@@ -45,7 +45,7 @@ namespace WebDAVProxyCore.Http
                 string tokenFlag = "tokenID";
                 if (arrPath[1].StartsWith(tokenFlag, StringComparison.OrdinalIgnoreCase))
                 {
-                    int tokenPos = arrPath[1].IndexOf(tokenFlag) + tokenFlag.Length; //mark the end of tokenID
+                    int tokenPos = arrPath[1].IndexOf(tokenFlag, StringComparison.OrdinalIgnoreCase) + tokenFlag.Length; //mark the end of tokenID
                     this.Token = arrPath[1].Substring(tokenPos);
                     index = 2;
                 }
@@ -185,7 +185,7 @@ namespace WebDAVProxyCore.Http
 
             foreach (string file in files)
             {
-                string f = file.Replace(cachePath + "\\", "");
+                string f = file.Replace(cachePath + Path.DirectorySeparatorChar, "");
                 Regex reg = new Regex(pattern, RegexOptions.IgnoreCase);
                 Match m = reg.Match(f);
                 if (m.Success)
@@ -197,7 +197,7 @@ namespace WebDAVProxyCore.Http
             if (sublist.Count > 0)
             {
                 string j = sublist[0];
-                ssid = j.Replace(cachePath + "\\", "").Replace("Settings.bin", "");
+                ssid = j.Replace(cachePath + Path.DirectorySeparatorChar, "").Replace("Settings.bin", "");
             }
             return ssid;
         }

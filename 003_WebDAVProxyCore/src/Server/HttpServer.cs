@@ -45,6 +45,8 @@ namespace WebDAVProxyCore.Server
 
         public void StartServer()
         {
+            if (LogUtil.log == null)
+                LogUtil.log = new TalroroLog();
             stopping = false;
             listener = new TcpListener(IPAddress.Loopback, Port);
             listener.Start();

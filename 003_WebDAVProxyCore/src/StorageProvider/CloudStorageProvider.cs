@@ -520,58 +520,17 @@ namespace WebDAVProxyCore.StorageProvider
             bool isFolder = src.ObjType == 0;
             string srcParent = CloudParent(srcCloud);
             string destParent = CloudParent(destCloud);
-            string srcName = CloudName(srcCloud);
-            string destName = CloudName(destCloud);
+            if (string.Compare(srcCloud, destCloud, true) != 0 && FindInCloud(destCloud, false) != null && !overwrite)
+                return false;
 
-            ObjItem existing = FindInCloud(destCloud, false);
-            if (existing != null && string.Compare(srcCloud, destCloud, true) != 0)
-            {
-                if (!overwrite)
-                    return false;
-                FuncResult<bool> del = svcAPI.APIDelete(destCloud, existing.ObjType == 0);
-                if (del == null || !del.Result)
-                    return false;
-            }
-
-            bool sameFolder = string.Compare(srcParent, destParent, true) == 0;
-            string current = srcCloud;
-            if (!sameFolder || !isMove)
-            {
-                if (!sameFolder && FindInCloud(CloudCombine(destParent, srcName), false) != null && string.Compare(srcName, destName, true) != 0)
-                    return false;
-                if (sameFolder)
-                {
-                    // a copy within one folder: copy through the cache and upload under the new name
-                    return !isFolder && CopyFileWithinFolder(src, destCloud);
-                }
-                FuncResult<bool> cp = svcAPI.APICopy(srcCloud, isFolder, destParent, isMove, overwrite);
-                InvalidateFolderListCache(destParent);
-                InvalidateFolderListCache(srcParent);
-                if (cp == null || !cp.Result)
-                    return false;
-                current = CloudCombine(destParent, srcName);
-            }
-            if (string.Compare(srcName, destName, false) != 0)
-            {
-                FuncResult<bool> rn;
-                if (isFolder)
-                {
-                    rn = svcAPI.APIRenameFolder(current, destName);
-                }
-                else
-                {
-                    ObjItemBase obj = new ObjItemBase();
-                    obj.ObjPath = current;
-                    obj.ObjName = destName;
-                    obj.ModifyTime = src.ModifyTime;
-                    rn = svcAPI.APIEditFile(obj, destName, overwrite);
-                }
-                InvalidateFolderListCache(destParent);
-                if (rn == null || !rn.Result)
-                    return false;
-            }
+            FuncResult<bool> ret = svcAPI.APICopy(srcCloud, isFolder, destParent, isMove, overwrite, CloudName(destCloud));
             InvalidateFolderListCache(srcParent);
             InvalidateFolderListCache(destParent);
+            if (ret == null || !ret.Result)
+            {
+                LogUtil.LogError((isMove ? "Move " : "Copy ") + srcCloud + " to " + destCloud + " failed: " + ret?.Description);
+                return false;
+            }
 
             if (isMove)
             {
@@ -587,20 +546,6 @@ namespace WebDAVProxyCore.StorageProvider
                 }
             }
             return true;
-        }
-
-        private bool CopyFileWithinFolder(ObjItem src, string destCloud)
-        {
-            string srcLocal = GetLocalPath(src.ObjPath);
-            lock (GetFileLock(src.ObjPath))
-            {
-                if (DownloadFileWithProgress(src, 0, src.ObjSize, srcLocal) != 0)
-                    return false;
-            }
-            ObjItem dest = CreateObjItem(destCloud);
-            Directory.CreateDirectory(Path.GetDirectoryName(dest.LocalPath));
-            File.Copy(srcLocal, dest.LocalPath, true);
-            return Upload(dest, null);
         }
 
         private void MoveLocalCache(string srcCloud, string destCloud, bool isFolder)

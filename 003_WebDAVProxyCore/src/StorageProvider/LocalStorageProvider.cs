@@ -17,6 +17,7 @@ namespace WebDAVProxyCore.StorageProvider
     public class LocalStorageProvider : IStorageProvider
     {
         private static readonly ConcurrentDictionary<string, object> fileLocks = new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, long> folderIDs = new ConcurrentDictionary<string, long>();
 
         /// <summary>Lock lifetime when the client names none.</summary>
         public const int DefaultLockSeconds = 3600;
@@ -30,11 +31,12 @@ namespace WebDAVProxyCore.StorageProvider
         {
             RootFolder = rootFolder;
             Directory.CreateDirectory(rootFolder);
+            LockOwnerID = folderIDs.GetOrAdd(Path.GetFullPath(rootFolder), key => -1 - folderIDs.Count);
         }
 
-        public string RootFolder { get; set; }
+        public string RootFolder { get; private set; }
 
-        /// <summary>Key of this storage's locks in the LockManager.</summary>
+        /// <summary>Key of this folder's locks in the LockManager (negative: no cloud customer has it).</summary>
         protected long LockOwnerID { get; set; }
 
         #region paths
@@ -70,7 +72,7 @@ namespace WebDAVProxyCore.StorageProvider
 
         public object GetFileLock(string path)
         {
-            return fileLocks.GetOrAdd(Normalize(path), key => new object());
+            return fileLocks.GetOrAdd(GetLocalPath(path), key => new object());
         }
 
         public void ReleaseFileLock(string path)

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 
-using WebDAVProxyCore.DB;
 using System.Globalization;
 
 namespace WebDAVProxyCore.Util

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using WebDAVProxyCore;
 using WebDAVProxyCore.Data;
 using TALRORO.Common.Util;
-using TALRORO.Common.Util.Cache;
 using TALRORO.Common.Util.LongFile;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 
@@ -73,7 +72,7 @@ namespace WebDAVProxyCore.Util
 
                 if (!string.IsNullOrEmpty(path))
                 {
-                    if (cachedCustomerID == 0)
+                    if (GetCustomerID() <= 0)
                     {
                         LogUtil.LogError("[SafeDeleteCacheFile] - " + path + ", invalid customer ID.");
                         return false;

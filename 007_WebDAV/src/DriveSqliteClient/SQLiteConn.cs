@@ -161,7 +161,7 @@ namespace DriveSqliteClient
                     // again in ApplyConnPragmas.
                     foreach (var pragma in ConnPragmas)
                     {
-                        var cmd = new SQLiteCommand(dbconn);
+                        var cmd = new BaseSQLiteCommand(dbconn);
                         cmd.CommandText = pragma;
                         cmd.ExecuteQuery();
                         cmd.Dispose();
@@ -180,7 +180,7 @@ namespace DriveSqliteClient
                             {
                                 LogUtil.LogInfo("start VACUUMing");
                                 var t1 = DateTime.Now;
-                                var cmd2 = new SQLiteCommand(dbconn);
+                                var cmd2 = new BaseSQLiteCommand(dbconn);
                                 cmd2.CommandText = sqlVacumm;
                                 cmd2.ExecuteQuery();
                                 cmd2.Dispose();
@@ -248,8 +248,8 @@ namespace DriveSqliteClient
 
         /// <summary>
         /// Returns true when no cell of the quick_check output equals "ok" (ignoring case), and
-        /// also when the query throws, because the flag starts true; returns false for a null
-        /// connection.
+        /// also when the query throws, because the flag starts true, unless the file was only busy
+        /// or locked by another connection; returns false for a null connection.
         /// </summary>
         public static bool IsDBFileDamaged(SQLiteConnection DbConn)
         {
@@ -267,7 +267,7 @@ namespace DriveSqliteClient
                 // which already holds it, does not block.
                 lock (DBHelper.dbLock)
                 {
-                    var cmd = new SQLiteCommand(DbConn);
+                    var cmd = new BaseSQLiteCommand(DbConn);
                     cmd.CommandText = sqlcheck;
                     result = cmd.ExecuteQuery();
                 }
@@ -295,6 +295,7 @@ namespace DriveSqliteClient
             catch (SQLiteException sqlEx)
             {
                 LogUtil.LogError($"SQLite error, error={sqlEx.Result}, error={sqlEx.Message} sql={sqlcheck}, stack={sqlEx.StackTrace}");
+                bok = sqlEx.Result != SQLite3.Result.Busy && sqlEx.Result != SQLite3.Result.Locked;
             }
             catch (Exception ex)
             {
@@ -327,7 +328,7 @@ namespace DriveSqliteClient
             {
                 lock (DBHelper.dbLock)
                 {
-                    var cmd = new SQLiteCommand(conn);
+                    var cmd = new BaseSQLiteCommand(conn);
 
                     try
                     {

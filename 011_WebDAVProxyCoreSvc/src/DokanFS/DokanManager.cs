@@ -9,6 +9,7 @@ using TALRORO.Common;
 using TALRORO.Common.Util;
 using DokanNet;
 using Microsoft.Win32;
+using CloudDriveSvc.Drives;
 
 namespace DokanFS
 {
@@ -268,7 +269,7 @@ namespace DokanFS
                     return MountResult.DriverInstallError;
                 case DokanStatus.DriveLetterError:
                     LogUtil.LogError("[DokanManager] - Dokan error: Bad drive letter specified.");
-                    return MountResult.Failed;
+                    return MountResult.DriveLetterError;
                 case DokanStatus.Error:
                     LogUtil.LogError("[DokanManager] - Dokan error: General Dokan error occurred.");
                     return MountResult.Failed;

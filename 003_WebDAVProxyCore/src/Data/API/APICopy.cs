@@ -6,8 +6,9 @@ using TALRORO.WindowsPhoneDataEntities.MOD;
 namespace WebDAVProxyCore.Data
 {
     /// <summary>
-    /// Copies or moves a cloud file or folder into another folder, keeping its name (Copy.aspx).
-    /// Query: filePath or folderPath (the other empty), destFolderPath, isMove=true|false, overwrite=true|false.
+    /// Copies or moves a cloud file or folder into a folder, under its name or newName (Copy.aspx).
+    /// Query: filePath or folderPath (the other empty), destFolderPath, isMove=true|false,
+    /// overwrite=true|false, newName (when given).
     /// </summary>
     public class APICopy : APIBase<bool>
     {
@@ -16,9 +17,11 @@ namespace WebDAVProxyCore.Data
         private readonly string destFolderPath;
         private readonly bool isMove;
         private readonly bool overwrite;
+        private readonly string newName;
 
-        public APICopy(string filePath, string folderPath, string destFolderPath, bool isMove, bool overwrite)
+        public APICopy(string filePath, string folderPath, string destFolderPath, bool isMove, bool overwrite, string newName = null)
         {
+            this.newName = newName;
             this.filePath = filePath ?? "";
             this.folderPath = folderPath ?? "";
             this.destFolderPath = destFolderPath;
@@ -31,6 +34,8 @@ namespace WebDAVProxyCore.Data
             string url = GetBaseUrlWithSessionID(APIURLsPool.API_Copy);
             string query = string.Format("filePath={0}&folderPath={1}&destFolderPath={2}&isMove={3}&overwrite={4}",
                 UriUtil.EscapeDataString(filePath, folderPath, destFolderPath, isMove ? "true" : "false", overwrite ? "true" : "false"));
+            if (!string.IsNullOrEmpty(newName))
+                query += "&newName=" + UriUtil.EscapeDataString(newName);
             BeginSendRequest(url + "&" + query, "");
         }
 

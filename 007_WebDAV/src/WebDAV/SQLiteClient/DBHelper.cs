@@ -116,7 +116,7 @@ namespace WebDAV.SQLiteClient
             lock (dbLock)
             {
                 SQLiteConnection db = Open();
-                SQLiteCommand cmd = new SQLiteCommand(db);
+                BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
                 DateTime dtBegin = DateTime.Now;
                 if (data != null)
                 {
@@ -160,7 +160,7 @@ namespace WebDAV.SQLiteClient
                 try
                 {
                     SQLiteConnection db = Open();
-                    SQLiteCommand cmd = new SQLiteCommand(db);
+                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
                     cmd.CommandText = sql;
                     rVal = StringUtil.StrToInt(cmd.ExecuteNonQuery(), 0);
                     cmd.Dispose();
@@ -198,7 +198,7 @@ namespace WebDAV.SQLiteClient
                 try
                 {
                     SQLiteConnection db = Open();
-                    SQLiteCommand cmd = new SQLiteCommand(db);
+                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
                     if (data != null)
                     {
                         sql = SubstituteValues(sql, data);
@@ -243,7 +243,7 @@ namespace WebDAV.SQLiteClient
                 try
                 {
                     SQLiteConnection db = Open();
-                    SQLiteCommand cmd = new SQLiteCommand(db);
+                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
                     cmd.CommandText = sql;
                     Dictionary<int, List<object>> dict = cmd.ExecuteQuery();
 
@@ -287,7 +287,7 @@ namespace WebDAV.SQLiteClient
                 db.BeginTransaction();
                 try
                 {
-                    SQLiteCommand cmd = new SQLiteCommand(db);
+                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
                     string sqlTmp = sql;
                     IDictionary<string, object> data = null;
                     while ((data = dataSource()) != null)
@@ -391,7 +391,7 @@ namespace WebDAV.SQLiteClient
             {
                 return sql;
             }
-            return Regex.Replace(sql, string.Join("|", keys), m => ToSqlStrValue(data[m.Value]?.ToString() ?? ""));
+            return Regex.Replace(sql, string.Join("|", keys), m => ToSqlStrValue(Convert.ToString(data[m.Value], System.Globalization.CultureInfo.InvariantCulture) ?? ""));
         }
 
         public static string ToSqlStrValue(string strValue)
@@ -426,7 +426,7 @@ namespace WebDAV.SQLiteClient
                 Dictionary<int, List<object>> dict = null;
                 lock (dbLock)
                 {
-                    SQLiteCommand cmd = new SQLiteCommand(DbConn);
+                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(DbConn);
                     cmd.CommandText = sql;
                     dict = cmd.ExecuteQuery();
                 }

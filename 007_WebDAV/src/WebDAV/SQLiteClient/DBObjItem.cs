@@ -251,7 +251,7 @@ namespace WebDAV.SQLiteClient
 
         public void CreateShareRootFile()
         {
-            ObjItemBase rootfile = SearchFolderByNamePath("My Storage", @"\\");
+            ObjItemBase rootfile = SearchFolderByNamePath("WellaNoShare", @"\\");
             if (rootfile != null)
             {
                 return;
@@ -354,7 +354,7 @@ namespace WebDAV.SQLiteClient
                     //update refresh time.
                     sql = "Update " + DATABASE_NAME + " set " +
                        " RefreshTime= " + DBHelper.ToSqlStrValue(StringUtil.DateToStringUSFormat(DateTime.Now)) +
-                       " Where ParentID=" + pID + " and ObjName=" + DBHelper.ToSqlStrValue(diritem.ObjName) +
+                       " Where ObjPath=" + DBHelper.ToSqlStrValue(diritem.ObjPath) +
                        " and currentUserID=" + this.custID;
                     rows = this.dbHelper.ExecuteSQL(sql);
                 }//foreach
@@ -1039,7 +1039,7 @@ namespace WebDAV.SQLiteClient
                                          ",ObjSize = " + updateTarget.ObjSize +
                                          ",ObjType = " + updateTarget.ObjType +
                                          ",ParentID = " + updateTarget.ParentID +
-                                         ",Permission = " + updateTarget.Permission +
+                                         ",Permission = " + updateTarget.Permission.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                                          ",ShareID = " + updateTarget.ShareID +
                                          ",SubFilesCount = " + updateTarget.SubFilesCount +
                                          ",SubFoldersCount = " + updateTarget.SubFolderCount +
@@ -1091,7 +1091,7 @@ namespace WebDAV.SQLiteClient
                                          ",ObjSize = " + updateTarget.ObjSize +
                                          ",ObjType = " + updateTarget.ObjType +
                                          ",ParentID = " + updateTarget.ParentID +
-                                         ",Permission = " + updateTarget.Permission +
+                                         ",Permission = " + updateTarget.Permission.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                                          ",ShareID = " + updateTarget.ShareID +
                                          ",SubFilesCount = " + updateTarget.SubFilesCount +
                                          ",SubFoldersCount = " + updateTarget.SubFolderCount +
@@ -1214,7 +1214,7 @@ namespace WebDAV.SQLiteClient
         {
             string commandText;
             commandText = "Update " + DATABASE_NAME +
-                          " set Permission=" + perm +
+                          " set Permission=" + perm.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                           " where ShareID = " + shareID +
                           " and currentUserID=" + this.custID;
             this.dbHelper.ExecuteSQL(commandText);

@@ -107,7 +107,7 @@ public class DBSyncTask
             {
                 item = enumerator.Current;
                 SyncTask useritem = new SyncTask();
-                useritem.CreateTime = StringUtil.StrToDate(item[0]);
+                useritem.CreateTime = StringUtil.StrToDate(item[3]);
                 useritem.CreatorID = StringUtil.StrToLong(item[1], 0);
 
                 result.Add(useritem);

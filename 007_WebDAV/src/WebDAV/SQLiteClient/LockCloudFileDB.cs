@@ -16,7 +16,16 @@ namespace WebDAV.SQLiteClient
         {
             defaultType = 0,
             lockOwner,
-            lockByOther
+            lockByOther,
+            // The names the shell extensions use for the same three states.
+            enum_Nothing = defaultType,
+            enum_OwnerLocked = lockOwner,
+            enum_OtherLocked = lockByOther,
+            CAN_LOCK = defaultType,
+            CAN_UNLOCK = lockOwner,
+            LOCKED = lockByOther,
+            By_OWNER_LOCK = lockOwner,
+            lockedByOther = lockByOther
         }
         static object safeMultipleThreadLock = new object();
         private SQLiteConnection sqliteConnection;
@@ -928,6 +937,7 @@ namespace WebDAV.SQLiteClient
                         {
                             LogShellWrHelper.shellLogWriter.SaveLog("DB is Corrupted", false);
                         }
+                        readFromDB = false;
                         CloseDB();
                     }
                 }

@@ -205,13 +205,13 @@ namespace CloudDriveSvc.Drives
                 item.FileAccess = ToStreamAccess(access, mode);
                 item.FileShare = share;
                 item.FileOptions = options;
-                item.CloudPath = cloudPath;
 
                 if ((access & DataAccess) != 0)
                 {
                     if (!exists || mode == FileMode.Create || mode == FileMode.Truncate)
                     {
                         // a new (or emptied) file: the provider creates its cache copy and its DB row
+                        Directory.CreateDirectory(Path.GetDirectoryName(storageProvider.GetLocalCachePath(item)));
                         item.OperationType = (int)ENUM_MyntDataSource.FileSystem;
                         item.ObjSize = 0;
                         storageProvider.WriteFast(item, IntPtr.Zero, 0, 0, out _, false);
@@ -691,7 +691,11 @@ namespace CloudDriveSvc.Drives
                 }
                 _fileLockManager.MigratePath(oldPath, newPath, isFolder, item.ItemGuid);
                 item.ObjPath = newPath;
-                item.CloudPath = newPath;
+                if (!string.IsNullOrEmpty(item.CloudPath))
+                {
+                    item.CloudPath = newPath;
+                }
+                item.LocalPath = null;
                 item.ObjName = Utility.GetThisName(newPath);
                 return Trace(nameof(MoveFile), oldName, localInf, DokanResult.Success, $"to:{newName}");
             }

@@ -55,7 +55,7 @@ namespace CloudDriveSvc.Drives
 
             try
             {
-                FileAccess fileAccess = FileAccess.Read;
+                System.IO.FileAccess fileAccess = System.IO.FileAccess.Read;
                 string localCachePath = @"C:\Users\sampleuser\Desktop\New folder\2020-02-09 074221.HEIC";
                 using (FileStream fileStream = new FileStream(localCachePath, FileMode.Open, fileAccess))
                 {
@@ -272,7 +272,7 @@ namespace CloudDriveSvc.Drives
                         else if (moItem.ObjType != DriveItemType.file)
                         {
                             double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                            return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.NotADirectory, "Item is not a file");
+                            return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.InvalidDeviceRequest, "Item is not a file");
                         }
 
                         if (offset < 0)
@@ -296,7 +296,7 @@ namespace CloudDriveSvc.Drives
                     var objItemBase = storageProvider.GetInfoWithCache(storageProvider.GetCloudPath(fileName.ToString()));
                     if (objItemBase != null)
                     {
-                        objItemBase.OperationType      = (uint)AccessOperation.readAccessWithoutCreate; // Read without create
+                        objItemBase.OperationType      = (int)AccessOperation.readAccessWithoutCreate; // Read without create
                         objItemBase.ProcessId  = info.ProcessId;
                         return ReadFileWithDownload(objItemBase,fileName, buffer, out bytesRead, offset, ref info, startTime, AccessOperation.readAccessWithoutCreate);
                     }
@@ -307,7 +307,7 @@ namespace CloudDriveSvc.Drives
             catch (UnauthorizedAccessException)
             {
                 double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.CannotDelete, "Context is null");
+                return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.AccessDenied, "Access denied");
             }
             catch (DirectoryNotFoundException)
             {
@@ -348,10 +348,10 @@ namespace CloudDriveSvc.Drives
                         else if (moItem.ObjType != DriveItemType.file)
                         {
                             double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                            return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.NotADirectory, "Item is not a file");
+                            return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.InvalidDeviceRequest, "Item is not a file");
                         }
 
-                        moItem.OperationType = (uint)AccessOperation.writeAccess; // Operation but not Read
+                        moItem.OperationType = (int)AccessOperation.writeAccess; // Operation but not Read
                         moItem.HasDataBeenWritten = true;
                         if (info.PagingIo)
                         {
@@ -366,7 +366,7 @@ namespace CloudDriveSvc.Drives
                             LogUtil.LogInfo($"[Write] - append-to-end requested for {moItem.ObjName} (WriteToEndOfFile:{info.WriteToEndOfFile}), deferring EOF resolution to the storage provider");
                         }
 
-                        int writeRet = storageProvider.WriteFast(moItem, buffer.Address, buffer.Length, offset, ref bytesWritten, info.PagingIo);
+                        int writeRet = storageProvider.WriteFast(moItem, buffer.Address, buffer.Length, offset, out bytesWritten, info.PagingIo);
                         if (writeRet == 0)
                         {
                             UploadOfficeOwnerLockFile(moItem);
@@ -399,7 +399,7 @@ namespace CloudDriveSvc.Drives
             catch (UnauthorizedAccessException uae)
             {
                 double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.CannotDelete, uae.Message);
+                return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.AccessDenied, uae.Message);
             }
             catch (DirectoryNotFoundException dnfe)
             {

@@ -1,5 +1,6 @@
 using TALRORO.Common;
 using TALRORO.Common.Util;
+using TALRORO.Common.DokanFileEvent;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using System;
 using System.Collections.Concurrent;

@@ -155,7 +155,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 try
                 {
                     WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - Received unlock file from UI: {path}");
-                    var itemsToRemove = new System.Collections.Generic.List<TALRORO.Common.Util.LockInfo>();
+                    var itemsToRemove = new System.Collections.Generic.List<LockInfo>();
                     foreach (var item in processLockInfoDict.Values.ToList())
                     {
                         if (string.Compare(item.ServerPath, path, true) == 0)
@@ -218,7 +218,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
 
                 // Create LockInfo for the lock list
                 var findInfo = new LockInfo(qItem.MappedCloudPath, processName, qItem.ProcessID, "");
-                findInfo.LocalPath = path;
+                findInfo.ServerPath = path;
                 findInfo.MappedCloudPath = qItem.MappedCloudPath;
                 findInfo.IsLocked = false;
                 findInfo.IsOpenByDefaultApplication = true;
@@ -1425,7 +1425,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - HandleLogoffCleanup started, custID: {custID}");
 
                 // 1) Files this service instance is currently tracking as locked by us.
-                var trackedItems = new List<TALRORO.Common.Util.LockInfo>();
+                var trackedItems = new List<LockInfo>();
                 var paths = new List<string>();
                 var pathSet = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
                 foreach (var item in processLockInfoDict.Values)
@@ -1983,7 +1983,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         /// </summary>
         /// <param name="info"></param>
         /// <returns></returns>
-        private bool NeedForceToUnlock(TALRORO.Common.Util.LockInfo info)
+        private bool NeedForceToUnlock(LockInfo info)
         {
             if (info == null) return false;
             if (info.IsLocked)
@@ -2001,7 +2001,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         /// <summary>
         /// Check whether the exclusive mode has been released by attempting to open the file with exclusive access.
         /// </summary>
-        private bool IsExclusiveModeReleased(TALRORO.Common.Util.LockInfo lockInfo)
+        private bool IsExclusiveModeReleased(LockInfo lockInfo)
         {
             if (!lockInfo.IsExclusive) return false; // If not in exclusive mode, no need to check
 
@@ -2043,7 +2043,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         /// </summary>
         /// <param name="info"></param>
         /// <returns></returns>
-        private bool UnlockByNotEditingFile(TALRORO.Common.Util.LockInfo info)
+        private bool UnlockByNotEditingFile(LockInfo info)
         {
             if (info == null) return false;
 
@@ -2129,7 +2129,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     needRemove = list.Count == 0;
                 }
                 if (needRemove)
-                    dictFileLockCount.Remove(new KeyValuePair<string, List<FileLockProcessInfo>>(filePath, list));
+                    dictFileLockCount.TryRemove(new KeyValuePair<string, List<FileLockProcessInfo>>(filePath, list));
             }
         }
 
@@ -2228,7 +2228,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
 
                 if (needRemove)
                 {
-                    dictFileLockCount.Remove(new KeyValuePair<string, List<FileLockProcessInfo>>(filePath, list));
+                    dictFileLockCount.TryRemove(new KeyValuePair<string, List<FileLockProcessInfo>>(filePath, list));
                 }
             }
             catch (Exception ex)
@@ -2278,7 +2278,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     strToken = strToken.Substring(2);
                 }
                 WebDAVProxyCore.Data.SecurityToken token = null;
-                WebDAVProxyCore.Data.SecurityToken.CheckSecureCode(strToken, out token);
+                WebDAVProxyCore.Data.SecurityToken.CheckSecureCode(strToken, ref token);
 
                 string wellaNoPath = "";
                 if (token != null && !string.IsNullOrEmpty(token.RootPath))

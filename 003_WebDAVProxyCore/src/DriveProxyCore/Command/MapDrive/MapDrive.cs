@@ -10,6 +10,9 @@ internal class MapDrive : IDriveMapper {
     private string _cmd;
     private DirInfo _drive;
 
+    public MapDrive() {
+    }
+
     public MapDrive(string method, string drive) {
         _cmd = method;
         _drive = JsonConvert.DeserializeObject<DirInfo>(drive);

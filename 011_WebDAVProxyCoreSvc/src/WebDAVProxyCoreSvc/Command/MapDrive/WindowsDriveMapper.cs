@@ -38,7 +38,7 @@ namespace WebDAVProxyCoreSvc.Command.MapDrive
                 try
                 {
                     LogUtil.LogInfo("[WindowsDriveMapper] Creating DokanManager with customerID=" + customerID);
-                    DokanManager = new DokanManager(int.Parse(customerID), false);
+                    DokanManager = new DokanManager(long.Parse(customerID), false);
                     LogUtil.LogInfo("[WindowsDriveMapper] DokanManager created successfully");
                 }
                 catch (Exception ex)

@@ -94,7 +94,7 @@ namespace WinService.CloudDrive.FuncLib.StorageProvider
                         localPath = LongFile.GetFullPath(localPath);
                         if (item.OperationType == (int) ENUM_MyntDataSource.API)
                         {
-                            item.FileStream = LongFile.GetFileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                            item.FileStream = LongFile.GetFileStream(localPath, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read);
                         }
                         else
                         {
