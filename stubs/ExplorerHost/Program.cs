@@ -27,7 +27,7 @@ namespace ExplorerHost
         {
             bool keep = args.Contains("--keep");
             List<string> dlls = args.Where(a => a.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)).ToList();
-            List<string> paths = args.Where(a => a != "--keep" && !dlls.Contains(a)).Select(Path.GetFullPath).ToList();
+            List<string> paths = args.Where(a => a != "--keep" && !dlls.Contains(a)).ToList();
             if (dlls.Count == 0)
             {
                 Console.WriteLine("usage: ExplorerHost.exe [--keep] <extension.dll>... <file-or-folder>...");

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Localization;
@@ -25,8 +27,9 @@ namespace ShellExtensions.Tests
     /// <summary>
     /// A logged-on user "me" (customer 42) with two mapped drives, A: (own storage) and S: (a folder
     /// shared by "owner"), their items in the metadata cache, lock rows, and a desktop-app pipe that
-    /// records what the shell sends. Drive paths are Windows paths ("A:\Work\Free.txt"); on Linux they
-    /// are entries of that name in the working folder, which is what File.Exists then finds.
+    /// records what the shell sends. Drive paths are Windows paths ("A:\Work\Free.txt"); on Linux each
+    /// is an entry of that name in the working folder (File.Exists, Directory.Exists) and the same path
+    /// with slashes (File.GetAttributes, which MONO_IOMAP maps).
     /// </summary>
     public class ShellFixture : IDisposable
     {
@@ -90,15 +93,37 @@ namespace ShellExtensions.Tests
             return UtilitySQLiteCommands.ConvertLocalPathtToServerPath(localPath, CustomerID);
         }
 
+        [DllImport("libc", SetLastError = true)]
+        private static extern int creat(string path, int mode);
+
+        [DllImport("libc")]
+        private static extern int close(int fd);
+
+        private static void MakeEntry(string localPath, bool folder)
+        {
+            string mapped = localPath.Replace('\\', Path.DirectorySeparatorChar);
+            if (folder)
+            {
+                Directory.CreateDirectory(localPath);
+                Directory.CreateDirectory(mapped);
+                return;
+            }
+            System.IO.File.WriteAllText(mapped, "x");
+            if (mapped != localPath)
+            {
+                close(creat(localPath, Convert.ToInt32("644", 8)));
+            }
+        }
+
         private void AddFolder(string localPath, double permission, long shareID)
         {
-            Directory.CreateDirectory(localPath);
+            MakeEntry(localPath, true);
             AddItem(localPath, 0, permission, shareID);
         }
 
         private void AddFile(string localPath, double permission)
         {
-            System.IO.File.WriteAllText(localPath, "x");
+            MakeEntry(localPath, false);
             AddItem(localPath, 1, permission, 0);
         }
 
@@ -113,7 +138,7 @@ namespace ShellExtensions.Tests
                 ObjType = objType,
                 Permission = permission,
                 ShareID = shareID,
-                CustomerID = CustomerID,
+                Uid = CustomerID,
             };
             ObjIDs[localPath] = item.ObjID;
             bool added = false;
@@ -165,12 +190,14 @@ namespace ShellExtensions.Tests
         public void Dispose()
         {
             Environment.CurrentDirectory = Path.GetTempPath();
-            try
+            if (Path.DirectorySeparatorChar == '\\')
             {
                 Directory.Delete(Root, true);
             }
-            catch (IOException)
+            else
             {
+                // Not Directory.Delete: MONO_IOMAP would map the backslashes of the entry names.
+                Process.Start("rm", "-rf \"" + Root + "\"").WaitForExit();
             }
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ShellFeatureSupportHelper.SettingsKeyPath, true))
             {

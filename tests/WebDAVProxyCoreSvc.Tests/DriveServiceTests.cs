@@ -66,6 +66,12 @@ namespace WebDAVProxyCoreSvc.Tests
             }
         }
 
+        public void Map(string letter)
+        {
+            var mapped = Execute("DRIVEMGR_MAPD", new { driveLetter = letter, driveName = "Cloud", cloudPath = "\\", customerID = CustomerID.ToString() });
+            Assert.True((bool)mapped["Result"], (string)mapped["Description"]);
+        }
+
         public void Dispose()
         {
             Service.StopServie();
@@ -92,8 +98,23 @@ namespace WebDAVProxyCoreSvc.Tests
         [DllImport("dokan2.dll", CharSet = CharSet.Unicode)]
         public static extern int DokanStubFindFiles(IntPtr h, [Out] char[] names, uint maxChars);
 
+        [DllImport("dokan2.dll", CharSet = CharSet.Unicode)]
+        public static extern int DokanStubMoveFile(IntPtr h, string newName, int replace);
+
+        [DllImport("dokan2.dll")]
+        public static extern int DokanStubSetDeletePending(IntPtr h);
+
         [DllImport("dokan2.dll")]
         public static extern void DokanStubCloseHandle(IntPtr h);
+
+        public static void WriteNew(string mountPoint, string name, string text)
+        {
+            IntPtr h = Open(mountPoint, name, GenericWrite, FileCreate, NonDirectoryFile, out int status);
+            Assert.Equal(0, status);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            Assert.Equal(0, DokanStubWriteFile(h, bytes, (uint)bytes.Length, 0, out _));
+            DokanStubCloseHandle(h);
+        }
 
         public static IntPtr Open(string mountPoint, string name, uint access, uint disposition, uint options, out int status)
         {
@@ -189,6 +210,44 @@ namespace WebDAVProxyCoreSvc.Tests
             var unmapped = svc.Execute("DRIVEMGR_UMAP", new { driveLetter = "X:", customerID = svc.CustomerID.ToString() });
             Assert.True((bool)unmapped["Result"]);
             Assert.Equal(IntPtr.Zero, Driver.Open("X:", "\\note.txt", Driver.GenericRead, Driver.FileOpen, 0, out status));
+        }
+
+        [Fact]
+        public void RenameAndDeleteOnTheDriveReachTheCloud()
+        {
+            svc.Map("Y:");
+            Driver.WriteNew("Y:", "\\draft.txt", "v1");
+
+            IntPtr h = Driver.Open("Y:", "\\draft.txt", Driver.Delete, Driver.FileOpen, Driver.NonDirectoryFile, out int status);
+            Assert.Equal(0, status);
+            Assert.Equal(0, Driver.DokanStubMoveFile(h, "\\final.txt", 0));
+            Driver.DokanStubCloseHandle(h);
+            var names = Driver.List("Y:", "\\");
+            Assert.Contains("final.txt", names);
+            Assert.DoesNotContain("draft.txt", names);
+
+            h = Driver.Open("Y:", "\\final.txt", Driver.Delete, Driver.FileOpen, Driver.NonDirectoryFile, out status);
+            Assert.Equal(0, Driver.DokanStubSetDeletePending(h));
+            Driver.DokanStubCloseHandle(h);
+            Assert.DoesNotContain("final.txt", Driver.List("Y:", "\\"));
+            svc.Execute("DRIVEMGR_UMAP", new { driveLetter = "Y:", customerID = svc.CustomerID.ToString() });
+        }
+
+        [Fact]
+        public void AnOpenThatTheHolderDoesNotShareIsRefused()
+        {
+            svc.Map("Z:");
+            Driver.WriteNew("Z:", "\\held.txt", "x");
+            // held by process 1001 for writing, sharing reads only
+            IntPtr held = Driver.DokanStubCreateFile("Z:", "\\held.txt", Driver.GenericWrite, 0x80, 1, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, 1001, out int status);
+            Assert.Equal(0, status);
+            Assert.Equal(IntPtr.Zero, Driver.DokanStubCreateFile("Z:", "\\held.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, 1002, out status));
+            Assert.Equal(unchecked((int)0xC0000043), status); // STATUS_SHARING_VIOLATION
+            IntPtr reader = Driver.DokanStubCreateFile("Z:", "\\held.txt", Driver.GenericRead, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, 1002, out status);
+            Assert.Equal(0, status);
+            Driver.DokanStubCloseHandle(reader);
+            Driver.DokanStubCloseHandle(held);
+            svc.Execute("DRIVEMGR_UMAP", new { driveLetter = "Z:", customerID = svc.CustomerID.ToString() });
         }
 
         [Fact]

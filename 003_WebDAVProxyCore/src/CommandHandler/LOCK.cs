@@ -99,7 +99,7 @@ namespace WebDAVProxyCore.CommandHandler
                                         this._response.HttpStatusCode = 409;
                                         this._response.HttpStatusDescription = msg;
                                         this._response.AddHeader("Content-Type", "text/xml");
-                                        this._response.AddHeader("Content-Length", msg.Length.ToString());
+                                        this._response.AddHeader("Content-Length", Encoding.UTF8.GetByteCount(msg).ToString());
                                         this._response.OutputHeader("");
                                         this._response.Send(msg);
                                         return;
@@ -164,7 +164,7 @@ namespace WebDAVProxyCore.CommandHandler
                 XmlNodeList xnl4 = doc.GetElementsByTagName("owner", "DAV:");
                 if (xnl4 != null && xnl4.Count > 0)
                 {
-                    owner = xnl4.Item(0).FirstChild.InnerText;
+                    owner = xnl4.Item(0).InnerText.Trim();
                     lkInfo.LockOwner = owner;
                 }
 

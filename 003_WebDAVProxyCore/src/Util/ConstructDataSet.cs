@@ -374,6 +374,7 @@ namespace WebDAVProxyCore.Util
                         sessionID = fRet.ObjValue.SesID;
                         customerID = fRet.ObjValue.CustomerID;
                         prevUsername = username;
+                        LogoffGate.ExitCleanup();
                         break;
                     }
                     else if (fRet is { Result: false }) // for password incorrect, it is login failed

@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using TALRORO.Common.Util;
+using TALRORO.WindowsPhoneDataEntities.MOD;
+using WebDAV.SQLiteClient;
+using Xunit;
+
+namespace WebDAV.Tests
+{
+    public class MetadataTests
+    {
+        private static long nextObjID = 1000;
+
+        internal static ObjItemBase Item(long custID, string path, int objType)
+        {
+            return new ObjItemBase
+            {
+                ObjPath = path, ObjName = FileSystemUtil.GetFileNameFromPath(path), ObjType = objType,
+                ObjID = ++nextObjID, ParentID = FileSystemUtil.GetParnetFolderPath(path).ToLower().GetHashCode(),
+                Uid = custID, CreatorID = custID, Permission = 7, RefTime = new DateTime(1970, 1, 1),
+                CreateTime = new DateTime(2026, 1, 2, 3, 4, 5), ModifyTime = new DateTime(2026, 1, 2, 3, 4, 5)
+            };
+        }
+
+        private static List<string> Children(DBObjItem db, string folder)
+        {
+            List<string> paths = null;
+            db.GetObjItemsByParentPath(folder, r => paths = r.ObjValue.Select(i => i.ObjPath).ToList(), 0);
+            return paths;
+        }
+
+        private static ObjItemBase Find(DBObjItem db, string path)
+        {
+            ObjItemBase item = null;
+            db.SearchByPath(path, r => item = r.ObjValue);
+            return item;
+        }
+
+        [Fact]
+        public void Metadata_rows_are_added_merged_searched_moved_and_deleted()
+        {
+            TestRoot.Use();
+            DBObjItem db = new DBObjItem(7);
+            db.AddDBObjItems(new List<ObjItemBase> { Item(7, "\\docs", 0), Item(7, "\\docs\\old.txt", 1), Item(7, "\\docs\\x.part", 1) }, true, null);
+            Assert.Equal(new[] { "\\docs\\old.txt" }, Children(db, "\\docs"));
+
+            // The cloud listing of \docs: old.txt is gone, new.txt is new.
+            db.MergeObjItems(new List<ObjItemBase> { Item(7, "\\docs", 0), Item(7, "\\docs\\new.txt", 1) }, "\\");
+            Assert.Equal(new[] { "\\docs\\new.txt" }, Children(db, "\\docs"));
+            Assert.True(Find(db, "\\docs").RefTime > DateTime.Now.AddMinutes(-5));
+
+            List<ObjItemBase> found = null;
+            db.GetObjItmesByConditions("\\docs", "new*", -1, -1, null, null, r => found = r.ObjValue);
+            Assert.Equal("new.txt", Assert.Single(found).ObjName);
+
+            db.UpdatePathByPath("\\docs", "\\papers", r => Assert.True(r.Result));
+            Assert.Equal(new[] { "\\papers\\new.txt" }, Children(db, "\\papers"));
+
+            db.DeleteByPath("\\papers\\new.txt", r => Assert.True(r.Result));
+            Assert.Empty(Children(db, "\\papers"));
+            Assert.Empty(Children(new DBObjItem(8), "\\docs"));
+        }
+
+        [Fact]
+        public void Fractional_permission_is_kept_in_a_comma_decimal_culture()
+        {
+            TestRoot.Use();
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                DBObjItem db = new DBObjItem(8);
+                ObjItemBase item = Item(8, "\\shared.txt", 1);
+                item.Permission = 6.5;
+                db.AddDBObjItem(item, null);
+                Assert.Equal(6.5, Find(db, "\\shared.txt").Permission);
+
+                item.ObjSize = 123;
+                db.UpdateObjItemByPath("\\shared.txt", item, false, r => Assert.True(r.Result));
+                Assert.Equal(123, Find(db, "\\shared.txt").ObjSize);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
+        }
+
+        [Fact]
+        public void Queue_rows_are_added_read_updated_and_deleted()
+        {
+            TestRoot.Use();
+            TALRORO.Common.WellaNoSystem.Instance.Customer = new Customers { CustomerID = 9 };
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                DBQueueItem queue = new DBQueueItem();
+                DateTime created = new DateTime(2026, 3, 4, 5, 6, 7);
+                QueueItem item = new QueueItem { Command = "PUT", CloudPath = "\\a.txt", LocalPath = "/tmp/a.txt", Size = 5, CurrentUserID = 9, PathID = 1001, ObjType = 1, CreateTime = created, ModifyTime = created };
+                queue.AddDBObjItem(item, r => Assert.True(r.Result));
+
+                QueueItem read = null;
+                queue.GetObjItemsByPathtId(1001, r => read = r.ObjValue);
+                Assert.Equal("\\a.txt", read.CloudPath);
+                Assert.Equal(created, read.CreateTime);
+
+                item.Status = 2;
+                queue.UpdateObjItemById(1001, item, null);
+                Assert.Equal(2, Assert.Single(queue.GetAllObjItems().ObjValue).Status);
+
+                queue.DeleteByPathid(1001, r => Assert.True(r.Result));
+                Assert.Empty(queue.GetAllObjItems().ObjValue);
+
+                // The table and its three indexes are created by one command.
+                object indexes = new DBHelper().ExecuteScalar("select count(*) from sqlite_master where type='index' and tbl_name='TALRORO_ActionQueue'");
+                Assert.Equal(3L, indexes);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
+        }
+    }
+}
