@@ -12,7 +12,7 @@ namespace SEShared
     /// </summary>
     public static class ShellCommandSender
     {
-        public static int ConnectTimeoutMilliseconds = 1000;
+        private const int ConnectTimeoutMilliseconds = 1000;
 
         public static bool SendCommand(string cmdType, string cmdData, string cmd)
         {

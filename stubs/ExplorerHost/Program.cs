@@ -34,6 +34,15 @@ namespace ExplorerHost
                 return 1;
             }
 
+            // Like the COM host, each extension finds its dependencies beside it (also those named
+            // only by name at run time, such as its resource reader).
+            List<string> folders = dlls.Select(d => Path.GetDirectoryName(Path.GetFullPath(d))).Distinct().ToList();
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                string file = new AssemblyName(e.Name).Name + ".dll";
+                string found = folders.Select(f => Path.Combine(f, file)).FirstOrDefault(File.Exists);
+                return found == null ? null : Assembly.LoadFrom(found);
+            };
             foreach (string dll in dlls)
             {
                 LoadAndRegister(Path.GetFullPath(dll));

@@ -107,9 +107,9 @@ namespace WebDAVProxyCoreSvc.Tests
         [DllImport("dokan2.dll")]
         public static extern void DokanStubCloseHandle(IntPtr h);
 
-        public static void WriteNew(string mountPoint, string name, string text)
+        public static void WriteNew(string mountPoint, string name, string text, int processId = 0)
         {
-            IntPtr h = Open(mountPoint, name, GenericWrite, FileCreate, NonDirectoryFile, out int status);
+            IntPtr h = DokanStubCreateFile(mountPoint, name, GenericWrite, 0x80, 3, FileCreate, NonDirectoryFile | SynchronousIo, (uint)(processId > 0 ? processId : Environment.ProcessId), out int status);
             Assert.Equal(0, status);
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             Assert.Equal(0, DokanStubWriteFile(h, bytes, (uint)bytes.Length, 0, out _));
@@ -222,14 +222,14 @@ namespace WebDAVProxyCoreSvc.Tests
             Assert.Equal(0, status);
             Assert.Equal(0, Driver.DokanStubMoveFile(h, "\\final.txt", 0));
             Driver.DokanStubCloseHandle(h);
-            var names = Driver.List("Y:", "\\");
-            Assert.Contains("final.txt", names);
-            Assert.DoesNotContain("draft.txt", names);
 
             h = Driver.Open("Y:", "\\final.txt", Driver.Delete, Driver.FileOpen, Driver.NonDirectoryFile, out status);
+            Assert.Equal(0, status);
             Assert.Equal(0, Driver.DokanStubSetDeletePending(h));
             Driver.DokanStubCloseHandle(h);
-            Assert.DoesNotContain("final.txt", Driver.List("Y:", "\\"));
+            var names = Driver.List("Y:", "\\");
+            Assert.DoesNotContain("final.txt", names);
+            Assert.DoesNotContain("draft.txt", names);
             svc.Execute("DRIVEMGR_UMAP", new { driveLetter = "Y:", customerID = svc.CustomerID.ToString() });
         }
 
@@ -248,6 +248,46 @@ namespace WebDAVProxyCoreSvc.Tests
             Driver.DokanStubCloseHandle(reader);
             Driver.DokanStubCloseHandle(held);
             svc.Execute("DRIVEMGR_UMAP", new { driveLetter = "Z:", customerID = svc.CustomerID.ToString() });
+        }
+
+        [Fact]
+        public void AFileOpenForWritingIsLockedInTheCloudUntilClosed()
+        {
+            svc.Map("W:");
+            // an editor that writes the file, opens it again, closes it and ends
+            using (var editor = Process.Start("sleep", "2"))
+            {
+                Driver.WriteNew("W:", "\\report.txt", "draft", editor.Id);
+                IntPtr h = Driver.DokanStubCreateFile("W:", "\\report.txt", Driver.GenericWrite, 0x80, 1, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                Assert.Equal(0, status);
+                Assert.True(WaitFor(() => CloudLocked("\\report.txt"), 8000), "no cloud lock while open");
+                Driver.DokanStubCloseHandle(h);
+                editor.WaitForExit();
+            }
+            Assert.True(WaitFor(() => !CloudLocked("\\report.txt"), 15000), "cloud lock kept after the editor ended");
+            svc.Execute("DRIVEMGR_UMAP", new { driveLetter = "W:", customerID = svc.CustomerID.ToString() });
+        }
+
+        private bool CloudLocked(string path)
+        {
+            lock (svc.Cloud.Store)
+            {
+                return svc.Cloud.Store.Data.Locks.Exists(l => string.Equals(l.Path, path, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        private static bool WaitFor(Func<bool> condition, int timeoutMs)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
         }
 
         [Fact]

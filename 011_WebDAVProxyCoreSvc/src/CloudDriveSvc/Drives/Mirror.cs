@@ -181,7 +181,8 @@ namespace CloudDriveSvc.Drives
                 ObjItem item;
                 if (exists)
                 {
-                    found.CopyTo(out item);
+                    // the provider hands out a new item on each look-up: it becomes this handle's own
+                    item = found;
                     if (writeIntent && IsLockedByOther(item))
                     {
                         return Trace(nameof(CreateFile), fileName, localInf, DokanResult.SharingViolation, "locked by another user");
@@ -189,10 +190,14 @@ namespace CloudDriveSvc.Drives
                 }
                 else
                 {
+                    // a new file's DB row: keyed as the folder listings key their rows, with no cloud id yet
                     item = storageProvider.CreateObjItem(cloudPath);
                     item.ObjPath = cloudPath;
                     item.ObjName = Utility.GetThisName(cloudPath);
                     item.ObjType = DriveItemType.file;
+                    item.ObjID = -100;
+                    item.ParentID = Utility.GetParentPath(cloudPath).ToLower().GetHashCode();
+                    item.CustomerID = _customerID;
                 }
                 if (!_fileLockManager.IsOpenPermitted(cloudPath, processId, access, share, mode, options))
                 {
@@ -292,10 +297,9 @@ namespace CloudDriveSvc.Drives
             info.IsDirectory = true;
             if (found != null)
             {
-                found.CopyTo(out ObjItem item);
-                item.ItemGuid = Guid.NewGuid();
-                item.ProcessId = info.ProcessId;
-                info.Context = item;
+                found.ItemGuid = Guid.NewGuid();
+                found.ProcessId = info.ProcessId;
+                info.Context = found;
             }
             return Trace(nameof(CreateFile), fileName, localInf, DokanResult.Success, $"directory, mode:{mode}");
         }
