@@ -30,6 +30,9 @@ namespace WebDAVProxyCoreSvc
     {
         public const string SettingsFileName = "WebDAVProxyCoreSvc.settings";
 
+        // the drives of the console's "mount" commands, when no drive mapper runs them
+        private static DokanManager consoleManager;
+
         public static int Main(string[] args)
         {
             Dictionary<string, string> settings;
@@ -83,6 +86,10 @@ namespace WebDAVProxyCoreSvc
                 stopped.Wait();
                 Console.WriteLine("Stopping...");
                 (driveMapper as WindowsDriveMapper)?.DokanManager?.UnmountAllDrives();
+                if (consoleManager != null && consoleManager != (driveMapper as WindowsDriveMapper)?.DokanManager)
+                {
+                    consoleManager.UnmountAllDrives();
+                }
                 serviceMgr.StopServie();
             }
             return 0;
@@ -106,7 +113,6 @@ namespace WebDAVProxyCoreSvc
         /// </summary>
         private static void ReadConsoleCommands(WindowsDriveMapper driveMapper, ManualResetEventSlim stopped)
         {
-            DokanManager consoleManager = null;
             string line;
             while (!stopped.IsSet && (line = Console.ReadLine()) != null)
             {
@@ -118,6 +124,7 @@ namespace WebDAVProxyCoreSvc
                 string command = parts[0].ToLowerInvariant();
                 if (command == "exit")
                 {
+                    // the service stops as on Ctrl+C, unmounting the drives
                     stopped.Set();
                     return;
                 }

@@ -181,6 +181,11 @@ namespace WebDAVProxyCore.CommandHandler
                 int done = 0;
                 while (!WellaNoSystem.Instance.IsShuttingDown)
                 {
+                    if (toStop)
+                    {
+                        this._request.ToCloseConnection = true;
+                        throw new ClientDisconnectException("The transfer has been stopped.");
+                    }
                     int readbytes = stream.Read(buf, 0, buf.Length);
                     if (readbytes <= 0)
                     {

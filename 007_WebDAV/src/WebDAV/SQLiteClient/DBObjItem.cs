@@ -1268,11 +1268,11 @@ namespace WebDAV.SQLiteClient
             lock (locker)
             {
                 ObjItemBase origiItemInDB = null;
-                GetObjItemsByPath(oriParenPath, -1, (FuncResult<List<ObjItemBase>> obj) =>
+                SearchByPath(oriParenPath, (FuncResult<ObjItemBase> obj) =>
                 {
-                    if (obj.Result && obj.ObjValue != null && obj.ObjValue.Count > 0)
+                    if (obj.Result && obj.ObjValue != null)
                     {
-                        origiItemInDB = obj.ObjValue[0];
+                        origiItemInDB = obj.ObjValue;
                     }
                 });
 
@@ -1302,6 +1302,12 @@ namespace WebDAV.SQLiteClient
                                        " and currentUserID=" + this.custID;
                     }
                     this.dbHelper.ExecuteSQL(commandText);
+                    if (!isFile)
+                    {
+                        // The folder's own row moves with its children.
+                        this.dbHelper.ExecuteSQLWithParameters("Update " + DATABASE_NAME + " set ObjPath=@destPath where ObjPath=@oriPath and currentUserID=@currentUserID",
+                            new Dictionary<string, object> { { "@destPath", destParentPath }, { "@oriPath", oriParenPath }, { "@currentUserID", this.custID } });
+                    }
                     result.Result = true;
                 }
                 catch (Exception ex)

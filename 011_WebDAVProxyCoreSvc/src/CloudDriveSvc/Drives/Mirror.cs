@@ -1,6 +1,7 @@
 /*
  * The file system of one mapped cloud drive, as Dokan calls it: every callback is served from the
- * storage provider (the cloud folder `path` of customer `customerID`, through the local cache).
+ * storage provider (the cloud folder `path` of customer `customerID`, through the local cache; the
+ * local store when no customer is given).
  * An open handle carries its own ObjItem (info.Context); reads and writes go through the provider's
  * ReadFast/WriteFast (UnsafeMirror overrides ReadFile/WriteFile with the download-sharing version),
  * a written file is uploaded when its last handle is cleaned up, and a delete or a rename reaches
@@ -24,6 +25,7 @@ using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.StorageProvider;
 using WebDAVProxyCore.Util;
 using WebDAVProxyCoreSvc.AutoFileLocking;
+using DriveSvc.FuncLIb.StorageProvider;
 using WinService.CloudDrive.FuncLib.StorageProvider;
 using FileAccess = DokanNet.FileAccess;
 
@@ -57,7 +59,8 @@ namespace CloudDriveSvc.Drives
             DriveName = driveName;
             _customerID = customerID;
             _windowSSID = windowSSID;
-            storageProvider = new WindowsCloudStorageProvider(customerID, path, windowSSID);
+            // no customer (a console mount before anyone logs on): a drive over the local store
+            storageProvider = customerID > 0 ? new WindowsCloudStorageProvider(customerID, path, windowSSID) : new WindowsLocalStorageProvider();
             _fileLockManager = new FileLockManager(path, windowSSID, customerID, FilterPreviewProcesses);
         }
 

@@ -226,5 +226,25 @@ namespace TALRORO.Common.Util
             }
             return DateTime.MinValue;
         }
+
+        /// <summary>
+        /// The parts of a list such as ".doc|.docx" (separator "|"), trimmed, without empty parts.
+        /// </summary>
+        public static string[] StrToStrArray(string value, string separator)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return new string[0];
+            }
+            var parts = new System.Collections.Generic.List<string>();
+            foreach (string part in value.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (part.Trim().Length > 0)
+                {
+                    parts.Add(part.Trim());
+                }
+            }
+            return parts.ToArray();
+        }
     }
 }

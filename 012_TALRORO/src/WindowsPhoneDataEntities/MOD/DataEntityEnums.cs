@@ -16,7 +16,9 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         CommentAndRate = 50,
         UploadAndAdd = 60,
         UploadAndEdit = 65,
-        FullAccess = 70
+        FullAccess = 70,
+        // the level that may change a file's content (the drive's write check)
+        Modify = UploadAndEdit
     }
 
     public enum SyncStatus
@@ -33,6 +35,8 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         UNLOCK = 600,
         UPDATE = 700,
         CREATE_NEW_FILE = 800,
-        WRITING = 900
+        WRITING = 900,
+        // a file written through the drive, waiting for its upload
+        UPLOADING = 1000
     }
 }
