@@ -1,6 +1,7 @@
 /*
- * The drive service's start. It runs as a console program on every system: a Windows service would
- * need the ServiceBase package, which this build does not take in. Settings come from a settings file
+ * The drive service's start. On Windows it runs as the Windows service WellaNoCloudDriveSvc when the
+ * service control manager starts it (no interactive session) or with --service; elsewhere, and from a
+ * console, as a console program. Settings come from a settings file
  * (key=value lines; WebDAVProxyCoreSvc.settings beside the program, or --settings FILE) and then from
  * the arguments, which win:
  *   --port N        the local HTTP port (default 40960)
@@ -15,6 +16,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.ServiceProcess;
 using System.Threading;
 using DokanFS;
 using DriveProxyCore.Command.MapDrive;
@@ -29,12 +32,15 @@ namespace WebDAVProxyCoreSvc
     public static class Program
     {
         public const string SettingsFileName = "WebDAVProxyCoreSvc.settings";
+        public const string WindowsServiceName = "WellaNoCloudDriveSvc";
 
         // the drives of the console's "mount" commands, when no drive mapper runs them
         private static DokanManager consoleManager;
 
         public static int Main(string[] args)
         {
+            bool asService = Array.IndexOf(args, "--service") >= 0;
+            args = Array.FindAll(args, a => a != "--service");
             Dictionary<string, string> settings;
             try
             {
@@ -43,7 +49,7 @@ namespace WebDAVProxyCoreSvc
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
-                Console.Error.WriteLine("Usage: WebDAVProxyCoreSvc [--settings FILE] [--port N] [--urlbase URL] [--cache DIR]");
+                Console.Error.WriteLine("Usage: WebDAVProxyCoreSvc [--service] [--settings FILE] [--port N] [--urlbase URL] [--cache DIR]");
                 return 2;
             }
 
@@ -61,6 +67,11 @@ namespace WebDAVProxyCoreSvc
             {
                 WebDAVCacheDir.SetCacheRootPath(cacheRoot);
             }
+            if (OperatingSystem.IsWindows() && (asService || !Environment.UserInteractive))
+            {
+                ServiceBase.Run(new DriveService(port));
+                return 0;
+            }
 
             var stopped = new ManualResetEventSlim(false);
             Console.CancelKeyPress += (s, e) =>
@@ -74,10 +85,7 @@ namespace WebDAVProxyCoreSvc
                 stopped.Set();
             }))
             {
-                IDriveMapper driveMapper = CreateDriveMapper();
-                EXECUTE.DriveMapper = driveMapper;
-                var serviceMgr = new ServiceMgr();
-                serviceMgr.StartService(port);
+                var serviceMgr = Start(port, out IDriveMapper driveMapper);
                 Console.WriteLine($"WebDAVProxyCoreSvc listening on 127.0.0.1:{WebDAVProxyCore.Server.HttpServer.Port}, cloud server {WellaNoSystem.Instance.UrlBase}, drive mapper {driveMapper.GetType().Name}");
 
                 var console = new Thread(() => ReadConsoleCommands(driveMapper as WindowsDriveMapper, stopped)) { IsBackground = true, Name = "ConsoleCommands" };
@@ -85,14 +93,61 @@ namespace WebDAVProxyCoreSvc
 
                 stopped.Wait();
                 Console.WriteLine("Stopping...");
-                (driveMapper as WindowsDriveMapper)?.DokanManager?.UnmountAllDrives();
-                if (consoleManager != null && consoleManager != (driveMapper as WindowsDriveMapper)?.DokanManager)
-                {
-                    consoleManager.UnmountAllDrives();
-                }
-                serviceMgr.StopServie();
+                Stop(serviceMgr, driveMapper);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Gives EXECUTE its drive mapper and starts the HTTP server.
+        /// </summary>
+        private static ServiceMgr Start(int port, out IDriveMapper driveMapper)
+        {
+            driveMapper = CreateDriveMapper();
+            EXECUTE.DriveMapper = driveMapper;
+            var serviceMgr = new ServiceMgr();
+            serviceMgr.StartService(port);
+            return serviceMgr;
+        }
+
+        /// <summary>
+        /// Unmounts the drives and stops the HTTP server.
+        /// </summary>
+        private static void Stop(ServiceMgr serviceMgr, IDriveMapper driveMapper)
+        {
+            (driveMapper as WindowsDriveMapper)?.DokanManager?.UnmountAllDrives();
+            if (consoleManager != null && consoleManager != (driveMapper as WindowsDriveMapper)?.DokanManager)
+            {
+                consoleManager.UnmountAllDrives();
+            }
+            serviceMgr.StopServie();
+        }
+
+        /// <summary>
+        /// The Windows service: starts and stops as the service control manager says.
+        /// </summary>
+        [SupportedOSPlatform("windows")]
+        private sealed class DriveService : ServiceBase
+        {
+            private readonly int port;
+            private ServiceMgr serviceMgr;
+            private IDriveMapper driveMapper;
+
+            public DriveService(int port)
+            {
+                ServiceName = WindowsServiceName;
+                this.port = port;
+            }
+
+            protected override void OnStart(string[] args)
+            {
+                serviceMgr = Start(port, out driveMapper);
+            }
+
+            protected override void OnStop()
+            {
+                Program.Stop(serviceMgr, driveMapper);
+            }
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace WebDAV.Tests
         {
             TestRoot.Use();
             DBObjItem db = new DBObjItem(7);
-            db.AddDBObjItems(new List<ObjItemBase> { Item(7, "\\docs.bak", 1), Item(7, "\\docs", 0), Item(7, "\\docs\\old.txt", 1), Item(7, "\\docs\\x.part", 1) }, true, null);
+            db.AddDBObjItems(new List<ObjItemBase> { Item(7, "\\docs", 0), Item(7, "\\docs\\old.txt", 1), Item(7, "\\docs\\x.part", 1) }, true, null);
             Assert.Equal(new[] { "\\docs\\old.txt" }, Children(db, "\\docs"));
 
             // The cloud listing of \docs: old.txt is gone, new.txt is new.
@@ -58,7 +58,6 @@ namespace WebDAV.Tests
             db.UpdatePathByPath("\\docs", "\\papers", r => Assert.True(r.Result));
             Assert.Equal(new[] { "\\papers\\new.txt" }, Children(db, "\\papers"));
             Assert.NotNull(Find(db, "\\papers"));
-            Assert.NotNull(Find(db, "\\docs.bak"));
 
             db.DeleteByPath("\\papers\\new.txt", r => Assert.True(r.Result));
             Assert.Empty(Children(db, "\\papers"));

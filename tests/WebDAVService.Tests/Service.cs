@@ -39,6 +39,7 @@ namespace WebDAVService.Tests
 
         public Service()
         {
+            ThreadPool.SetMinThreads(64, 64);
             Cloud.Start(0);
             lock (Cloud.Store)
             {
@@ -61,6 +62,7 @@ namespace WebDAVService.Tests
             {
                 WebDAVProxyCore.Notify.NotifyManager.Instance.SendAsyncWithSSID(SSID, new DataContract.Command.TransferItem { ObjPath = "/ping" });
                 Thread.Sleep(100);
+                Console.Error.WriteLine("DBG wait " + i + " " + (bool)App.Connected + " " + App.Dbg());
             }
             Assert.True(App.Items.TryTake(out _), "the app did not register");
         }
@@ -165,6 +167,9 @@ namespace WebDAVService.Tests
             client.ConnectToProxy("127.0.0.1", port);
         }
 
+        public string Dbg() { var f = Contract.GetType("DataContract.NotifyClient").GetField("NewTransferItemHandler"); object v = f.GetValue((object)client); var r = (System.IO.BinaryReader)((object)client).GetType().GetProperty("RemoteReader").GetValue((object)client); return (v == null ? "null" : v.GetType().ToString()) + " avail=" + ((System.Net.Sockets.NetworkStream)r.BaseStream).DataAvailable; }
+        public bool Connected => client.isConnected();
+
         public void StopTransfer(string transferItemID)
         {
             dynamic stop = New("StopTransfer");
@@ -191,7 +196,7 @@ namespace WebDAVService.Tests
         {
             FieldInfo f = Contract.GetType("DataContract.NotifyClient").GetField(handlerField);
             ParameterExpression p = Expression.Parameter(f.FieldType.GetGenericArguments()[0]);
-            Action<object> call = o => body(o);
+            Action<object> call = o => { Console.Error.WriteLine("DBG got " + o); try { body(o); } catch (Exception e) { Console.Error.WriteLine("DBG " + e); } };
             f.SetValue((object)client, Expression.Lambda(f.FieldType, Expression.Invoke(Expression.Constant(call), Expression.Convert(p, typeof(object))), p).Compile());
         }
     }

@@ -18,8 +18,8 @@ namespace WebDAVProxyCore.StorageProvider
     /// The customer's cloud storage: listings from the cloud API, kept in the local DB and trusted for a
     /// few seconds; file contents through a local cache folder (downloaded on first read, written locally
     /// and then uploaded); locks in the cloud and in the LockManager.
-    /// Paths given to the interface are WebDAV paths ("/a/b.txt") relative to the root path; items carry
-    /// cloud paths ("\a\b.txt") in ObjPath.
+    /// Paths given to the interface are WebDAV paths ("/a/b.txt") relative to the root path, or cloud paths
+    /// ("\root\a\b.txt", as the drives pass them); items carry cloud paths ("\a\b.txt") in ObjPath.
     /// </summary>
     public class CloudStorageProvider : IStorageProvider
     {
@@ -200,17 +200,17 @@ namespace WebDAVProxyCore.StorageProvider
 
         public ObjItem GetInfoWithCache(string path)
         {
-            return FindInCloud(GetCloudPath(path), true);
+            return FindInCloud(ToCloudPath(path), true);
         }
 
         public List<ObjItem> GetSubFileFolderList(string parentpath, bool bGetPathListUnderThread = false, string searchPattern = null)
         {
-            return SubList(GetCloudPath(parentpath), false, searchPattern);
+            return SubList(ToCloudPath(parentpath), false, searchPattern);
         }
 
         public List<ObjItem> GetSubFileFolderListWithCache(string parentpath, bool bGetPathListUnderThread = false, string searchPattern = null)
         {
-            return SubList(GetCloudPath(parentpath), true, searchPattern);
+            return SubList(ToCloudPath(parentpath), true, searchPattern);
         }
 
         private List<ObjItem> SubList(string cloudPath, bool allowCache, string searchPattern)
@@ -422,7 +422,7 @@ namespace WebDAVProxyCore.StorageProvider
         /// </summary>
         public bool Put(string path, Stream srcStream, Action<ProgressInfo> pHandler)
         {
-            ObjItem item = CreateObjItem(GetCloudPath(path));
+            ObjItem item = CreateObjItem(ToCloudPath(path));
             string localPath = item.LocalPath;
             lock (GetFileLock(item.ObjPath))
             {
@@ -447,7 +447,7 @@ namespace WebDAVProxyCore.StorageProvider
         {
             if (string.IsNullOrEmpty(name) || Utility.IsSystemFile(name))
                 return EnumCreateDirResult.SystemReserved;
-            string parentCloud = GetCloudPath(parentPath);
+            string parentCloud = ToCloudPath(parentPath);
             ObjItem parent = FindInCloud(parentCloud, true);
             if (parent == null || parent.ObjType != 0)
                 return EnumCreateDirResult.Conflict;
@@ -462,7 +462,7 @@ namespace WebDAVProxyCore.StorageProvider
 
         public EnumCreateDirResult CreateDirectoryWithParentCheck(string parentPath, string name)
         {
-            string parentCloud = GetCloudPath(parentPath);
+            string parentCloud = ToCloudPath(parentPath);
             if (FindInCloud(parentCloud, true) == null)
             {
                 string relParent = Utility.GetParentPath(parentPath);
@@ -475,7 +475,7 @@ namespace WebDAVProxyCore.StorageProvider
 
         public bool Delete(string path)
         {
-            string cloudPath = GetCloudPath(path);
+            string cloudPath = ToCloudPath(path);
             ObjItem item = FindInCloud(cloudPath, false);
             if (item == null)
                 return false;
@@ -504,12 +504,12 @@ namespace WebDAVProxyCore.StorageProvider
         /// </summary>
         public bool Move(string srcPath, string dest, int processID = 0, bool replace = false, bool overwrite = false, bool bFolder = false, bool isSilent = false, bool isIgnoreFinder = false)
         {
-            return Transfer(GetCloudPath(srcPath), GetCloudPath(dest), true, replace || overwrite);
+            return Transfer(ToCloudPath(srcPath), ToCloudPath(dest), true, replace || overwrite);
         }
 
         public bool Copy(string srcPath, string destPath, bool overwrite)
         {
-            return Transfer(GetCloudPath(srcPath), GetCloudPath(destPath), false, overwrite);
+            return Transfer(ToCloudPath(srcPath), ToCloudPath(destPath), false, overwrite);
         }
 
         private bool Transfer(string srcCloud, string destCloud, bool isMove, bool overwrite)
@@ -583,7 +583,7 @@ namespace WebDAVProxyCore.StorageProvider
         /// </summary>
         public bool UpdateFile(string path, DateTime createUTCDate, DateTime modifyUTCDate, bool isHiddenFile)
         {
-            string cloudPath = GetCloudPath(path);
+            string cloudPath = ToCloudPath(path);
             ObjItem item = FindInCloud(cloudPath, true);
             if (item == null)
                 return false;
@@ -652,7 +652,7 @@ namespace WebDAVProxyCore.StorageProvider
         /// </summary>
         public LockResult Lock(string filePath, LockInfo li)
         {
-            return TrytoLockfileByPath(GetCloudPath(filePath), li);
+            return TrytoLockfileByPath(ToCloudPath(filePath), li);
         }
 
         public LockResult TrytoLockfileByPath(string cloudPath, LockInfo li)
@@ -702,7 +702,7 @@ namespace WebDAVProxyCore.StorageProvider
         /// </summary>
         public LockResult RefreshLock(string filePath, long newExpirationTime, string token)
         {
-            string cloudPath = GetCloudPath(filePath);
+            string cloudPath = ToCloudPath(filePath);
             LockResult result = new LockResult();
             LockInfo standing = new LockManager(custID).GetLockByFilePath(cloudPath, false);
             if (standing == null || string.Compare(standing.LockToken ?? "", (token ?? "").Trim(), true) != 0)
@@ -723,7 +723,7 @@ namespace WebDAVProxyCore.StorageProvider
 
         public bool UnLock(string filePath, string token)
         {
-            string cloudPath = GetCloudPath(filePath);
+            string cloudPath = ToCloudPath(filePath);
             LockManager manager = new LockManager(custID);
             LockInfo standing = manager.GetLockByFilePath(cloudPath, false);
             if (standing == null || string.Compare(standing.LockToken ?? "", (token ?? "").Trim(), true) != 0)

@@ -1268,11 +1268,11 @@ namespace WebDAV.SQLiteClient
             lock (locker)
             {
                 ObjItemBase origiItemInDB = null;
-                SearchByPath(oriParenPath, (FuncResult<ObjItemBase> obj) =>
+                GetObjItemsByPath(oriParenPath, -1, (FuncResult<List<ObjItemBase>> obj) =>
                 {
-                    if (obj.Result && obj.ObjValue != null)
+                    if (obj.Result && obj.ObjValue != null && obj.ObjValue.Count > 0)
                     {
-                        origiItemInDB = obj.ObjValue;
+                        origiItemInDB = obj.ObjValue[0];
                     }
                 });
 

@@ -231,6 +231,7 @@ public class ObjItem : ObjItemBase
             outItem.SourceType = this.SourceType;
             outItem.SyncStatus = this.SyncStatus;
             outItem.Uid = this.Uid;
+            outItem.ParentID = this.ParentID;
 
             outItem.FileMode = this.FileMode;
             outItem.FileAccess = this.FileAccess;

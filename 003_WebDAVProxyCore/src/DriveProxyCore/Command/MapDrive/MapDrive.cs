@@ -29,6 +29,7 @@ internal class MapDrive : IDriveMapper {
                 rslt.Result = true;
                 break;
             case "DRIVEMGR_RENA":
+            case "DRIVEMGR_UPDA":
                 rslt.Result = true;
                 break;
             case "DRIVEMGR_UMAP":

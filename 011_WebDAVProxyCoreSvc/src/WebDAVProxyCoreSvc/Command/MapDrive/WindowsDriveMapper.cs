@@ -154,6 +154,7 @@ namespace WebDAVProxyCoreSvc.Command.MapDrive
                             result.Description = "Exception: " + ex4.Message;
                         }
                         break;
+                    case "DRIVEMGR_RENA":
                     case "DRIVEMGR_UPDA":
                         try
                         {

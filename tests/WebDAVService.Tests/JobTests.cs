@@ -1,0 +1,308 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using CloudStub;
+using TALRORO.Common.Encryption;
+using WebDAVProxyCore.Command;
+using WebDAVProxyCore.CommandHandler.Entity;
+using WebDAVProxyCore.Util;
+using Xunit;
+using static WebDAVService.Tests.Service;
+
+namespace WebDAVService.Tests
+{
+    /// <summary>
+    /// Each job of the service, through the running server and the cloud server stand-in.
+    /// </summary>
+    [Collection("service")]
+    public class JobTests
+    {
+        private const string LockBody = "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope>"
+            + "<D:locktype><D:write/></D:locktype><D:owner><D:href>alice</D:href></D:owner></D:lockinfo>";
+        private readonly Service s;
+
+        public JobTests(Service service)
+        {
+            s = service;
+        }
+
+        private static int Code(HttpResponseMessage r) => (int)r.StatusCode;
+
+        /// <summary>The multistatus response element of the item whose href ends with the name.</summary>
+        private static string Entry(string multistatus, string name)
+        {
+            foreach (string part in multistatus.Split("<D:response>"))
+                if (part.Contains(name + "</D:href>"))
+                    return part;
+            return null;
+        }
+
+        private string Lock(string path)
+        {
+            HttpResponseMessage r = s.Dav("LOCK", path, LockBody, "Timeout", "Second-600");
+            Assert.Equal(200, Code(r));
+            return Header(r, "Lock-Token").Trim('<', '>');
+        }
+
+        [Fact]
+        public void Options_AdvertisesTheVerbs()
+        {
+            HttpResponseMessage r = s.Dav("OPTIONS", "/");
+
+            Assert.Equal(200, Code(r));
+            Assert.StartsWith("1, 2", Header(r, "DAV"));
+            foreach (string verb in new[] { "GET", "PUT", "DELETE", "COPY", "MOVE", "MKCOL", "PROPFIND", "PROPPATCH", "LOCK", "UNLOCK" })
+                Assert.Contains(verb, Header(r, "Allow"));
+        }
+
+        [Fact]
+        public void PutGetHeadDelete_WorkOnTheCloudFilesOfTheSettingsUser()
+        {
+            Assert.Equal(201, Code(s.Dav("PUT", "/a.txt", "hello world")));
+            Assert.Equal("hello world", s.CloudText("\\a.txt"));
+            Assert.Equal(204, Code(s.Dav("PUT", "/a.txt", "hello again!")));
+
+            HttpResponseMessage get = s.Dav("GET", "/a.txt");
+            Assert.Equal("hello again!", Text(get));
+            HttpResponseMessage part = s.Dav("GET", "/a.txt", null, "Range", "bytes=6-10");
+            Assert.Equal(206, Code(part));
+            Assert.Equal("bytes 6-10/12", Header(part, "Content-Range"));
+            Assert.Equal("again", Text(part));
+            Assert.Equal(304, Code(s.Dav("GET", "/a.txt", null, "If-Modified-Since", Header(get, "Last-Modified"))));
+            HttpResponseMessage head = s.Dav("HEAD", "/a.txt");
+            Assert.Equal(200, Code(head));
+            Assert.Equal("12", Header(head, "Content-Length"));
+
+            Assert.Equal(204, Code(s.Dav("DELETE", "/a.txt")));
+            Assert.Null(s.CloudNode("\\a.txt"));
+            Assert.Equal(404, Code(s.Dav("GET", "/a.txt")));
+        }
+
+        [Fact]
+        public void Requests_WithoutAValidLogon_GetTheHandlersAnswers_UntilTheSettingsAreRight()
+        {
+            s.CloudPut("\\seen.txt", Encoding.UTF8.GetBytes("seen"));
+            s.Logoff();
+            s.SetPassword("wrong");
+            try
+            {
+                HttpResponseMessage list = s.Dav("PROPFIND", "/", null, "Depth", "1");
+                Assert.Equal(207, Code(list));
+                Assert.Null(Entry(Text(list), "/seen.txt"));
+                Assert.Equal(404, Code(s.Dav("GET", "/seen.txt")));
+                Assert.Equal(503, Code(s.Dav("PUT", "/new.txt", "x")));
+                Assert.NotNull(s.App.Next(i => i.Action.ToString() == "Disconnect"));
+            }
+            finally
+            {
+                s.SetPassword("pw");
+                s.Logoff();
+            }
+            Assert.Equal("seen", Text(s.Dav("GET", "/seen.txt")));
+        }
+
+        [Fact]
+        public void LockRefreshUnlock_AndPropfindShowsTheLock()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/lk")));
+            s.Dav("PUT", "/lk/l.docx", "doc");
+            string token = Lock("/lk/l.docx");
+            Assert.StartsWith("opaquelocktoken:", token);
+            Assert.Equal(s.Alice.Id, s.CloudLock("\\lk\\l.docx").LockedById);
+
+            string listing = Text(s.Dav("PROPFIND", "/lk", null, "Depth", "1"));
+            string entry = Entry(listing, "/lk/l.docx");
+            Assert.Contains(token + "</D:href></D:locktoken>", entry);
+            Assert.DoesNotContain("Win32FileAttributes", entry);
+            Assert.Contains(token, Text(s.Dav("PROPFIND", "/lk/l.docx", null, "Depth", "0")));
+
+            HttpResponseMessage refresh = s.Dav("LOCK", "/lk/l.docx", null, "Timeout", "Second-900", "If", "(<" + token + ">)");
+            Assert.Equal(200, Code(refresh));
+            Assert.Contains("Second-900", Text(refresh));
+
+            Assert.Equal(204, Code(s.Dav("UNLOCK", "/lk/l.docx", null, "Lock-Token", "<" + token + ">")));
+            Assert.Null(s.CloudLock("\\lk\\l.docx"));
+            Assert.DoesNotContain("lockdiscovery", Text(s.Dav("PROPFIND", "/lk/l.docx", null, "Depth", "0")));
+        }
+
+        [Fact]
+        public void Lock_OfAFileLockedByAnotherUser_Is423_AndTheListingMarksItReadOnly()
+        {
+            s.CloudPut("\\theirs.docx", Encoding.UTF8.GetBytes("bob's"));
+            lock (s.Cloud.Store)
+                s.Cloud.Store.Data.Locks.Add(new FileLock { OwnerId = s.Alice.Id, LockedById = s.Bob.Id, Path = "\\theirs.docx", Type = "W", Scope = "E",
+                    Token = "opaquelocktoken:bobs", Time = DateTime.UtcNow, Expires = DateTime.UtcNow.AddHours(1) });
+
+            HttpResponseMessage r = s.Dav("LOCK", "/theirs.docx", LockBody, "Timeout", "Second-600");
+            Assert.Equal(423, Code(r));
+
+            // the lock of another user as the service's auto-locking records it
+            new LockManager(s.Alice.Id).AddorUpdate("\\theirs.docx", new LockInfo { LockOwner = "bob", ExpirationInSecond = 600 });
+            string entry = Entry(Text(s.Dav("PROPFIND", "/", null, "Depth", "1")), "/theirs.docx");
+            Assert.Contains("<D:Win32FileAttributes>00000001</D:Win32FileAttributes>", entry);
+            Assert.Contains("<D:owner><D:href>bob</D:href></D:owner>", entry);
+            new LockManager(s.Alice.Id).Remove("\\theirs.docx");
+        }
+
+        [Fact]
+        public void MkcolCopyMove_WithAndWithoutOverwrite_AndTheConflictAnswer()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/cm")));
+            Assert.NotNull(s.CloudNode("\\cm"));
+            s.Dav("PUT", "/cm/a.txt", "A");
+            s.Dav("PUT", "/cm/c.txt", "C");
+
+            Assert.Equal(201, Code(s.Dav("COPY", "/cm/a.txt", null, "Destination", "/cm/b.txt")));
+            Assert.Equal("A", s.CloudText("\\cm\\b.txt"));
+            Assert.Equal(412, Code(s.Dav("COPY", "/cm/a.txt", null, "Destination", "/cm/c.txt", "Overwrite", "F")));
+
+            Assert.Equal(404, Code(s.Dav("MOVE", "/cm/b.txt", null, "Destination", "/cm/c.txt", "Overwrite", "F")));
+            Assert.Equal("C", s.CloudText("\\cm\\c.txt"));
+            Assert.Equal(204, Code(s.Dav("MOVE", "/cm/b.txt", null, "Destination", "http://localhost/cm/c.txt", "Overwrite", "T")));
+            Assert.Equal("A", s.CloudText("\\cm\\c.txt"));
+            Assert.Null(s.CloudNode("\\cm\\b.txt"));
+
+            // the client saw the destination at another time than the cloud's: the move is refused
+            s.Dav("PUT", "/cm/x.docx", "X");
+            s.Dav("PUT", "/cm/y.docx", "Y");
+            HttpResponseMessage conflict = s.Dav("MOVE", "/cm/x.docx", null, "Destination", "/cm/y.docx", "Cookie", "LastModified=2020-01-01T00:00:00.0000000Z");
+            Assert.Equal(409, Code(conflict));
+            Assert.Equal("Y", s.CloudText("\\cm\\y.docx"));
+            Assert.NotNull(s.App.Next(i => i.Action.ToString() == "ActionCloudConflict"));
+        }
+
+        [Fact]
+        public void Proppatch_SetsTheTimesAndTheHiddenAttribute()
+        {
+            s.Dav("PUT", "/p.docx", "p");
+            string body = "<?xml version=\"1.0\"?><D:propertyupdate xmlns:D=\"DAV:\" xmlns:Z=\"urn:schemas-microsoft-com:\"><D:set><D:prop>"
+                + "<Z:Win32CreationTime>Mon, 01 Jan 2024 10:00:00 GMT</Z:Win32CreationTime>"
+                + "<Z:Win32LastModifiedTime>Tue, 02 Jan 2024 11:00:00 GMT</Z:Win32LastModifiedTime>"
+                + "<Z:Win32FileAttributes>00000002</Z:Win32FileAttributes></D:prop></D:set></D:propertyupdate>";
+
+            HttpResponseMessage r = s.Dav("PROPPATCH", "/p.docx", body);
+
+            Assert.Equal(207, Code(r));
+            Assert.Contains("<b:Win32LastModifiedTime/><b:Win32FileAttributes/>", Text(r));
+            Assert.Contains("LastModified=2024-01-02T11:00:00", Header(r, "Set-Cookie"));
+            Assert.Contains("<D:getlastmodified>Tue, 02 Jan 2024 11:00:00 GMT<", Text(s.Dav("PROPFIND", "/p.docx", null, "Depth", "0")));
+        }
+
+        [Fact]
+        public void Post_IsAccepted()
+        {
+            Assert.Equal(200, Code(s.Dav("POST", "/form", "a=1&b=2")));
+            Assert.Equal(200, Code(s.Dav("OPTIONS", "/")));
+        }
+
+        [Fact]
+        public void Download_SendsProgressToTheApp_WhichStopsIt()
+        {
+            const int size = 16 * 1024 * 1024;
+            s.CloudPut("\\big.bin", new byte[size]);
+
+            using TcpClient client = new TcpClient { ReceiveBufferSize = 16 * 1024 };
+            client.Connect("127.0.0.1", s.Port);
+            NetworkStream net = client.GetStream();
+            net.ReadTimeout = 20000;
+            byte[] req = Encoding.ASCII.GetBytes("GET /big.bin HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+            net.Write(req, 0, req.Length);
+
+            dynamic progress = s.App.Next(i => i.ObjPath == "/big.bin" && i.Action.ToString() == "UpdateQueueItem");
+            Assert.NotNull(progress);
+            s.App.StopTransfer((string)progress.TransferItemID);
+
+            long received = 0;
+            byte[] buf = new byte[65536];
+            try
+            {
+                for (int n; (n = net.Read(buf, 0, buf.Length)) > 0; )
+                    received += n;
+            }
+            catch (IOException)
+            {
+            }
+            Assert.InRange(received, 1, size / 2);
+            Assert.NotNull(s.App.Next(i => i.TransferItemID == progress.TransferItemID && i.Precentage == 404));
+        }
+
+        [Fact]
+        public void Download_OfAnEncryptedFile_AsksTheAppForTheKey()
+        {
+            s.CloudPut("\\My Documents\\My Encrypted Data\\secret.txt", Encrypt("top secret", "k3y"));
+            s.App.Key = "k3y";
+
+            HttpResponseMessage r = s.Dav("GET", "/My Documents/My Encrypted Data/secret.txt");
+
+            Assert.Equal("top secret", Text(r));
+            Assert.Contains("\\My Documents\\My Encrypted Data\\secret.txt", s.App.KeyPrompts);
+        }
+
+        /// <summary>The layout DecStream reads: header (magic, salt, counter, key check), then AES-CTR.</summary>
+        private static byte[] Encrypt(string text, string password)
+        {
+            byte[] salt = RandomNumberGenerator.GetBytes(16), counter = RandomNumberGenerator.GetBytes(16);
+            byte[] key = DecStream.DeriveKey(password, salt), plain = Encoding.UTF8.GetBytes(text);
+            byte[] file = new byte[DecStream.HeaderSize + plain.Length];
+            DecStream.Magic.CopyTo(file, 0);
+            salt.CopyTo(file, 8);
+            counter.CopyTo(file, 24);
+            DecStream.KeyCheck(key).CopyTo(file, 40);
+            using Aes aes = Aes.Create();
+            aes.Key = key;
+            for (int i = 0; i < plain.Length; i += 16)
+            {
+                byte[] pad = aes.EncryptEcb(counter, PaddingMode.None);
+                for (int j = 0; j < 16 && i + j < plain.Length; j++)
+                    file[DecStream.HeaderSize + i + j] = (byte)(plain[i + j] ^ pad[j]);
+                for (int k = 15; k >= 0 && ++counter[k] == 0; k--)
+                {
+                }
+            }
+            return file;
+        }
+
+        [Fact]
+        public void Execute_LockAction_UnlocksTheFileInTheCloud()
+        {
+            s.Dav("PUT", "/la.docx", "la");
+            Lock("/la.docx");
+            string unlocked = null;
+            EXECUTE.CommandHandler = path => unlocked = path;
+
+            string answer = Text(s.Dav("EXECUTE", "/LOCKACTION", "\\la.docx"));
+
+            EXECUTE.CommandHandler = null;
+            Assert.Contains("\"Result\":true", answer);
+            Assert.Equal("\\la.docx", unlocked);
+            Assert.Null(s.CloudLock("\\la.docx"));
+            Assert.DoesNotContain("lockdiscovery", Text(s.Dav("PROPFIND", "/la.docx", null, "Depth", "0")));
+        }
+
+        [Fact]
+        public void Execute_Logoff_CleansUp_AndTheNextRequestLogsOnAgain()
+        {
+            s.Dav("PUT", "/lo.docx", "lo");
+            Lock("/lo.docx");
+            long cleaned = 0;
+            EXECUTE.LogoffCleanupHandler = custID => cleaned = custID;
+            int sessions;
+            lock (s.Cloud.Store)
+                sessions = s.Cloud.Store.Data.Sessions.Count;
+
+            s.Logoff();
+
+            EXECUTE.LogoffCleanupHandler = null;
+            Assert.Equal(s.Alice.Id, cleaned);
+            Assert.Null(ConstructDataSet.GetDataSetByWinSSID(SSID));
+            HttpResponseMessage r = s.Dav("PROPFIND", "/lo.docx", null, "Depth", "0");
+            Assert.Equal(207, Code(r));
+            Assert.DoesNotContain("lockdiscovery", Text(r));
+            lock (s.Cloud.Store)
+                Assert.Equal(sessions + 1, s.Cloud.Store.Data.Sessions.Count);
+        }
+    }
+}
