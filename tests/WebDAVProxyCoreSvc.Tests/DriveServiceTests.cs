@@ -8,6 +8,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using CloudStub;
+using DataContract;
+using DataContract.Command;
 using DokanFS;
 using Newtonsoft.Json.Linq;
 using TALRORO.APILibrary.API;
@@ -15,6 +17,7 @@ using TALRORO.Common;
 using WebDAVProxyCore;
 using WebDAVProxyCore.Command;
 using WebDAVProxyCore.Data;
+using WebDAVProxyCore.Util;
 using WebDAVProxyCoreSvc;
 using Xunit;
 
@@ -26,6 +29,7 @@ namespace WebDAVProxyCoreSvc.Tests
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
+        public const string WinSSID = "S-1-5-21-1000-1001";
         public readonly CloudServer Cloud = new CloudServer();
         public readonly ServiceMgr Service = new ServiceMgr();
         public readonly int Port = FreePort();
@@ -38,10 +42,15 @@ namespace WebDAVProxyCoreSvc.Tests
             WellaNoSystem.Instance.UrlBase = "http://127.0.0.1:" + Cloud.Port;
             TALRORO.Common.Util.WebDAVCacheDir.SetCacheRootPath(CacheRoot);
             CustomerID = Cloud.Store.AddUser("ann", "pw1", "ann@example.org").Id;
-            var logon = SvcAPIUtil.RunSync(new APILogon("ann", "pw1", false, "DEV1"));
-            Assert.True(logon.Result, logon.Description);
+            LogOn();
             EXECUTE.DriveMapper = Program.CreateDriveMapper();
             Service.StartService(Port);
+        }
+
+        public static void LogOn()
+        {
+            var logon = SvcAPIUtil.RunSync(new APILogon("ann", "pw1", false, "DEV1"));
+            Assert.True(logon.Result, logon.Description);
         }
 
         public static int FreePort()
@@ -58,7 +67,7 @@ namespace WebDAVProxyCoreSvc.Tests
             using (var client = new HttpClient())
             {
                 var request = new HttpRequestMessage(new HttpMethod("EXECUTE"), $"http://127.0.0.1:{Port}/{method}");
-                request.Headers.Add("x-WinSSID", "S-1-5-21-test");
+                request.Headers.Add("x-WinSSID", WinSSID);
                 request.Content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8);
                 var response = client.Send(request);
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -66,10 +75,47 @@ namespace WebDAVProxyCoreSvc.Tests
             }
         }
 
-        public void Map(string letter)
+        /// <summary>A WebDAV request of the user's, as the WebDAV client sends it.</summary>
+        public HttpResponseMessage WebDAV(string method, string path, string body = null)
         {
-            var mapped = Execute("DRIVEMGR_MAPD", new { driveLetter = letter, driveName = "Cloud", cloudPath = "\\", customerID = CustomerID.ToString() });
+            using (var client = new HttpClient())
+            {
+                var request = new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{Port}{path}");
+                request.Headers.Host = CustomerID + ".tok.drive.local.test";
+                if (body != null)
+                {
+                    request.Content = new StringContent(body);
+                }
+                return client.Send(request);
+            }
+        }
+
+        public void Map(string letter, string cloudPath = "\\")
+        {
+            var mapped = Execute("DRIVEMGR_MAPD", new { driveLetter = letter, driveName = "Cloud", cloudPath, customerID = CustomerID.ToString() });
             Assert.True((bool)mapped["Result"], (string)mapped["Description"]);
+        }
+
+        public void Unmap(string letter)
+        {
+            Execute("DRIVEMGR_UMAP", new { driveLetter = letter, customerID = CustomerID.ToString() });
+        }
+
+        /// <summary>
+        /// A new Windows folder (windir) with its drivers folder, and the stand-ins of sc.exe and cmd.exe
+        /// (beside the program) on the PATH, as DokanManager's driver repair finds them on Windows.
+        /// </summary>
+        public string NewWindowsFolder()
+        {
+            string windir = Path.Combine(CacheRoot, "Windows" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(windir, "System32", "drivers"));
+            Environment.SetEnvironmentVariable("windir", windir);
+            string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+            if (!path.StartsWith(AppContext.BaseDirectory))
+            {
+                Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + path);
+            }
+            return windir;
         }
 
         public void Dispose()
@@ -106,6 +152,9 @@ namespace WebDAVProxyCoreSvc.Tests
 
         [DllImport("dokan2.dll")]
         public static extern void DokanStubCloseHandle(IntPtr h);
+
+        [DllImport("dokan2.dll", CharSet = CharSet.Unicode)]
+        public static extern int DokanStubGetVolumeInformation(IntPtr h, [Out] char[] label, uint labelChars, [Out] char[] fsName, uint fsNameChars);
 
         public static void WriteNew(string mountPoint, string name, string text, int processId = 0)
         {
@@ -296,6 +345,144 @@ namespace WebDAVProxyCoreSvc.Tests
             var mapped = svc.Execute("DRIVEMGR_MAPD", new { driveLetter = "1:", driveName = "Bad", cloudPath = "\\", customerID = svc.CustomerID.ToString() });
             Assert.False((bool)mapped["Result"]);
             Assert.Equal((int)MountResult.DriveLetterError, (int)mapped["status"]);
+        }
+
+        [Fact]
+        public void EnsureDokanInstallsAndStartsTheDriver()
+        {
+            string windir = svc.NewWindowsFolder();
+            var ensured = svc.Execute("DRIVEMGR_ENSURE_DOKAN2", new { });
+            Assert.True((bool)ensured["Result"], (string)ensured["Description"]);
+            Assert.True(File.Exists(Path.Combine(windir, "System32", "drivers", "dokan2.sys")));
+            Assert.Contains("RUNNING", Sc("query dokan2"));
+        }
+
+        [Fact]
+        public void RepairRestartsAStoppedDriver()
+        {
+            svc.NewWindowsFolder();
+            Assert.True((bool)svc.Execute("DRIVEMGR_ENSURE_DOKAN2", new { })["Result"]);
+            Sc("stop dokan2");
+            var repaired = svc.Execute("DRIVEMGR_REPAIR_DRIVE_COMPOMENT", new { customerID = svc.CustomerID.ToString() });
+            Assert.True((bool)repaired["Result"], (string)repaired["Description"]);
+            Assert.Equal((int)DokanRepairResult.Success, (int)repaired["status"]);
+            Assert.Contains("RUNNING", Sc("query dokan2"));
+        }
+
+        private static string Sc(string arguments)
+        {
+            using (var sc = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "sc.exe"), arguments) { RedirectStandardOutput = true }))
+            {
+                string output = sc.StandardOutput.ReadToEnd();
+                sc.WaitForExit();
+                return output;
+            }
+        }
+
+        [Fact]
+        public void RenamingAMappedDriveChangesItsLabel()
+        {
+            svc.Map("U:");
+            var renamed = svc.Execute("DRIVEMGR_UPDA", new { driveLetter = "U:", driveName = "Work", customerID = svc.CustomerID.ToString() });
+            Assert.True((bool)renamed["Result"], (string)renamed["Description"]);
+            IntPtr h = Driver.Open("U:", "\\", Driver.GenericRead, Driver.FileOpen, Driver.DirectoryFile, out int status);
+            Assert.Equal(0, status);
+            char[] label = new char[32], fsName = new char[16];
+            Assert.Equal(0, Driver.DokanStubGetVolumeInformation(h, label, (uint)label.Length, fsName, (uint)fsName.Length));
+            Driver.DokanStubCloseHandle(h);
+            Assert.Equal("Work", new string(label).TrimEnd('\0'));
+            svc.Unmap("U:");
+        }
+
+        [Fact]
+        public void ADriveMappedToASubFolderWorksInsideIt()
+        {
+            // the folder made through WebDAV, a file in it by another client
+            Assert.Equal(201, (int)svc.WebDAV("MKCOL", "/Docs").StatusCode);
+            lock (svc.Cloud.Store)
+            {
+                svc.Cloud.Store.PutFile(svc.CustomerID, "\\Docs\\web.txt", Encoding.UTF8.GetBytes("from the web"), svc.CustomerID, DateTime.UtcNow, DateTime.UtcNow);
+            }
+            svc.Map("V:", "\\Docs\\");
+            // the server's files are listed at once and again from the fresh listing
+            Assert.Contains("web.txt", Driver.List("V:", "\\"));
+            Assert.Contains("web.txt", Driver.List("V:", "\\"));
+            Driver.WriteNew("V:", "\\a.txt", "in docs");
+            IntPtr h = Driver.Open("V:", "\\Sub", Driver.GenericRead, Driver.FileCreate, Driver.DirectoryFile, out int status);
+            Assert.Equal(0, status);
+            Driver.DokanStubCloseHandle(h);
+            h = Driver.Open("V:", "\\a.txt", Driver.Delete, Driver.FileOpen, Driver.NonDirectoryFile, out status);
+            Assert.Equal(0, status);
+            Assert.Equal(0, Driver.DokanStubMoveFile(h, "\\Sub\\b.txt", 0));
+            Driver.DokanStubCloseHandle(h);
+            Assert.Equal(new[] { "b.txt" }, Driver.List("V:", "\\Sub"));
+            lock (svc.Cloud.Store)
+            {
+                Assert.NotNull(svc.Cloud.Store.Get(svc.CustomerID, "\\Docs\\Sub\\b.txt"));
+                Assert.Null(svc.Cloud.Store.Get(svc.CustomerID, "\\Docs\\a.txt"));
+            }
+            svc.Unmap("V:");
+        }
+
+        [Fact]
+        public void AFileLockedByAnotherUserIsRefusedForWritingAndTheAppIsTold()
+        {
+            Assert.True(svc.WebDAV("PUT", "/plan.txt", "v1").IsSuccessStatusCode);
+            lock (svc.Cloud.Store)
+            {
+                long bob = svc.Cloud.Store.AddUser("bob", "pw2", "bob@example.org").Id;
+                svc.Cloud.Store.Data.Locks.Add(new FileLock { OwnerId = svc.CustomerID, LockedById = bob, Path = "\\plan.txt", Type = "W", Scope = "E", Token = "t", Time = DateTime.UtcNow, Expires = DateTime.UtcNow.AddHours(1) });
+            }
+            // the desktop app: its user's settings file names the session, then it connects with NOTIFY
+            Directory.CreateDirectory(svc.CacheRoot);
+            File.WriteAllText(Path.Combine(svc.CacheRoot, ServiceFixture.WinSSID + "Settings.bin"), "");
+            string notice = null;
+            var app = new NotifyClient { NewTransferItemHandler = item => notice ??= item.Action == TransferAction.Lock ? item.Message : null };
+            app.ConnectToProxy("127.0.0.1", svc.Port);
+            svc.Map("T:");
+            using (var editor = Process.Start("sleep", "5"))
+            {
+                Assert.True(WaitFor(app.isConnected, 5000));
+                IntPtr h = Driver.DokanStubCreateFile("T:", "\\plan.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                Assert.Equal(0, status);
+                Assert.True(WaitFor(() => notice != null, 8000), "no lock-by-other notice");
+                Assert.Contains("locked by bob", notice);
+                Assert.NotEqual(0, Driver.DokanStubWriteFile(h, new byte[] { 1 }, 1, 0, out _));
+                Assert.Equal(IntPtr.Zero, Driver.DokanStubCreateFile("T:", "\\plan.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out status));
+                Assert.Equal(unchecked((int)0xC0000043), status); // STATUS_SHARING_VIOLATION
+                Driver.DokanStubCloseHandle(h);
+            }
+            app.Close();
+            svc.Unmap("T:");
+        }
+
+        [Fact]
+        public void LogoffReleasesTheUsersCloudLocks()
+        {
+            svc.Map("R:");
+            using (var editor = Process.Start("sleep", "30"))
+            {
+                try
+                {
+                    Driver.WriteNew("R:", "\\memo.txt", "m", editor.Id);
+                    IntPtr h = Driver.DokanStubCreateFile("R:", "\\memo.txt", Driver.GenericWrite, 0x80, 1, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                    Assert.Equal(0, status);
+                    Assert.True(WaitFor(() => CloudLocked("\\memo.txt"), 8000), "no cloud lock while open");
+
+                    Assert.True((bool)svc.Execute("EVT_LOGOFF", new { })["Result"]);
+                    Assert.True(WaitFor(() => !CloudLocked("\\memo.txt"), 10000), "cloud lock kept after logoff");
+                    Driver.DokanStubCloseHandle(h);
+                }
+                finally
+                {
+                    // the user logs on again
+                    WaitFor(() => string.IsNullOrEmpty(WellaNoSystem.Instance.SessionID), 10000);
+                    ServiceFixture.LogOn();
+                    LogoffGate.ExitCleanup();
+                    editor.Kill();
+                }
+            }
+            svc.Unmap("R:");
         }
     }
 }

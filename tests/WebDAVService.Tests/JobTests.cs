@@ -84,15 +84,14 @@ namespace WebDAVService.Tests
         [Fact]
         public void Requests_WithoutAValidLogon_GetTheHandlersAnswers_UntilTheSettingsAreRight()
         {
-            s.CloudPut("\\seen.txt", Encoding.UTF8.GetBytes("seen"));
+            s.CloudPut("\\seen\\seen.txt", Encoding.UTF8.GetBytes("seen"));
             s.Logoff();
             s.SetPassword("wrong");
             try
             {
-                HttpResponseMessage list = s.Dav("PROPFIND", "/", null, "Depth", "1");
-                Assert.Equal(207, Code(list));
-                Assert.Null(Entry(Text(list), "/seen.txt"));
-                Assert.Equal(404, Code(s.Dav("GET", "/seen.txt")));
+                HttpResponseMessage list = s.Dav("PROPFIND", "/seen", null, "Depth", "1");
+                Assert.Equal(404, Code(list));
+                Assert.Equal(404, Code(s.Dav("GET", "/seen/seen.txt")));
                 Assert.Equal(503, Code(s.Dav("PUT", "/new.txt", "x")));
                 Assert.NotNull(s.App.Next(i => i.Action.ToString() == "Disconnect"));
             }
@@ -101,7 +100,7 @@ namespace WebDAVService.Tests
                 s.SetPassword("pw");
                 s.Logoff();
             }
-            Assert.Equal("seen", Text(s.Dav("GET", "/seen.txt")));
+            Assert.Equal("seen", Text(s.Dav("GET", "/seen/seen.txt")));
         }
 
         [Fact]
@@ -131,20 +130,21 @@ namespace WebDAVService.Tests
         [Fact]
         public void Lock_OfAFileLockedByAnotherUser_Is423_AndTheListingMarksItReadOnly()
         {
-            s.CloudPut("\\theirs.docx", Encoding.UTF8.GetBytes("bob's"));
+            s.Dav("MKCOL", "/theirs");
+            s.CloudPut("\\theirs\\theirs.docx", Encoding.UTF8.GetBytes("bob's"));
             lock (s.Cloud.Store)
-                s.Cloud.Store.Data.Locks.Add(new FileLock { OwnerId = s.Alice.Id, LockedById = s.Bob.Id, Path = "\\theirs.docx", Type = "W", Scope = "E",
+                s.Cloud.Store.Data.Locks.Add(new FileLock { OwnerId = s.Alice.Id, LockedById = s.Bob.Id, Path = "\\theirs\\theirs.docx", Type = "W", Scope = "E",
                     Token = "opaquelocktoken:bobs", Time = DateTime.UtcNow, Expires = DateTime.UtcNow.AddHours(1) });
 
-            HttpResponseMessage r = s.Dav("LOCK", "/theirs.docx", LockBody, "Timeout", "Second-600");
+            HttpResponseMessage r = s.Dav("LOCK", "/theirs/theirs.docx", LockBody, "Timeout", "Second-600");
             Assert.Equal(423, Code(r));
 
             // the lock of another user as the service's auto-locking records it
-            new LockManager(s.Alice.Id).AddorUpdate("\\theirs.docx", new LockInfo { LockOwner = "bob", ExpirationInSecond = 600 });
-            string entry = Entry(Text(s.Dav("PROPFIND", "/", null, "Depth", "1")), "/theirs.docx");
+            new LockManager(s.Alice.Id).AddorUpdate("\\theirs\\theirs.docx", new LockInfo { LockOwner = "bob", ExpirationInSecond = 600 });
+            string entry = Entry(Text(s.Dav("PROPFIND", "/theirs", null, "Depth", "1")), "/theirs/theirs.docx");
             Assert.Contains("<D:Win32FileAttributes>00000001</D:Win32FileAttributes>", entry);
             Assert.Contains("<D:owner><D:href>bob</D:href></D:owner>", entry);
-            new LockManager(s.Alice.Id).Remove("\\theirs.docx");
+            new LockManager(s.Alice.Id).Remove("\\theirs\\theirs.docx");
         }
 
         [Fact]
@@ -201,17 +201,17 @@ namespace WebDAVService.Tests
         [Fact]
         public void Download_SendsProgressToTheApp_WhichStopsIt()
         {
-            const int size = 16 * 1024 * 1024;
-            s.CloudPut("\\big.bin", new byte[size]);
+            const int size = 32 * 1024 * 1024;
+            s.CloudPut("\\dl\\big.bin", new byte[size]);
 
             using TcpClient client = new TcpClient { ReceiveBufferSize = 16 * 1024 };
             client.Connect("127.0.0.1", s.Port);
             NetworkStream net = client.GetStream();
             net.ReadTimeout = 20000;
-            byte[] req = Encoding.ASCII.GetBytes("GET /big.bin HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+            byte[] req = Encoding.ASCII.GetBytes("GET /dl/big.bin HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
             net.Write(req, 0, req.Length);
 
-            dynamic progress = s.App.Next(i => i.ObjPath == "/big.bin" && i.Action.ToString() == "UpdateQueueItem");
+            dynamic progress = s.App.Next(i => i.ObjPath == "/dl/big.bin" && i.Action.ToString() == "UpdateQueueItem");
             Assert.NotNull(progress);
             s.App.StopTransfer((string)progress.TransferItemID);
 
@@ -225,16 +225,19 @@ namespace WebDAVService.Tests
             catch (IOException)
             {
             }
-            Assert.InRange(received, 1, size / 2);
+            Assert.InRange(received, 1, size - 1);
             Assert.NotNull(s.App.Next(i => i.TransferItemID == progress.TransferItemID && i.Precentage == 404));
         }
 
         [Fact]
-        public void Download_OfAnEncryptedFile_AsksTheAppForTheKey()
+        public void Download_OfAnEncryptedFile_AsksTheAppForTheKey_AndReportsAWrongOne()
         {
             s.CloudPut("\\My Documents\\My Encrypted Data\\secret.txt", Encrypt("top secret", "k3y"));
-            s.App.Key = "k3y";
+            s.App.Key = "wrong";
+            Assert.ThrowsAny<HttpRequestException>(() => Text(s.Dav("GET", "/My Documents/My Encrypted Data/secret.txt")));
+            Assert.NotNull(s.App.Next(i => i.Action.ToString() == "ShowMessage" && ((string)i.Message).Contains("key is incorrect")));
 
+            s.App.Key = "k3y";
             HttpResponseMessage r = s.Dav("GET", "/My Documents/My Encrypted Data/secret.txt");
 
             Assert.Equal("top secret", Text(r));

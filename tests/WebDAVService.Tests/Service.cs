@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
@@ -39,7 +38,6 @@ namespace WebDAVService.Tests
 
         public Service()
         {
-            ThreadPool.SetMinThreads(64, 64);
             Cloud.Start(0);
             lock (Cloud.Store)
             {
@@ -62,7 +60,6 @@ namespace WebDAVService.Tests
             {
                 WebDAVProxyCore.Notify.NotifyManager.Instance.SendAsyncWithSSID(SSID, new DataContract.Command.TransferItem { ObjPath = "/ping" });
                 Thread.Sleep(100);
-                Console.Error.WriteLine("DBG wait " + i + " " + (bool)App.Connected + " " + App.Dbg());
             }
             Assert.True(App.Items.TryTake(out _), "the app did not register");
         }
@@ -71,6 +68,13 @@ namespace WebDAVService.Tests
         {
             serviceMgr.StopServie();
             Cloud.Stop();
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
+            }
         }
 
         public void SetPassword(string password)
@@ -119,6 +123,10 @@ namespace WebDAVService.Tests
             }
         }
 
+        /// <summary>
+        /// A file put straight into alice's cloud space. The service sees it when it next lists the folder
+        /// (it trusts a listing for a few seconds), so tests put such files into folders it has not listed.
+        /// </summary>
         public void CloudPut(string path, byte[] content)
         {
             lock (Cloud.Store)
@@ -147,8 +155,7 @@ namespace WebDAVService.Tests
     /// </summary>
     public sealed class App
     {
-        private static readonly Assembly Contract = new AssemblyLoadContext("desktop-app")
-            .LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "DataContract.dll"));
+        private static readonly Assembly Contract = new OwnContext().LoadFromAssemblyName(new AssemblyName("DataContract"));
         private readonly dynamic client = Activator.CreateInstance(Contract.GetType("DataContract.NotifyClient"));
         public readonly BlockingCollection<dynamic> Items = new BlockingCollection<dynamic>();
         public readonly ConcurrentQueue<string> KeyPrompts = new ConcurrentQueue<string>();
@@ -166,9 +173,6 @@ namespace WebDAVService.Tests
             });
             client.ConnectToProxy("127.0.0.1", port);
         }
-
-        public string Dbg() { var f = Contract.GetType("DataContract.NotifyClient").GetField("NewTransferItemHandler"); object v = f.GetValue((object)client); var r = (System.IO.BinaryReader)((object)client).GetType().GetProperty("RemoteReader").GetValue((object)client); return (v == null ? "null" : v.GetType().ToString()) + " avail=" + ((System.Net.Sockets.NetworkStream)r.BaseStream).DataAvailable; }
-        public bool Connected => client.isConnected();
 
         public void StopTransfer(string transferItemID)
         {
@@ -190,13 +194,23 @@ namespace WebDAVService.Tests
             return null;
         }
 
+        /// <summary>008 with its own protobuf-net, which finds the message types by name in its own context.</summary>
+        private sealed class OwnContext : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name)
+            {
+                string path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+                return (name.Name == "DataContract" || name.Name.StartsWith("protobuf-net")) && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
         private static dynamic New(string name) => Activator.CreateInstance(Contract.GetType("DataContract.Command." + name));
 
         private void On(string handlerField, Action<dynamic> body)
         {
             FieldInfo f = Contract.GetType("DataContract.NotifyClient").GetField(handlerField);
             ParameterExpression p = Expression.Parameter(f.FieldType.GetGenericArguments()[0]);
-            Action<object> call = o => { Console.Error.WriteLine("DBG got " + o); try { body(o); } catch (Exception e) { Console.Error.WriteLine("DBG " + e); } };
+            Action<object> call = o => body(o);
             f.SetValue((object)client, Expression.Lambda(f.FieldType, Expression.Invoke(Expression.Constant(call), Expression.Convert(p, typeof(object))), p).Compile());
         }
     }

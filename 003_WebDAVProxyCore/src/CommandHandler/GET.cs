@@ -204,7 +204,7 @@ namespace WebDAVProxyCore.CommandHandler
                         UpdateProgress(progress);
 
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is EnterEncKeyCancelException || ex is EncKeyIncorrectException))
                     {
                         throw new ClientDisconnectException("The data was successfully downloaded from WellaNo, but WebClient service refused to write data to your local disk. \r\n\r\n" + ex.Message + "\r\n");
                     }
@@ -230,6 +230,7 @@ namespace WebDAVProxyCore.CommandHandler
             {
                 LogUtil.LogError(ex);
                 _response.CloseRequeset();
+                this._request.ToCloseConnection = true;
                 WindowsWebDAVBugFix.ClearWebClientServiceCacheByFullName(obj.ObjName, -60);
                 string strMsg = "Failed to decrypt the file, user did not enter decryption key.";
                 this.SendNotification(TransferAction.ShowMessage, 0, strMsg);
@@ -239,6 +240,7 @@ namespace WebDAVProxyCore.CommandHandler
             {
                 LogUtil.LogError(ex);
                 _response.CloseRequeset();
+                this._request.ToCloseConnection = true;
                 WindowsWebDAVBugFix.ClearWebClientServiceCacheByFullName(obj.ObjName, -60);
                 string strMsg = "Failed to decrypt the file, the decryption key is incorrect.";
                 this.SendNotification(TransferAction.ShowMessage, 0, strMsg);

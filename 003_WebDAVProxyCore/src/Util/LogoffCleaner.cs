@@ -60,6 +60,7 @@ namespace WebDAVProxyCore.Util
                 try
                 {
                     DeletePendingSyncRecords(customerID);
+                    CloudCache.Clear();
                 }
                 catch (Exception err)
                 {
