@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using TALRORO.APILibrary.API;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAV.SQLiteClient;
@@ -18,7 +19,7 @@ namespace WebDAV.Tests
             return new ObjItemBase
             {
                 ObjPath = path, ObjName = FileSystemUtil.GetFileNameFromPath(path), ObjType = objType,
-                ObjID = ++nextObjID, ParentID = FileSystemUtil.GetParnetFolderPath(path).ToLower().GetHashCode(),
+                ObjID = ++nextObjID, ParentID = FileSystemUtil.GetParnetFolderPath(path).ToLower().GetStableHashCode(),
                 Uid = custID, CreatorID = custID, Permission = 7, RefTime = new DateTime(1970, 1, 1),
                 CreateTime = new DateTime(2026, 1, 2, 3, 4, 5), ModifyTime = new DateTime(2026, 1, 2, 3, 4, 5)
             };
@@ -62,6 +63,48 @@ namespace WebDAV.Tests
             db.DeleteByPath("\\papers\\new.txt", r => Assert.True(r.Result));
             Assert.Empty(Children(db, "\\papers"));
             Assert.Empty(Children(new DBObjItem(8), "\\docs"));
+        }
+
+        /// <summary>
+        /// 012's folder listing, given the server's answer as its HTTP call fills it in.
+        /// </summary>
+        private class Listing : APIGetFileFolderList
+        {
+            public Listing(string folder) : base(folder, 0, false, 0, 3000, DateTime.MinValue, true) { }
+
+            public List<ObjItemBase> Parse(params string[] paths)
+            {
+                mapResults["RETURN_OBJNAME_NUM"] = (paths.Length - 1).ToString();
+                for (int i = 0; i < paths.Length; i++)
+                {
+                    string post = i == 0 ? "" : "_" + i;
+                    foreach (string key in new[] { "OBJID", "SUBFILESCOUNT", "SUBFOLDERSCOUNT", "MODIFYTIME", "SHAREID", "PERMISSIONID", "MD5CODE", "CREATEID", "CREATETIME" })
+                    {
+                        mapResults["RETURN_" + key + post] = (100 + i).ToString();
+                    }
+                    mapResults["RETURN_OBJPATH" + post] = paths[i];
+                    mapResults["RETURN_OBJNAME" + post] = FileSystemUtil.GetFileNameFromPath(paths[i]);
+                    mapResults["RETURN_OBJTYPE" + post] = i == 0 ? "0" : "1";
+                    mapResults["RETURN_OBJSIZE" + post] = "5";
+                }
+                FuncResult<List<ObjItemBase>> result = new FuncResult<List<ObjItemBase>>();
+                GetValueFromServer(result);
+                return result.ObjValue;
+            }
+        }
+
+        [Fact]
+        public void Listed_items_merge_under_a_mixed_case_folder_with_an_id_that_outlives_the_process()
+        {
+            TestRoot.Use();
+            TALRORO.Common.WellaNoSystem.Instance.Customer = new Customers { CustomerID = 10 };
+            DBObjItem db = new DBObjItem(10);
+            db.MergeObjItems(new Listing("\\Reports").Parse("\\Reports", "\\Reports\\a.txt"), "\\");
+
+            // The stable hash of "\reports": the ParentID that an earlier run of the program stored.
+            List<ObjItemBase> children = null;
+            db.GetObjItemsByParentId(-1162785051, r => children = r.ObjValue);
+            Assert.Equal("\\Reports\\a.txt", Assert.Single(children).ObjPath);
         }
 
         [Fact]

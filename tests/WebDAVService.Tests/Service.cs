@@ -34,7 +34,7 @@ namespace WebDAVService.Tests
         public readonly int Port;
         public readonly App App;
         private readonly ServiceMgr serviceMgr = new ServiceMgr();
-        private readonly HttpClient http = new HttpClient(new SocketsHttpHandler { UseCookies = false });
+        private readonly HttpClient http = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(30) };
 
         public Service()
         {

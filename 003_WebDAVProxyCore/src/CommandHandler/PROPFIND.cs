@@ -494,7 +494,7 @@ namespace WebDAVProxyCore.CommandHandler
             {
                 prop.Append("<D:getetag>");
 
-                string temp = "\"" + objItem.ModifyTime.Ticks.ToString() + objItem.ObjName.GetHashCode().ToString() + "\"";
+                string temp = "\"" + objItem.ModifyTime.Ticks.ToString() + objItem.ObjName.GetStableHashCode().ToString() + "\"";
                 string prefix;
                 if (objItem.ObjID > 0)
                     prefix = "\"" + objItem.ObjID.ToString();

@@ -265,7 +265,7 @@ namespace WebDAV.SQLiteClient
                 ObjID = 2,
                 ObjName = "WellaNoShare",
                 ObjPath = @"\\",
-                ParentID = @"\".GetHashCode(),
+                ParentID = @"\".GetStableHashCode(),
                 RefTime = new DateTime(1970, 1, 1),
                 ObjSize = 0,
                 Uid = custID,
@@ -311,7 +311,7 @@ namespace WebDAV.SQLiteClient
                 var dirs = list.FindAll((ObjItemBase obj) => obj.ObjType == 0).ToList();
                 foreach (var diritem in dirs)
                 {
-                    long pID = diritem.ObjPath.ToLower().GetHashCode();
+                    long pID = diritem.ObjPath.ToLower().GetStableHashCode();
                     sql = "Update " + DATABASE_NAME + " set ObjID=-101 where ParentID=" + pID + " and currentUserID=" + this.custID;
                     var rows = this.dbHelper.ExecuteSQL(sql);
 
@@ -1244,7 +1244,7 @@ namespace WebDAV.SQLiteClient
                 if (!item.ObjPath.Equals(destPrexPath))
                 {
                     item.ObjPath = item.ObjPath.Replace(OriginPrexPath, destPrexPath);
-                    item.ParentID = FileSystemUtil.GetParnetFolderPath(item.ObjPath).GetHashCode();
+                    item.ParentID = FileSystemUtil.GetParnetFolderPath(item.ObjPath).ToLower().GetStableHashCode();
                 }
 
             }

@@ -199,7 +199,7 @@ namespace CloudDriveSvc.Drives
                     item.ObjName = Utility.GetThisName(cloudPath);
                     item.ObjType = DriveItemType.file;
                     item.ObjID = -100;
-                    item.ParentID = Utility.GetParentPath(cloudPath).ToLower().GetHashCode();
+                    item.ParentID = TALRORO.Common.Util.Extension.GetStableHashCode(Utility.GetParentPath(cloudPath).ToLower());
                     item.CustomerID = _customerID;
                 }
                 if (!_fileLockManager.IsOpenPermitted(cloudPath, processId, access, share, mode, options))

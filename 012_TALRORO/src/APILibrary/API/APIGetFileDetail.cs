@@ -68,7 +68,7 @@ namespace TALRORO.APILibrary.API
                         res.ObjSize = StringUtil.StrToLong(mapResults["RETURN_FILESIZE"], 0);
                         res.ObjPath = FilePath;
                         
-                        res.ParentID = FileSystemUtil.GetParnetFolderPath(FilePath).GetHashCode();
+                        res.ParentID = FileSystemUtil.GetParnetFolderPath(FilePath).ToLower().GetStableHashCode();
                         res.ObjType = (int)ObjTypeEnum.File;
                         res.PhotoWidth = StringUtil.StrToLong(mapResults["RETURN_PHOTOWIDTH"], 0);
                         res.PhotoHeight = StringUtil.StrToLong(mapResults["RETURN_PHOTOHEIGHT"], 0);

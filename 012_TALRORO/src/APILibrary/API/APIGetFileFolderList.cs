@@ -212,7 +212,7 @@ namespace TALRORO.APILibrary.API
 								ppPath = FileSystemUtil.GetParnetFolderPath(res.ObjPath);
 
 							}
-							res.ParentID = ppPath.GetHashCode();
+							res.ParentID = ppPath.ToLower().GetStableHashCode();
 							if (res.ObjType == (int)ObjTypeEnum.Folder && string.Compare(mParentpath, res.ObjPath, true) == 0)
 							{
 								res.RefTime = DateTime.Now;

@@ -72,7 +72,7 @@ namespace TALRORO.APILibrary.API
                         item.CreateTime = StringUtil.StrToDate(mapResults["RETURN_CREATETIME"]).ToLocalTime();
                         item.ModifyTime = StringUtil.StrToDate(mapResults["RETURN_MODIFYTIME"]).ToLocalTime();
                         item.ObjSize = StringUtil.StrToLong(mapResults["RETURN_FOLDERSIZE"]);
-                        item.ParentID = FileSystemUtil.GetParnetFolderPath(FolderPath).GetHashCode();
+                        item.ParentID = FileSystemUtil.GetParnetFolderPath(FolderPath).ToLower().GetStableHashCode();
                         item.ObjPath = FolderPath;
                         item.ObjType = 0;
                         item.CreatorID = StringUtil.StrToLong(mapResults["RETURN_CREATORID"]);

@@ -302,7 +302,7 @@ namespace WinService.CloudDrive.FuncLib.StorageProvider
                             CustomerID = custID,
                             CreatorID = custID,
                             Uid = custID,
-                            ParentID = Utility.GetParentPath(currCloudPath).ToLower().GetHashCode(),
+                            ParentID = Utility.GetParentPath(currCloudPath).ToLower().GetStableHashCode(),
                             ObjSize = 0,
                             ModifyTime = DateTime.Now,
                             CreateTime = DateTime.Now,
