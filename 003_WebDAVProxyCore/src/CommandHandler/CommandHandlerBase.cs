@@ -53,11 +53,11 @@ namespace WebDAVProxyCore.CommandHandler
 
         /// <summary>
         /// The customer is the one the request's token or secure code names; otherwise the one logged on
-        /// for the request's Windows SSID. The cloud root is the secure code's root path, if any.
+        /// for the Windows SSID that the request's host names (127.<ssid>.x.x). The cloud root is the secure code's root path, if any.
         /// </summary>
         public static IStorageProvider CreateStorageProvider(HttpRequest request)
         {
-            ConstructDataSet ds = request.GetConstructDataSet(request.WindowsSSID);
+            ConstructDataSet ds = request.ParseSSIDFromHost(request.SrcHost ?? "");
             long custID = request.ReqUserID;
             if (custID <= 0 && ds != null)
             {
