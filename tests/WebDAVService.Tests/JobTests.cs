@@ -307,5 +307,29 @@ namespace WebDAVService.Tests
             lock (s.Cloud.Store)
                 Assert.Equal(sessions + 1, s.Cloud.Store.Data.Sessions.Count);
         }
+
+        [Fact]
+        public void TwoWindowsUsers_EachSeeOnlyTheirOwnCloudFiles()
+        {
+            string settingsA = Path.Combine(s.Root, "1000Settings.bin"), settingsB = Path.Combine(s.Root, "2000Settings.bin");
+            File.WriteAllText(settingsA, "Username=alice\nPassword=pw\n");
+            File.WriteAllText(settingsB, "Username=bob\nPassword=pw\n");
+            try
+            {
+                string a = "127.1000.0.1:" + s.Port, b = "127.2000.0.1:" + s.Port;
+                Assert.Equal(201, Code(s.Dav("PUT", "/of-alice.txt", "a", "Host", a)));
+                Assert.Equal(201, Code(s.Dav("PUT", "/of-bob.txt", "b", "Host", b)));
+
+                string ofA = Text(s.Dav("PROPFIND", "/", null, "Depth", "1", "Host", a)), ofB = Text(s.Dav("PROPFIND", "/", null, "Depth", "1", "Host", b));
+                Assert.True(ofA.Contains("of-alice.txt") && !ofA.Contains("of-bob.txt"), ofA);
+                Assert.True(ofB.Contains("of-bob.txt") && !ofB.Contains("of-alice.txt"), ofB);
+            }
+            finally
+            {
+                // a request without an SSID in its host takes the first settings file's
+                File.Delete(settingsA);
+                File.Delete(settingsB);
+            }
+        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using TALRORO.APILibrary;
 using TALRORO.APILibrary.API;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 
@@ -52,9 +51,18 @@ namespace WebDAVProxyCore.Data
             return result ?? new FuncResult<T> { Result = false, status = -1, Description = "No result" };
         }
 
+        /// <summary>
+        /// RunSync with the session of the customer's logon (its ConstructDataSet), not the last logon's.
+        /// </summary>
+        private FuncResult<T> Run<T>(APIBase<T> api, int timeoutMs = -1)
+        {
+            api.SesID = Util.ConstructDataSet.GetDataSetByCustomerID(custID)?.sessionID;
+            return RunSync(api, timeoutMs);
+        }
+
         public FuncResult<List<ObjItemBase>> APIGetFolderFileList(string path)
         {
-            return RunSync(new APIGetFileFolderList(path, 2, false, 0, 3000));
+            return Run(new APIGetFileFolderList(path, 2, false, 0, 3000));
         }
 
         /// <summary>
@@ -111,19 +119,19 @@ namespace WebDAVProxyCore.Data
 
         public FuncResult<ObjItemBase> APIGetFileDetailSync(string path)
         {
-            return RunSync(new APIGetFileDetail(path));
+            return Run(new APIGetFileDetail(path));
         }
 
         public FuncResult<bool> APIDelete(string path, bool isFolder)
         {
-            return RunSync(new APIDelete(path, isFolder));
+            return Run(new APIDelete(path, isFolder));
         }
 
         public FuncResult<bool> APICreateFolder(string parentPath, string name)
         {
             ObjItemBase parent = new ObjItemBase();
             parent.ObjPath = parentPath;
-            return RunSync(new APINewEditFolder(parent, name));
+            return Run(new APINewEditFolder(parent, name));
         }
 
         /// <summary>
@@ -131,7 +139,7 @@ namespace WebDAVProxyCore.Data
         /// </summary>
         public FuncResult<bool> APIEditFile(ObjItemBase obj, string newName, bool overwrite)
         {
-            return RunSync(new APINewEditFile(obj, newName, overwrite ? "true" : "false"));
+            return Run(new APINewEditFile(obj, newName, overwrite ? "true" : "false"));
         }
 
         /// <summary>
@@ -139,14 +147,14 @@ namespace WebDAVProxyCore.Data
         /// </summary>
         public FuncResult<bool> APICopy(string path, bool isFolder, string destFolderPath, bool isMove, bool overwrite, string newName = null)
         {
-            return RunSync(new APICopy(isFolder ? "" : path, isFolder ? path : "", destFolderPath, isMove, overwrite, newName));
+            return Run(new APICopy(isFolder ? "" : path, isFolder ? path : "", destFolderPath, isMove, overwrite, newName));
         }
 
         public FuncResult<ObjItemBase> APIDownloadFile(ObjItemBase item, Stream target, Action<ProgressInfo> progress)
         {
             APIDownloadFile api = new APIDownloadFile(item, target, "", progress);
             api.ToDisposeFStream = false;
-            return RunSync(api, int.MaxValue);
+            return Run(api, int.MaxValue);
         }
 
         /// <summary>
@@ -165,29 +173,13 @@ namespace WebDAVProxyCore.Data
                 info.CreateTime = modifyTime;
                 info.ModifyTime = modifyTime;
                 List<UploadFileInfo> files = new List<UploadFileInfo> { info };
-                return RunSync(new APIUpload(parentPath, files, progress, overwrite), int.MaxValue);
+                return Run(new APIUpload(parentPath, files, progress, overwrite), int.MaxValue);
             }
         }
 
         public FuncResult<AccountBalance> APIGetAccountBalance()
         {
-            FuncResult<AccountBalance> result = null;
-            using (ManualResetEvent done = new ManualResetEvent(false))
-            {
-                APIUtil.Instance.APIGetAccountBalance(r =>
-                {
-                    result = r;
-                    try
-                    {
-                        done.Set();
-                    }
-                    catch (ObjectDisposedException)
-                    {
-                    }
-                });
-                done.WaitOne(CallTimeoutMs);
-            }
-            return result ?? new FuncResult<AccountBalance> { Result = false, status = -1, Description = "No result" };
+            return Run(new APIGetAccountBalance(true));
         }
 
         /// <summary>
@@ -195,12 +187,12 @@ namespace WebDAVProxyCore.Data
         /// </summary>
         public FuncResult<LockItemInfo> APIEditLockUnlockFileEx(string action, string path, string lockType, string lockScope, int duration, string lockOwner, string lockToken, string byClientApp)
         {
-            return RunSync(new APILockUnlockFile(action, path, lockType, lockScope, duration, lockOwner, lockToken, byClientApp));
+            return Run(new APILockUnlockFile(action, path, lockType, lockScope, duration, lockOwner, lockToken, byClientApp));
         }
 
         public FuncResult<List<LockItemInfo>> APIGetLockPathList(string parentPath, bool isRecursive)
         {
-            return RunSync(new APIGetLockPathList(parentPath, isRecursive));
+            return Run(new APIGetLockPathList(parentPath, isRecursive));
         }
 
         /// <summary>
@@ -208,7 +200,7 @@ namespace WebDAVProxyCore.Data
         /// </summary>
         public FuncResult<List<LockItemInfo>> APIQueryLocksByClientApp(string paths)
         {
-            return RunSync(new APIQueryLocksByClientApp(paths));
+            return Run(new APIQueryLocksByClientApp(paths));
         }
     }
 }

@@ -82,13 +82,14 @@ namespace TALRORO.APILibrary.API
         private string sesID;
 
         /// <summary>
-        /// The session ID sent with the call: the one set here, else CurrentUser's, else the global one.
+        /// The session ID sent with the call: the one set here (an empty one too: that user has none),
+        /// else CurrentUser's, else the global one.
         /// </summary>
         public string SesID
         {
             get
             {
-                if (!string.IsNullOrEmpty(sesID))
+                if (sesID != null)
                 {
                     return sesID;
                 }
