@@ -65,6 +65,25 @@ namespace WebDAV.Tests
             Assert.Empty(Children(new DBObjItem(8), "\\docs"));
         }
 
+        [Fact]
+        public void Listing_search_and_move_of_a_folder_keep_to_its_own_rows()
+        {
+            TestRoot.Use();
+            DBObjItem db = new DBObjItem(11);
+            db.AddDBObjItems(new List<ObjItemBase> { Item(11, "\\a-b.txt", 1), Item(11, "\\a_b", 0), Item(11, "\\a_b\\x", 0),
+                Item(11, "\\a_b\\x\\a_b\\f.txt", 1), Item(11, "\\aXb\\g.txt", 1), Item(11, "\\a_bc\\h.txt", 1) }, true, null);
+            Assert.Equal(new[] { "\\a_b\\x" }, Children(db, "\\a_b"));
+
+            List<ObjItemBase> found = null;
+            db.GetObjItmesByConditions("\\a_b", "*.txt", -1, -1, null, null, r => found = r.ObjValue);
+            Assert.Equal("\\a_b\\x\\a_b\\f.txt", Assert.Single(found).ObjPath);
+
+            db.UpdatePathByPath("\\a_b", "\\c", r => Assert.True(r.Result));
+            Assert.NotNull(Find(db, "\\c\\x\\a_b\\f.txt"));
+            Assert.NotNull(Find(db, "\\aXb\\g.txt"));
+            Assert.NotNull(Find(db, "\\a-b.txt"));
+        }
+
         /// <summary>
         /// 012's folder listing, given the server's answer as its HTTP call fills it in.
         /// </summary>

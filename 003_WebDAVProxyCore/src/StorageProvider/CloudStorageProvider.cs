@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using TALRORO.Common;
 using TALRORO.Common.Util.LongFile;
 using TALRORO.WindowsPhoneDataEntities.MOD;
@@ -335,16 +334,7 @@ namespace WebDAVProxyCore.StorageProvider
             {
                 if (!item.HasDataBeenWritten && DownloadFileWithProgress(item, 0, item.ObjSize, localPath) != 0)
                     return -1;
-                using (FileStream fs = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                {
-                    if (offset >= fs.Length)
-                        return 0;
-                    fs.Seek(offset, SeekOrigin.Begin);
-                    byte[] buf = new byte[bufferLength];
-                    int n = fs.Read(buf, 0, bufferLength);
-                    Marshal.Copy(buf, 0, buffer, n);
-                    bytesRead = n;
-                }
+                bytesRead = FSUtil.ReadAt(localPath, buffer, bufferLength, offset);
             }
             return 0;
         }
@@ -366,24 +356,10 @@ namespace WebDAVProxyCore.StorageProvider
             string localPath = GetLocalCachePath(item);
             lock (GetFileLock(item.ObjPath))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(localPath));
-                using (FileStream fs = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
-                {
-                    if (offset < 0)
-                        offset = fs.Length;
-                    if (bPagingIo)
-                    {
-                        if (offset >= fs.Length)
-                            return 0;
-                        bytesToWrite = (int)Math.Min(bytesToWrite, fs.Length - offset);
-                    }
-                    byte[] buf = new byte[bytesToWrite];
-                    Marshal.Copy(buffer, buf, 0, bytesToWrite);
-                    fs.Seek(offset, SeekOrigin.Begin);
-                    fs.Write(buf, 0, bytesToWrite);
-                    bytesWritten = bytesToWrite;
-                    item.ObjSize = fs.Length;
-                }
+                bytesWritten = FSUtil.WriteAt(localPath, buffer, bytesToWrite, offset, bPagingIo, out long length);
+                if (bPagingIo && bytesWritten == 0)
+                    return 0;
+                item.ObjSize = length;
                 item.ModifyTime = DateTime.Now;
                 item.HasDataBeenWritten = true;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using TALRORO.Common.Util.LongFile;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.CommandHandler.Entity;
@@ -193,16 +192,7 @@ namespace WebDAVProxyCore.StorageProvider
                 return -1;
             lock (GetFileLock(item.ObjPath))
             {
-                using (FileStream fs = new FileStream(GetLocalCachePath(item), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                {
-                    if (offset >= fs.Length)
-                        return 0;
-                    fs.Seek(offset, SeekOrigin.Begin);
-                    byte[] buf = new byte[bufferLength];
-                    int n = fs.Read(buf, 0, bufferLength);
-                    Marshal.Copy(buf, 0, buffer, n);
-                    bytesRead = n;
-                }
+                bytesRead = FSUtil.ReadAt(GetLocalCachePath(item), buffer, bufferLength, offset);
             }
             return 0;
         }
@@ -220,24 +210,10 @@ namespace WebDAVProxyCore.StorageProvider
             string local = GetLocalCachePath(item);
             lock (GetFileLock(item.ObjPath))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(local));
-                using (FileStream fs = new FileStream(local, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
-                {
-                    if (offset < 0)
-                        offset = fs.Length;
-                    if (bPagingIo)
-                    {
-                        if (offset >= fs.Length)
-                            return 0;
-                        bytesToWrite = (int)Math.Min(bytesToWrite, fs.Length - offset);
-                    }
-                    byte[] buf = new byte[bytesToWrite];
-                    Marshal.Copy(buffer, buf, 0, bytesToWrite);
-                    fs.Seek(offset, SeekOrigin.Begin);
-                    fs.Write(buf, 0, bytesToWrite);
-                    bytesWritten = bytesToWrite;
-                    item.ObjSize = fs.Length;
-                }
+                bytesWritten = FSUtil.WriteAt(local, buffer, bytesToWrite, offset, bPagingIo, out long length);
+                if (bPagingIo && bytesWritten == 0)
+                    return 0;
+                item.ObjSize = length;
                 item.ModifyTime = DateTime.Now;
             }
             return 0;

@@ -607,8 +607,8 @@ namespace WebDAV.SQLiteClient
                 #endregion
 
                 #region 学出搜索条件 
-                var searchPath = path + "%";
-                string pathCondition = "ObjPath LIKE " + DBHelper.ToSqlStrValue(searchPath);
+                var searchPath = ToSqliteLikePattern(path.EndsWith(@"\") ? path : path + @"\") + "%";
+                string pathCondition = "ObjPath LIKE " + DBHelper.ToSqlStrValue(searchPath) + @" escape '\'";
                 string searchNameCondition = " ";
                 if (!string.IsNullOrEmpty(searchName))
                 {
@@ -644,12 +644,12 @@ namespace WebDAV.SQLiteClient
 
         public void GetObjItemsByParentPath(string parentPath, Action<FuncResult<List<ObjItemBase>>> callback, int topX, string searchPattern = null)
         {
-            string appendPath = parentPath.EndsWith(@"\", StringComparison.OrdinalIgnoreCase) ? "%" : @"\%";
+            string appendPath = parentPath.EndsWith(@"\", StringComparison.OrdinalIgnoreCase) ? "%" : @"\\%";
 
             FuncResult<List<ObjItemBase>> result = new FuncResult<List<ObjItemBase>>();
             try
             {
-                string commandText = "select " + QUERY_FIELD + " from " + DATABASE_NAME + " where ObjPath like " + DBHelper.ToSqlStrValue(parentPath + appendPath) + " and ObjPath not like " + DBHelper.ToSqlStrValue(parentPath + appendPath + @"\%");
+                string commandText = "select " + QUERY_FIELD + " from " + DATABASE_NAME + " where ObjPath like " + DBHelper.ToSqlStrValue(ToSqliteLikePattern(parentPath) + appendPath) + @" escape '\' and ObjPath not like " + DBHelper.ToSqlStrValue(ToSqliteLikePattern(parentPath) + appendPath + @"\\%") + @" escape '\'";
 
                 //RootPath
                 if (parentPath == @"\" || parentPath == @"\\")
@@ -1272,7 +1272,7 @@ namespace WebDAV.SQLiteClient
                 {
                     if (obj.Result && obj.ObjValue != null && obj.ObjValue.Count > 0)
                     {
-                        origiItemInDB = obj.ObjValue[0];
+                        origiItemInDB = obj.ObjValue.Find(i => string.Equals(i.ObjPath, oriParenPath, StringComparison.OrdinalIgnoreCase));
                     }
                 });
 
@@ -1290,8 +1290,8 @@ namespace WebDAV.SQLiteClient
                     if (!isFile)
                     {
                         commandText += "Update " + DATABASE_NAME +
-                                       $" set ObjPath=replace(ObjPath,{DBHelper.ToSqlStrValue(oriParenPath + appendPath)},{DBHelper.ToSqlStrValue(destParentPath + appendPath)})" +
-                                       " where ObjPath like" + DBHelper.ToSqlStrValue(oriParenPath + appendPath + "%") +
+                                       $" set ObjPath={DBHelper.ToSqlStrValue(destParentPath + appendPath)} || substr(ObjPath, length({DBHelper.ToSqlStrValue(oriParenPath + appendPath)}) + 1)" +
+                                       " where ObjPath like" + DBHelper.ToSqlStrValue(ToSqliteLikePattern(oriParenPath + appendPath) + "%") + @" escape '\'" +
                                        " and currentUserID=" + this.custID;
                     }
                     else
