@@ -12,6 +12,7 @@ namespace WebDAVProxyCore.Tests
     /// <summary>
     /// The WebDAV handlers over the cloud storage, against the cloud server stand-in on loopback.
     /// </summary>
+    [Collection("LocalDB")]
     public class CloudStorageTests : IDisposable
     {
         private readonly CloudServer server = new CloudServer(dataDir: null);

@@ -25,14 +25,23 @@ namespace WebDAVProxyCore.Tests
         [InlineData("77-x.tok.a.b.c.d", 77, "tok")]
         [InlineData("42.tok.b.c.d", 42, "tok")]
         [InlineData("127.9.254.254:40960", 5, "t5")]
+        [InlineData("127.9.1.254:40960", 5, "t5")]
+        [InlineData("127.3.1.254:40960", 0, "")]
         public void Host_NamesUserAndToken(string host, long userID, string token)
         {
             SecurityToken.RegisterSecureCode("127.9.254.254", new SecurityToken { Token = "t5", CustID = 5, RootPath = "\\r" });
+            SecurityToken.RegisterSecureCode("127.31.254.254", new SecurityToken { Token = "t31", CustID = 31 });
 
             HttpRequest req = TestEnv.Request("GET / HTTP/1.1\r\nHost: " + host + "\r\n\r\n");
 
             Assert.Equal(userID, req.ReqUserID);
             Assert.Equal(token, req.Token);
+        }
+
+        [Fact]
+        public void HeaderLine_CutByTheEndOfTheStream_KeepsItsText()
+        {
+            Assert.Equal("abc", TestEnv.Request("GET / HTTP/1.1\r\nHost: abc").SrcHost);
         }
 
         [Fact]

@@ -11,9 +11,11 @@ using CloudStub;
 using DataContract;
 using DataContract.Command;
 using DokanFS;
+using DriveSvc.FuncLIb.StorageProvider;
 using Newtonsoft.Json.Linq;
 using TALRORO.APILibrary.API;
 using TALRORO.Common;
+using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore;
 using WebDAVProxyCore.Command;
 using WebDAVProxyCore.Data;
@@ -317,6 +319,67 @@ namespace WebDAVProxyCoreSvc.Tests
             svc.Execute("DRIVEMGR_UMAP", new { driveLetter = "W:", customerID = svc.CustomerID.ToString() });
         }
 
+        [Fact]
+        public void ACloudLockHeldByTwoProcessesIsReleasedWhenBothClose()
+        {
+            svc.Map("S:");
+            using (var first = Process.Start("sleep", "30"))
+            using (var second = Process.Start("sleep", "30"))
+            {
+                try
+                {
+                    Driver.WriteNew("S:", "\\shared.txt", "s", first.Id);
+                    IntPtr a = Driver.DokanStubCreateFile("S:", "\\shared.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)first.Id, out int status);
+                    Assert.Equal(0, status);
+                    Assert.True(WaitFor(() => CloudLocked("\\shared.txt"), 8000), "no cloud lock while open");
+                    // the second process joins the lock; the first closes while it still holds the file
+                    IntPtr b = Driver.DokanStubCreateFile("S:", "\\shared.txt", Driver.GenericRead, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)second.Id, out status);
+                    Assert.Equal(0, status);
+                    Thread.Sleep(1000);
+                    Driver.DokanStubCloseHandle(a);
+                    Thread.Sleep(4000);
+                    Assert.True(CloudLocked("\\shared.txt"));
+                    Driver.DokanStubCloseHandle(b);
+                    Assert.True(WaitFor(() => !CloudLocked("\\shared.txt"), 10000), "cloud lock kept after both closed");
+                }
+                finally
+                {
+                    first.Kill();
+                    second.Kill();
+                }
+            }
+            svc.Unmap("S:");
+        }
+
+        [Fact]
+        public void ALockedFileDeletedInTheCloudLeavesNoLocalLockRowAfterClose()
+        {
+            svc.Map("Q:");
+            using (var editor = Process.Start("sleep", "30"))
+            {
+                try
+                {
+                    Driver.WriteNew("Q:", "\\gone.txt", "g", editor.Id);
+                    IntPtr h = Driver.DokanStubCreateFile("Q:", "\\gone.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                    Assert.Equal(0, status);
+                    Assert.True(WaitFor(() => CloudLocked("\\gone.txt"), 8000), "no cloud lock while open");
+                    Assert.NotNull(WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance.GetLockListWithPath("\\gone.txt", svc.CustomerID));
+                    lock (svc.Cloud.Store)
+                    {
+                        svc.Cloud.Store.Delete(svc.Cloud.Store.Get(svc.CustomerID, "\\gone.txt"));
+                    }
+                    // the unlock finds no such path (31): the local lock row goes all the same
+                    Driver.DokanStubCloseHandle(h);
+                    Assert.True(WaitFor(() => WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance.GetLockListWithPath("\\gone.txt", svc.CustomerID) == null, 10000), "local lock row kept");
+                }
+                finally
+                {
+                    editor.Kill();
+                }
+            }
+            svc.Unmap("Q:");
+        }
+
         private bool CloudLocked(string path)
         {
             lock (svc.Cloud.Store)
@@ -376,6 +439,39 @@ namespace WebDAVProxyCoreSvc.Tests
                 string output = sc.StandardOutput.ReadToEnd();
                 sc.WaitForExit();
                 return output;
+            }
+        }
+
+        [Fact]
+        public void ASavedDriveListThatCannotBeReadIsTakenFromItsBackup()
+        {
+            Directory.CreateDirectory(svc.CacheRoot);
+            string record = Path.Combine(svc.CacheRoot, "7DriveRecord.xml");
+            File.WriteAllText(record, "<Drives><Drive><DriveLetter>K:</Dri");
+            File.WriteAllText(record + ".bak", "<Drives><Drive><DriveLetter>K:</DriveLetter><DriveName>Work</DriveName></Drive></Drives>");
+            var drive = Assert.Single(new DokanManager(7, false).ReadXML(record));
+            Assert.Equal("K:", drive.driveLetter);
+            Assert.Equal("Work", drive.driveName);
+        }
+
+        [Fact]
+        public void APagingWritePastTheEndDoesNotGrowTheFile()
+        {
+            Directory.CreateDirectory(svc.CacheRoot);
+            string local = Path.Combine(svc.CacheRoot, "paging.bin");
+            File.WriteAllBytes(local, new byte[10]);
+            var item = new ObjItem { ObjPath = "\\paging.bin", ObjName = "paging.bin", LocalPath = local, FileMode = FileMode.Open, FileAccess = FileAccess.ReadWrite, FileShare = FileShare.ReadWrite };
+            IntPtr buffer = Marshal.AllocHGlobal(5);
+            try
+            {
+                Assert.Equal(0, new WindowsLocalStorageProvider().WriteFast(item, buffer, 5, 20, out int written, true));
+                Assert.Equal(0, written);
+                Assert.Equal(10, item.FileStream.Length);
+            }
+            finally
+            {
+                item.FileStream?.Dispose();
+                Marshal.FreeHGlobal(buffer);
             }
         }
 

@@ -177,6 +177,7 @@ namespace WebDAVProxyCore.CommandHandler
                     throw new ClientDisconnectException("Remote client has been disconnected");
                 }
                 progress = new Progress(length);
+                progress.UploadFirstBlock(true);
                 byte[] buf = new byte[131072];
                 int done = 0;
                 while (!WellaNoSystem.Instance.IsShuttingDown)

@@ -48,7 +48,7 @@ namespace WebDAVProxyCore.Data
 
                 foreach (var kvp in hsRegisteredSecureCodes)
                 {
-                    if (!kvp.Key.StartsWith(key))
+                    if (!kvp.Key.StartsWith(key + "."))
                     {
                         continue;
                     }

@@ -88,7 +88,7 @@ namespace WebDAVProxyCore.Util
                 {
                     buffer[i] = cCurrent[0];
                     buffer[i + 1] = cCurrent[1];
-                    i = i + 2;
+                    i = i + ret;
                     // i grows by two from zero, so it reaches exactly 1024 and the whole buffer is
                     // moved into the builder before reuse.
                     if (i >= BufferSize)

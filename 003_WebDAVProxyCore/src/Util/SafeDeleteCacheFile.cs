@@ -236,6 +236,7 @@ namespace WebDAVProxyCore.Util
                 return "";
             }
 
+            path = path.Replace(Path.DirectorySeparatorChar, '\\');
             Tuple<string, bool, bool> tuple = GetTALROROCacheInfo(path);
             if (!tuple.Item3)
                 return "";
@@ -281,6 +282,7 @@ namespace WebDAVProxyCore.Util
 
             try
             {
+                string localPath = this.localPath.Replace(Path.DirectorySeparatorChar, '\\');
                 string domain = "\\My Storage\\WellaNoShare";
 
                 int index = localPath.IndexOf(domain, StringComparison.OrdinalIgnoreCase);

@@ -370,7 +370,7 @@ namespace DokanFS
             try
             {
                 // Check if the Dokan2 service registry has DeleteFlag
-                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Services\Dokan2"))
+                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Dokan2"))
                 {
                     if (key != null)
                     {
@@ -866,8 +866,8 @@ namespace DokanFS
                     return;
                 }
 
-                // Remove trailing backslash from drive letter if present
-                string cleanDriveLetter = driveLetter.TrimEnd('\\');
+                // Remove trailing backslash and colon from drive letter if present
+                string cleanDriveLetter = driveLetter.TrimEnd('\\', ':');
 
                 // First try writing to HKEY_LOCAL_MACHINE
                 bool useLocalMachine = true;
@@ -944,8 +944,8 @@ namespace DokanFS
         {
             try
             {
-                // Remove trailing backslash from drive letter if present
-                string cleanDriveLetter = driveLetter.TrimEnd('\\');
+                // Remove trailing backslash and colon from drive letter if present
+                string cleanDriveLetter = driveLetter.TrimEnd('\\', ':');
 
                 // First try deleting from HKEY_LOCAL_MACHINE
                 bool useLocalMachine = true;
@@ -1071,7 +1071,7 @@ namespace DokanFS
             catch (Exception ex)
             {
                 LogUtil.LogError($"[DokanManager] - {ex.Message} {ex.StackTrace}, config file path={_filePath}");
-                return new List<DriveInfo>();
+                return ReadBakXML(_filePath);
             }
 
             XmlNodeList driveNodes = xmlDoc.SelectNodes("/Drives/Drive");

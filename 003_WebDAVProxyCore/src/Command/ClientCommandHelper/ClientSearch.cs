@@ -149,6 +149,7 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
                     {
                         SearchResultInfo searchResult = new SearchResultInfo();
                         searchResult.ITotal = count;
+                        searchResult.ObjID = obj.ObjID;
                         searchResult.ObjPath = obj.ObjPath;
                         searchResult.ObjName = obj.ObjName;
 

@@ -340,6 +340,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 {
                     if (sig.SiblingRecheck == 0 || sig.SiblingRecheck % 10 == 0)
                         LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - skip unlock, sibling handle alive:{sig.OpenId}, {sig.NormalizedPath}, {sig.ProcessId}, recheck:{sig.SiblingRecheck}");
+                    RemoveLockedFile(sig.NormalizedPath, sig.OpenId);
                     return;
                 }
                 if (TryDeferUnlockForQueueBusy(sig)) return;
@@ -437,7 +438,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - delayUnlock:{sig.OpenId}, {sig.NormalizedPath}, {sig.ProcessId}, result:{result.Result}, status:{result.status}");
                     RemoveLockedFilesForProcess(sig.NormalizedPath, sig.ProcessId);
 
-                    if (result.status == 31)
+                    if (result.status == 31 && result.ObjValue != null)
                     {
                         DokanFileEvent.Instance.RaiseFileLockedByOther(sig.NormalizedPath, result.ObjValue.ObjOwner, result.ObjValue.ObjLockedBy, path, result.ObjValue.ObjLockTime, result.ObjValue.ObjExpirationTime, sig.ProcessId, sig.ProcessName, true, false);
                         return;

@@ -1158,7 +1158,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                                         }   // status == 27 or 28
                                         else
                                         {
-                                            if (item.RetryCount == maxRetryCount || item.ServerPath.StartsWith("~") || item.ServerPath.EndsWith(".tmp"))
+                                            if (item.RetryCount == maxRetryCount || WebDAVProxyCore.Util.Utility.GetThisName(item.ServerPath).StartsWith("~") || item.ServerPath.EndsWith(".tmp"))
                                             {
                                                 WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - Auto lock file reached max retry count, giving up: {item.ServerPath}; ProcessID: {item.ProcessID}; RetryCount: {item.RetryCount}");
                                                 RemoveFileLockCount(item.ServerPath);

@@ -174,7 +174,7 @@ namespace DriveSvc.FuncLIb.StorageProvider
 
                     bytesToWrite = GetNumOfBytesToCopy(bytesToWrite, offset, bPagingIo, item.FileStream, localPath);
 
-                    if (offset > item.FileStream.Length)
+                    if (offset > item.FileStream.Length && !bPagingIo)
                     {
                         item.FileStream.SetLength(offset);
                     }

@@ -320,7 +320,7 @@ namespace WinService.CloudDrive.FuncLib.StorageProvider
                         this.fileDBUtil.AddObjItem(insertObj, re => { });
                     }
 
-                    if (offset > item.FileStream.Length)
+                    if (offset > item.FileStream.Length && !bPagingIo)
                     {
                         item.FileStream.SetLength(offset);
                     }
