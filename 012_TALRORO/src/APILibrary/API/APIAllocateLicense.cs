@@ -40,7 +40,8 @@ namespace TALRORO.APILibrary.API
             }
             catch (Exception)
             {
-
+                if (ActionCallback != null)
+                    ActionCallback(new FuncResult<bool> { Description = DictUtil.GetResource("API.Error") });
             }
         }
         protected override void EndRequestToServer(FuncResult<bool> fRet)

@@ -20,7 +20,7 @@ namespace TALRORO.APILibrary.API
         public override void SendRequestToServer()
         {
             string url = GetBaseUrlWithSessionID(APIURLsPool.API_GetStorageSpaceURL, false);
-            string sString = string.Format("folderpath={0}", _folderPath);
+            string sString = string.Format("folderpath={0}", StringUtil.GetAPIEscapeDataString(_folderPath));
             BeginSendRequest(url + "&" + sString, "", null, null, null,"");
         }
 
