@@ -86,6 +86,12 @@ namespace ShellExtensions.Tests
         }
 
         [Fact]
+        public void DropBoxFolderMenu_CopiesItsLink()
+        {
+            Assert.Equal("18|1|" + PathSanitizer.SanitizeWindowsPath(@"A:\Work\Inbox") + "|" + InboxURL, Click(T("CopyFileDropBoxLinkTitle"), null, @"A:\Work\Inbox"));
+        }
+
+        [Fact]
         public void FolderInAnotherUsersShare_WithoutFullAccess_CannotBeReshared()
         {
             Assert.Equal(new[] { T("CopyShareLinkWindowTitle") + " (disabled)", T("CreateFileDropBoxLinkTitle") + " (disabled)", T("tbSearch") }.Concat(Tools),

@@ -11,7 +11,7 @@ namespace ShellExtensions.Tests
     [Collection("Shell")]
     public class OverlayTests
     {
-        private static readonly string[] Paths = { @"A:\Work\Free.txt", @"A:\Work\Mine.txt", @"A:\Work\Forced.txt", @"A:\Work\Other.txt", @"A:\Work\Shared" };
+        private static readonly string[] Paths = { @"A:\Work\Free.txt", @"A:\Work\Mine.txt", @"A:\Work\Forced.txt", @"A:\Work\Other.txt", @"A:\Work\Shared", @"A:\Work\Inbox" };
         private readonly ShellFixture fixture;
 
         public OverlayTests(ShellFixture fixture)
@@ -29,7 +29,7 @@ namespace ShellExtensions.Tests
         {
             Assert.Equal(new[] { @"A:\Work\Forced.txt", @"A:\Work\Other.txt" }, Shown(new LockByOther()));
             Assert.Equal(new[] { @"A:\Work\Mine.txt" }, Shown(new LockByOwner()));
-            Assert.Empty(Shown(new DropBoxIconOverlay()));
+            Assert.Equal(new[] { @"A:\Work\Inbox" }, Shown(new DropBoxIconOverlay()));
         }
 
         [Fact]

@@ -26,8 +26,8 @@ namespace ShellExtensions.Tests
 
     /// <summary>
     /// A logged-on user "me" (customer 42) with two mapped drives, A: (own storage) and S: (a folder
-    /// shared by "owner"), their items in the metadata cache, lock rows, and a desktop-app pipe that
-    /// records what the shell sends. Drive paths are Windows paths ("A:\Work\Free.txt"); on Linux each
+    /// shared by "owner"), their items in the metadata cache, lock rows, a drop-box row (A:\Work\Inbox),
+    /// and a desktop-app pipe that records what the shell sends. Drive paths are Windows paths ("A:\Work\Free.txt"); on Linux each
     /// is an entry of that name in the working folder (File.Exists, Directory.Exists) and the same path
     /// with slashes (File.GetAttributes, which MONO_IOMAP maps).
     /// </summary>
@@ -35,6 +35,7 @@ namespace ShellExtensions.Tests
     {
         public const long CustomerID = 42;
         public const string Me = "me";
+        public const string InboxURL = "http://127.0.0.1:8090/API/file/Upload_dropbox.aspx?dropboxID=5";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "ShellExtTests_" + Guid.NewGuid().ToString("N"));
         private readonly BlockingCollection<string> received = new BlockingCollection<string>();
         private readonly Thread listener;
@@ -57,6 +58,10 @@ namespace ShellExtensions.Tests
             AddFolder(@"A:\Work", 7, 0);
             AddFolder(@"A:\Work\Shared", 7, 77);
             AddFolder(@"S:\Docs", 5, 88);
+            AddFolder(@"A:\Work\Inbox", 7, 0);
+            new DropBoxContentMenuDB();
+            new DBHelper().ExecuteSQLWithParameters("insert into TALRORO_DropBoxes values (@CusID, @Path, @URL)",
+                new Dictionary<string, object> { ["@CusID"] = CustomerID, ["@Path"] = ServerPath(@"A:\Work\Inbox"), ["@URL"] = InboxURL });
             foreach (string name in new[] { "Free", "Mine", "Forced", "Other" })
             {
                 AddFile(@"A:\Work\" + name + ".txt", 7);
