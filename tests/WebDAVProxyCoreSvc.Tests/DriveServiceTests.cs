@@ -553,6 +553,28 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
+        public void ARenamedFileIsUnlockedUnderItsNewNameWhenItsEditorEnds()
+        {
+            svc.Map("L:");
+            IntPtr h;
+            using (var editor = Process.Start("sleep", "12"))
+            {
+                Driver.WriteNew("L:", "\\draft2.txt", "d", editor.Id);
+                h = Driver.DokanStubCreateFile("L:", "\\draft2.txt", Driver.GenericWrite | Driver.Delete, 0x80, 7, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                Assert.Equal(0, status);
+                Assert.True(WaitFor(() => CloudLocked("\\draft2.txt"), 8000), "no cloud lock while open");
+                Thread.Sleep(6000);
+                Assert.Equal(0, Driver.DokanStubMoveFile(h, "\\final2.txt", 0));
+                Assert.True(CloudLocked("\\final2.txt"));
+                editor.WaitForExit();
+            }
+            // the editor ended without closing the file: the session's lock engine releases the lock
+            Assert.True(WaitFor(() => !CloudLocked("\\final2.txt"), 15000), "cloud lock kept under the new name");
+            Driver.DokanStubCloseHandle(h);
+            svc.Unmap("L:");
+        }
+
+        [Fact]
         public void LogoffReleasesTheUsersCloudLocks()
         {
             svc.Map("R:");

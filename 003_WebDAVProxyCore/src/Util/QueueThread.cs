@@ -10,10 +10,9 @@ using LockInfo = WebDAVProxyCore.CommandHandler.Entity.LockInfo;
 namespace WebDAVProxyCore.Util
 {
     /// <summary>
-    /// The background queue of cloud work for files changed through the drive: LOCK, UNLOCK, PUT (upload
-    /// the cache file), MOVE (CloudPath to DestPath) and DELETE, run in order on one thread. A transfer that
-    /// fails on the network is tried again a few times. The lock engines follow the results through the
-    /// static hooks.
+    /// The background queue of cloud work for files changed through the drive: LOCK, UNLOCK and PUT (upload
+    /// the cache file), run in order on one thread. A transfer that fails on the network is tried again a
+    /// few times. The lock engines follow the results, and the drive's moves, through the static hooks.
     /// </summary>
     public class QueueThread
     {
@@ -32,7 +31,7 @@ namespace WebDAVProxyCore.Util
         /// <summary>Asks whether the file (cloud path) is already held locked for the process.</summary>
         public static event Func<string, int, bool> FileLockQuery;
 
-        /// <summary>A MOVE item moved a file: (old cloud path, process ID, new cloud path).</summary>
+        /// <summary>A drive moved a file: (old cloud path, process ID, new cloud path).</summary>
         public static event Action<string, int, string> FileLockMove;
 
         /// <summary>A LOCK item could not reach the cloud; the item is handed on to be locked later.</summary>
@@ -46,6 +45,14 @@ namespace WebDAVProxyCore.Util
 
         private QueueThread()
         {
+        }
+
+        /// <summary>
+        /// Hands a move done on a drive to the lock engines.
+        /// </summary>
+        public static void RaiseFileLockMove(string cloudPath, int processId, string newPath)
+        {
+            FileLockMove?.Invoke(cloudPath, processId, newPath);
         }
 
         public void Enqueue(QueueItem item)
@@ -222,22 +229,6 @@ namespace WebDAVProxyCore.Util
                             return;
                         if (!provider.Upload(obj, null))
                             Retry(item, "upload failed");
-                        return;
-                    }
-                case "MOVE":
-                    {
-                        CloudStorageProvider provider = new CloudStorageProvider(item.CurrentUserID, "", item.WinSSID);
-                        if (provider.Move(item.CloudPath, item.DestPath, item.ProcessID, true))
-                            FileLockMove?.Invoke(item.CloudPath, item.ProcessID, item.DestPath);
-                        else
-                            Retry(item, "move failed");
-                        return;
-                    }
-                case "DELETE":
-                    {
-                        CloudStorageProvider provider = new CloudStorageProvider(item.CurrentUserID, "", item.WinSSID);
-                        if (!provider.Delete(item.CloudPath) && provider.GetInfoWithCache(item.CloudPath) != null)
-                            Retry(item, "delete failed");
                         return;
                     }
                 default:

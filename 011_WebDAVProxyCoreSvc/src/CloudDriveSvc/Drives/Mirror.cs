@@ -7,7 +7,7 @@
  * a written file is uploaded when its last handle is cleaned up, and a delete or a rename reaches
  * the cloud at once. The drive's FileLockManager tracks the handles (share modes, cloud auto-lock
  * and unlock), and the session's lock engine hears of every create, open, write and delete through
- * DokanFileEvent.
+ * DokanFileEvent, and of every move through QueueThread.
  */
 using System;
 using System.Collections.Generic;
@@ -697,6 +697,7 @@ namespace CloudDriveSvc.Drives
                     return Trace(nameof(MoveFile), oldName, localInf, DokanResult.AccessDenied, $"to:{newName}");
                 }
                 _fileLockManager.MigratePath(oldPath, newPath, isFolder, item.ItemGuid);
+                QueueThread.RaiseFileLockMove(oldPath, info.ProcessId, newPath);
                 item.ObjPath = newPath;
                 if (!string.IsNullOrEmpty(item.CloudPath))
                 {
