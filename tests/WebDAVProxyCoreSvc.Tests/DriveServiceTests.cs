@@ -553,6 +553,31 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
+        public void ARefusedWriteIsNotUploadedOnClose()
+        {
+            Assert.True(svc.WebDAV("PUT", "/terms.txt", "v1").IsSuccessStatusCode);
+            lock (svc.Cloud.Store)
+            {
+                long cleo = svc.Cloud.Store.AddUser("cleo", "pw3", "cleo@example.org").Id;
+                svc.Cloud.Store.Data.Locks.Add(new FileLock { OwnerId = svc.CustomerID, LockedById = cleo, Path = "\\terms.txt", Type = "W", Scope = "E", Token = "t", Time = DateTime.UtcNow, Expires = DateTime.UtcNow.AddHours(1) });
+            }
+            svc.Map("N:");
+            var requests = new StringWriter();
+            using (var editor = Process.Start("sleep", "5"))
+            {
+                IntPtr h = Driver.DokanStubCreateFile("N:", "\\terms.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                Assert.Equal(0, status);
+                Assert.True(WaitFor(() => WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance.GetLockListWithPath("\\terms.txt", svc.CustomerID) != null, 8000), "no lock row");
+                Assert.NotEqual(0, Driver.DokanStubWriteFile(h, new byte[] { 1 }, 1, 0, out _));
+                svc.Cloud.Log = TextWriter.Synchronized(requests);
+                Driver.DokanStubCloseHandle(h);
+                svc.Cloud.Log = null;
+            }
+            Assert.DoesNotContain("Upload.aspx", requests.ToString());
+            svc.Unmap("N:");
+        }
+
+        [Fact]
         public void ARenamedFileIsUnlockedUnderItsNewNameWhenItsEditorEnds()
         {
             svc.Map("L:");

@@ -402,8 +402,11 @@ namespace CloudDriveSvc.Drives
             try
             {
                 item.OperationType = (int)AccessOperation.writeAccess;
-                item.HasDataBeenWritten = true;
                 int ret = storageProvider.WriteFast(item, buffer.Address, buffer.Length, info.WriteToEndOfFile ? -1 : offset, out bytesWritten, info.PagingIo);
+                if (ret == 0)
+                {
+                    item.HasDataBeenWritten = true;
+                }
                 return Trace(nameof(WriteFile), fileName, localInf, ret == 0 ? DokanResult.Success : DokanResult.Error, $"offset:{offset}, written:{bytesWritten}");
             }
             catch (Exception ex)

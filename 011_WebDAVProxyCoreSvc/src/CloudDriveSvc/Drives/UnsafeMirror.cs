@@ -352,7 +352,6 @@ namespace CloudDriveSvc.Drives
                         }
 
                         moItem.OperationType = (int)AccessOperation.writeAccess; // Operation but not Read
-                        moItem.HasDataBeenWritten = true;
                         if (info.PagingIo)
                         {
                             LogUtil.LogFileSystem($"{fileName} is PagingIo");
@@ -369,6 +368,7 @@ namespace CloudDriveSvc.Drives
                         int writeRet = storageProvider.WriteFast(moItem, buffer.Address, buffer.Length, offset, out bytesWritten, info.PagingIo);
                         if (writeRet == 0)
                         {
+                            moItem.HasDataBeenWritten = true;
                             UploadOfficeOwnerLockFile(moItem);
                             double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
                             return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, DokanResult.Success, $"Successfully wrote {bytesWritten} bytes, fileSize:{moItem.ObjSize}");
