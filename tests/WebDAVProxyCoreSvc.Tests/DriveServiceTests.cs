@@ -578,6 +578,51 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
+        public void ALockByOtherThatBecameTheUsersOwnNoLongerRefusesHim()
+        {
+            Assert.True(svc.WebDAV("PUT", "/budget.txt", "v1").IsSuccessStatusCode);
+            var held = new FileLock { OwnerId = svc.CustomerID, Path = "\\budget.txt", Type = "W", Scope = "E", Token = "t", Time = DateTime.UtcNow, Expires = DateTime.UtcNow.AddHours(1) };
+            lock (svc.Cloud.Store)
+            {
+                held.LockedById = svc.Cloud.Store.AddUser("dave", "pw4", "dave@example.org").Id;
+                svc.Cloud.Store.Data.Locks.Add(held);
+            }
+            svc.Map("M:");
+            using (var editor = Process.Start("sleep", "60"))
+            {
+                try
+                {
+                    int OpenForWriting()
+                    {
+                        IntPtr w = Driver.DokanStubCreateFile("M:", "\\budget.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                        if (w != IntPtr.Zero)
+                        {
+                            Driver.DokanStubCloseHandle(w);
+                        }
+                        return status;
+                    }
+                    IntPtr h = Driver.DokanStubCreateFile("M:", "\\budget.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int first);
+                    Assert.Equal(0, first);
+                    Assert.True(WaitFor(() => OpenForWriting() == unchecked((int)0xC0000043), 10000), "not refused while dave holds the lock");
+                    // dave unlocks and the file is locked again for ann, in the cloud and in the lock table
+                    lock (svc.Cloud.Store)
+                    {
+                        held.LockedById = svc.CustomerID;
+                    }
+                    WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance.DeletePath("\\budget.txt", svc.CustomerID);
+                    WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance.Insert(new WebDAV.SQLiteClient.LockFileInfo { CusID = svc.CustomerID, ServerPath = "\\budget.txt", LockOwner = "ann", LockBy = "ann", LockTime = DateTime.Now, ExpirationTime = DateTime.Now.AddHours(1), LockType = 1, ParentPath = "\\" });
+                    Assert.True(WaitFor(() => OpenForWriting() == 0, 40000), "still refused after the lock became ann's");
+                    Driver.DokanStubCloseHandle(h);
+                }
+                finally
+                {
+                    editor.Kill();
+                }
+            }
+            svc.Unmap("M:");
+        }
+
+        [Fact]
         public void ARenamedFileIsUnlockedUnderItsNewNameWhenItsEditorEnds()
         {
             svc.Map("L:");

@@ -2512,6 +2512,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     }
 
                 }
+                VerifyLockOwnerWhileLocked(custID, svcAPI);
 
                 WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - refresh lock list: {paths}");
             }
