@@ -58,7 +58,9 @@ namespace WebDAVProxyCore.Util
         public void Enqueue(QueueItem item)
         {
             if (item == null || LogoffGate.IsCleaning)
+            {
                 return;
+            }
             lock (locker)
             {
                 items.Add(item);
@@ -79,14 +81,18 @@ namespace WebDAVProxyCore.Util
         public bool FindUploadItem(QueueItem find)
         {
             if (find == null)
+            {
                 return false;
+            }
             lock (locker)
             {
                 foreach (QueueItem q in Pending())
                 {
                     if (string.Compare(q.CloudPath, find.CloudPath, true) == 0
                         && (string.IsNullOrEmpty(find.Command) || string.Compare(q.Command, find.Command, true) == 0))
+                    {
                         return true;
+                    }
                 }
             }
             return false;
@@ -103,7 +109,9 @@ namespace WebDAVProxyCore.Util
                 {
                     if ((string.Compare(q.Command, "PUT", true) == 0 || string.Compare(q.Command, "MOVE", true) == 0)
                         && (string.Compare(q.CloudPath, path, true) == 0 || string.Compare(q.DestPath, path, true) == 0))
+                    {
                         return true;
+                    }
                 }
             }
             return false;
@@ -121,7 +129,9 @@ namespace WebDAVProxyCore.Util
         private IEnumerable<QueueItem> Pending()
         {
             if (running != null)
+            {
                 yield return running;
+            }
             foreach (QueueItem q in items)
                 yield return q;
         }
@@ -198,7 +208,9 @@ namespace WebDAVProxyCore.Util
                 case "LOCK":
                     {
                         if (FileLockQuery != null && FileLockQuery(item.CloudPath, item.ProcessID))
+                        {
                             return;
+                        }
                         LockInfo li = item.Parameters as LockInfo;
                         int minutes = li != null && li.ExpirationInSecond > 0 ? (li.ExpirationInSecond + 59) / 60 : 0;
                         FuncResult<LockItemInfo> ret = api.APIEditLockUnlockFileEx("lock", item.CloudPath, "W", "E", minutes, li?.LockOwner ?? "", li?.LockToken ?? "", "true");
@@ -214,9 +226,13 @@ namespace WebDAVProxyCore.Util
                     {
                         FuncResult<LockItemInfo> ret = api.APIEditLockUnlockFileEx("unlock", item.CloudPath, "W", "E", 0, "", "", "true");
                         if (ret.status < 0)
+                        {
                             Retry(item, ret.Description);
+                        }
                         else
+                        {
                             new LockManager(item.CurrentUserID).Remove(item.CloudPath);
+                        }
                         return;
                     }
                 case "PUT":
@@ -224,11 +240,17 @@ namespace WebDAVProxyCore.Util
                         CloudStorageProvider provider = new CloudStorageProvider(item.CurrentUserID, "", item.WinSSID);
                         ObjItem obj = provider.CreateObjItem(item.CloudPath);
                         if (!string.IsNullOrEmpty(item.LocalPath))
+                        {
                             obj.LocalPath = item.LocalPath;
+                        }
                         if (!System.IO.File.Exists(provider.GetLocalCachePath(obj)))
+                        {
                             return;
+                        }
                         if (!provider.Upload(obj, null))
+                        {
                             Retry(item, "upload failed");
+                        }
                         return;
                     }
                 default:
