@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Authentication;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -29,12 +28,6 @@ namespace TALRORO.APILibrary.API
     {
         /// <summary>fRet.status of a request cancelled through ReqCancellation or the progress callback.</summary>
         public const int StatusCancelled = 1000;
-
-        /// <summary>fRet.status of a request refused by TLS (certificate or protocol).</summary>
-        public const int StatusSecurityError = 1001;
-
-        /// <summary>Time allowed for a request that neither uploads nor downloads a file.</summary>
-        public static TimeSpan RequestTimeout = TimeSpan.FromSeconds(100);
 
         private static readonly HttpClient httpClient = CreateHttpClient();
 
@@ -264,19 +257,10 @@ namespace TALRORO.APILibrary.API
             Stream downloadTo, Action<ProgressInfo> progress, string contentType)
         {
             FuncResult<bool> fRet = new FuncResult<bool>();
-            CancellationToken callerToken = ReqCancellation;
-            CancellationTokenSource timeout = null;
+            CancellationToken token = ReqCancellation;
             try
             {
                 mapResults.Clear();
-                bool isTransfer = downloadTo != null || (files != null && files.Count > 0);
-                if (!isTransfer)
-                {
-                    timeout = CancellationTokenSource.CreateLinkedTokenSource(callerToken);
-                    timeout.CancelAfter(RequestTimeout);
-                }
-                CancellationToken token = timeout != null ? timeout.Token : callerToken;
-
                 using (HttpRequestMessage request = BuildRequest(url, postData, files, downloadTo, progress, contentType, token))
                 using (HttpResponseMessage response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
                 {
@@ -307,27 +291,15 @@ namespace TALRORO.APILibrary.API
             catch (Exception ex)
             {
                 fRet.Result = false;
-                bool timedOut = timeout != null && timeout.IsCancellationRequested && !callerToken.IsCancellationRequested;
-                if (FindInner<OperationCanceledException>(ex) != null && !timedOut)
+                if (FindInner<OperationCanceledException>(ex) != null)
                 {
                     fRet.status = StatusCancelled;
                     fRet.Description = "The request was cancelled.";
                 }
                 else
                 {
-                    if (FindInner<AuthenticationException>(ex) != null)
-                    {
-                        fRet.status = StatusSecurityError;
-                    }
-                    fRet.Description = DictUtil.GetResource("API.Network.Error") + " (" + (timedOut ? "timeout" : InnermostMessage(ex)) + ")";
-                    LogUtil.LogError("[APIBase] " + GetType().Name + " " + StripSession(url) + ": " + fRet.Description);
-                }
-            }
-            finally
-            {
-                if (timeout != null)
-                {
-                    timeout.Dispose();
+                    fRet.Description = DictUtil.GetResource("API.Network.Error") + " (" + InnermostMessage(ex) + ")";
+                    LogUtil.LogError("[APIBase] " + GetType().Name + ": " + fRet.Description);
                 }
             }
 
@@ -511,11 +483,6 @@ namespace TALRORO.APILibrary.API
                 ex = ex.InnerException;
             }
             return ex.Message;
-        }
-
-        private static string StripSession(string url)
-        {
-            return Regex.Replace(url ?? string.Empty, "sesID=[^&]*", "sesID=***", RegexOptions.IgnoreCase);
         }
 
         /// <summary>
