@@ -9,16 +9,11 @@ namespace TALRORO.Common.Util
     /// </summary>
     public static class LogUtil
     {
-        /// <summary>
-        /// Environment variable that names the log file.
-        /// </summary>
-        public const string LogFileEnvironmentVariable = "TALRORO_LOG_FILE";
-
         private static readonly object writeLock = new object();
         private static string logFilePath;
 
         /// <summary>
-        /// The log file; TALRORO_LOG_FILE, or TALRORO/TALRORO.log in the temp folder.
+        /// The log file; by default TALRORO/TALRORO.log in the temp folder.
         /// </summary>
         public static string LogFilePath
         {
@@ -26,10 +21,7 @@ namespace TALRORO.Common.Util
             {
                 if (string.IsNullOrEmpty(logFilePath))
                 {
-                    string fromEnv = Environment.GetEnvironmentVariable(LogFileEnvironmentVariable);
-                    logFilePath = string.IsNullOrEmpty(fromEnv)
-                        ? Path.Combine(Path.Combine(Path.GetTempPath(), "TALRORO"), "TALRORO.log")
-                        : fromEnv;
+                    logFilePath = Path.Combine(Path.Combine(Path.GetTempPath(), "TALRORO"), "TALRORO.log");
                 }
                 return logFilePath;
             }

@@ -11,18 +11,10 @@ namespace TALRORO.Common.Util
         public static string SoftwareName { get; set; }
 
         /// <summary>
-        /// Non-service mode: set by the program, else TALRORO_NONSERVICEMODE ("true"/"false"), else
-        /// everywhere but Windows (where the service runs under its own account).
+        /// Non-service mode everywhere but Windows (where the service runs under its own account).
         /// </summary>
-        public static bool? NonServiceMode { get; set; }
-
         public static bool IsNonServiceMode()
         {
-            if (NonServiceMode.HasValue)
-                return NonServiceMode.Value;
-            string value = Environment.GetEnvironmentVariable("TALRORO_NONSERVICEMODE");
-            if (!string.IsNullOrEmpty(value))
-                return string.Compare(value, "true", true) == 0;
             return Environment.OSVersion.Platform != PlatformID.Win32NT;
         }
     }
