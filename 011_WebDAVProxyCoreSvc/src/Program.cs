@@ -183,11 +183,6 @@ namespace WebDAVProxyCoreSvc
                     stopped.Set();
                     return;
                 }
-                if (command == "help")
-                {
-                    Console.WriteLine("Commands: mount <drive>:, unmount <drive>:, list, exit");
-                    continue;
-                }
                 if (driveMapper == null)
                 {
                     Console.WriteLine("No Dokan drives here: the desktop app maps the drive.");

@@ -20,11 +20,6 @@ namespace WebDAVProxyCore.Util
             SwitchSettingPath("");
         }
 
-        public string SettingPath
-        {
-            get { return settingPath; }
-        }
-
         public bool AllowOfflineMode
         {
             get { return string.Compare(GetValue("AllowOfflineMode"), "true", true) == 0; }

@@ -102,13 +102,10 @@ namespace DataContract.Command
     }
 
     /// <summary>
-    /// Values of TransferItem.Status; 0 is idle, the other names are the in-progress state.
+    /// Values of TransferItem.Status (0 is idle).
     /// </summary>
     public static class TransferStatus
     {
-        public const int IDLE = 0;
         public const int TransferInProgress = 1;
-        public const int InProgress = TransferInProgress;
-        public const int Running = TransferInProgress;
     }
 }

@@ -1,18 +1,14 @@
 using System;
-using System.Collections.Concurrent;
 using System.Net.Sockets;
 
 namespace TALRORO.Common.Util
 {
     /// <summary>
-    /// Whether the cloud server can be reached; answers are remembered for a short while.
+    /// Whether the cloud server can be reached.
     /// </summary>
     public static class CheckRemoteServer
     {
-        public static TimeSpan AnswerLifetime = TimeSpan.FromSeconds(30);
         public static int ConnectTimeoutMs = 3000;
-
-        private static readonly ConcurrentDictionary<string, Tuple<bool, DateTime>> answers = new ConcurrentDictionary<string, Tuple<bool, DateTime>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// True when a TCP connection to the host ("name" or "name:port"; the port of UrlBase, else 80)
@@ -22,9 +18,6 @@ namespace TALRORO.Common.Util
         {
             if (string.IsNullOrEmpty(host))
                 return false;
-            Tuple<bool, DateTime> known;
-            if (answers.TryGetValue(host, out known) && DateTime.Now - known.Item2 < AnswerLifetime)
-                return known.Item1;
 
             string name = host;
             int port = 80;
@@ -49,7 +42,6 @@ namespace TALRORO.Common.Util
             {
                 ok = false;
             }
-            answers[host] = Tuple.Create(ok, DateTime.Now);
             return ok;
         }
     }
