@@ -100,7 +100,7 @@ namespace TALRORO
                 lockCloudFileDB.CloseDB();
 
                 // Only show for lockedByOther
-                if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockByOther)
+                if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockedByOther)
                 {
                     LogShellWrHelper.shellLogWriter.SaveLogEx($"LockByOther find that \"{path}\" is locked by other", true, true);
                     return true;

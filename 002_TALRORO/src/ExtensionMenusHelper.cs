@@ -304,7 +304,7 @@ namespace TALRORO
                 menuItem.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
             }
 
-            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.defaultType)
+            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.enum_Nothing)
             {
                 ToolStripMenuItem lockMenuItem = new ToolStripMenuItem() { Text = LocalizationService.Instance.GetString("ShellMenuLock"), Image = TALRORO.Resource.MenuLock};
                 lockMenuItem.Click += (sender, args) => LockFileAction();
@@ -313,7 +313,7 @@ namespace TALRORO
                 return;
             }
 
-            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockOwner)
+            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.enum_OwnerLocked)
             {
                 ToolStripMenuItem unlockMenuItem = new ToolStripMenuItem() { Text = LocalizationService.Instance.GetString("ShellMenuUnlock"), Image = TALRORO.Resource.MenuLock };
                 unlockMenuItem.Click += (sender, args) => UnlockFileOwnerAction();
@@ -322,7 +322,7 @@ namespace TALRORO
                 return;
             }
 
-            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockByOther)
+            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.enum_OtherLocked)
             {
                 if (string.Compare(FileOwner, CurrentUser, true) == 0)
                 {

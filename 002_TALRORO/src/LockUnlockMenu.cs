@@ -46,7 +46,7 @@ namespace TALRORO
         {
             ToolStripMenuItem mi;
 
-            if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.defaultType)
+            if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.CAN_LOCK)
             {
                 ToolStripMenuItem subMi = new ToolStripMenuItem { Text = LocalizationService.Instance.GetString("ShellMenuLock"), Image = Resource.MenuLock };
                 subMi.Click += new EventHandler((sender, args) =>
@@ -55,7 +55,7 @@ namespace TALRORO
                 });
                 menuItem.DropDownItems.Add(subMi);
             }
-            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockOwner)
+            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.CAN_UNLOCK)
             {
                 ToolStripMenuItem subMi = new ToolStripMenuItem { Text = LocalizationService.Instance.GetString("ShellMenuUnlock"), Image = Resource.MenuLock };
                 subMi.Click += new EventHandler((sender, args) =>
@@ -64,7 +64,7 @@ namespace TALRORO
                 });
                 menuItem.DropDownItems.Add(subMi);
             }
-            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockByOther)
+            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.LOCKED)
             {
                 if (string.Compare(this.FileOwner, this.CurrentUser, true) == 0)
                 {

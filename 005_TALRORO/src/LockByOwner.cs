@@ -83,7 +83,7 @@ namespace TALRORO
                 var lockType = lockCloudFileDB.GetLockType(path);
                 lockCloudFileDB.CloseDB();
 
-                if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockOwner)
+                if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.By_OWNER_LOCK)
                 {
                     LogShellWrHelper.shellLogWriter.SaveLogEx("LockByOwner find that \"" + path + "\" is locked by owner.", true, true);
                     return true;

@@ -32,18 +32,16 @@ namespace WebDAV.Tests
             });
 
             TestRoot.SignIn("alice", 42);
-            Assert.Equal(LockType.By_OWNER_LOCK, ShellReads(local).Item1);
-            Assert.Equal(LockType.CAN_UNLOCK, ShellReads(local).Item1);
+            Assert.Equal(LockType.lockOwner, ShellReads(local).Item1);
 
             TestRoot.SignIn("bob", 42);
             var info = ShellReads(local);
-            Assert.Equal(LockType.lockedByOther, info.Item1);
-            Assert.Equal(LockType.enum_OtherLocked, info.Item1);
+            Assert.Equal(LockType.lockByOther, info.Item1);
             Assert.Equal("alice", info.Item3);
             Assert.True(info.Item5);
 
             LockCloudFileDBHelper.Instance.DeletePath("\\report.docx", 42);
-            Assert.Equal(LockType.CAN_LOCK, ShellReads(local).Item1);
+            Assert.Equal(LockType.defaultType, ShellReads(local).Item1);
         }
 
         [Fact]
@@ -57,7 +55,7 @@ namespace WebDAV.Tests
                 string local = TestRoot.LocalFileOnX("plan.txt");
 
                 var info = ShellReads(local);
-                Assert.Equal(LockType.enum_Nothing, info.Item1);
+                Assert.Equal(LockType.defaultType, info.Item1);
                 Assert.True(info.Item5);
 
                 string dbFile = UtilitySQLiteCommands.GetShellDBFilePath("TALROROShellExtension.sqlite");
