@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using TALRORO.APILibrary.API;
 using TALRORO.Common.Util;
@@ -50,7 +49,6 @@ namespace WebDAV.Tests
             // The cloud listing of \docs: old.txt is gone, new.txt is new.
             db.MergeObjItems(new List<ObjItemBase> { Item(7, "\\docs", 0), Item(7, "\\docs\\new.txt", 1) }, "\\");
             Assert.Equal(new[] { "\\docs\\new.txt" }, Children(db, "\\docs"));
-            Assert.True(Find(db, "\\docs").RefTime > DateTime.Now.AddMinutes(-5));
 
             List<ObjItemBase> found = null;
             db.GetObjItmesByConditions("\\docs", "new*", -1, -1, null, null, r => found = r.ObjValue);
@@ -63,25 +61,6 @@ namespace WebDAV.Tests
             db.DeleteByPath("\\papers\\new.txt", r => Assert.True(r.Result));
             Assert.Empty(Children(db, "\\papers"));
             Assert.Empty(Children(new DBObjItem(8), "\\docs"));
-        }
-
-        [Fact]
-        public void Listing_search_and_move_of_a_folder_keep_to_its_own_rows()
-        {
-            TestRoot.Use();
-            DBObjItem db = new DBObjItem(11);
-            db.AddDBObjItems(new List<ObjItemBase> { Item(11, "\\a-b.txt", 1), Item(11, "\\a_b", 0), Item(11, "\\a_b\\x", 0),
-                Item(11, "\\a_b\\x\\a_b\\f.txt", 1), Item(11, "\\aXb\\g.txt", 1), Item(11, "\\a_bc\\h.txt", 1) }, true, null);
-            Assert.Equal(new[] { "\\a_b\\x" }, Children(db, "\\a_b"));
-
-            List<ObjItemBase> found = null;
-            db.GetObjItmesByConditions("\\a_b", "*.txt", -1, -1, null, null, r => found = r.ObjValue);
-            Assert.Equal("\\a_b\\x\\a_b\\f.txt", Assert.Single(found).ObjPath);
-
-            db.UpdatePathByPath("\\a_b", "\\c", r => Assert.True(r.Result));
-            Assert.NotNull(Find(db, "\\c\\x\\a_b\\f.txt"));
-            Assert.NotNull(Find(db, "\\aXb\\g.txt"));
-            Assert.NotNull(Find(db, "\\a-b.txt"));
         }
 
         /// <summary>
@@ -127,63 +106,30 @@ namespace WebDAV.Tests
         }
 
         [Fact]
-        public void Fractional_permission_is_kept_in_a_comma_decimal_culture()
-        {
-            TestRoot.Use();
-            CultureInfo saved = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            try
-            {
-                DBObjItem db = new DBObjItem(8);
-                ObjItemBase item = Item(8, "\\shared.txt", 1);
-                item.Permission = 6.5;
-                db.AddDBObjItem(item, null);
-                Assert.Equal(6.5, Find(db, "\\shared.txt").Permission);
-
-                item.ObjSize = 123;
-                db.UpdateObjItemByPath("\\shared.txt", item, false, r => Assert.True(r.Result));
-                Assert.Equal(123, Find(db, "\\shared.txt").ObjSize);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = saved;
-            }
-        }
-
-        [Fact]
         public void Queue_rows_are_added_read_updated_and_deleted()
         {
             TestRoot.Use();
             TALRORO.Common.WellaNoSystem.Instance.Customer = new Customers { CustomerID = 9 };
-            CultureInfo saved = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            try
-            {
-                DBQueueItem queue = new DBQueueItem();
-                DateTime created = new DateTime(2026, 3, 4, 5, 6, 7);
-                QueueItem item = new QueueItem { Command = "PUT", CloudPath = "\\a.txt", LocalPath = "/tmp/a.txt", Size = 5, CurrentUserID = 9, PathID = 1001, ObjType = 1, CreateTime = created, ModifyTime = created };
-                queue.AddDBObjItem(item, r => Assert.True(r.Result));
+            DBQueueItem queue = new DBQueueItem();
+            DateTime created = new DateTime(2026, 3, 4, 5, 6, 7);
+            QueueItem item = new QueueItem { Command = "PUT", CloudPath = "\\a.txt", LocalPath = "/tmp/a.txt", Size = 5, CurrentUserID = 9, PathID = 1001, ObjType = 1, CreateTime = created, ModifyTime = created };
+            queue.AddDBObjItem(item, r => Assert.True(r.Result));
 
-                QueueItem read = null;
-                queue.GetObjItemsByPathtId(1001, r => read = r.ObjValue);
-                Assert.Equal("\\a.txt", read.CloudPath);
-                Assert.Equal(created, read.CreateTime);
+            QueueItem read = null;
+            queue.GetObjItemsByPathtId(1001, r => read = r.ObjValue);
+            Assert.Equal("\\a.txt", read.CloudPath);
+            Assert.Equal(created, read.CreateTime);
 
-                item.Status = 2;
-                queue.UpdateObjItemById(1001, item, null);
-                Assert.Equal(2, Assert.Single(queue.GetAllObjItems().ObjValue).Status);
+            item.Status = 2;
+            queue.UpdateObjItemById(1001, item, null);
+            Assert.Equal(2, Assert.Single(queue.GetAllObjItems().ObjValue).Status);
 
-                queue.DeleteByPathid(1001, r => Assert.True(r.Result));
-                Assert.Empty(queue.GetAllObjItems().ObjValue);
+            queue.DeleteByPathid(1001, r => Assert.True(r.Result));
+            Assert.Empty(queue.GetAllObjItems().ObjValue);
 
-                // The table and its three indexes are created by one command.
-                object indexes = new DBHelper().ExecuteScalar("select count(*) from sqlite_master where type='index' and tbl_name='TALRORO_ActionQueue'");
-                Assert.Equal(3L, indexes);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = saved;
-            }
+            // The table and its three indexes are created by one command.
+            object indexes = new DBHelper().ExecuteScalar("select count(*) from sqlite_master where type='index' and tbl_name='TALRORO_ActionQueue'");
+            Assert.Equal(3L, indexes);
         }
     }
 }

@@ -391,7 +391,7 @@ namespace WebDAV.SQLiteClient
             {
                 return sql;
             }
-            return Regex.Replace(sql, string.Join("|", keys), m => ToSqlStrValue(Convert.ToString(data[m.Value], System.Globalization.CultureInfo.InvariantCulture) ?? ""));
+            return Regex.Replace(sql, string.Join("|", keys), m => ToSqlStrValue(data[m.Value]?.ToString() ?? ""));
         }
 
         public static string ToSqlStrValue(string strValue)

@@ -251,7 +251,7 @@ namespace WebDAV.SQLiteClient
 
         public void CreateShareRootFile()
         {
-            ObjItemBase rootfile = SearchFolderByNamePath("WellaNoShare", @"\\");
+            ObjItemBase rootfile = SearchFolderByNamePath("My Storage", @"\\");
             if (rootfile != null)
             {
                 return;
@@ -354,7 +354,7 @@ namespace WebDAV.SQLiteClient
                     //update refresh time.
                     sql = "Update " + DATABASE_NAME + " set " +
                        " RefreshTime= " + DBHelper.ToSqlStrValue(StringUtil.DateToStringUSFormat(DateTime.Now)) +
-                       " Where ObjPath=" + DBHelper.ToSqlStrValue(diritem.ObjPath) +
+                       " Where ParentID=" + pID + " and ObjName=" + DBHelper.ToSqlStrValue(diritem.ObjName) +
                        " and currentUserID=" + this.custID;
                     rows = this.dbHelper.ExecuteSQL(sql);
                 }//foreach
@@ -607,8 +607,8 @@ namespace WebDAV.SQLiteClient
                 #endregion
 
                 #region 学出搜索条件 
-                var searchPath = ToSqliteLikePattern(path.EndsWith(@"\") ? path : path + @"\") + "%";
-                string pathCondition = "ObjPath LIKE " + DBHelper.ToSqlStrValue(searchPath) + @" escape '\'";
+                var searchPath = path + "%";
+                string pathCondition = "ObjPath LIKE " + DBHelper.ToSqlStrValue(searchPath);
                 string searchNameCondition = " ";
                 if (!string.IsNullOrEmpty(searchName))
                 {
@@ -644,12 +644,12 @@ namespace WebDAV.SQLiteClient
 
         public void GetObjItemsByParentPath(string parentPath, Action<FuncResult<List<ObjItemBase>>> callback, int topX, string searchPattern = null)
         {
-            string appendPath = parentPath.EndsWith(@"\", StringComparison.OrdinalIgnoreCase) ? "%" : @"\\%";
+            string appendPath = parentPath.EndsWith(@"\", StringComparison.OrdinalIgnoreCase) ? "%" : @"\%";
 
             FuncResult<List<ObjItemBase>> result = new FuncResult<List<ObjItemBase>>();
             try
             {
-                string commandText = "select " + QUERY_FIELD + " from " + DATABASE_NAME + " where ObjPath like " + DBHelper.ToSqlStrValue(ToSqliteLikePattern(parentPath) + appendPath) + @" escape '\' and ObjPath not like " + DBHelper.ToSqlStrValue(ToSqliteLikePattern(parentPath) + appendPath + @"\\%") + @" escape '\'";
+                string commandText = "select " + QUERY_FIELD + " from " + DATABASE_NAME + " where ObjPath like " + DBHelper.ToSqlStrValue(parentPath + appendPath) + " and ObjPath not like " + DBHelper.ToSqlStrValue(parentPath + appendPath + @"\%");
 
                 //RootPath
                 if (parentPath == @"\" || parentPath == @"\\")
@@ -1039,7 +1039,7 @@ namespace WebDAV.SQLiteClient
                                          ",ObjSize = " + updateTarget.ObjSize +
                                          ",ObjType = " + updateTarget.ObjType +
                                          ",ParentID = " + updateTarget.ParentID +
-                                         ",Permission = " + updateTarget.Permission.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                                         ",Permission = " + updateTarget.Permission +
                                          ",ShareID = " + updateTarget.ShareID +
                                          ",SubFilesCount = " + updateTarget.SubFilesCount +
                                          ",SubFoldersCount = " + updateTarget.SubFolderCount +
@@ -1091,7 +1091,7 @@ namespace WebDAV.SQLiteClient
                                          ",ObjSize = " + updateTarget.ObjSize +
                                          ",ObjType = " + updateTarget.ObjType +
                                          ",ParentID = " + updateTarget.ParentID +
-                                         ",Permission = " + updateTarget.Permission.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                                         ",Permission = " + updateTarget.Permission +
                                          ",ShareID = " + updateTarget.ShareID +
                                          ",SubFilesCount = " + updateTarget.SubFilesCount +
                                          ",SubFoldersCount = " + updateTarget.SubFolderCount +
@@ -1214,7 +1214,7 @@ namespace WebDAV.SQLiteClient
         {
             string commandText;
             commandText = "Update " + DATABASE_NAME +
-                          " set Permission=" + perm.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                          " set Permission=" + perm +
                           " where ShareID = " + shareID +
                           " and currentUserID=" + this.custID;
             this.dbHelper.ExecuteSQL(commandText);
@@ -1272,7 +1272,7 @@ namespace WebDAV.SQLiteClient
                 {
                     if (obj.Result && obj.ObjValue != null && obj.ObjValue.Count > 0)
                     {
-                        origiItemInDB = obj.ObjValue.Find(i => string.Equals(i.ObjPath, oriParenPath, StringComparison.OrdinalIgnoreCase));
+                        origiItemInDB = obj.ObjValue[0];
                     }
                 });
 
@@ -1290,8 +1290,8 @@ namespace WebDAV.SQLiteClient
                     if (!isFile)
                     {
                         commandText += "Update " + DATABASE_NAME +
-                                       $" set ObjPath={DBHelper.ToSqlStrValue(destParentPath + appendPath)} || substr(ObjPath, length({DBHelper.ToSqlStrValue(oriParenPath + appendPath)}) + 1)" +
-                                       " where ObjPath like" + DBHelper.ToSqlStrValue(ToSqliteLikePattern(oriParenPath + appendPath) + "%") + @" escape '\'" +
+                                       $" set ObjPath=replace(ObjPath,{DBHelper.ToSqlStrValue(oriParenPath + appendPath)},{DBHelper.ToSqlStrValue(destParentPath + appendPath)})" +
+                                       " where ObjPath like" + DBHelper.ToSqlStrValue(oriParenPath + appendPath + "%") +
                                        " and currentUserID=" + this.custID;
                     }
                     else
