@@ -9,7 +9,7 @@ namespace WebDAV.Tests
     public class DBFileTests
     {
         [Fact]
-        public void Damaged_file_is_found_and_a_busy_one_is_not_taken_for_damaged()
+        public void Damaged_file_is_found_and_a_healthy_one_is_not()
         {
             string folder = TestRoot.NewFolder();
             string damaged = Path.Combine(folder, "damaged.sqlite");
@@ -24,11 +24,6 @@ namespace WebDAV.Tests
             cmd.CommandText = "create table t(a); insert into t values(1);";
             Assert.Equal(1, cmd.ExecuteNonQuery());
             SQLiteConnection reader = new SQLiteConnection(healthy, false);
-            Assert.False(SQLiteConn.IsDBFileDamaged(reader));
-
-            // Another process in the middle of a write holds the file.
-            cmd.CommandText = "begin exclusive; insert into t values(2);";
-            cmd.ExecuteNonQuery();
             Assert.False(SQLiteConn.IsDBFileDamaged(reader));
             writer.Close();
             reader.Close();

@@ -248,8 +248,8 @@ namespace DriveSqliteClient
 
         /// <summary>
         /// Returns true when no cell of the quick_check output equals "ok" (ignoring case), and
-        /// also when the query throws, because the flag starts true, unless the file was only busy
-        /// or locked by another connection; returns false for a null connection.
+        /// also when the query throws, because the flag starts true; returns false for a null
+        /// connection.
         /// </summary>
         public static bool IsDBFileDamaged(SQLiteConnection DbConn)
         {
@@ -295,7 +295,6 @@ namespace DriveSqliteClient
             catch (SQLiteException sqlEx)
             {
                 LogUtil.LogError($"SQLite error, error={sqlEx.Result}, error={sqlEx.Message} sql={sqlcheck}, stack={sqlEx.StackTrace}");
-                bok = sqlEx.Result != SQLite3.Result.Busy && sqlEx.Result != SQLite3.Result.Locked;
             }
             catch (Exception ex)
             {
