@@ -272,7 +272,7 @@ namespace CloudDriveSvc.Drives
                         else if (moItem.ObjType != DriveItemType.file)
                         {
                             double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                            return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.InvalidDeviceRequest, "Item is not a file");
+                            return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.NotADirectory, "Item is not a file");
                         }
 
                         if (offset < 0)
@@ -307,7 +307,7 @@ namespace CloudDriveSvc.Drives
             catch (UnauthorizedAccessException)
             {
                 double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.AccessDenied, "Access denied");
+                return Trace($"Unsafe{nameof(ReadFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.CannotDelete, "Context is null");
             }
             catch (DirectoryNotFoundException)
             {
@@ -348,7 +348,7 @@ namespace CloudDriveSvc.Drives
                         else if (moItem.ObjType != DriveItemType.file)
                         {
                             double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                            return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.InvalidDeviceRequest, "Item is not a file");
+                            return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.NotADirectory, "Item is not a file");
                         }
 
                         moItem.OperationType = (int)AccessOperation.writeAccess; // Operation but not Read
@@ -399,7 +399,7 @@ namespace CloudDriveSvc.Drives
             catch (UnauthorizedAccessException uae)
             {
                 double elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
-                return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.AccessDenied, uae.Message);
+                return Trace($"Unsafe{nameof(WriteFile)} (Time: {elapsedMs:F2}ms)", fileName, localInf, NtStatus.CannotDelete, uae.Message);
             }
             catch (DirectoryNotFoundException dnfe)
             {
