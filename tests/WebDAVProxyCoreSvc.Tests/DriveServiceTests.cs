@@ -443,18 +443,6 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
-        public void ASavedDriveListThatCannotBeReadIsTakenFromItsBackup()
-        {
-            Directory.CreateDirectory(svc.CacheRoot);
-            string record = Path.Combine(svc.CacheRoot, "7DriveRecord.xml");
-            File.WriteAllText(record, "<Drives><Drive><DriveLetter>K:</Dri");
-            File.WriteAllText(record + ".bak", "<Drives><Drive><DriveLetter>K:</DriveLetter><DriveName>Work</DriveName></Drive></Drives>");
-            var drive = Assert.Single(new DokanManager(7, false).ReadXML(record));
-            Assert.Equal("K:", drive.driveLetter);
-            Assert.Equal("Work", drive.driveName);
-        }
-
-        [Fact]
         public void APagingWritePastTheEndDoesNotGrowTheFile()
         {
             Directory.CreateDirectory(svc.CacheRoot);

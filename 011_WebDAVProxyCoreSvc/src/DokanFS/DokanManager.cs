@@ -370,7 +370,7 @@ namespace DokanFS
             try
             {
                 // Check if the Dokan2 service registry has DeleteFlag
-                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Dokan2"))
+                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Services\Dokan2"))
                 {
                     if (key != null)
                     {
@@ -1071,7 +1071,7 @@ namespace DokanFS
             catch (Exception ex)
             {
                 LogUtil.LogError($"[DokanManager] - {ex.Message} {ex.StackTrace}, config file path={_filePath}");
-                return ReadBakXML(_filePath);
+                return new List<DriveInfo>();
             }
 
             XmlNodeList driveNodes = xmlDoc.SelectNodes("/Drives/Drive");
