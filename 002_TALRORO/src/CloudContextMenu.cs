@@ -297,7 +297,7 @@ namespace TALRORO
 
                 // Convert to premultiplied BGRA format
                 Rectangle rect = new Rectangle(0, 0, 16, 16);
-                BitmapData bmpData = originalBmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                BitmapData bmpData = originalBmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
                 try
                 {
                     int size = 16 * 16 * 4;
