@@ -116,10 +116,8 @@ namespace WebDAVProxyCore.CommandHandler
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                LogUtil.LogError(ex);
-                this._response.Output503();
                 return;
             }
 

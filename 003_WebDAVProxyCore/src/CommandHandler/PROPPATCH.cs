@@ -59,7 +59,7 @@ namespace WebDAVProxyCore.CommandHandler {
                         }
 
                         var info = storageProvider.GetInfoWithCache(_request.RequestPath);
-                        if (info != null && info.ObjType == 1)
+                        if (info.ObjType == 1)
                         {
                             storageProvider.UpdateFile(_request.RequestPath, creationTime, lastWriteTime, isReadOnlyFile);
                             launchTime = new DateTime(lastWriteTime.Year, lastWriteTime.Month, lastWriteTime.Day,

@@ -59,11 +59,6 @@ namespace TALRORO.APILibrary.API
                         fRet.Description = DictUtil.GetResource("API.Successful");
                     }
                 }
-                else
-                {
-                    fRet.Result = false;
-                    fRet.Description = DictUtil.GetResource("API.ServerUnknowError");
-                }
             }
             else
             {

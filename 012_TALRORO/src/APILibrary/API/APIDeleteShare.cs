@@ -45,11 +45,6 @@ namespace TALRORO.APILibrary.API
                         fres2.Result = false;
                         fres2.Description = "ShareID is invalid.";
                     }
-                    else if (ret != "0")
-                    {
-                        fres2.Result = false;
-                        fres2.Description = DictUtil.GetResource("API.Error");
-                    }
                     else
                     {
                         DeleteShare value = new DeleteShare();

@@ -16,9 +16,9 @@ namespace TALRORO.APILibrary.API {
             string url = GetUrlWithSessionID(APIURLsPool.API_GetEditShare, false);
 
             url += "&shareID=0";
-            url += "&shareName=" + StringUtil.GetAPIEscapeDataString(_shareListDetail.ShareName);
-            url += "&shareDescr=" + StringUtil.GetAPIEscapeDataString(_shareListDetail.ShareDescr);
-            url += "&sharepassword=" + StringUtil.GetAPIEscapeDataString(_shareListDetail.SharePassword);
+            url += "&shareName=" + _shareListDetail.ShareName;
+            url += "&shareDescr=" + _shareListDetail.ShareDescr;
+            url += "&sharepassword=" + _shareListDetail.SharePassword;
 
             url += "&searchable=" + _shareListDetail.searchAble;
 
@@ -38,7 +38,7 @@ namespace TALRORO.APILibrary.API {
             {
                 url += "&shareToGroup=Y";
             }
-            url += "&folderPath=" + StringUtil.GetAPIEscapeDataString(_shareListDetail.ObjPath);
+            url += "&folderPath=" + _shareListDetail.ObjPath;
 
             string strSendChgNotification = "false";
             if (_shareListDetail.ShareChgNotification == 1)
