@@ -1,3 +1,4 @@
+using TALRORO.APILibrary.APIEntity.Common;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using System;
 using WebDAVProxyCore.StorageProvider;

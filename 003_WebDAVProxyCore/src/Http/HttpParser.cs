@@ -5,6 +5,7 @@ using System.Text;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using WebDAVProxyCore.HttpSocket;
 using WebDAVProxyCore.Util;
 using System.Net;
 using TALRORO.Common;

@@ -6,6 +6,7 @@ using DataContract.Command;
 using WebDAVProxyCore.Util;
 using TALRORO.Common.Util;
 using System.Net.NetworkInformation;
+using DriveSqliteClient.Database;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.IO;

@@ -4,6 +4,7 @@ using System.IO;
 using TALRORO.Common.Util.LongFile;
 using WebDAVProxyCore.Http;
 using System.Threading;
+using TALRORO.Common.Model.DataSet;
 using System.Collections.Concurrent;
 
 namespace WebDAVProxyCore.Util

@@ -1,9 +1,13 @@
 using TALRORO.Common;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
+using WellaNo.SyncEngine;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using WebDAVProxyCore.APISvc.API;
+using WebDAVProxyCore.APISvc.WP.DataContract;
+using WebDAVProxyCore.Client;
 using WebDAVProxyCore.CommandHandler.Entity;
 using WebDAVProxyCore.Data;
 using WebDAVProxyCore.Server;

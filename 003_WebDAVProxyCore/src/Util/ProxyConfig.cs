@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 
+using WebDAVProxyCore.DB;
 using System.Globalization;
 
 namespace WebDAVProxyCore.Util

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using WebDAVProxyCore;
 using WebDAVProxyCore.Data;
 using TALRORO.Common.Util;
+using TALRORO.Common.Util.Cache;
 using TALRORO.Common.Util.LongFile;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 

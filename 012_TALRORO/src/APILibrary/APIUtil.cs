@@ -2,6 +2,7 @@ using TALRORO.APILibrary.API;
 using TALRORO.APILibrary.MOD;
 using TALRORO.Common;
 using TALRORO.Common.APIUtil;
+using TALRORO.Common.Classes;
 using TALRORO.Common.Enums;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;

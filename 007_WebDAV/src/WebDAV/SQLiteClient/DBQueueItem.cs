@@ -5,6 +5,9 @@ using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.Common.Util;
 using TALRORO.Common;
 using System.Collections;
+using TALRORO.WindowsPhoneDataEntities.DAO;
+using TALRORO.WindowsPhoneDataEntities.EO;
+using TALRORO.Common.Const;
 
 namespace WebDAV.SQLiteClient
 {

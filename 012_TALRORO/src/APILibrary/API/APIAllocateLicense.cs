@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using TALRORO.Common.Enum;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 namespace TALRORO.APILibrary.API

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TALRORO.WindowsPhoneDataEntities.EnumConstant;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.APILibrary.MOD;
 using System.Windows;

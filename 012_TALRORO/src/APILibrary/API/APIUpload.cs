@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.Common.Util;
+using TALRORO.WindowsPhoneDataEntities.DTO;
 using TALRORO.Common;
 
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.Common.Util;
 
+using TALRORO.WindowsPhoneDataEntities.DTO;
 using TALRORO.Common;
 
 namespace TALRORO.APILibrary.API

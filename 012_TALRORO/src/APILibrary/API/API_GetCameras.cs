@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
+using TALRORO.APILibrary.DataBase;
 using TALRORO.APILibrary.MOD;
 
 namespace TALRORO.APILibrary.API
