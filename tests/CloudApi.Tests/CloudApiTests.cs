@@ -237,6 +237,18 @@ namespace CloudApi.Tests
         }
 
         [Fact]
+        public void BlockUploadOfAGzippedFileCountsItsUncompressedBytes()
+        {
+            Logon("ann", "pw1");
+            byte[] text = System.Text.Encoding.ASCII.GetBytes(string.Join("\n", Enumerable.Range(0, 200000).Select(i => "line " + i)));
+            ProgressInfo last = null;
+            var upload = new APIUploadPartOfFile("\\", new List<UploadFileInfo> { FileOf("notes.txt", text) }, p => last = p, false, CancellationToken.None);
+
+            Assert.True(Run(upload).Result);
+            Assert.Equal(text.Length, last.DoneSize);
+        }
+
+        [Fact]
         public void DropBoxIsCreatedListedAndUploadedTo()
         {
             Logon("ann", "pw1");

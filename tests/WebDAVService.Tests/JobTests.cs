@@ -82,6 +82,14 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Put_SendsUploadProgressToTheApp_UpTo100Percent()
+        {
+            Assert.Equal(201, Code(s.Dav("PUT", "/up.txt", new string('u', 100000))));
+
+            Assert.NotNull(s.App.Next(i => i.ObjPath == "/up.txt" && i.Action.ToString() == "File" && i.Precentage == 100));
+        }
+
+        [Fact]
         public void Requests_WithoutAValidLogon_GetTheHandlersAnswers_UntilTheSettingsAreRight()
         {
             s.CloudPut("\\seen\\seen.txt", Encoding.UTF8.GetBytes("seen"));

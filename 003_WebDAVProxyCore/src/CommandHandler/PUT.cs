@@ -4,6 +4,7 @@ using System.IO.Compression;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.CommandHandler.Entity;
 using WebDAVProxyCore.Http;
+using WebDAVProxyCore.Notify;
 using WebDAVProxyCore.Util;
 
 namespace WebDAVProxyCore.CommandHandler
@@ -43,10 +44,19 @@ namespace WebDAVProxyCore.CommandHandler
                 body = new GZipStream(body, CompressionMode.Decompress);
             }
 
+            string uploadID = Utility.GetGUIDString();
+            Progress progress = new Progress(0);
+            progress.UploadFirstBlock();
             bool ok;
             using (body)
             {
-                ok = storageProvider.Put(requestPath, body, null);
+                ok = storageProvider.Put(requestPath, body, p =>
+                {
+                    progress.TotalSize = p.TotalSize;
+                    progress.Increase(p.DoneThisTime);
+                    progress.LastSendTime = DateTime.Now;
+                    NotifyManager.Instance.UpdateProgress(progress, _request.WindowsSSID, requestPath, uploadID);
+                });
             }
             if (!ok)
             {

@@ -548,7 +548,7 @@ namespace TALRORO.APILibrary.API
                 long total = 0;
                 foreach (UploadFileInfo file in body.UploadFiles)
                 {
-                    total += file.FileStreamReader.Length;
+                    total += file.FileContentCompressed ? file.UncompressedContentLength : file.FileStreamReader.Length;
                 }
                 ProgressInfo info = new ProgressInfo(total) { CurrObjName = name ?? body.UploadFiles[0].FileName };
                 byte[] buffer = new byte[81920];
@@ -562,11 +562,16 @@ namespace TALRORO.APILibrary.API
                         source.Seek(0, SeekOrigin.Begin);
                     }
                     int n;
+                    long sent = 0, counted = 0;
                     while ((n = await source.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                     {
                         await stream.WriteAsync(buffer, 0, n, token).ConfigureAwait(false);
                         token.ThrowIfCancellationRequested();
-                        Report(progress, info, n);
+                        // a gzipped block counts as the file bytes it holds
+                        sent += n;
+                        long done = file.FileContentCompressed ? sent * file.UncompressedContentLength / source.Length : sent;
+                        Report(progress, info, (int)(done - counted));
+                        counted = done;
                     }
                     byte[] lineEnd = body.GetLineEnd();
                     await stream.WriteAsync(lineEnd, 0, lineEnd.Length, token).ConfigureAwait(false);
