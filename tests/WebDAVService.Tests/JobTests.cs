@@ -90,6 +90,25 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Put_ThatFailsToUpload_LeavesNoCacheThatGetServes()
+        {
+            Assert.Equal(201, Code(s.Dav("PUT", "/pf.txt", "AAAA")));
+            lock (s.Cloud.Store)
+                s.Alice.MaxSpace = 0;
+            try
+            {
+                Assert.Equal(503, Code(s.Dav("PUT", "/pf.txt", "BBBB")));
+            }
+            finally
+            {
+                lock (s.Cloud.Store)
+                    s.Alice.MaxSpace = Store.DefaultMaxSpace;
+            }
+
+            Assert.Equal("AAAA", Text(s.Dav("GET", "/pf.txt")));
+        }
+
+        [Fact]
         public void Requests_WithoutAValidLogon_GetTheHandlersAnswers_UntilTheSettingsAreRight()
         {
             s.CloudPut("\\seen\\seen.txt", Encoding.UTF8.GetBytes("seen"));

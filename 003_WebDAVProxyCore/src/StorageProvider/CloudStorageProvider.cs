@@ -412,7 +412,13 @@ namespace WebDAVProxyCore.StorageProvider
                     File.Delete(localPath);
                 File.Move(partPath, localPath);
             }
-            return Upload(item, pHandler);
+            if (Upload(item, pHandler))
+            {
+                return true;
+            }
+            // bytes that never reached the cloud are no copy of it
+            Utility.DeleteFile(localPath);
+            return false;
         }
 
         #endregion
