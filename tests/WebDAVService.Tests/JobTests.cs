@@ -202,6 +202,19 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Copy_OverwritingACachedFile_ServesTheCopiedBytes()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/cc")));
+            s.CloudPut("\\cc\\src.txt", Encoding.UTF8.GetBytes("SSSS"));
+            s.Dav("PUT", "/cc/dst.txt", "DDDD");
+            Assert.Equal("DDDD", Text(s.Dav("GET", "/cc/dst.txt")));
+
+            Assert.Equal(204, Code(s.Dav("COPY", "/cc/src.txt", null, "Destination", "/cc/dst.txt", "Overwrite", "T")));
+
+            Assert.Equal("SSSS", Text(s.Dav("GET", "/cc/dst.txt")));
+        }
+
+        [Fact]
         public void Proppatch_SetsTheTimesAndTheHiddenAttribute()
         {
             s.Dav("PUT", "/p.docx", "p");

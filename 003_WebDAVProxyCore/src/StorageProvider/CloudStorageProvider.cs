@@ -527,6 +527,16 @@ namespace WebDAVProxyCore.StorageProvider
                     LogUtil.LogError("Move DB " + srcCloud + ": " + ex.Message);
                 }
             }
+            else
+            {
+                // the destination's cache holds the bytes it had before the copy
+                string destLocal = GetLocalPath(destCloud);
+                if (isFolder && Directory.Exists(destLocal))
+                {
+                    Directory.Delete(destLocal, true);
+                }
+                Utility.DeleteFile(destLocal);
+            }
             return true;
         }
 
