@@ -215,6 +215,18 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Copy_OntoALockedFile_Is423()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/cl")));
+            s.Dav("PUT", "/cl/a.txt", "A");
+            s.Dav("PUT", "/cl/b.txt", "B");
+            Lock("/cl/b.txt");
+
+            Assert.Equal(423, Code(s.Dav("COPY", "/cl/a.txt", null, "Destination", "/cl/b.txt", "Overwrite", "T")));
+            Assert.Equal("B", s.CloudText("\\cl\\b.txt"));
+        }
+
+        [Fact]
         public void Proppatch_SetsTheTimesAndTheHiddenAttribute()
         {
             s.Dav("PUT", "/p.docx", "p");

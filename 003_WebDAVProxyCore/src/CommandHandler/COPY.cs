@@ -1,4 +1,5 @@
 using TALRORO.WindowsPhoneDataEntities.MOD;
+using WebDAVProxyCore.CommandHandler.Entity;
 using WebDAVProxyCore.Util;
 
 namespace WebDAVProxyCore.CommandHandler
@@ -34,6 +35,15 @@ namespace WebDAVProxyCore.CommandHandler
             if (storageProvider.GetInfoWithCache(Utility.GetParentPath(destinationPath)) == null)
             {
                 _response.Output409("Destination folder does not exist");
+                return;
+            }
+            LockInfo blocking = GetBlockingLock(destinationPath);
+            if (blocking != null)
+            {
+                _response.HttpStatusCode = 423;
+                _response.HttpStatusDescription = "Locked-" + blocking.LockOwner;
+                _response.AddHeader("Content-Length", "0");
+                _response.OutputHeader("");
                 return;
             }
 
