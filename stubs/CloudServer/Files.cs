@@ -140,7 +140,7 @@ namespace CloudStub
             var kids = n.IsFolder ? Store.Children(n.OwnerId, n.Path).ToList() : new List<Node>();
             return new (string, object)[]
             {
-                ("OBJPATH", cp), ("OBJID", n.Id), ("OBJNAME", cp.Length <= 2 ? "" : cp.Substring(cp.LastIndexOf('\\') + 1)),
+                ("OBJPATH", cp), ("OBJID", n.Id), ("OBJNAME", cp.Substring(cp.LastIndexOf('\\') + 1)),
                 ("OBJTYPE", n.IsFolder ? 0 : 1), ("OBJSIZE", Store.FolderSize(n)),
                 ("SUBFILESCOUNT", kids.Count(k => !k.IsFolder)), ("SUBFOLDERSCOUNT", kids.Count(k => k.IsFolder)),
                 ("MODIFYTIME", n.Modified), ("SHAREID", shareId), ("PERMISSIONID", t.Perm), ("MD5CODE", n.Md5),

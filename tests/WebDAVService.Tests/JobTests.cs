@@ -227,6 +227,14 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Put_IntoAOneLetterFolderAtTheRoot_IsCreated()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/g")));
+            Assert.Equal(201, Code(s.Dav("PUT", "/g/x", "x")));
+            Assert.Equal("x", s.CloudText("\\g\\x"));
+        }
+
+        [Fact]
         public void Proppatch_SetsTheTimesAndTheHiddenAttribute()
         {
             s.Dav("PUT", "/p.docx", "p");
