@@ -1,8 +1,8 @@
 /*
  * Stand-in for the cloud server; not the real service.
- * The rest: encryption keys, remote-desktop devices, group members, contacts, e-mail, app-store
- * comments, and plain stand-ins for billing and cameras. A store purchase always answers unpaid and
- * licence allocation always refuses; there are no cameras and no contacts.
+ * The rest: encryption keys, remote-desktop devices, group members, the caller's contact groups and
+ * contacts, e-mail, app-store comments, and plain stand-ins for billing and cameras. A store purchase
+ * always answers unpaid and licence allocation always refuses; there are no cameras.
  */
 using System;
 using System.Collections.Generic;
@@ -21,8 +21,8 @@ namespace CloudStub
             Map("/api/drd/VerfiyDevicePermission.aspx", VerifyDevicePermission);
             Map("/api/drd/event/LogEvent.aspx", r => Record(r, "drd-event", r["viewerID"], r["status"], r["deviceID"]));
             Map("/api/group/GroupMemberList.aspx", GroupMembers);
-            Map("/api/contact/GetContactGroups.aspx", r => Ok());
-            Map("/api/contact/getcontacts.aspx", r => Ok());
+            Map("/api/contact/GetContactGroups.aspx", ContactGroups);
+            Map("/api/contact/getcontacts.aspx", Contacts);
             Map("/api/msg/sendemail.aspx", r => r.Has("recipients") ? Record(r, "email", r["recipients"], r["subject"], r["msgBody"]) : Fail(2, "No recipients."));
             Map("/api/appstore/postcomments.aspx", r => Record(r, "comment", r["Rating"], r["Alias"], r["comments"]));
             Map("/api/appStore/DoneStoreComments.aspx", r => { r.User.StoreCommentsDone = true; Store.Dirty = true; return Ok(); });
@@ -108,6 +108,21 @@ namespace CloudStub
             return Ok().AddList(Store.Data.Users.Where(u => Store.GroupOf(u) == g).OrderBy(u => u.Id)
                 .Select(u => new (string, object)[] { ("CUSTOMERID", u.Id), ("USERNAME", u.Name), ("EMAIL", u.Email), ("PARENTID", u.ParentId), ("SUBGROUPID", 0) }).ToList());
         }
+
+        Answer ContactGroups(Req r) =>
+            Ok().AddList(Store.Data.ContactGroups.Where(g => g.UserId == r.User.Id).OrderBy(g => g.Id)
+                .Select(g => new (string, object)[] { ("CONTACTGROUPID", g.Id), ("CONTACTGROUPNAME", g.Name) }).ToList());
+
+        /// <summary>The caller's contacts in the group contactGroupID (all of them without one).</summary>
+        Answer Contacts(Req r) =>
+            Ok().AddList(Store.Data.Contacts.Where(c => c.UserId == r.User.Id && (!r.Has("contactGroupID") || c.GroupId == r.Long("contactGroupID"))).OrderBy(c => c.Id)
+                .Select(c => new (string, object)[]
+                {
+                    ("CONTACTID", c.Id), ("EMAIL", c.Email), ("FIRSTNAME", c.FirstName), ("LASTNAME", c.LastName), ("ADDRESSLINE1", c.Address1),
+                    ("ADDRESSLINE2", c.Address2), ("CITY", c.City), ("STATEID", c.StateId), ("ZIP", c.Zip), ("COUNTRYID", c.CountryId),
+                    ("HOMEPHONE", c.HomePhone), ("CELLPHONE", c.CellPhone), ("WORKPHONE", c.WorkPhone), ("COMPANYNAME", c.Company),
+                    ("CREATETIME", c.Created), ("NOTE", c.Note), ("PHOTOID", c.PhotoId)
+                }).ToList());
 
         Answer Purchase(Req r) => Fail(2, "The purchase is not paid: this server takes no payments.");
 

@@ -1,9 +1,9 @@
 /*
  * Stand-in for the cloud server; not the real service.
  * The server's store: users, sessions, files and folders, shares and publish links, drop boxes, locks,
- * devices and sent messages. It lives in memory, or, with a data folder, in store.json there plus one
- * blob file per stored file. Paths are owner paths: backslashes, the owner's root is "\".
- * Callers hold the lock on the store object while they use it.
+ * devices, sent messages and each user's contact groups and contacts. It lives in memory, or, with a
+ * data folder, in store.json there plus one blob file per stored file. Paths are owner paths:
+ * backslashes, the owner's root is "\". Callers hold the lock on the store object while they use it.
  */
 using System;
 using System.Collections.Generic;
@@ -83,6 +83,20 @@ namespace CloudStub
         public DateTime Time;
     }
 
+    public class ContactGroup
+    {
+        public long Id, UserId;
+        public string Name;
+    }
+
+    public class Contact
+    {
+        public long Id, UserId, GroupId, PhotoId;
+        public int StateId, CountryId;
+        public string Email, FirstName, LastName, Address1, Address2, City, Zip, HomePhone, CellPhone, WorkPhone, Company, Note;
+        public DateTime Created;
+    }
+
     /// <summary>What is saved to store.json.</summary>
     public class StoreData
     {
@@ -95,6 +109,8 @@ namespace CloudStub
         public List<FileLock> Locks = new List<FileLock>();
         public List<Device> Devices = new List<Device>();
         public List<Message> Messages = new List<Message>();
+        public List<ContactGroup> ContactGroups = new List<ContactGroup>();
+        public List<Contact> Contacts = new List<Contact>();
     }
 
     public class Store

@@ -434,6 +434,25 @@ namespace CloudApi.Tests
         }
 
         [Fact]
+        public void ContactGroupsAndContactsAreTheCallersOwn()
+        {
+            lock (server.Store)
+            {
+                long ann = server.Store.FindUser("ann").Id, bob = server.Store.FindUser("bob").Id;
+                server.Store.Data.ContactGroups.Add(new ContactGroup { Id = 7, UserId = ann, Name = "Friends" });
+                server.Store.Data.ContactGroups.Add(new ContactGroup { Id = 8, UserId = bob, Name = "Bob's" });
+                server.Store.Data.Contacts.Add(new Contact { Id = 9, UserId = ann, GroupId = 7, Email = "cy@example.com", City = "Oslo" });
+                server.Store.Data.Contacts.Add(new Contact { Id = 10, UserId = bob, GroupId = 8, Email = "dee@example.com" });
+            }
+            Logon("ann", "pw1");
+
+            var group = Assert.Single(api.APIGetContactsGroupNames().ObjValue);
+            Assert.Equal((7L, "Friends"), (group.GroupID, group.GroupName));
+            var contact = Assert.Single(api.GetContactsByGroup(7).ObjValue);
+            Assert.Equal((9L, "cy@example.com", "Oslo"), (contact.ContactID, contact.Email, contact.City));
+        }
+
+        [Fact]
         public void PurchaseIsUnpaidLicenceRefusedAndNoCameras()
         {
             Logon("ann", "pw1");
