@@ -59,10 +59,14 @@ namespace WebDAVProxyCore.StorageProvider
         {
             string p = (relativePath ?? "").Replace('/', '\\');
             if (p.StartsWith("\\\\"))
+            {
                 return p.TrimEnd('\\');
+            }
             p = "\\" + p.Trim('\\');
             if (string.IsNullOrEmpty(rootPath))
+            {
                 return p;
+            }
             return p == "\\" ? rootPath : rootPath + p;
         }
 
@@ -72,9 +76,13 @@ namespace WebDAVProxyCore.StorageProvider
         protected string ToCloudPath(string path)
         {
             if (string.IsNullOrEmpty(path))
+            {
                 return GetCloudPath("/");
+            }
             if (path.IndexOf('/') >= 0)
+            {
                 return GetCloudPath(path);
+            }
             return path;
         }
 
@@ -95,7 +103,9 @@ namespace WebDAVProxyCore.StorageProvider
             string p = ToCloudPath(cloudPath);
             List<string> parts = new List<string> { GetCacheFolder(), "My Storage" };
             if (p.StartsWith("\\\\"))
+            {
                 parts.Add("WellaNoShare");
+            }
             parts.AddRange(p.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries));
             return Path.Combine(parts.ToArray());
         }
@@ -103,7 +113,9 @@ namespace WebDAVProxyCore.StorageProvider
         public string GetLocalCachePath(ObjItem item)
         {
             if (!string.IsNullOrEmpty(item.LocalPath))
+            {
                 return item.LocalPath;
+            }
             return GetLocalPath(string.IsNullOrEmpty(item.CloudPath) ? item.ObjPath : item.CloudPath);
         }
 
@@ -153,12 +165,16 @@ namespace WebDAVProxyCore.StorageProvider
             {
                 FuncResult<List<ObjItemBase>> cached = fileDBUtil.GetObjItemsByParentPathSync(cloudPath);
                 if (cached != null && cached.Result && cached.ObjValue != null)
+                {
                     return cached.ObjValue;
+                }
             }
             bool changed;
             List<ObjItemBase> list = svcAPI.RefreshListFromServer(cloudPath, true, out changed);
             if (list == null)
+            {
                 return null;
+            }
             CloudCache.Set(cloudPath, custID, false, DateTime.Now.Add(ListingLifetime));
             return list;
         }
@@ -166,12 +182,18 @@ namespace WebDAVProxyCore.StorageProvider
         private static ObjItem ToObjItem(ObjItemBase b)
         {
             if (b == null)
+            {
                 return null;
+            }
             ObjItem item = b as ObjItem;
             if (item == null)
+            {
                 b.CopyTo(out item);
+            }
             if (string.IsNullOrEmpty(item.CloudPath))
+            {
                 item.CloudPath = item.ObjPath;
+            }
             return item;
         }
 
@@ -191,7 +213,9 @@ namespace WebDAVProxyCore.StorageProvider
             }
             List<ObjItemBase> siblings = ListFolder(CloudParent(cloudPath), allowCache);
             if (siblings == null)
+            {
                 return null;
+            }
             string name = CloudName(cloudPath);
             ObjItemBase found = siblings.FirstOrDefault(x => string.Compare(x.ObjName, name, true) == 0);
             return ToObjItem(found);
@@ -217,11 +241,15 @@ namespace WebDAVProxyCore.StorageProvider
             List<ObjItemBase> list = ListFolder(cloudPath, allowCache);
             List<ObjItem> ret = new List<ObjItem>();
             if (list == null)
+            {
                 return ret;
+            }
             foreach (ObjItemBase b in list)
             {
                 if (string.IsNullOrEmpty(searchPattern) || MatchPattern(b.ObjName, searchPattern))
+                {
                     ret.Add(ToObjItem(b));
+                }
             }
             return ret;
         }
@@ -235,7 +263,9 @@ namespace WebDAVProxyCore.StorageProvider
         public bool IsFileExist(ObjItem item)
         {
             if (item == null)
+            {
                 return false;
+            }
             string cloudPath = string.IsNullOrEmpty(item.CloudPath) ? item.ObjPath : item.CloudPath;
             return FindInCloud(ToCloudPath(cloudPath), true) != null || LongFile.Exists(GetLocalCachePath(item));
         }
@@ -278,7 +308,9 @@ namespace WebDAVProxyCore.StorageProvider
         {
             CustFileInfo cached = LongFile.GetInfo(localPath);
             if (cached.Exists && cached.Size == item.ObjSize && Utility.CompareTimeIgnoreMilliseconds(cached.LastModifyTime, item.ModifyTime) >= 0)
+            {
                 return 0;
+            }
 
             Directory.CreateDirectory(Path.GetDirectoryName(localPath));
             string partPath = localPath + ".part";
@@ -293,15 +325,19 @@ namespace WebDAVProxyCore.StorageProvider
             }
             if (ret == null || !ret.Result)
             {
-                LogUtil.LogError("Download " + item.ObjPath + " failed: " + ret?.Description);
+                LogUtil.LogError("[CloudStorageProvider] - Download " + item.ObjPath + " failed: " + ret?.Description);
                 Utility.DeleteFile(partPath);
                 return -1;
             }
             if (File.Exists(localPath))
+            {
                 File.Delete(localPath);
+            }
             File.Move(partPath, localPath);
             if (item.ModifyTime > DateTime.MinValue)
+            {
                 File.SetLastWriteTime(localPath, item.ModifyTime);
+            }
             return 0;
         }
 
@@ -314,7 +350,9 @@ namespace WebDAVProxyCore.StorageProvider
             lock (GetFileLock(obj.ObjPath))
             {
                 if (DownloadFileWithProgress(obj, 0, obj.ObjSize, localPath) != 0)
+                {
                     return null;
+                }
             }
             return new CustFileStream(localPath, offset, count);
         }
@@ -328,12 +366,16 @@ namespace WebDAVProxyCore.StorageProvider
         {
             bytesRead = 0;
             if (item == null)
+            {
                 return -1;
+            }
             string localPath = GetLocalCachePath(item);
             lock (GetFileLock(item.ObjPath))
             {
                 if (!item.HasDataBeenWritten && DownloadFileWithProgress(item, 0, item.ObjSize, localPath) != 0)
+                {
                     return -1;
+                }
                 bytesRead = FSUtil.ReadAt(localPath, buffer, bufferLength, offset);
             }
             return 0;
@@ -352,13 +394,17 @@ namespace WebDAVProxyCore.StorageProvider
         {
             bytesWritten = 0;
             if (item == null)
+            {
                 return -1;
+            }
             string localPath = GetLocalCachePath(item);
             lock (GetFileLock(item.ObjPath))
             {
                 bytesWritten = FSUtil.WriteAt(localPath, buffer, bytesToWrite, offset, bPagingIo, out long length);
                 if (bPagingIo && bytesWritten == 0)
+                {
                     return 0;
+                }
                 item.ObjSize = length;
                 item.ModifyTime = DateTime.Now;
                 item.HasDataBeenWritten = true;
@@ -372,11 +418,15 @@ namespace WebDAVProxyCore.StorageProvider
         public bool Upload(ObjItem item, Action<ProgressInfo> pHandler)
         {
             if (item == null)
+            {
                 return false;
+            }
             string cloudPath = ToCloudPath(string.IsNullOrEmpty(item.CloudPath) ? item.ObjPath : item.CloudPath);
             string localPath = GetLocalCachePath(item);
             if (!File.Exists(localPath))
+            {
                 return false;
+            }
             FuncResult<long> ret;
             lock (GetFileLock(item.ObjPath))
             {
@@ -386,7 +436,7 @@ namespace WebDAVProxyCore.StorageProvider
             InvalidateFolderListCache(CloudParent(cloudPath));
             if (ret == null || !ret.Result)
             {
-                LogUtil.LogError("Upload " + cloudPath + " failed: " + ret?.Description);
+                LogUtil.LogError("[CloudStorageProvider] - Upload " + cloudPath + " failed: " + ret?.Description);
                 return false;
             }
             item.HasDataBeenWritten = false;
@@ -409,7 +459,9 @@ namespace WebDAVProxyCore.StorageProvider
                     srcStream.CopyTo(fs);
                 }
                 if (File.Exists(localPath))
+                {
                     File.Delete(localPath);
+                }
                 File.Move(partPath, localPath);
             }
             if (Upload(item, pHandler))
@@ -428,17 +480,25 @@ namespace WebDAVProxyCore.StorageProvider
         public EnumCreateDirResult CreateDirectory(string parentPath, string name)
         {
             if (string.IsNullOrEmpty(name) || Utility.IsSystemFile(name))
+            {
                 return EnumCreateDirResult.SystemReserved;
+            }
             string parentCloud = ToCloudPath(parentPath);
             ObjItem parent = FindInCloud(parentCloud, true);
             if (parent == null || parent.ObjType != 0)
+            {
                 return EnumCreateDirResult.Conflict;
+            }
             if (FindInCloud(CloudCombine(parentCloud, name), false) != null)
+            {
                 return EnumCreateDirResult.Conflict;
+            }
             FuncResult<bool> ret = svcAPI.APICreateFolder(parentCloud, name);
             InvalidateFolderListCache(parentCloud);
             if (ret != null && ret.Result)
+            {
                 return EnumCreateDirResult.Successful;
+            }
             return ret != null && (ret.status == 7 || ret.status == 8) ? EnumCreateDirResult.PermissionDenied : EnumCreateDirResult.Conflict;
         }
 
@@ -450,7 +510,9 @@ namespace WebDAVProxyCore.StorageProvider
                 string relParent = Utility.GetParentPath(parentPath);
                 EnumCreateDirResult r = CreateDirectoryWithParentCheck(relParent, Utility.GetThisName(parentPath));
                 if (r != EnumCreateDirResult.Successful)
+                {
                     return r;
+                }
             }
             return CreateDirectory(parentPath, name);
         }
@@ -460,11 +522,15 @@ namespace WebDAVProxyCore.StorageProvider
             string cloudPath = ToCloudPath(path);
             ObjItem item = FindInCloud(cloudPath, false);
             if (item == null)
+            {
                 return false;
+            }
             FuncResult<bool> ret = svcAPI.APIDelete(cloudPath, item.ObjType == 0);
             InvalidateFolderListCache(CloudParent(cloudPath));
             if (ret == null || !ret.Result)
+            {
                 return false;
+            }
             fileDBUtil.DeleteItemByPath(cloudPath, r => { });
             new LockManager(custID).Remove(cloudPath);
             string localPath = GetLocalPath(cloudPath);
@@ -472,7 +538,9 @@ namespace WebDAVProxyCore.StorageProvider
             {
                 InvalidateFolderListCache(cloudPath);
                 if (Directory.Exists(localPath))
+                {
                     Directory.Delete(localPath, true);
+                }
             }
             else
             {
@@ -498,19 +566,23 @@ namespace WebDAVProxyCore.StorageProvider
         {
             ObjItem src = FindInCloud(srcCloud, false);
             if (src == null)
+            {
                 return false;
+            }
             bool isFolder = src.ObjType == 0;
             string srcParent = CloudParent(srcCloud);
             string destParent = CloudParent(destCloud);
             if (string.Compare(srcCloud, destCloud, true) != 0 && FindInCloud(destCloud, false) != null && !overwrite)
+            {
                 return false;
+            }
 
             FuncResult<bool> ret = svcAPI.APICopy(srcCloud, isFolder, destParent, isMove, overwrite, CloudName(destCloud));
             InvalidateFolderListCache(srcParent);
             InvalidateFolderListCache(destParent);
             if (ret == null || !ret.Result)
             {
-                LogUtil.LogError((isMove ? "Move " : "Copy ") + srcCloud + " to " + destCloud + " failed: " + ret?.Description);
+                LogUtil.LogError("[CloudStorageProvider] - " + (isMove ? "Move " : "Copy ") + srcCloud + " to " + destCloud + " failed: " + ret?.Description);
                 return false;
             }
 
@@ -524,7 +596,7 @@ namespace WebDAVProxyCore.StorageProvider
                 }
                 catch (Exception ex)
                 {
-                    LogUtil.LogError("Move DB " + srcCloud + ": " + ex.Message);
+                    LogUtil.LogError("[CloudStorageProvider] - Move DB " + srcCloud + ": " + ex.Message);
                 }
             }
             else
@@ -547,12 +619,16 @@ namespace WebDAVProxyCore.StorageProvider
                 string from = GetLocalPath(srcCloud);
                 string to = GetLocalPath(destCloud);
                 if (isFolder ? !Directory.Exists(from) : !File.Exists(from))
+                {
                     return;
+                }
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 if (isFolder)
                 {
                     if (Directory.Exists(to))
+                    {
                         Directory.Delete(to, true);
+                    }
                     Directory.Move(from, to);
                 }
                 else
@@ -562,7 +638,7 @@ namespace WebDAVProxyCore.StorageProvider
             }
             catch (Exception ex)
             {
-                LogUtil.LogError("Move cache " + srcCloud + ": " + ex.Message);
+                LogUtil.LogError("[CloudStorageProvider] - Move cache " + srcCloud + ": " + ex.Message);
             }
         }
 
@@ -578,7 +654,9 @@ namespace WebDAVProxyCore.StorageProvider
             string cloudPath = ToCloudPath(path);
             ObjItem item = FindInCloud(cloudPath, true);
             if (item == null)
+            {
                 return false;
+            }
             bool ok = true;
             if (modifyUTCDate > DateTime.MinValue && item.ObjType == 1)
             {
@@ -594,9 +672,13 @@ namespace WebDAVProxyCore.StorageProvider
             if (File.Exists(localPath))
             {
                 if (createUTCDate > DateTime.MinValue)
+                {
                     File.SetCreationTime(localPath, createUTCDate);
+                }
                 if (modifyUTCDate > DateTime.MinValue)
+                {
                     File.SetLastWriteTime(localPath, modifyUTCDate);
+                }
                 FileAttributes attrs = File.GetAttributes(localPath);
                 File.SetAttributes(localPath, isHiddenFile ? attrs | FileAttributes.Hidden : attrs & ~FileAttributes.Hidden);
             }
@@ -606,7 +688,9 @@ namespace WebDAVProxyCore.StorageProvider
         public bool UpdateFileInfo(ObjItem item)
         {
             if (item == null)
+            {
                 return false;
+            }
             bool ok = false;
             fileDBUtil.UpdateObjItemByPath(ToCloudPath(item.ObjPath), item, true, r => ok = r != null && r.Result);
             return ok;
@@ -615,7 +699,9 @@ namespace WebDAVProxyCore.StorageProvider
         public bool UpdateAttributes(ObjItem obj)
         {
             if (obj == null)
+            {
                 return false;
+            }
             string localPath = GetLocalCachePath(obj);
             if (File.Exists(localPath))
             {
@@ -633,7 +719,9 @@ namespace WebDAVProxyCore.StorageProvider
         {
             ConstructDataSet ds = ConstructDataSet.GetDataSetByCustomerID(custID);
             if (ds != null && ds.Customer != null)
+            {
                 return ds.Customer.Username;
+            }
             ICustomers cust = WellaNoSystem.Instance.Customer;
             return cust != null && cust.CustomerID == custID ? cust.Username : "";
         }
@@ -652,11 +740,17 @@ namespace WebDAVProxyCore.StorageProvider
             cloudPath = ToCloudPath(cloudPath);
             LockResult result = new LockResult();
             if (li == null)
+            {
                 li = new LockInfo();
+            }
             if (string.IsNullOrEmpty(li.LockOwner))
+            {
                 li.LockOwner = CurrentUserName();
+            }
             if (li.ExpirationInSecond <= 0)
+            {
                 li.ExpirationInSecond = DefaultLockSeconds;
+            }
 
             LockManager manager = new LockManager(custID);
             LockInfo standing = manager.GetLockByFilePath(cloudPath, false);
@@ -698,7 +792,9 @@ namespace WebDAVProxyCore.StorageProvider
             LockResult result = new LockResult();
             LockInfo standing = new LockManager(custID).GetLockByFilePath(cloudPath, false);
             if (standing == null || string.Compare(standing.LockToken ?? "", (token ?? "").Trim(), true) != 0)
+            {
                 return result;
+            }
             LockInfo li = new LockInfo();
             li.LockToken = standing.LockToken;
             li.LockOwner = standing.LockOwner;
@@ -719,7 +815,9 @@ namespace WebDAVProxyCore.StorageProvider
             LockManager manager = new LockManager(custID);
             LockInfo standing = manager.GetLockByFilePath(cloudPath, false);
             if (standing == null || string.Compare(standing.LockToken ?? "", (token ?? "").Trim(), true) != 0)
+            {
                 return false;
+            }
             FuncResult<LockItemInfo> ret = svcAPI.APIEditLockUnlockFileEx("unlock", cloudPath, "W", "E", 0, standing.LockOwner, standing.LockToken, "false");
             manager.Remove(cloudPath);
             return ret != null && (ret.Result || ret.status == 29);
@@ -731,18 +829,22 @@ namespace WebDAVProxyCore.StorageProvider
         public bool HasFileBeenLockedBySomeoneElse(ObjItem item)
         {
             if (item == null)
+            {
                 return false;
+            }
             string cloudPath = ToCloudPath(string.IsNullOrEmpty(item.CloudPath) ? item.ObjPath : item.CloudPath);
             string me = CurrentUserName();
             try
             {
                 LockFileInfo info = LockCloudFileDBHelper.Instance.GetLockListWithPath(cloudPath, custID);
                 if (info != null && !string.IsNullOrEmpty(info.LockBy) && string.Compare(info.LockBy, me, true) != 0)
+                {
                     return true;
+                }
             }
             catch (Exception ex)
             {
-                LogUtil.LogError("HasFileBeenLockedBySomeoneElse " + cloudPath + ": " + ex.Message);
+                LogUtil.LogError("[CloudStorageProvider] - HasFileBeenLockedBySomeoneElse " + cloudPath + ": " + ex.Message);
             }
             LockInfo li = new LockManager(custID).GetLockByFilePath(cloudPath, false);
             return li != null && !li.IsExpired && string.Compare(li.LockOwner ?? "", me, true) != 0;
@@ -754,7 +856,9 @@ namespace WebDAVProxyCore.StorageProvider
         public void EnqueueLock(ObjItem item, int processId, string processName)
         {
             if (item == null)
+            {
                 return;
+            }
             string cloudPath = ToCloudPath(string.IsNullOrEmpty(item.CloudPath) ? item.ObjPath : item.CloudPath);
             QueueItem q = new QueueItem();
             q.WinSSID = winSSID;
