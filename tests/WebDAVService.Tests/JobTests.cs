@@ -82,6 +82,33 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Put_SendsUploadProgressToTheApp_UpTo100Percent()
+        {
+            Assert.Equal(201, Code(s.Dav("PUT", "/up.txt", new string('u', 100000))));
+
+            Assert.NotNull(s.App.Next(i => i.ObjPath == "/up.txt" && i.Action.ToString() == "File" && i.Precentage == 100));
+        }
+
+        [Fact]
+        public void Put_ThatFailsToUpload_LeavesNoCacheThatGetServes()
+        {
+            Assert.Equal(201, Code(s.Dav("PUT", "/pf.txt", "AAAA")));
+            lock (s.Cloud.Store)
+                s.Alice.MaxSpace = 0;
+            try
+            {
+                Assert.Equal(503, Code(s.Dav("PUT", "/pf.txt", "BBBB")));
+            }
+            finally
+            {
+                lock (s.Cloud.Store)
+                    s.Alice.MaxSpace = Store.DefaultMaxSpace;
+            }
+
+            Assert.Equal("AAAA", Text(s.Dav("GET", "/pf.txt")));
+        }
+
+        [Fact]
         public void Requests_WithoutAValidLogon_GetTheHandlersAnswers_UntilTheSettingsAreRight()
         {
             s.CloudPut("\\seen\\seen.txt", Encoding.UTF8.GetBytes("seen"));
@@ -172,6 +199,39 @@ namespace WebDAVService.Tests
             Assert.Equal(409, Code(conflict));
             Assert.Equal("Y", s.CloudText("\\cm\\y.docx"));
             Assert.NotNull(s.App.Next(i => i.Action.ToString() == "ActionCloudConflict"));
+        }
+
+        [Fact]
+        public void Copy_OverwritingACachedFile_ServesTheCopiedBytes()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/cc")));
+            s.CloudPut("\\cc\\src.txt", Encoding.UTF8.GetBytes("SSSS"));
+            s.Dav("PUT", "/cc/dst.txt", "DDDD");
+            Assert.Equal("DDDD", Text(s.Dav("GET", "/cc/dst.txt")));
+
+            Assert.Equal(204, Code(s.Dav("COPY", "/cc/src.txt", null, "Destination", "/cc/dst.txt", "Overwrite", "T")));
+
+            Assert.Equal("SSSS", Text(s.Dav("GET", "/cc/dst.txt")));
+        }
+
+        [Fact]
+        public void Copy_OntoALockedFile_Is423()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/cl")));
+            s.Dav("PUT", "/cl/a.txt", "A");
+            s.Dav("PUT", "/cl/b.txt", "B");
+            Lock("/cl/b.txt");
+
+            Assert.Equal(423, Code(s.Dav("COPY", "/cl/a.txt", null, "Destination", "/cl/b.txt", "Overwrite", "T")));
+            Assert.Equal("B", s.CloudText("\\cl\\b.txt"));
+        }
+
+        [Fact]
+        public void Put_IntoAOneLetterFolderAtTheRoot_IsCreated()
+        {
+            Assert.Equal(201, Code(s.Dav("MKCOL", "/g")));
+            Assert.Equal(201, Code(s.Dav("PUT", "/g/x", "x")));
+            Assert.Equal("x", s.CloudText("\\g\\x"));
         }
 
         [Fact]
