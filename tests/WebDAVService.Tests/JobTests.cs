@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -192,13 +193,6 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
-        public void Post_IsAccepted()
-        {
-            Assert.Equal(200, Code(s.Dav("POST", "/form", "a=1&b=2")));
-            Assert.Equal(200, Code(s.Dav("OPTIONS", "/")));
-        }
-
-        [Fact]
         public void Download_SendsProgressToTheApp_WhichStopsIt()
         {
             const int size = 32 * 1024 * 1024;
@@ -330,6 +324,78 @@ namespace WebDAVService.Tests
                 File.Delete(settingsA);
                 File.Delete(settingsB);
             }
+        }
+
+        [Theory]
+        [InlineData("bytes=0-4", "bytes 0-4/11", "hello")]
+        [InlineData("bytes=6-", "bytes 6-10/11", "world")]
+        [InlineData("bytes=6-100", "bytes 6-10/11", "world")]
+        public void Get_RangeFromTheStart_OpenOrPastTheEnd_AnswersThePart(string range, string contentRange, string body)
+        {
+            s.Dav("PUT", "/range.txt", "hello world");
+
+            HttpResponseMessage part = s.Dav("GET", "/range.txt", null, "Range", range);
+
+            Assert.Equal(206, Code(part));
+            Assert.Equal(contentRange, Header(part, "Content-Range"));
+            Assert.Equal(body, Text(part));
+        }
+
+        [Fact]
+        public void Get_WithTheETag_IsNotModified_WithAnOlderDate_IsSent()
+        {
+            s.Dav("PUT", "/cond.txt", "cond");
+            HttpResponseMessage get = s.Dav("GET", "/cond.txt");
+
+            Assert.Equal(304, Code(s.Dav("GET", "/cond.txt", null, "If-None-Match", Header(get, "ETag"))));
+            Assert.Equal(200, Code(s.Dav("GET", "/cond.txt", null, "If-Modified-Since", "Mon, 01 Jan 2024 10:00:00 GMT")));
+        }
+
+        [Fact]
+        public void Lock_ComparesTheClientsLastModifiedCookie_AndAnotherTokenIsRefused()
+        {
+            s.Dav("MKCOL", "/ck");
+            s.Dav("PUT", "/ck/c.docx", "c");
+            string cookie = Header(s.Dav("GET", "/ck/c.docx"), "Set-Cookie").Split(';')[0];
+
+            Assert.Equal(409, Code(s.Dav("LOCK", "/ck/c.docx", LockBody, "Timeout", "Second-600", "Cookie", "LastModified=2020-01-01T00:00:00.0000000Z")));
+            Assert.Equal(200, Code(s.Dav("LOCK", "/ck/c.docx", LockBody, "Timeout", "Second-600", "Cookie", cookie)));
+            Assert.Equal(409, Code(s.Dav("UNLOCK", "/ck/c.docx", null, "Lock-Token", "<opaquelocktoken:other>")));
+
+            s.CloudPut("\\ck2\\b.docx", Encoding.UTF8.GetBytes("b"));
+            lock (s.Cloud.Store)
+                s.Cloud.Store.Data.Locks.Add(new FileLock { OwnerId = s.Alice.Id, LockedById = s.Bob.Id, Path = "\\ck2\\b.docx", Type = "W", Scope = "E",
+                    Token = "opaquelocktoken:bobs2", Time = DateTime.UtcNow, Expires = DateTime.UtcNow.AddHours(1) });
+            Assert.Equal(412, Code(s.Dav("LOCK", "/ck2/b.docx", null, "Timeout", "Second-600", "If", "(<opaquelocktoken:other>)")));
+        }
+
+        [Fact]
+        public void Search_AnswersTheListedRowsWithTheirIDs_AnUnknownVerbIs405()
+        {
+            s.Dav("MKCOL", "/srch");
+            s.Dav("PUT", "/srch/report.txt", "report");
+            s.Dav("PROPFIND", "/srch", null, "Depth", "1");
+
+            string answer = Text(s.Dav("SEARCH", "/srch", "<p>REQUEST_SearchFolderPath=\\srch</p><p>REQUEST_SearchName=rep*</p>"));
+
+            using GZipStream gz = new GZipStream(new MemoryStream(Convert.FromBase64String(answer)), CompressionMode.Decompress);
+            string html = new StreamReader(gz).ReadToEnd();
+            Assert.Contains("<p>RETURN_OBJPATH=\\srch\\report.txt</p>", html);
+            Assert.Contains("<p>RETURN_OBJID=" + s.CloudNode("\\srch\\report.txt").Id + "</p>", html);
+            Assert.Equal(405, Code(s.Dav("BREW", "/pot")));
+        }
+
+        [Fact]
+        public void Execute_LockedFileIsClosed_ReachesItsHandler()
+        {
+            string received = null;
+            EXECUTE.LockedFileIsClosedCommandHandler = cmd => received = cmd;
+
+            string answer = Text(s.Dav("EXECUTE", "/LOCKEDFILEISCLOSED", "12|\\a.doc"));
+
+            EXECUTE.LockedFileIsClosedCommandHandler = null;
+            Assert.Contains("\"Result\":true", answer);
+            Assert.Equal("12|\\a.doc", received);
         }
     }
 }

@@ -21,13 +21,6 @@ namespace WebDAVProxyCore.CommandHandler
         protected HttpResponse _response;
         protected IStorageProvider storageProvider;
 
-        /// <summary>
-        /// Builds the storage provider of a request: (customer ID, cloud root path, Windows SSID).
-        /// The service may replace it (for example with its Windows cloud provider).
-        /// </summary>
-        public static Func<long, string, string, IStorageProvider> StorageProviderFactory =
-            (custID, rootPath, winSSID) => new CloudStorageProvider(custID, rootPath, winSSID);
-
         protected abstract void Process();
 
         /// <summary>
@@ -38,17 +31,8 @@ namespace WebDAVProxyCore.CommandHandler
         {
             _request = request;
             _response = response;
-            if (storageProvider == null)
-            {
-                storageProvider = CreateStorageProvider(request);
-            }
+            storageProvider = CreateStorageProvider(request);
             Process();
-        }
-
-        public void Execute(HttpRequest request, HttpResponse response, IStorageProvider provider)
-        {
-            storageProvider = provider;
-            Execute(request, response);
         }
 
         /// <summary>
@@ -75,7 +59,7 @@ namespace WebDAVProxyCore.CommandHandler
             {
                 rootPath = st.RootPath ?? "";
             }
-            return StorageProviderFactory(custID, rootPath, request.WindowsSSID);
+            return new CloudStorageProvider(custID, rootPath, request.WindowsSSID);
         }
 
         /// <summary>
