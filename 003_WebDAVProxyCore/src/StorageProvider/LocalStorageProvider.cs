@@ -55,12 +55,7 @@ namespace WebDAVProxyCore.StorageProvider
         public string GetLocalPath(string path)
         {
             List<string> parts = new List<string> { RootFolder };
-            foreach (string part in Normalize(path).Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                if (part == "..")
-                    continue;
-                parts.Add(part);
-            }
+            parts.AddRange(Normalize(path).Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
             return Path.Combine(parts.ToArray());
         }
 
