@@ -98,9 +98,13 @@ namespace WebDAVProxyCore.StorageProvider
         {
             string local = GetLocalPath(path);
             if (File.Exists(local))
+            {
                 return ToItem(path, new FileInfo(local));
+            }
             if (Directory.Exists(local))
+            {
                 return ToItem(path, new DirectoryInfo(local));
+            }
             return null;
         }
 
@@ -109,7 +113,9 @@ namespace WebDAVProxyCore.StorageProvider
             List<ObjItem> ret = new List<ObjItem>();
             DirectoryInfo di = new DirectoryInfo(GetLocalPath(parentpath));
             if (!di.Exists)
+            {
                 return ret;
+            }
             string parent = Normalize(parentpath);
             foreach (FileSystemInfo fsi in di.EnumerateFileSystemInfos(string.IsNullOrEmpty(searchPattern) ? "*" : searchPattern))
             {
@@ -171,7 +177,9 @@ namespace WebDAVProxyCore.StorageProvider
         {
             string local = GetLocalCachePath(obj);
             if (!File.Exists(local))
+            {
                 return null;
+            }
             return new CustFileStream(local, offset, count);
         }
 
@@ -184,7 +192,9 @@ namespace WebDAVProxyCore.StorageProvider
         {
             bytesRead = 0;
             if (item == null)
+            {
                 return -1;
+            }
             lock (GetFileLock(item.ObjPath))
             {
                 bytesRead = FSUtil.ReadAt(GetLocalCachePath(item), buffer, bufferLength, offset);
@@ -201,13 +211,17 @@ namespace WebDAVProxyCore.StorageProvider
         {
             bytesWritten = 0;
             if (item == null)
+            {
                 return -1;
+            }
             string local = GetLocalCachePath(item);
             lock (GetFileLock(item.ObjPath))
             {
                 bytesWritten = FSUtil.WriteAt(local, buffer, bytesToWrite, offset, bPagingIo, out long length);
                 if (bPagingIo && bytesWritten == 0)
+                {
                     return 0;
+                }
                 item.ObjSize = length;
                 item.ModifyTime = DateTime.Now;
             }
@@ -226,7 +240,9 @@ namespace WebDAVProxyCore.StorageProvider
         {
             string local = GetLocalPath(path);
             if (!Directory.Exists(Path.GetDirectoryName(local)) || Directory.Exists(local))
+            {
                 return false;
+            }
             lock (GetFileLock(path))
             {
                 string part = local + ".upload";
@@ -246,13 +262,19 @@ namespace WebDAVProxyCore.StorageProvider
         public EnumCreateDirResult CreateDirectory(string parentPath, string name)
         {
             if (string.IsNullOrEmpty(name) || name == "." || name == ".." || Utility.IsSystemFile(name))
+            {
                 return EnumCreateDirResult.SystemReserved;
+            }
             string parent = GetLocalPath(parentPath);
             if (!Directory.Exists(parent))
+            {
                 return EnumCreateDirResult.Conflict;
+            }
             string local = Path.Combine(parent, name);
             if (Directory.Exists(local) || File.Exists(local))
+            {
                 return EnumCreateDirResult.Conflict;
+            }
             try
             {
                 Directory.CreateDirectory(local);
@@ -267,7 +289,9 @@ namespace WebDAVProxyCore.StorageProvider
         public EnumCreateDirResult CreateDirectoryWithParentCheck(string parentPath, string name)
         {
             if (!Directory.Exists(GetLocalPath(parentPath)))
+            {
                 Directory.CreateDirectory(GetLocalPath(parentPath));
+            }
             return CreateDirectory(parentPath, name);
         }
 
@@ -275,7 +299,9 @@ namespace WebDAVProxyCore.StorageProvider
         {
             string local = GetLocalPath(path);
             if (Normalize(path) == "/")
+            {
                 return false;
+            }
             if (File.Exists(local))
             {
                 File.Delete(local);
@@ -297,22 +323,30 @@ namespace WebDAVProxyCore.StorageProvider
             string from = GetLocalPath(srcPath);
             string to = GetLocalPath(dest);
             if (!Directory.Exists(Path.GetDirectoryName(to)))
+            {
                 return false;
+            }
             bool replaceDest = replace || overwrite;
             if (File.Exists(from))
             {
                 if (Directory.Exists(to) || File.Exists(to) && !replaceDest)
+                {
                     return false;
+                }
                 File.Move(from, to, replaceDest);
             }
             else if (Directory.Exists(from))
             {
                 if (File.Exists(to))
+                {
                     return false;
+                }
                 if (Directory.Exists(to) && string.Compare(from, to, StringComparison.Ordinal) != 0)
                 {
                     if (!replaceDest)
+                    {
                         return false;
+                    }
                     Directory.Delete(to, true);
                 }
                 Directory.Move(from, to);
@@ -330,18 +364,26 @@ namespace WebDAVProxyCore.StorageProvider
             string from = GetLocalPath(srcPath);
             string to = GetLocalPath(destPath);
             if (!Directory.Exists(Path.GetDirectoryName(to)))
+            {
                 return false;
+            }
             if (File.Exists(from))
             {
                 if (Directory.Exists(to) || File.Exists(to) && !overwrite)
+                {
                     return false;
+                }
                 File.Copy(from, to, overwrite);
                 return true;
             }
             if (!Directory.Exists(from) || File.Exists(to) || Directory.Exists(to) && !overwrite)
+            {
                 return false;
+            }
             if (to.StartsWith(from.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+            {
                 return false;
+            }
             CopyFolder(new DirectoryInfo(from), to);
             return true;
         }
@@ -350,9 +392,13 @@ namespace WebDAVProxyCore.StorageProvider
         {
             Directory.CreateDirectory(to);
             foreach (FileInfo f in from.GetFiles())
+            {
                 f.CopyTo(Path.Combine(to, f.Name), true);
+            }
             foreach (DirectoryInfo d in from.GetDirectories())
+            {
                 CopyFolder(d, Path.Combine(to, d.Name));
+            }
         }
 
         #endregion
@@ -363,11 +409,17 @@ namespace WebDAVProxyCore.StorageProvider
         {
             string local = GetLocalPath(path);
             if (!File.Exists(local))
+            {
                 return false;
+            }
             if (createUTCDate > DateTime.MinValue)
+            {
                 File.SetCreationTime(local, createUTCDate);
+            }
             if (modifyUTCDate > DateTime.MinValue)
+            {
                 File.SetLastWriteTime(local, modifyUTCDate);
+            }
             FileAttributes attrs = File.GetAttributes(local);
             File.SetAttributes(local, isHiddenFile ? attrs | FileAttributes.Hidden : attrs & ~FileAttributes.Hidden);
             return true;
@@ -376,7 +428,9 @@ namespace WebDAVProxyCore.StorageProvider
         public bool UpdateFileInfo(ObjItem item)
         {
             if (item == null)
+            {
                 return false;
+            }
             return UpdateFile(item.ObjPath, item.CreateTime, item.ModifyTime, item.IsHidden);
         }
 
@@ -384,7 +438,9 @@ namespace WebDAVProxyCore.StorageProvider
         {
             string local = GetLocalCachePath(obj);
             if (!File.Exists(local) && !Directory.Exists(local))
+            {
                 return false;
+            }
             File.SetAttributes(local, (FileAttributes)obj.Attributes);
             return true;
         }
@@ -397,11 +453,17 @@ namespace WebDAVProxyCore.StorageProvider
         {
             LockResult result = new LockResult();
             if (GetInfoWithCache(filePath) == null)
+            {
                 return result;
+            }
             if (li == null)
+            {
                 li = new LockInfo();
+            }
             if (li.ExpirationInSecond <= 0)
+            {
                 li.ExpirationInSecond = DefaultLockSeconds;
+            }
             LockManager manager = new LockManager(LockOwnerID);
             LockInfo standing = manager.GetLockByFilePath(Normalize(filePath), false);
             if (standing != null && !standing.IsExpired && string.Compare(standing.LockOwner ?? "", li.LockOwner ?? "", true) != 0)
@@ -421,7 +483,9 @@ namespace WebDAVProxyCore.StorageProvider
             LockResult result = new LockResult();
             LockInfo standing = new LockManager(LockOwnerID).GetLockByFilePath(Normalize(filePath), false);
             if (standing == null || string.Compare(standing.LockToken ?? "", (token ?? "").Trim(), true) != 0)
+            {
                 return result;
+            }
             standing.LockStartTime = DateTime.Now;
             standing.ExpirationInSecond = (int)newExpirationTime;
             result.Result = true;
@@ -439,7 +503,9 @@ namespace WebDAVProxyCore.StorageProvider
             LockManager manager = new LockManager(LockOwnerID);
             LockInfo standing = manager.GetLockByFilePath(Normalize(filePath), false);
             if (standing == null || string.Compare(standing.LockToken ?? "", (token ?? "").Trim(), true) != 0)
+            {
                 return false;
+            }
             manager.Remove(Normalize(filePath));
             return true;
         }
@@ -449,7 +515,7 @@ namespace WebDAVProxyCore.StorageProvider
         /// </summary>
         public void EnqueueLock(ObjItem item, int processId, string processName)
         {
-            LogUtil.LogInfo($"EnqueueLock {item?.ObjPath} by {processName}({processId}): local storage, no cloud lock");
+            LogUtil.LogInfo($"[LocalStorageProvider] - EnqueueLock {item?.ObjPath} by {processName}({processId}): local storage, no cloud lock");
         }
 
         #endregion

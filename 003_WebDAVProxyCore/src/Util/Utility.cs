@@ -87,7 +87,7 @@ namespace WebDAVProxyCore.Util
             }
             catch (Exception ex)
             {
-                LogUtil.LogError("DeleteFile " + path + ": " + ex.Message);
+                LogUtil.LogError("[Utility] - DeleteFile " + path + ": " + ex.Message);
             }
         }
 
@@ -97,16 +97,24 @@ namespace WebDAVProxyCore.Util
         public static string GetParentPath(string path)
         {
             if (string.IsNullOrEmpty(path))
+            {
                 return "/";
+            }
             string p = path.TrimEnd(Separators);
             if (p.Length == 0)
+            {
                 return path;
+            }
             int idx = p.LastIndexOfAny(Separators);
             if (idx < 0)
+            {
                 return "/";
+            }
             string parent = p.Substring(0, idx);
             if (parent.Trim(Separators).Length == 0)
+            {
                 return p.Substring(0, idx + 1);
+            }
             return parent;
         }
 
@@ -127,7 +135,9 @@ namespace WebDAVProxyCore.Util
         public static string GetThisName(string path)
         {
             if (string.IsNullOrEmpty(path))
+            {
                 return "";
+            }
             string p = path.TrimEnd(Separators);
             int idx = p.LastIndexOfAny(Separators);
             return idx < 0 ? p : p.Substring(idx + 1);
@@ -140,11 +150,17 @@ namespace WebDAVProxyCore.Util
         public static string CombinePath(string path1, string path2)
         {
             if (string.IsNullOrEmpty(path1))
+            {
                 return path2;
+            }
             if (string.IsNullOrEmpty(path2))
+            {
                 return path1;
+            }
             if (path1.StartsWith("/"))
+            {
                 return path1.TrimEnd('/') + "/" + path2.TrimStart(Separators);
+            }
             return Path.Combine(path1, path2.TrimStart(Separators));
         }
 
@@ -154,9 +170,13 @@ namespace WebDAVProxyCore.Util
         public static string SubPath(string path, string prefix)
         {
             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(prefix))
+            {
                 return path;
+            }
             if (path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            {
                 return path.Substring(prefix.Length);
+            }
             return path;
         }
 
@@ -177,7 +197,9 @@ namespace WebDAVProxyCore.Util
         public static string ConvertWellaNoSharePathToShortPath(string path)
         {
             if (string.IsNullOrEmpty(path))
+            {
                 return path;
+            }
             const string shareFolder = "WellaNoShare";
             string p = path.TrimStart(Separators);
             if (p.StartsWith(shareFolder, StringComparison.OrdinalIgnoreCase)
@@ -200,9 +222,13 @@ namespace WebDAVProxyCore.Util
         public static bool AllowToLockFile(string extension, ConstructDataSet dataSet)
         {
             if (string.IsNullOrEmpty(extension))
+            {
                 return false;
+            }
             if (!extension.StartsWith("."))
+            {
                 extension = "." + extension;
+            }
             return LockableExtensions.Contains(extension);
         }
 
@@ -212,7 +238,9 @@ namespace WebDAVProxyCore.Util
         public static string EncodingURLPath(string url)
         {
             if (string.IsNullOrEmpty(url))
+            {
                 return url;
+            }
             string prefix = "";
             string path = url;
             int scheme = url.IndexOf("://", StringComparison.Ordinal);
@@ -220,7 +248,9 @@ namespace WebDAVProxyCore.Util
             {
                 int slash = url.IndexOf('/', scheme + 3);
                 if (slash < 0)
+                {
                     return url;
+                }
                 prefix = url.Substring(0, slash);
                 path = url.Substring(slash);
             }
@@ -229,7 +259,9 @@ namespace WebDAVProxyCore.Util
             for (int i = 0; i < parts.Length; i++)
             {
                 if (i > 0)
+                {
                     sb.Append('/');
+                }
                 sb.Append(Uri.EscapeDataString(parts[i]));
             }
             return sb.ToString();
@@ -247,7 +279,9 @@ namespace WebDAVProxyCore.Util
         {
             string name = GetThisName(path);
             if (string.IsNullOrEmpty(name))
+            {
                 return false;
+            }
             return SystemFileNames.Contains(name) || name.StartsWith("._", StringComparison.Ordinal);
         }
     }

@@ -31,26 +31,16 @@ namespace TALRORO.APILibrary.API
         protected override void GetValueFromServer(FuncResult<AccountBalance> fres)
         {
             base.GetValueFromServer(fres);
-            string value;
             AccountBalance balance = new AccountBalance();
-            if (mapResults.TryGetValue("RETURN_CUSTOMERID", out value))
-                balance.CustomerID = StringUtil.StrToLong(value, 0);
-            if (mapResults.TryGetValue("RETURN_MAXSPACE", out value))
-                balance.Maxspace = StringUtil.StrToLong(value, 0);
-            if (mapResults.TryGetValue("RETURN_FILESPACEUSED", out value))
-                balance.FileSpaceUsed = StringUtil.StrToLong(value, 0);
-            if (mapResults.TryGetValue("RETURN_MAXDOWNLOADBYTES", out value))
-                balance.MaxdownloadBytes = StringUtil.StrToLong(value, 0);
-            if (mapResults.TryGetValue("RETURN_USEDDOWNLOADBYTES", out value))
-                balance.UsedDownloadBtye = StringUtil.StrToLong(value, 0);
-            if (mapResults.TryGetValue("RETURN_CASHBALANCE", out value))
-                balance.CashBalance = StringUtil.StrToDouble(value, 0);
-            if (mapResults.TryGetValue("RETURN_SVCCOUPONBALANCE", out value))
-                balance.SvcCouponBalance = StringUtil.StrToDouble(value, 0);
-            if (mapResults.TryGetValue("RETURN_CREDITLINE", out value))
-                balance.CreditLine = StringUtil.StrToDouble(value, 0);
-            if (mapResults.TryGetValue("RETURN_DATE", out value))
-                balance.LastGetTime = StringUtil.UTCStringFullToDate(value);
+            balance.CustomerID = StringUtil.StrToLong(mapResults["RETURN_CUSTOMERID"], 0);
+            balance.Maxspace = StringUtil.StrToLong(mapResults["RETURN_MAXSPACE"], 0);
+            balance.FileSpaceUsed = StringUtil.StrToLong(mapResults["RETURN_FILESPACEUSED"], 0);
+            balance.MaxdownloadBytes = StringUtil.StrToLong(mapResults["RETURN_MAXDOWNLOADBYTES"], 0);
+            balance.UsedDownloadBtye = StringUtil.StrToLong(mapResults["RETURN_USEDDOWNLOADBYTES"], 0);
+            balance.CashBalance = StringUtil.StrToDouble(mapResults["RETURN_CASHBALANCE"], 0);
+            balance.SvcCouponBalance = StringUtil.StrToDouble(mapResults["RETURN_SVCCOUPONBALANCE"], 0);
+            balance.CreditLine = StringUtil.StrToDouble(mapResults["RETURN_CREDITLINE"], 0);
+            balance.LastGetTime = StringUtil.UTCStringFullToDate(mapResults["RETURN_DATE"]);
             fres.ObjValue = balance;
         }
     }
