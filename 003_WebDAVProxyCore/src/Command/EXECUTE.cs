@@ -47,7 +47,7 @@ namespace WebDAVProxyCore.Command
                 request.GetConstructDataSet(request.WindowsSSID);
                 winSSID = request.WindowsSSID;
             }
-            LogUtil.LogInfo($"EXECUTE {method}, winSSID={winSSID}");
+            LogUtil.LogInfo($"[EXECUTE] - {method}, winSSID={winSSID}");
 
             string answer;
             if (method.StartsWith(DriveManagerPrefix))

@@ -112,7 +112,7 @@ namespace WebDAVProxyCore.Data
             }
             catch (Exception ex)
             {
-                Util.LogUtil.LogError("RefreshListFromServer " + path + ": " + ex.Message);
+                Util.LogUtil.LogError("[SvcAPIUtil] - RefreshListFromServer " + path + ": " + ex.Message);
             }
             return ret.ObjValue;
         }

@@ -54,7 +54,7 @@ namespace WebDAVProxyCore.Server
             acceptThread.Name = "HttpServer-" + Port;
             acceptThread.IsBackground = true;
             acceptThread.Start();
-            LogUtil.LogInfo("HttpServer listening on port " + Port);
+            LogUtil.LogInfo("[HttpServer] - listening on port " + Port);
         }
 
         public void StopService()
@@ -93,7 +93,7 @@ namespace WebDAVProxyCore.Server
                 catch (Exception ex)
                 {
                     if (!stopping)
-                        LogUtil.LogError("HttpServer accept: " + ex.Message);
+                        LogUtil.LogError("[HttpServer] - accept: " + ex.Message);
                     break;
                 }
                 connections.TryAdd(client, 0);
@@ -135,7 +135,7 @@ namespace WebDAVProxyCore.Server
             catch (Exception ex)
             {
                 if (!stopping)
-                    LogUtil.LogInfo("HttpServer connection closed: " + ex.Message);
+                    LogUtil.LogInfo("[HttpServer] - connection closed: " + ex.Message);
             }
             finally
             {
@@ -184,7 +184,7 @@ namespace WebDAVProxyCore.Server
             }
             catch (Exception ex)
             {
-                LogUtil.LogError("HttpServer " + verb + " " + request.RequestPath + ": " + ex.Message + " -- " + ex.StackTrace);
+                LogUtil.LogError("[HttpServer] - " + verb + " " + request.RequestPath + ": " + ex.Message + " -- " + ex.StackTrace);
                 try
                 {
                     response.HttpStatusCode = 500;
@@ -261,7 +261,7 @@ namespace WebDAVProxyCore.Server
             };
             NotifyManager.Instance.Register(nc);
             NotifyManager.Instance.RegisterWithSSID(ssid ?? "", nc);
-            LogUtil.LogInfo("NOTIFY client " + nc.RemoteClient + " registered, ssid=" + ssid);
+            LogUtil.LogInfo("[HttpServer] - NOTIFY client " + nc.RemoteClient + " registered, ssid=" + ssid);
 
             nc.StartReadMessage();
             nc.RemoteClosedHandler?.Invoke();

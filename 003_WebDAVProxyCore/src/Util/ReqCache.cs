@@ -62,7 +62,7 @@ namespace WebDAVProxyCore.Util
             }
             catch (Exception ex)
             {
-                LogUtil.LogError("TrytoFixCacheFolder " + root + ": " + ex.Message);
+                LogUtil.LogError("[ReqCache] - TrytoFixCacheFolder " + root + ": " + ex.Message);
                 try
                 {
                     if (File.Exists(root))
@@ -71,7 +71,7 @@ namespace WebDAVProxyCore.Util
                 }
                 catch (Exception ex2)
                 {
-                    LogUtil.LogError("TrytoFixCacheFolder " + root + ": " + ex2.Message);
+                    LogUtil.LogError("[ReqCache] - TrytoFixCacheFolder " + root + ": " + ex2.Message);
                 }
             }
         }
