@@ -25,7 +25,7 @@ namespace DataContract.Command
         }
     }
 
-    //0 stop, 1 pause, 2 resume
+    //0 stop, 1 pause, 2 resume, 3 transfer cancel
     [ProtoContract]
     public enum StopAction
     {
