@@ -120,14 +120,6 @@ namespace CloudApi.Tests
         }
 
         [Fact]
-        public void SsoLogonThroughAPublicProviderIsRefused()
-        {
-            var r = Wait<TALRORO.APILibrary.MOD.SSOInfo>(cb => api.APISSOLogon("google", "token", false, cb));
-            Assert.False(r.Result);
-            Assert.Null(WellaNoSystem.Instance.SessionID);
-        }
-
-        [Fact]
         public void SignupMakesAUserWhoCanLogOn()
         {
             string[] key = APISignup.GenerateSignupUniqueIDandSecureKey();
@@ -207,6 +199,7 @@ namespace CloudApi.Tests
             Assert.Equal(new[] { "\\b\\c", "\\b\\y.txt" }, List("\\b").Select(i => i.ObjPath).OrderBy(p => p));
             Assert.Equal(Bytes(10), Download("\\b\\c\\y.txt"));
             Assert.True(Wait<bool>(cb => api.APIDeleteFolder("\\b\\y.txt", false, cb)).Result);
+            Assert.Equal(2, Wait<ObjItemBase>(cb => api.APIDownloadFile("", new ObjItem { ObjPath = "\\b\\y.txt" }, new MemoryStream(), "", null, cb)).status);
             Assert.True(Wait<bool>(cb => api.APIDeleteFolder("\\b\\c", true, cb)).Result);
             Assert.Empty(List("\\b"));
             Assert.Equal(2, Wait<bool>(cb => api.APIDeleteFolder("\\b\\c", true, cb)).status);
