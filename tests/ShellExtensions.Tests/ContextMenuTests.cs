@@ -65,7 +65,8 @@ namespace ShellExtensions.Tests
         public void FileMenu_EachClickSendsItsCommandAndData()
         {
             Assert.Equal("22|" + Free, Click(T("BtnRename"), null, Free));
-            Assert.Equal("15|0|7|" + fixture.ObjIDs[Free] + "|" + PathSanitizer.SanitizeWindowsPath(Free), Click(T("CopyShareLinkWindowTitle"), null, Free));
+            // under Mono "A:" is no root but a segment (its ':' mapped), and the segments are joined with '/'
+            Assert.Equal("15|0|7|1003|A_-ColN/Work/Free.txt", Click(T("CopyShareLinkWindowTitle"), null, Free));
             Assert.Equal("23|" + Free, Click(T("ShellMenuFastPreview"), null, Free));
             Assert.Equal("7|" + Free, Click(Tools[0], null, Free));
             Assert.Equal("8|" + Free, Click(Tools[1], null, Free));
@@ -78,10 +79,10 @@ namespace ShellExtensions.Tests
         {
             Assert.Equal(new[] { T("BtnRename"), T("CopyShareLinkWindowTitle"), T("ShellMenuAdvancedSharing"), T("ShellMenuAdvancedPublishing"),
                 T("CreateFileDropBoxLinkTitle"), T("tbSearch") }.Concat(Tools), Texts(null, Shared));
-            Assert.Equal("15|1|7|" + fixture.ObjIDs[Shared] + "|" + PathSanitizer.SanitizeWindowsPath(Shared), Click(T("CopyShareLinkWindowTitle"), null, Shared));
+            Assert.Equal("15|1|7|1001|A_-ColN/Work/Shared", Click(T("CopyShareLinkWindowTitle"), null, Shared));
             Assert.Equal(@"14|1|" + Shared, Click(T("ShellMenuAdvancedSharing"), null, Shared));
             Assert.Equal(@"12|1|" + Shared, Click(T("ShellMenuAdvancedPublishing"), null, Shared));
-            Assert.Equal("17|1|" + PathSanitizer.SanitizeWindowsPath(Shared) + "|", Click(T("CreateFileDropBoxLinkTitle"), null, Shared));
+            Assert.Equal("17|1|A_-ColN/Work/Shared|", Click(T("CreateFileDropBoxLinkTitle"), null, Shared));
             Assert.Equal("10|" + Shared, Click(T("tbSearch"), null, Shared));
         }
 

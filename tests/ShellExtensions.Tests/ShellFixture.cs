@@ -38,7 +38,7 @@ namespace ShellExtensions.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "ShellExtTests_" + Guid.NewGuid().ToString("N"));
         private readonly BlockingCollection<string> received = new BlockingCollection<string>();
         private readonly Thread listener;
-        public readonly Dictionary<string, long> ObjIDs = new Dictionary<string, long>();
+        private long nextObjID = 1000;
 
         public ShellFixture()
         {
@@ -132,7 +132,7 @@ namespace ShellExtensions.Tests
             string serverPath = ServerPath(localPath);
             ObjItemBase item = new ObjItemBase
             {
-                ObjID = 1000 + ObjIDs.Count,
+                ObjID = nextObjID++,
                 ObjName = serverPath.Substring(serverPath.LastIndexOf('\\') + 1),
                 ObjPath = serverPath,
                 ObjType = objType,
@@ -140,7 +140,6 @@ namespace ShellExtensions.Tests
                 ShareID = shareID,
                 Uid = CustomerID,
             };
-            ObjIDs[localPath] = item.ObjID;
             bool added = false;
             new DBObjItem(CustomerID).AddDBObjItem(item, r => added = r.Result);
             Assert.True(added, "cache row for " + localPath);

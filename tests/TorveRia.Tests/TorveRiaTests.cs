@@ -46,12 +46,31 @@ namespace TorveRia.Tests
             get { return Path.Combine(Root, "data") + "\\WellaNo\\tmpShellDLLs"; }
         }
 
+        // For each key the extension's own [ComRegisterFunction] writes: whether it holds the extension's CLSID.
+        static bool[] Keys(Type type)
+        {
+            const string menu = @"\shellex\ContextMenuHandlers\TALRORODriveShellExtensionMenu";
+            string[] paths = type == typeof(CloudContextMenu)
+                ? new[] { "*" + menu + "Files", "Directory" + menu + "Directory", @"Directory\Background" + menu + "Background" }
+                : new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\     aTALRORODrive" + type.Name.Replace("IconOverlay", "") };
+            RegistryKey root = type == typeof(CloudContextMenu) ? Registry.ClassesRoot : Registry.LocalMachine;
+            return paths.Select(path =>
+            {
+                using (RegistryKey key = root.OpenSubKey(path))
+                {
+                    return key != null && string.Equals(type.GUID.ToString("B"), key.GetValue("") as string, StringComparison.OrdinalIgnoreCase);
+                }
+            }).ToArray();
+        }
+
         static bool Registered(Type type)
         {
-            using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"CLSID\" + type.GUID.ToString("B").ToUpperInvariant() + @"\InprocServer32"))
-            {
-                return key != null && ComHost(type) == (string)key.GetValue("");
-            }
+            return Keys(type).All(held => held);
+        }
+
+        static bool AnyKeyLeft(Type type)
+        {
+            return Keys(type).Any(held => held);
         }
 
         static string Run(params string[] args)
@@ -78,10 +97,6 @@ namespace TorveRia.Tests
             Run("install");
 
             Assert.All(Extensions, type => Assert.True(Registered(type), type.Name));
-            using (RegistryKey overlay = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\     aTALRORODriveLockByOther"))
-            {
-                Assert.Equal(typeof(LockByOther).GUID.ToString("B"), (string)overlay.GetValue(""), true);
-            }
         }
 
         [Fact]
@@ -98,7 +113,7 @@ namespace TorveRia.Tests
             Run("install");
             Run("uninstall");
 
-            Assert.DoesNotContain(Extensions, Registered);
+            Assert.DoesNotContain(Extensions, AnyKeyLeft);
             Assert.DoesNotContain(Extensions, type => File.Exists(ComHost(type)));
             Assert.Equal(Extensions.Length, Directory.GetFiles(MovedFolder).Length);
         }
@@ -124,7 +139,7 @@ namespace TorveRia.Tests
         {
             Run();
 
-            Assert.DoesNotContain(Extensions, Registered);
+            Assert.DoesNotContain(Extensions, AnyKeyLeft);
             Assert.All(Extensions, type => Assert.True(File.Exists(ComHost(type)), type.Name));
         }
     }
