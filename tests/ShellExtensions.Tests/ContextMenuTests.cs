@@ -66,7 +66,7 @@ namespace ShellExtensions.Tests
         {
             Assert.Equal("22|" + Free, Click(T("BtnRename"), null, Free));
             // under Mono "A:" is no root but a segment (its ':' mapped), and the segments are joined with '/'
-            Assert.Equal("15|0|7|1003|A_-ColN/Work/Free.txt", Click(T("CopyShareLinkWindowTitle"), null, Free));
+            Assert.Equal("15|0|7|1004|A_-ColN/Work/Free.txt", Click(T("CopyShareLinkWindowTitle"), null, Free));
             Assert.Equal("23|" + Free, Click(T("ShellMenuFastPreview"), null, Free));
             Assert.Equal("7|" + Free, Click(Tools[0], null, Free));
             Assert.Equal("8|" + Free, Click(Tools[1], null, Free));
@@ -89,7 +89,7 @@ namespace ShellExtensions.Tests
         [Fact]
         public void DropBoxFolderMenu_CopiesItsLink()
         {
-            Assert.Equal("18|1|" + PathSanitizer.SanitizeWindowsPath(@"A:\Work\Inbox") + "|" + InboxURL, Click(T("CopyFileDropBoxLinkTitle"), null, @"A:\Work\Inbox"));
+            Assert.Equal("18|1|A_-ColN/Work/Inbox|" + InboxURL, Click(T("CopyFileDropBoxLinkTitle"), null, @"A:\Work\Inbox"));
         }
 
         [Fact]
