@@ -308,21 +308,15 @@ namespace WebDAVService.Tests
                 Assert.Equal(sessions + 1, s.Cloud.Store.Data.Sessions.Count);
         }
 
-        [Fact]
-        public void TwoWindowsUsers_EachSeeOnlyTheirOwnCloudFiles()
+        /// <summary>The Windows users 1000 (alice) and 2000 (bob), named by the hosts given to the body.</summary>
+        private void AsTwoUsers(Action<string, string> body)
         {
             string settingsA = Path.Combine(s.Root, "1000Settings.bin"), settingsB = Path.Combine(s.Root, "2000Settings.bin");
             File.WriteAllText(settingsA, "Username=alice\nPassword=pw\n");
             File.WriteAllText(settingsB, "Username=bob\nPassword=pw\n");
             try
             {
-                string a = "127.1000.0.1:" + s.Port, b = "127.2000.0.1:" + s.Port;
-                Assert.Equal(201, Code(s.Dav("PUT", "/of-alice.txt", "a", "Host", a)));
-                Assert.Equal(201, Code(s.Dav("PUT", "/of-bob.txt", "b", "Host", b)));
-
-                string ofA = Text(s.Dav("PROPFIND", "/", null, "Depth", "1", "Host", a)), ofB = Text(s.Dav("PROPFIND", "/", null, "Depth", "1", "Host", b));
-                Assert.True(ofA.Contains("of-alice.txt") && !ofA.Contains("of-bob.txt"), ofA);
-                Assert.True(ofB.Contains("of-bob.txt") && !ofB.Contains("of-alice.txt"), ofB);
+                body("127.1000.0.1:" + s.Port, "127.2000.0.1:" + s.Port);
             }
             finally
             {
@@ -330,6 +324,38 @@ namespace WebDAVService.Tests
                 File.Delete(settingsA);
                 File.Delete(settingsB);
             }
+        }
+
+        [Fact]
+        public void TwoWindowsUsers_EachSeeOnlyTheirOwnCloudFiles()
+        {
+            AsTwoUsers((a, b) =>
+            {
+                Assert.Equal(201, Code(s.Dav("PUT", "/of-alice.txt", "a", "Host", a)));
+                Assert.Equal(201, Code(s.Dav("PUT", "/of-bob.txt", "b", "Host", b)));
+
+                string ofA = Text(s.Dav("PROPFIND", "/", null, "Depth", "1", "Host", a)), ofB = Text(s.Dav("PROPFIND", "/", null, "Depth", "1", "Host", b));
+                Assert.True(ofA.Contains("of-alice.txt") && !ofA.Contains("of-bob.txt"), ofA);
+                Assert.True(ofB.Contains("of-bob.txt") && !ofB.Contains("of-alice.txt"), ofB);
+            });
+        }
+
+        [Fact]
+        public void TwoWindowsUsers_EachFindOnlyTheirOwnFilesInTheLocalDB()
+        {
+            AsTwoUsers((a, b) =>
+            {
+                // both logged on before either writes
+                s.Dav("PROPFIND", "/", null, "Depth", "0", "Host", a);
+                s.Dav("PROPFIND", "/", null, "Depth", "0", "Host", b);
+                Assert.Equal(201, Code(s.Dav("PUT", "/db-a.txt", "alice's", "Host", a)));
+                Assert.Equal(201, Code(s.Dav("PUT", "/db-b.txt", "bob's", "Host", b)));
+
+                Assert.Equal(404, Code(s.Dav("HEAD", "/db-a.txt", null, "Host", b)));
+                Assert.Equal(404, Code(s.Dav("HEAD", "/db-b.txt", null, "Host", a)));
+                Assert.Equal("alice's", Text(s.Dav("GET", "/db-a.txt", null, "Host", a)));
+                Assert.Equal("bob's", Text(s.Dav("GET", "/db-b.txt", null, "Host", b)));
+            });
         }
     }
 }

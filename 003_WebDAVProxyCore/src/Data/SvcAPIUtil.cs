@@ -83,6 +83,7 @@ namespace WebDAVProxyCore.Data
                 foreach (ObjItemBase item in ret.ObjValue)
                 {
                     item.CustomerID = custID;
+                    item.Uid = custID;
                     fresh[item.ObjName ?? ""] = item;
                 }
                 FuncResult<List<ObjItemBase>> stored = db.GetObjItemsByParentPathSync(path);
