@@ -357,5 +357,25 @@ namespace WebDAVService.Tests
                 Assert.Equal("bob's", Text(s.Dav("GET", "/db-b.txt", null, "Host", b)));
             });
         }
+
+        [Fact]
+        public void Execute_LockAction_UnlocksTheFileOfTheWinSSIDHeadersUser()
+        {
+            AsTwoUsers((a, b) =>
+            {
+                s.Dav("PUT", "/la-a.docx", "a", "Host", a);
+                s.Dav("PUT", "/la-b.docx", "b", "Host", b);
+                Assert.Equal(200, Code(s.Dav("LOCK", "/la-a.docx", LockBody, "Timeout", "Second-600", "Host", a)));
+                Assert.Equal(200, Code(s.Dav("LOCK", "/la-b.docx", LockBody, "Timeout", "Second-600", "Host", b)));
+
+                Assert.Contains("\"Result\":true", Text(s.Dav("EXECUTE", "/LOCKACTION", "\\la-a.docx", "x-WinSSID", "1000")));
+                Assert.Contains("\"Result\":true", Text(s.Dav("EXECUTE", "/LOCKACTION", "\\la-b.docx", "x-WinSSID", "2000")));
+                lock (s.Cloud.Store)
+                {
+                    Assert.Null(s.Cloud.Store.FindLock(s.Alice.Id, "\\la-a.docx"));
+                    Assert.Null(s.Cloud.Store.FindLock(s.Bob.Id, "\\la-b.docx"));
+                }
+            });
+        }
     }
 }

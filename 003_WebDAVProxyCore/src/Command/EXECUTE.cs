@@ -63,7 +63,7 @@ namespace WebDAVProxyCore.Command
             }
             else if (method == LockAction)
             {
-                answer = Unlock(request, body.Trim());
+                answer = Unlock(request, body.Trim(), winSSID);
             }
             else if (method == LockedFileIsClosed)
             {
@@ -91,17 +91,12 @@ namespace WebDAVProxyCore.Command
             response.Send(bytes, 0, bytes.Length);
         }
 
-        private string Unlock(HttpRequest request, string cloudPath)
+        private string Unlock(HttpRequest request, string cloudPath, string winSSID)
         {
             if (string.IsNullOrEmpty(cloudPath))
                 return Answer(false, 2, "No path");
-            long custID = request.ReqUserID;
-            if (custID <= 0)
-            {
-                ConstructDataSet ds = request.GetConstructDataSet(request.WindowsSSID);
-                if (ds != null)
-                    custID = ds.customerID;
-            }
+            ConstructDataSet ds = ConstructDataSet.GetDataSetByWinSSID(winSSID);
+            long custID = ds != null ? ds.customerID : request.ReqUserID;
             FuncResult<LockItemInfo> ret = new SvcAPIUtil(custID).APIEditLockUnlockFileEx("unlock", cloudPath, "W", "E", 0, "", "", "true");
             new LockManager(custID).Remove(cloudPath);
             LockManager.RemoveLockOpeningIO(cloudPath);
