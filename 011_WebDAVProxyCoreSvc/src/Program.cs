@@ -197,6 +197,12 @@ namespace WebDAVProxyCoreSvc
                 {
                     consoleManager = driveMapper.DokanManager ?? new DokanManager(WellaNoSystem.Instance.Customer != null ? WellaNoSystem.Instance.Customer.CustomerID : 0, true);
                 }
+                if (command == "mount" && parts.Length > 1)
+                {
+                    // the drive serves the user logged on now, not the one logged on when the manager was made
+                    consoleManager.MountDrive(new DokanManager.DriveInfo { driveLetter = parts[1], driveName = "", cloudPath = "", customerID = WellaNoSystem.Instance.Customer?.CustomerID.ToString() });
+                    continue;
+                }
                 consoleManager.HandleCommand(command, parts);
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -11,6 +12,7 @@ using CloudStub;
 using DataContract;
 using DataContract.Command;
 using DokanFS;
+using DriveProxyCore.Command.MapDrive;
 using DriveSvc.FuncLIb.StorageProvider;
 using Newtonsoft.Json.Linq;
 using TALRORO.APILibrary.API;
@@ -78,12 +80,12 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         /// <summary>A WebDAV request of the user's, as the WebDAV client sends it.</summary>
-        public HttpResponseMessage WebDAV(string method, string path, string body = null)
+        public HttpResponseMessage WebDAV(string method, string path, string body = null, string host = null)
         {
             using (var client = new HttpClient())
             {
                 var request = new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{Port}{path}");
-                request.Headers.Host = CustomerID + ".tok.drive.local.test";
+                request.Headers.Host = host ?? CustomerID + ".tok.drive.local.test";
                 if (body != null)
                 {
                     request.Content = new StringContent(body);
@@ -378,6 +380,67 @@ namespace WebDAVProxyCoreSvc.Tests
                 }
             }
             svc.Unmap("Q:");
+        }
+
+        [Fact]
+        public void AConsoleMountAfterALogonServesTheLoggedOnUsersCloud()
+        {
+            long cole;
+            lock (svc.Cloud.Store)
+            {
+                cole = svc.Cloud.Store.AddUser("cole", "pw3", "cole@example.org").Id;
+            }
+            // two Windows users of WebDAV: 4000 is ann, 5000 is cole
+            Directory.CreateDirectory(svc.CacheRoot);
+            string settingsAnn = Path.Combine(svc.CacheRoot, "4000Settings.bin"), settingsCole = Path.Combine(svc.CacheRoot, "5000Settings.bin");
+            File.WriteAllText(settingsAnn, "Username=ann\nPassword=pw1\n");
+            File.WriteAllText(settingsCole, "Username=cole\nPassword=pw3\n");
+            IDriveMapper mapper = EXECUTE.DriveMapper;
+            int port = ServiceFixture.FreePort();
+            using (var input = new AnonymousPipeServerStream(PipeDirection.Out))
+            using (var console = new StreamWriter(input) { AutoFlush = true })
+            {
+                // the program in this process (the Dokan stand-in's drives are this process's), its console fed by the test
+                Console.SetIn(new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, input.ClientSafePipeHandle)));
+                new Thread(() => Program.Main(new[] { "--port", port.ToString() })) { IsBackground = true }.Start();
+                Assert.True(WaitFor(() => EXECUTE.DriveMapper != mapper, 10000));
+                EXECUTE.DriveMapper = mapper;
+                try
+                {
+                    Assert.Equal(207, (int)svc.WebDAV("PROPFIND", "/", null, "127.4000.0.1:" + port).StatusCode);
+                    console.WriteLine("mount P:");
+                    Assert.True(WaitFor(() => Mounted("P:"), 10000));
+                    // cole logs on; the drive mounted again serves cole's cloud
+                    Assert.Equal(207, (int)svc.WebDAV("PROPFIND", "/", null, "127.5000.0.1:" + port).StatusCode);
+                    console.WriteLine("unmount P:");
+                    Assert.True(WaitFor(() => !Mounted("P:"), 10000));
+                    console.WriteLine("mount P:");
+                    Assert.True(WaitFor(() => Mounted("P:"), 10000));
+                    Driver.WriteNew("P:", "\\console.txt", "of cole");
+                    lock (svc.Cloud.Store)
+                    {
+                        Assert.NotNull(svc.Cloud.Store.Get(cole, "\\console.txt"));
+                    }
+                }
+                finally
+                {
+                    console.WriteLine("unmount P:");
+                    File.Delete(settingsAnn);
+                    File.Delete(settingsCole);
+                    ServiceFixture.LogOn();
+                }
+            }
+        }
+
+        private static bool Mounted(string mountPoint)
+        {
+            IntPtr h = Driver.Open(mountPoint, "\\", Driver.GenericRead, Driver.FileOpen, Driver.DirectoryFile, out _);
+            if (h == IntPtr.Zero)
+            {
+                return false;
+            }
+            Driver.DokanStubCloseHandle(h);
+            return true;
         }
 
         private bool CloudLocked(string path)
