@@ -149,6 +149,8 @@ namespace WebDAVService.Tests
             HttpResponseMessage refresh = s.Dav("LOCK", "/lk/l.docx", null, "Timeout", "Second-900", "If", "(<" + token + ">)");
             Assert.Equal(200, Code(refresh));
             Assert.Contains("Second-900", Text(refresh));
+            Assert.Equal(423, Code(s.Dav("PUT", "/lk/l.docx", "new")));
+            Assert.Equal(204, Code(s.Dav("PUT", "/lk/l.docx", "new", "If", "(<" + token + ">)")));
 
             Assert.Equal(204, Code(s.Dav("UNLOCK", "/lk/l.docx", null, "Lock-Token", "<" + token + ">")));
             Assert.Null(s.CloudLock("\\lk\\l.docx"));

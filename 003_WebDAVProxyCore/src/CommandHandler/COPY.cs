@@ -1,5 +1,4 @@
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using WebDAVProxyCore.CommandHandler.Entity;
 using WebDAVProxyCore.Util;
 
 namespace WebDAVProxyCore.CommandHandler
@@ -37,13 +36,8 @@ namespace WebDAVProxyCore.CommandHandler
                 _response.Output409("Destination folder does not exist");
                 return;
             }
-            LockInfo blocking = GetBlockingLock(destinationPath);
-            if (blocking != null)
+            if (OutputIfLocked(destinationPath))
             {
-                _response.HttpStatusCode = 423;
-                _response.HttpStatusDescription = "Locked-" + blocking.LockOwner;
-                _response.AddHeader("Content-Length", "0");
-                _response.OutputHeader("");
                 return;
             }
 

@@ -69,9 +69,13 @@ namespace WebDAVProxyCore.CommandHandler
         {
             string host = string.IsNullOrEmpty(_request.SrcHost) ? "localhost" : _request.SrcHost;
             if (string.IsNullOrEmpty(path))
+            {
                 path = "/";
+            }
             if (!path.StartsWith("/"))
+            {
                 path = "/" + path;
+            }
             return "http://" + host + path;
         }
 
@@ -91,19 +95,27 @@ namespace WebDAVProxyCore.CommandHandler
         }
 
         /// <summary>
-        /// The lock that keeps this request from changing the path: a live lock whose token the request's
-        /// If header does not carry. Null when the request may go ahead.
+        /// Answers 423 when a live lock, whose token the request's If header does not carry, keeps this
+        /// request from changing the path. True when it answered; false when the request may go ahead.
         /// </summary>
-        protected LockInfo GetBlockingLock(string path)
+        protected bool OutputIfLocked(string path)
         {
             LockInfo li = storageProvider.GetLock(path, false);
             if (li == null || li.IsExpired)
-                return null;
+            {
+                return false;
+            }
             string ifHeader;
             if (_request.Headers.TryGetValue("If", out ifHeader) && !string.IsNullOrEmpty(li.LockToken)
                 && ifHeader.IndexOf(li.LockToken, StringComparison.OrdinalIgnoreCase) >= 0)
-                return null;
-            return li;
+            {
+                return false;
+            }
+            _response.HttpStatusCode = 423;
+            _response.HttpStatusDescription = "Locked-" + li.LockOwner;
+            _response.AddHeader("Content-Length", "0");
+            _response.OutputHeader("");
+            return true;
         }
 
         /// <summary>
@@ -115,7 +127,9 @@ namespace WebDAVProxyCore.CommandHandler
             foreach (string prefix in new string[] { "opaquelocktoken:", "urn:", "uuid:" })
             {
                 if (token.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                {
                     token = token.Substring(prefix.Length);
+                }
             }
             return token.Trim('<', '>');
         }
@@ -127,9 +141,13 @@ namespace WebDAVProxyCore.CommandHandler
         {
             string destination;
             if (!_request.Headers.TryGetValue("Destination", out destination) || string.IsNullOrEmpty(destination))
+            {
                 return null;
+            }
             if (destination.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+            {
                 destination = new Uri(destination).AbsolutePath;
+            }
             return Uri.UnescapeDataString(destination).Trim();
         }
 

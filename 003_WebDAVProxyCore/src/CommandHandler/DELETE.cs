@@ -1,5 +1,4 @@
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using WebDAVProxyCore.CommandHandler.Entity;
 using WebDAVProxyCore.Util;
 
 namespace WebDAVProxyCore.CommandHandler
@@ -17,13 +16,8 @@ namespace WebDAVProxyCore.CommandHandler
                 _response.Output404();
                 return;
             }
-            LockInfo blocking = GetBlockingLock(requestPath);
-            if (blocking != null)
+            if (OutputIfLocked(requestPath))
             {
-                _response.HttpStatusCode = 423;
-                _response.HttpStatusDescription = "Locked-" + blocking.LockOwner;
-                _response.AddHeader("Content-Length", "0");
-                _response.OutputHeader("");
                 return;
             }
 

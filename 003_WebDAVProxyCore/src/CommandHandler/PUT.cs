@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using WebDAVProxyCore.CommandHandler.Entity;
 using WebDAVProxyCore.Http;
 using WebDAVProxyCore.Notify;
 using WebDAVProxyCore.Util;
@@ -27,13 +26,8 @@ namespace WebDAVProxyCore.CommandHandler
                 _response.Output409("Parent folder does not exist");
                 return;
             }
-            LockInfo blocking = GetBlockingLock(requestPath);
-            if (blocking != null)
+            if (OutputIfLocked(requestPath))
             {
-                _response.HttpStatusCode = 423;
-                _response.HttpStatusDescription = "Locked-" + blocking.LockOwner;
-                _response.AddHeader("Content-Length", "0");
-                _response.OutputHeader("");
                 return;
             }
 

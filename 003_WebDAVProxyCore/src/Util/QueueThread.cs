@@ -99,7 +99,7 @@ namespace WebDAVProxyCore.Util
         }
 
         /// <summary>
-        /// An unlock of the path waits while an upload or move of it is queued.
+        /// An unlock of the path waits while an upload of it is queued.
         /// </summary>
         public bool ShouldDelayUnlock(string path)
         {
@@ -107,8 +107,7 @@ namespace WebDAVProxyCore.Util
             {
                 foreach (QueueItem q in Pending())
                 {
-                    if ((string.Compare(q.Command, "PUT", true) == 0 || string.Compare(q.Command, "MOVE", true) == 0)
-                        && (string.Compare(q.CloudPath, path, true) == 0 || string.Compare(q.DestPath, path, true) == 0))
+                    if (string.Compare(q.Command, "PUT", true) == 0 && string.Compare(q.CloudPath, path, true) == 0)
                     {
                         return true;
                     }
