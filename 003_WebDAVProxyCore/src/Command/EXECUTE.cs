@@ -94,7 +94,9 @@ namespace WebDAVProxyCore.Command
         private string Unlock(HttpRequest request, string cloudPath, string winSSID)
         {
             if (string.IsNullOrEmpty(cloudPath))
+            {
                 return Answer(false, 2, "No path");
+            }
             ConstructDataSet ds = ConstructDataSet.GetDataSetByWinSSID(winSSID);
             long custID = ds != null ? ds.customerID : request.ReqUserID;
             FuncResult<LockItemInfo> ret = new SvcAPIUtil(custID).APIEditLockUnlockFileEx("unlock", cloudPath, "W", "E", 0, "", "", "true");

@@ -75,7 +75,9 @@ namespace WebDAVProxyCore.Data
             changed = false;
             FuncResult<List<ObjItemBase>> ret = APIGetFolderFileList(path);
             if (ret == null || !ret.Result || ret.ObjValue == null)
+            {
                 return null;
+            }
             try
             {
                 DBUtil db = new DBUtil(custID);

@@ -46,7 +46,9 @@ namespace WebDAVProxyCore.Server
         public void StartServer()
         {
             if (LogUtil.log == null)
+            {
                 LogUtil.log = new TalroroLog();
+            }
             stopping = false;
             listener = new TcpListener(IPAddress.Loopback, Port);
             listener.Start();
@@ -93,7 +95,9 @@ namespace WebDAVProxyCore.Server
                 catch (Exception ex)
                 {
                     if (!stopping)
+                    {
                         LogUtil.LogError("[HttpServer] - accept: " + ex.Message);
+                    }
                     break;
                 }
                 connections.TryAdd(client, 0);
@@ -117,7 +121,9 @@ namespace WebDAVProxyCore.Server
                 {
                     HttpRequest request = new HttpRequest(reader);
                     if (!request.ParseHttpCommand())
+                    {
                         break;
+                    }
                     request.ReadHeader();
 
                     if (string.Compare(request.HttpCmd, "NOTIFY", true) == 0)
@@ -129,13 +135,17 @@ namespace WebDAVProxyCore.Server
 
                     HttpResponse response = new HttpResponse(writer);
                     if (!Dispatch(request, response) || request.ToCloseConnection)
+                    {
                         break;
+                    }
                 }
             }
             catch (Exception ex)
             {
                 if (!stopping)
+                {
                     LogUtil.LogInfo("[HttpServer] - connection closed: " + ex.Message);
+                }
             }
             finally
             {
@@ -207,12 +217,18 @@ namespace WebDAVProxyCore.Server
         public static CommandHandlerBase CreateHandler(string verb)
         {
             if (verb == "SEARCH")
+            {
                 return new ClientSearch();
+            }
             if (string.IsNullOrEmpty(verb) || verb.IndexOf('.') >= 0)
+            {
                 return null;
+            }
             Type t = typeof(CommandHandlerBase).Assembly.GetType(typeof(CommandHandlerBase).Namespace + "." + verb);
             if (t == null || t.IsAbstract || !typeof(CommandHandlerBase).IsAssignableFrom(t))
+            {
                 return null;
+            }
             return (CommandHandlerBase)Activator.CreateInstance(t);
         }
 
@@ -225,13 +241,17 @@ namespace WebDAVProxyCore.Server
             string te;
             bool chunked = request.Headers.TryGetValue("Transfer-Encoding", out te) && string.Compare(te, "chunked", true) == 0;
             if (!chunked && request.ContentLength <= 0)
+            {
                 return;
+            }
             byte[] buf = new byte[64 * 1024];
             while (!WellaNoSystem.Instance.IsShuttingDown)
             {
                 int n = request.ReadBodyContentPurely(buf, 0, buf.Length);
                 if (n <= 0)
+                {
                     break;
+                }
             }
         }
 

@@ -23,9 +23,13 @@ namespace WebDAVProxyCore.Util
         public void BeginMaintenanceEx(string cacheRootFolder, string winSSID, long customerID)
         {
             if (string.IsNullOrEmpty(cacheRootFolder))
+            {
                 return;
+            }
             if (Path.DirectorySeparatorChar != '\\')
+            {
                 cacheRootFolder = cacheRootFolder.Replace('\\', Path.DirectorySeparatorChar);
+            }
             HttpRequest req = new HttpRequest(null);
             req.WindowsSSID = winSSID ?? "";
             req.ReqUserID = customerID;

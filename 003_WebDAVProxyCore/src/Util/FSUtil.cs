@@ -14,7 +14,9 @@ namespace WebDAVProxyCore.Util
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 if (offset >= fs.Length)
+                {
                     return 0;
+                }
                 fs.Seek(offset, SeekOrigin.Begin);
                 byte[] buf = new byte[bufferLength];
                 int n = fs.Read(buf, 0, bufferLength);
@@ -33,11 +35,15 @@ namespace WebDAVProxyCore.Util
             {
                 length = fs.Length;
                 if (offset < 0)
+                {
                     offset = fs.Length;
+                }
                 if (bPagingIo)
                 {
                     if (offset >= fs.Length)
+                    {
                         return 0;
+                    }
                     bytesToWrite = (int)Math.Min(bytesToWrite, fs.Length - offset);
                 }
                 byte[] buf = new byte[bytesToWrite];

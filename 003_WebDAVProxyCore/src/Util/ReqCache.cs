@@ -66,7 +66,9 @@ namespace WebDAVProxyCore.Util
                 try
                 {
                     if (File.Exists(root))
+                    {
                         File.Delete(root);
+                    }
                     Directory.CreateDirectory(root);
                 }
                 catch (Exception ex2)

@@ -39,15 +39,21 @@ namespace WebDAVProxyCore.Util
             lock (locker)
             {
                 if (!force && values.Count > 0)
+                {
                     return;
+                }
                 values.Clear();
                 if (!File.Exists(settingPath))
+                {
                     return;
+                }
                 foreach (string line in File.ReadAllLines(settingPath, Encoding.UTF8))
                 {
                     int idx = line.IndexOf('=');
                     if (idx > 0)
+                    {
                         values[line.Substring(0, idx).Trim()] = line.Substring(idx + 1);
+                    }
                 }
             }
         }

@@ -50,7 +50,9 @@ namespace WebDAVProxyCore.CommandHandler.Entity
             get
             {
                 if (string.IsNullOrEmpty(lockType) || string.Compare(lockType, "W", true) == 0)
+                {
                     return "write";
+                }
                 return lockType.ToLower();
             }
         }
@@ -60,9 +62,13 @@ namespace WebDAVProxyCore.CommandHandler.Entity
             get
             {
                 if (string.IsNullOrEmpty(lockScope) || string.Compare(lockScope, "E", true) == 0)
+                {
                     return "exclusive";
+                }
                 if (string.Compare(lockScope, "S", true) == 0)
+                {
                     return "shared";
+                }
                 return lockScope.ToLower();
             }
         }
@@ -72,7 +78,9 @@ namespace WebDAVProxyCore.CommandHandler.Entity
             get
             {
                 if (ExpirationInSecond <= 0)
+                {
                     return false;
+                }
                 return DateTime.Now > LockStartTime.AddSeconds(ExpirationInSecond);
             }
         }

@@ -35,7 +35,9 @@ namespace WebDAVProxyCore.Data
             string query = string.Format("filePath={0}&folderPath={1}&destFolderPath={2}&isMove={3}&overwrite={4}",
                 UriUtil.EscapeDataString(filePath, folderPath, destFolderPath, isMove ? "true" : "false", overwrite ? "true" : "false"));
             if (!string.IsNullOrEmpty(newName))
+            {
                 query += "&newName=" + UriUtil.EscapeDataString(newName);
+            }
             BeginSendRequest(url + "&" + query, "");
         }
 

@@ -73,9 +73,13 @@ namespace WebDAVProxyCore.Data
             item.ObjLockType = lockType;
             item.ObjLockScope = lockScope;
             if (mapResults.TryGetValue("RETURN_OBJLOCKTIME", out v))
+            {
                 item.ObjLockTime = StringUtil.UTCStringFullToDate(v);
+            }
             if (mapResults.TryGetValue("RETURN_OBJEXPIREATIONTIME", out v))
+            {
                 item.ObjExpirationTime = StringUtil.UTCStringFullToDate(v);
+            }
             item.LockStatus = string.Compare(action, "unlock", true) == 0 ? 0 : 1;
             return item;
         }

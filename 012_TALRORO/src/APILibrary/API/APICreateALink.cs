@@ -37,11 +37,17 @@ namespace TALRORO.APILibrary.API
             link.ObjPath = mPath;
             link.Status = mapResults["RETURN_STATUS"];
             if (mapResults.TryGetValue("RETURN_STATUSDESCR", out value))
+            {
                 link.StatusDescr = value;
+            }
             if (mapResults.TryGetValue("RETURN_SHAREID", out value))
+            {
                 link.ShareID = StringUtil.StrToLong(value, 0);
+            }
             if (mapResults.TryGetValue("RETURN_PUBLISHURL", out value))
+            {
                 link.ShareURL = value;
+            }
             fres.ObjValue = link;
         }
     }

@@ -89,15 +89,21 @@ namespace TALRORO.Common.Encryption
                 offset += n;
                 count -= n;
                 if (headerRead == HeaderSize)
+                {
                     Start();
+                }
             }
             if (count <= 0)
+            {
                 return;
+            }
             byte[] plain = new byte[count];
             for (int i = 0; i < count; i++)
             {
                 if (keyStreamUsed == 16)
+                {
                     NextKeyStream();
+                }
                 plain[i] = (byte)(buffer[offset + i] ^ keyStream[keyStreamUsed++]);
             }
             output.Write(plain, 0, count);
@@ -108,7 +114,9 @@ namespace TALRORO.Common.Encryption
             for (int i = 0; i < Magic.Length; i++)
             {
                 if (header[i] != Magic[i])
+                {
                     throw new InvalidDataException("Not an encrypted file");
+                }
             }
             byte[] salt = new byte[16];
             Buffer.BlockCopy(header, 8, salt, 0, 16);
@@ -123,7 +131,9 @@ namespace TALRORO.Common.Encryption
                 string password = keyProvider(first);
                 first = false;
                 if (string.IsNullOrEmpty(password))
+                {
                     break;
+                }
                 byte[] key = DeriveKey(password, salt);
                 if (SameBytes(KeyCheck(key), check))
                 {
@@ -152,7 +162,9 @@ namespace TALRORO.Common.Encryption
             for (int i = 15; i >= 0; i--)
             {
                 if (++counter[i] != 0)
+                {
                     break;
+                }
             }
             keyStreamUsed = 0;
         }

@@ -17,13 +17,17 @@ namespace TALRORO.Common.Util
         public static bool IfWorkwithCache(string host)
         {
             if (string.IsNullOrEmpty(host))
+            {
                 return false;
+            }
 
             string name = host;
             int port = 80;
             Uri baseUri;
             if (Uri.TryCreate(WellaNoSystem.Instance.UrlBase, UriKind.Absolute, out baseUri))
+            {
                 port = baseUri.Port;
+            }
             int colon = host.LastIndexOf(':');
             if (colon > 0 && int.TryParse(host.Substring(colon + 1), out int p))
             {

@@ -25,12 +25,16 @@ namespace TALRORO.Common.Util
         {
             values.Clear();
             if (string.IsNullOrEmpty(html))
+            {
                 return;
+            }
             foreach (Match m in Line.Matches(html))
             {
                 string key = m.Groups["key"].Value.Trim();
                 if (!key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                {
                     continue;
+                }
                 List<string> list;
                 if (!values.TryGetValue(key, out list))
                 {
@@ -59,7 +63,9 @@ namespace TALRORO.Common.Util
         {
             List<string> list;
             if (key == null || !values.TryGetValue(key, out list) || index < 0 || index >= list.Count)
+            {
                 return null;
+            }
             return list[index];
         }
     }

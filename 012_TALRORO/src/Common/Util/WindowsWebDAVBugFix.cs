@@ -31,14 +31,18 @@ namespace TALRORO.Common.Util
             {
                 string folder = WebClientCacheFolder;
                 if (string.IsNullOrEmpty(fileName) || !Directory.Exists(folder))
+                {
                     return;
+                }
                 DateTime since = DateTime.Now.AddSeconds(seconds);
                 string ext = Path.GetExtension(fileName);
                 foreach (string f in Directory.GetFiles(folder, "*" + ext, SearchOption.AllDirectories))
                 {
                     FileInfo fi = new FileInfo(f);
                     if (fi.LastWriteTime >= since)
+                    {
                         fi.Delete();
+                    }
                 }
             }
             catch (Exception ex)

@@ -23,7 +23,9 @@ namespace TALRORO.Common.WebDAV
             List<DirInfo> drives = new List<DirInfo>();
             string folder = Path.Combine(WebDAVCacheDir.GetCacheRootPath(), "Data");
             if (!Directory.Exists(folder))
+            {
                 return drives;
+            }
             foreach (string file in Directory.GetFiles(folder, "*DriveRecord.xml"))
             {
                 string custID = Path.GetFileName(file);

@@ -16,7 +16,9 @@ namespace TALRORO.Common.Util.LongFile
         public static void Delete(string path)
         {
             if (!Exists(path))
+            {
                 return;
+            }
             File.SetAttributes(path, FileAttributes.Normal);
             File.Delete(path);
         }
@@ -42,7 +44,9 @@ namespace TALRORO.Common.Util.LongFile
         public static CustFileInfo GetInfo(string path)
         {
             if (!Exists(path))
+            {
                 return new CustFileInfo(false, path, 0, DateTime.MinValue, DateTime.MinValue, FileAttributes.Normal);
+            }
             FileInfo fi = new FileInfo(path);
             return new CustFileInfo(true, fi.FullName, fi.Length, fi.LastWriteTime, fi.CreationTime, fi.Attributes);
         }
