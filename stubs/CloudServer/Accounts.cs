@@ -31,14 +31,20 @@ namespace CloudStub
             if (r.Flag("Logoff"))
             {
                 var s = Store.FindSession(r["sesID"]);
-                if (s == null) return Fail(1, "Not logged on.");
+                if (s == null)
+                {
+                    return Fail(1, "Not logged on.");
+                }
                 Store.Data.Sessions.Remove(s);
                 Store.Dirty = true;
                 return Ok();
             }
             string name = r.Any("username", "user");
             var u = Store.FindUser(name);
-            if (u == null || u.Password != r["password"]) return Fail(1, "Invalid user name or password.");
+            if (u == null || u.Password != r["password"])
+            {
+                return Fail(1, "Invalid user name or password.");
+            }
             var ses = Store.NewSession(u, r["DeviceID"]);
             return Ok().Add("SESSIONID", ses.Id).Add("CUSTOMERID", u.Id).Add("PARENTID", u.ParentId)
                 .Add("USERTYPE", u.UserType).Add("USERNAME", u.Name).Add("EMAIL", u.Email);
@@ -54,19 +60,37 @@ namespace CloudStub
                 var me = Store.GetUser(ses.UserId);
                 if (r.Has("oldpassword") || r.Has("password"))
                 {
-                    if (r["oldpassword"] != me.Password) return Fail(2, "The old password does not match.");
-                    if (!r.Has("password")) return Fail(3, "The new password is empty.");
+                    if (r["oldpassword"] != me.Password)
+                    {
+                        return Fail(2, "The old password does not match.");
+                    }
+                    if (!r.Has("password"))
+                    {
+                        return Fail(3, "The new password is empty.");
+                    }
                     me.Password = r["password"];
                 }
-                if (r.Has("email")) me.Email = r["email"];
+                if (r.Has("email"))
+                {
+                    me.Email = r["email"];
+                }
                 foreach (var k in new[] { "firstname", "lastname", "addressline1", "addressline2", "city", "stateID", "zip", "countryID", "homePhoneNumber", "cellPhoneNumber", "site" })
-                    if (r.P.ContainsKey(k)) me.Profile[k.ToLowerInvariant()] = r[k];
+                    if (r.P.ContainsKey(k))
+                    {
+                        me.Profile[k.ToLowerInvariant()] = r[k];
+                    }
                 Store.Dirty = true;
                 return Ok();
             }
             string name = r.Any("username", "user");
-            if (name.Length == 0 || !r.Has("password") || !r.Has("email")) return Fail(3, "User name, password and e-mail are required.");
-            if (Store.FindUser(name) != null || Store.FindUser(r["email"]) != null) return Fail(2, "The user name or e-mail is already in use.");
+            if (name.Length == 0 || !r.Has("password") || !r.Has("email"))
+            {
+                return Fail(3, "User name, password and e-mail are required.");
+            }
+            if (Store.FindUser(name) != null || Store.FindUser(r["email"]) != null)
+            {
+                return Fail(2, "The user name or e-mail is already in use.");
+            }
             var u = Store.AddUser(name, r["password"], r["email"]);
             u.DeviceId = r["DeviceID"];
             return Ok().Add("CUSTOMERID", u.Id).Add("NEEDCONFIRM", false);
@@ -93,10 +117,22 @@ namespace CloudStub
         Answer UpdatePassword(Req r)
         {
             string type = r["type"];
-            if (PasswordOf(r.User, type) != r["OldPassword"]) return Fail(2, "The old password does not match.");
-            if (!r.Has("NewPassword")) return Fail(3, "The new password is too weak.");
-            if (IsLogonType(type)) r.User.Password = r["NewPassword"];
-            else r.User.Passwords[type] = r["NewPassword"];
+            if (PasswordOf(r.User, type) != r["OldPassword"])
+            {
+                return Fail(2, "The old password does not match.");
+            }
+            if (!r.Has("NewPassword"))
+            {
+                return Fail(3, "The new password is too weak.");
+            }
+            if (IsLogonType(type))
+            {
+                r.User.Password = r["NewPassword"];
+            }
+            else
+            {
+                r.User.Passwords[type] = r["NewPassword"];
+            }
             Store.Dirty = true;
             return Ok();
         }
@@ -129,7 +165,10 @@ namespace CloudStub
 
         Answer VerifyDevice(Req r)
         {
-            if (!r.Has("DeviceID")) return Fail(3, "A device is required.");
+            if (!r.Has("DeviceID"))
+            {
+                return Fail(3, "A device is required.");
+            }
             r.User.DeviceId = r["DeviceID"];
             r.Session.DeviceId = r["DeviceID"];
             Store.Dirty = true;

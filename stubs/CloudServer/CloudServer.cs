@@ -45,7 +45,10 @@ namespace CloudStub
             {
                 int i = pair.IndexOf('=');
                 string k = Unescape(i < 0 ? pair : pair.Substring(0, i)), v = i < 0 ? "" : Unescape(pair.Substring(i + 1));
-                if (!P.ContainsKey(k) || v.Length > 0) P[k] = v;
+                if (!P.ContainsKey(k) || v.Length > 0)
+                {
+                    P[k] = v;
+                }
             }
         }
 
@@ -90,7 +93,9 @@ namespace CloudStub
             for (int i = 0; i < records.Count; i++)
                 foreach (var (k, v) in records[i]) Add(i == 0 ? k : k + "_" + i, v);
             if (records.Count > 0)
+            {
                 foreach (var (k, _) in records[0]) Add(k + "_NUM", records.Count - 1);
+            }
             return this;
         }
     }
@@ -162,15 +167,24 @@ namespace CloudStub
             string raw = rq.RawUrl ?? "/";
             int q = raw.IndexOf('?');
             r.Path = Uri.UnescapeDataString(q < 0 ? raw : raw.Substring(0, q));
-            if (q >= 0) r.AddPairs(raw.Substring(q + 1));
+            if (q >= 0)
+            {
+                r.AddPairs(raw.Substring(q + 1));
+            }
             Answer a;
             try
             {
                 var body = new MemoryStream();
                 rq.InputStream.CopyTo(body);
                 string type = rq.ContentType ?? "";
-                if (type.Contains("multipart/form-data", StringComparison.OrdinalIgnoreCase)) ReadMultipart(r, body.ToArray(), type);
-                else if (body.Length > 0) r.AddPairs(Encoding.UTF8.GetString(body.ToArray()));
+                if (type.Contains("multipart/form-data", StringComparison.OrdinalIgnoreCase))
+                {
+                    ReadMultipart(r, body.ToArray(), type);
+                }
+                else if (body.Length > 0)
+                {
+                    r.AddPairs(Encoding.UTF8.GetString(body.ToArray()));
+                }
                 a = Dispatch(r);
             }
             catch (Exception ex)
@@ -186,15 +200,24 @@ namespace CloudStub
             lock (Store)
             {
                 Answer a;
-                if (r.Path.StartsWith("/file/df.aspx/", StringComparison.OrdinalIgnoreCase)) a = PublishedDownload(r);
-                else if (!routes.TryGetValue(r.Path, out var route)) a = new Answer(2, "Unknown page " + r.Path) { Code = 404 };
+                if (r.Path.StartsWith("/file/df.aspx/", StringComparison.OrdinalIgnoreCase))
+                {
+                    a = PublishedDownload(r);
+                }
+                else if (!routes.TryGetValue(r.Path, out var route))
+                {
+                    a = new Answer(2, "Unknown page " + r.Path) { Code = 404 };
+                }
                 else
                 {
                     r.Session = Store.FindSession(r["sesID"]);
                     r.User = r.Session == null ? null : Store.GetUser(r.Session.UserId);
                     a = route.session && r.User == null ? new Answer(1, "Not logged on.") : route.h(r);
                 }
-                if (Store.Dirty) Store.Save();
+                if (Store.Dirty)
+                {
+                    Store.Save();
+                }
                 return a;
             }
         }
@@ -206,7 +229,10 @@ namespace CloudStub
             if (a.Raw != null)
             {
                 resp.ContentType = "application/octet-stream";
-                if (a.ContentRange != null) resp.Headers["Content-Range"] = a.ContentRange;
+                if (a.ContentRange != null)
+                {
+                    resp.Headers["Content-Range"] = a.ContentRange;
+                }
                 body = a.Raw;
             }
             else if (r.Flag("outputErrorInHeader"))
@@ -226,7 +252,10 @@ namespace CloudStub
                     var z = new MemoryStream();
                     using (var gz = new GZipStream(z, CompressionLevel.Fastest, true)) gz.Write(body);
                     body = z.ToArray();
-                    if (r.Flag("Base64Encode")) body = Encoding.ASCII.GetBytes(Convert.ToBase64String(body));
+                    if (r.Flag("Base64Encode"))
+                    {
+                        body = Encoding.ASCII.GetBytes(Convert.ToBase64String(body));
+                    }
                 }
             }
             resp.ContentLength64 = body.Length;
@@ -244,14 +273,23 @@ namespace CloudStub
             while (pos >= 0)
             {
                 int start = pos + delim.Length;
-                if (start + 2 > body.Length || (body[start] == '-' && body[start + 1] == '-')) break;
+                if (start + 2 > body.Length || (body[start] == '-' && body[start + 1] == '-'))
+                {
+                    break;
+                }
                 int h = span.Slice(start).IndexOf(headEnd);
-                if (h < 0) break;
+                if (h < 0)
+                {
+                    break;
+                }
                 string head = Encoding.UTF8.GetString(body, start, h);
                 int dataStart = start + h + 4;
                 int next = span.Slice(dataStart).IndexOf(delim);
                 int dataEnd = next < 0 ? body.Length : dataStart + next - 2;   // the CRLF before the delimiter
-                if (dataEnd < dataStart) dataEnd = dataStart;
+                if (dataEnd < dataStart)
+                {
+                    dataEnd = dataStart;
+                }
                 string name = HeadValue(head, "name"), file = HeadValue(head, "filename");
                 if (file != null)
                 {
@@ -259,7 +297,9 @@ namespace CloudStub
                     r.FileData = span.Slice(dataStart, dataEnd - dataStart).ToArray();
                 }
                 else if (name != null)
+                {
                     r.P[name] = Encoding.UTF8.GetString(body, dataStart, dataEnd - dataStart);
+                }
                 pos = next < 0 ? -1 : dataStart + next;
             }
         }
@@ -267,7 +307,10 @@ namespace CloudStub
         static string HeadValue(string head, string key)
         {
             int i = head.IndexOf("; " + key + "=\"", StringComparison.OrdinalIgnoreCase);
-            if (i < 0) return null;
+            if (i < 0)
+            {
+                return null;
+            }
             i += key.Length + 4;
             int e = head.IndexOf('"', i);
             return e < 0 ? null : head.Substring(i, e - i);
@@ -282,7 +325,10 @@ namespace CloudStub
         {
             string[] formats = { "MM/dd/yyyy HH:mm:ss", "MM/dd/yyyy HH:mm:ss.FFFFFFF", "M/d/yyyy H:mm:ss", "M/d/yyyy h:mm:ss tt", "yyyy-MM-dd HH:mm:ss", "o" };
             var st = DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal;
-            if (DateTime.TryParseExact(s ?? "", formats, CultureInfo.InvariantCulture, st, out var d)) return d;
+            if (DateTime.TryParseExact(s ?? "", formats, CultureInfo.InvariantCulture, st, out var d))
+            {
+                return d;
+            }
             return DateTime.TryParse(s ?? "", CultureInfo.InvariantCulture, st, out d) ? d : DateTime.MinValue;
         }
     }

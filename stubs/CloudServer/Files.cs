@@ -33,7 +33,9 @@ namespace CloudStub
         public string ToClient(string ownerPath)
         {
             if (Share == null)
+            {
                 return ClientRoot != null && ClientRoot != "\\" && Store.IsUnder(ownerPath, ClientRoot) ? ClientRoot + ownerPath.Substring(ClientRoot.Length) : ownerPath;
+            }
             string rest = OwnerRoot == "\\" ? ownerPath : ownerPath.Substring(OwnerRoot.Length);
             return ClientRoot + (rest == "\\" ? "" : rest);
         }
@@ -84,10 +86,19 @@ namespace CloudStub
 
         bool Visible(Share s, User u)
         {
-            if (s.IsPublish || s.OwnerId == u.Id) return false;
+            if (s.IsPublish || s.OwnerId == u.Id)
+            {
+                return false;
+            }
             var exp = ParseDate(s.Expiration);
-            if (exp != DateTime.MinValue && exp < DateTime.UtcNow) return false;
-            if (s.AllMembers || s.ToGroup) return Store.GroupOf(Store.GetUser(s.OwnerId)) == Store.GroupOf(u);
+            if (exp != DateTime.MinValue && exp < DateTime.UtcNow)
+            {
+                return false;
+            }
+            if (s.AllMembers || s.ToGroup)
+            {
+                return Store.GroupOf(Store.GetUser(s.OwnerId)) == Store.GroupOf(u);
+            }
             return Recipients(s.Users).Any(x => x?.Id == u.Id);
         }
 
@@ -108,15 +119,29 @@ namespace CloudStub
         {
             string p = (clientPath ?? "").Replace('/', '\\').Trim();
             if (!p.StartsWith("\\\\"))
+            {
                 return new Target { Owner = u, Path = Store.Norm(p), Perm = PermFull, ClientRoot = Store.Norm(p) };
+            }
             var seg = p.Split('\\', StringSplitOptions.RemoveEmptyEntries);
             var owner = seg.Length > 0 ? Store.FindUser(seg[0]) : null;
-            if (seg.Length == 0) return new Target { Virtual = true, Path = "\\\\", Perm = PermRead };
-            if (owner == null) return null;
-            if (seg.Length == 1) return new Target { Virtual = true, Owner = owner, Path = "\\\\" + owner.Name, Perm = PermRead };
+            if (seg.Length == 0)
+            {
+                return new Target { Virtual = true, Path = "\\\\", Perm = PermRead };
+            }
+            if (owner == null)
+            {
+                return null;
+            }
+            if (seg.Length == 1)
+            {
+                return new Target { Virtual = true, Owner = owner, Path = "\\\\" + owner.Name, Perm = PermRead };
+            }
             var share = SharesFor(u).FirstOrDefault(s => s.OwnerId == owner.Id && string.Equals(ShareFolderName(s), seg[1], StringComparison.OrdinalIgnoreCase));
             var node = share == null ? null : Store.GetById(share.NodeId);
-            if (node == null) return null;
+            if (node == null)
+            {
+                return null;
+            }
             string path = Store.Norm(node.Path + "\\" + string.Join("\\", seg.Skip(2)));
             return new Target { Owner = owner, Path = path, Perm = share.Permission, Share = share, ClientRoot = "\\\\" + seg[0] + "\\" + seg[1], OwnerRoot = node.Path };
         }
@@ -169,15 +194,22 @@ namespace CloudStub
             var recs = new List<(string, object)[]> { VirtualRecord(t.Path, t.Owner?.Name ?? "", t.Owner?.Id ?? 0, DateTime.UtcNow) };
             var shares = SharesFor(u).ToList();
             if (t.Owner == null)
+            {
                 foreach (var o in shares.Select(s => s.OwnerId).Distinct().Select(Store.GetUser))
                     recs.Add(VirtualRecord("\\\\" + o.Name, o.Name, o.Id, o.Created));
+            }
             else
+            {
                 foreach (var s in shares.Where(s => s.OwnerId == t.Owner.Id))
                 {
                     var st = Resolve(u, "\\\\" + t.Owner.Name + "\\" + ShareFolderName(s));
                     var n = NodeOf(st);
-                    if (n != null) recs.Add(Record(st, n));
+                    if (n != null)
+                    {
+                        recs.Add(Record(st, n));
+                    }
                 }
+            }
             return recs;
         }
 
@@ -186,12 +218,24 @@ namespace CloudStub
         Answer ListFolder(Req r)
         {
             var t = Resolve(r.User, r["parentpath"]);
-            if (t == null) return Fail(3, "The folder does not exist.");
-            if (t.Virtual) return Ok().AddList(Self(VirtualList(r.User, t), r["parentpath"]));
+            if (t == null)
+            {
+                return Fail(3, "The folder does not exist.");
+            }
+            if (t.Virtual)
+            {
+                return Ok().AddList(Self(VirtualList(r.User, t), r["parentpath"]));
+            }
             var n = NodeOf(t);
-            if (n == null || !n.IsFolder) return Fail(3, "The folder does not exist.");
+            if (n == null || !n.IsFolder)
+            {
+                return Fail(3, "The folder does not exist.");
+            }
             var since = ParseDate(r["lastModifyTimeInUTC"]);
-            if (since != DateTime.MinValue && n.Modified <= since) return Fail(5, "Folder not modified.");
+            if (since != DateTime.MinValue && n.Modified <= since)
+            {
+                return Fail(5, "Folder not modified.");
+            }
             int levels = Math.Max(1, (int)r.Long("recursive") + 1), max = r.Has("fetchNumber") ? (int)r.Long("fetchNumber") : int.MaxValue;
             var recs = new List<(string, object)[]> { Record(t, n) };
             var found = Store.Descendants(t.Owner.Id, n.Path)
@@ -209,7 +253,10 @@ namespace CloudStub
         {
             var t = Resolve(r.User, r["parentPath"]);
             var n = NodeOf(t);
-            if (t == null || !t.Virtual && (n == null || !n.IsFolder)) return Fail(3, "The folder does not exist.");
+            if (t == null || !t.Virtual && (n == null || !n.IsFolder))
+            {
+                return Fail(3, "The folder does not exist.");
+            }
             string q = r["objName"];
             var rx = q.IndexOfAny(new[] { '*', '?' }) >= 0
                 ? new Regex("^" + Regex.Escape(q).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase) : null;
@@ -220,11 +267,19 @@ namespace CloudStub
             foreach (var root in roots)
             {
                 var top = NodeOf(root);
-                if (top == null) continue;
-                if (t.Virtual && Match(top)) recs.Add(Record(root, top));
+                if (top == null)
+                {
+                    continue;
+                }
+                if (t.Virtual && Match(top))
+                {
+                    recs.Add(Record(root, top));
+                }
                 if (top.IsFolder)
+                {
                     recs.AddRange(Store.Descendants(root.Owner.Id, top.Path).Where(Match)
                         .OrderBy(d => d.Path, StringComparer.OrdinalIgnoreCase).Select(d => Record(root, d)));
+                }
             }
             return Ok().AddList(Self(recs, r["parentPath"]));
         }
@@ -233,7 +288,10 @@ namespace CloudStub
         {
             var t = Resolve(r.User, r["filePath"]);
             var n = NodeOf(t);
-            if (n == null || n.IsFolder) return Fail(2, "The file does not exist.");
+            if (n == null || n.IsFolder)
+            {
+                return Fail(2, "The file does not exist.");
+            }
             return Ok().Add("FILEID", n.Id).Add("CUSTOMERID", n.OwnerId).Add("FILENAME", n.Name).Add("FILECAPTION", n.Caption)
                 .Add("FILEDESCR", n.Descr).Add("CREATETIME", n.Created).Add("MODIFYTIME", n.Modified).Add("FILESIZE", n.Size)
                 .Add("PHOTOWIDTH", 0).Add("PHOTOHEIGHT", 0).Add("CREATORID", n.CreatorId).Add("MD5CODE", n.Md5).Add("PERMISSION", t.Perm);
@@ -243,12 +301,17 @@ namespace CloudStub
         {
             var t = Resolve(r.User, r["folderPath"]);
             if (t != null && t.Virtual)
+            {
                 return Ok().Add("FOLDERID", t.Owner?.Id ?? 0).Add("CUSTOMERID", t.Owner?.Id ?? 0).Add("FOLDERNAME", t.Owner?.Name ?? "")
                     .Add("FOLDERCAPTION", "").Add("FOLDERDESCR", "").Add("CREATETIME", DateTime.UtcNow).Add("MODIFYTIME", DateTime.UtcNow)
                     .Add("FOLDERSIZE", 0).Add("CREATORID", 0).Add("SUBFILESCOUNT", 0).Add("SUBFOLDERSCOUNT", VirtualList(r.User, t).Count - 1)
                     .Add("PERMISSIONID", PermRead);
+            }
             var n = NodeOf(t);
-            if (n == null || !n.IsFolder) return Fail(2, "The folder does not exist.");
+            if (n == null || !n.IsFolder)
+            {
+                return Fail(2, "The folder does not exist.");
+            }
             var kids = Store.Children(n.OwnerId, n.Path).ToList();
             return Ok().Add("FOLDERID", n.Id).Add("CUSTOMERID", n.OwnerId).Add("FOLDERNAME", n.Name).Add("FOLDERCAPTION", n.Caption)
                 .Add("FOLDERDESCR", n.Descr).Add("CREATETIME", n.Created).Add("MODIFYTIME", n.Modified).Add("FOLDERSIZE", Store.FolderSize(n))
@@ -262,31 +325,70 @@ namespace CloudStub
         Answer NewEditFolder(Req r)
         {
             var t = Resolve(r.User, r["folderPath"]);
-            if (t == null || t.Virtual) return Fail(8, "No permission in this folder.");
+            if (t == null || t.Virtual)
+            {
+                return Fail(8, "No permission in this folder.");
+            }
             var n = NodeOf(t);
             if (r.P.ContainsKey("newFolderName"))
             {
-                if (n == null || !n.IsFolder) return Fail(9, "The folder does not exist.");
+                if (n == null || !n.IsFolder)
+                {
+                    return Fail(9, "The folder does not exist.");
+                }
                 string name = r["newFolderName"];
-                if (BadName(name)) return Fail(4, "The folder name is not valid.");
-                if (t.Perm < PermEdit || n.Path == "\\" || t.Share != null && n.Path == t.OwnerRoot) return Fail(8, "No permission to rename this folder.");
+                if (BadName(name))
+                {
+                    return Fail(4, "The folder name is not valid.");
+                }
+                if (t.Perm < PermEdit || n.Path == "\\" || t.Share != null && n.Path == t.OwnerRoot)
+                {
+                    return Fail(8, "No permission to rename this folder.");
+                }
                 string to = Store.Combine(Store.Parent(n.Path), name);
                 var other = Store.Get(t.Owner.Id, to);
-                if (other != null && other != n) return Fail(11, "A folder of that name exists.");
-                if (to != n.Path) Store.Move(n, to);
+                if (other != null && other != n)
+                {
+                    return Fail(11, "A folder of that name exists.");
+                }
+                if (to != n.Path)
+                {
+                    Store.Move(n, to);
+                }
             }
             else
             {
-                if (n != null) return Fail(11, "A folder of that name exists.");
-                if (BadName(t.Path.Substring(t.Path.LastIndexOf('\\') + 1))) return Fail(4, "The folder name is not valid.");
+                if (n != null)
+                {
+                    return Fail(11, "A folder of that name exists.");
+                }
+                if (BadName(t.Path.Substring(t.Path.LastIndexOf('\\') + 1)))
+                {
+                    return Fail(4, "The folder name is not valid.");
+                }
                 var parent = Store.Get(t.Owner.Id, Store.Parent(t.Path));
-                if (parent == null || !parent.IsFolder) return Fail(2, "The parent folder does not exist.");
-                if (t.Perm < PermAdd) return Fail(7, "No permission to add a folder here.");
+                if (parent == null || !parent.IsFolder)
+                {
+                    return Fail(2, "The parent folder does not exist.");
+                }
+                if (t.Perm < PermAdd)
+                {
+                    return Fail(7, "No permission to add a folder here.");
+                }
                 n = Store.MakeFolder(t.Owner.Id, t.Path, r.User.Id, false);
-                if (n == null) return Fail(3, "The folder could not be created.");
+                if (n == null)
+                {
+                    return Fail(3, "The folder could not be created.");
+                }
             }
-            if (r.P.ContainsKey("folderDescr")) n.Descr = r["folderDescr"];
-            if (r.P.ContainsKey("folderCaption")) n.Caption = r["folderCaption"];
+            if (r.P.ContainsKey("folderDescr"))
+            {
+                n.Descr = r["folderDescr"];
+            }
+            if (r.P.ContainsKey("folderCaption"))
+            {
+                n.Caption = r["folderCaption"];
+            }
             Store.Dirty = true;
             return Ok().Add("FOLDERID", n.Id);
         }
@@ -296,22 +398,46 @@ namespace CloudStub
         {
             var t = Resolve(r.User, r["filePath"]);
             var n = NodeOf(t);
-            if (n == null || n.IsFolder) return Fail(4, "The file does not exist.");
-            if (t.Perm < PermEdit || LockedByOther(t, r.User)) return Fail(8, "No permission to change this file.");
+            if (n == null || n.IsFolder)
+            {
+                return Fail(4, "The file does not exist.");
+            }
+            if (t.Perm < PermEdit || LockedByOther(t, r.User))
+            {
+                return Fail(8, "No permission to change this file.");
+            }
             string name = r.Has("fileName") ? r["fileName"] : n.Name;
-            if (BadName(name)) return Fail(9, "The file name is not valid.");
+            if (BadName(name))
+            {
+                return Fail(9, "The file name is not valid.");
+            }
             string to = Store.Combine(Store.Parent(n.Path), name);
             var other = Store.Get(t.Owner.Id, to);
             if (other != null && other != n)
             {
-                if (!r.Flag("overwrite") || other.IsFolder) return Fail(11, "A file of that name exists.");
+                if (!r.Flag("overwrite") || other.IsFolder)
+                {
+                    return Fail(11, "A file of that name exists.");
+                }
                 Store.Delete(other);
             }
-            if (to != n.Path) Store.Move(n, to);
-            if (r.P.ContainsKey("fileDescr")) n.Descr = r["fileDescr"];
-            if (r.P.ContainsKey("fileCaption")) n.Caption = r["fileCaption"];
+            if (to != n.Path)
+            {
+                Store.Move(n, to);
+            }
+            if (r.P.ContainsKey("fileDescr"))
+            {
+                n.Descr = r["fileDescr"];
+            }
+            if (r.P.ContainsKey("fileCaption"))
+            {
+                n.Caption = r["fileCaption"];
+            }
             var mt = ParseDate(r["modifytime"]);
-            if (mt != DateTime.MinValue) n.Modified = mt;
+            if (mt != DateTime.MinValue)
+            {
+                n.Modified = mt;
+            }
             Store.Dirty = true;
             return Ok();
         }
@@ -329,11 +455,19 @@ namespace CloudStub
             {
                 var t = Resolve(r.User, p);
                 var n = NodeOf(t);
-                if (n == null) return Fail(2, "Not found: " + p);
-                if (n.Path == "\\" || t.Share != null && n.Path == t.OwnerRoot) return Fail(3, "This folder cannot be deleted.");
+                if (n == null)
+                {
+                    return Fail(2, "Not found: " + p);
+                }
+                if (n.Path == "\\" || t.Share != null && n.Path == t.OwnerRoot)
+                {
+                    return Fail(3, "This folder cannot be deleted.");
+                }
                 if (t.Perm < PermEdit || LockedByOther(t, r.User) ||
                     Store.Data.Locks.Any(l => l.OwnerId == t.Owner.Id && l.LockedById != r.User.Id && Store.IsUnder(l.Path, n.Path)))
+                {
                     return Fail(4, "No permission to delete " + p);
+                }
                 Store.Delete(n);
             }
             return Ok();
@@ -346,28 +480,55 @@ namespace CloudStub
             bool move = r.Flag("isMove") || r.Flag("move") || string.Equals(r["action"], "move", StringComparison.OrdinalIgnoreCase);
             var dt = Resolve(r.User, r.Any("destFolderPath", "destPath", "destFolder"));
             var dest = NodeOf(dt);
-            if (dest == null || !dest.IsFolder) return Fail(2, "The destination folder does not exist.");
-            if (dt.Perm < PermAdd) return Fail(4, "No permission in the destination folder.");
+            if (dest == null || !dest.IsFolder)
+            {
+                return Fail(2, "The destination folder does not exist.");
+            }
+            if (dt.Perm < PermAdd)
+            {
+                return Fail(4, "No permission in the destination folder.");
+            }
             foreach (var p in PathList(r, "folderPath").Concat(PathList(r, "filePath")))
             {
                 var st = Resolve(r.User, p);
                 var n = NodeOf(st);
-                if (n == null) return Fail(2, "Not found: " + p);
-                if (move && (st.Perm < PermEdit || LockedByOther(st, r.User) || n.Path == "\\")) return Fail(4, "No permission to move " + p);
+                if (n == null)
+                {
+                    return Fail(2, "Not found: " + p);
+                }
+                if (move && (st.Perm < PermEdit || LockedByOther(st, r.User) || n.Path == "\\"))
+                {
+                    return Fail(4, "No permission to move " + p);
+                }
                 string to = Store.Combine(dest.Path, r.Has("newName") ? r["newName"] : n.Name);
-                if (n.IsFolder && st.Owner.Id == dt.Owner.Id && Store.IsUnder(to, n.Path)) return Fail(3, "A folder cannot go into itself.");
+                if (n.IsFolder && st.Owner.Id == dt.Owner.Id && Store.IsUnder(to, n.Path))
+                {
+                    return Fail(3, "A folder cannot go into itself.");
+                }
                 var there = Store.Get(dt.Owner.Id, to);
-                if (there == n) continue;
+                if (there == n)
+                {
+                    continue;
+                }
                 if (there != null)
                 {
-                    if (!r.Flag("overwrite") || dt.Perm < PermEdit) return Fail(8, "The destination exists: " + to);
+                    if (!r.Flag("overwrite") || dt.Perm < PermEdit)
+                    {
+                        return Fail(8, "The destination exists: " + to);
+                    }
                     Store.Delete(there);
                 }
-                if (move && st.Owner.Id == dt.Owner.Id) Store.Move(n, to);
+                if (move && st.Owner.Id == dt.Owner.Id)
+                {
+                    Store.Move(n, to);
+                }
                 else
                 {
                     Store.Copy(n, dt.Owner.Id, to, r.User.Id);
-                    if (move) Store.Delete(n);
+                    if (move)
+                    {
+                        Store.Delete(n);
+                    }
                 }
             }
             return Ok();
@@ -378,7 +539,10 @@ namespace CloudStub
         Answer Upload(Req r)
         {
             var t = Resolve(r.User, r["folderpath"]);
-            if (t == null || t.Virtual) return Fail(13, "The folder does not exist.");
+            if (t == null || t.Virtual)
+            {
+                return Fail(13, "The folder does not exist.");
+            }
             return ReceiveBlock(r, t);
         }
 
@@ -391,7 +555,10 @@ namespace CloudStub
                 ?? Store.Data.DropBoxes.FirstOrDefault(d => d.OwnerId == r.User.Id &&
                     string.Equals(Store.GetById(d.NodeId)?.Name, r["Name"], StringComparison.OrdinalIgnoreCase));
             var folder = box == null ? null : Store.GetById(box.NodeId);
-            if (folder == null) return Fail(2, "The drop box does not exist.");
+            if (folder == null)
+            {
+                return Fail(2, "The drop box does not exist.");
+            }
             string sub = Store.Norm(r["Subfolder"]);
             var t = new Target { Owner = Store.GetUser(box.OwnerId), Path = Store.Norm(folder.Path + sub), Perm = PermAdd };
             return ReceiveBlock(r, t);
@@ -403,12 +570,20 @@ namespace CloudStub
         Answer ReceiveBlock(Req r, Target folderTarget)
         {
             string name = r.Has("fileName0") ? r["fileName0"] : r.FileName;
-            if (r.FileData == null || BadName(name)) return Fail(2, "No file in the request.");
+            if (r.FileData == null || BadName(name))
+            {
+                return Fail(2, "No file in the request.");
+            }
             var owner = folderTarget.Owner;
             var folder = Store.Get(owner.Id, folderTarget.Path);
             if (folder == null && r.Flag("AutoCreateParentFolder") && folderTarget.Perm >= PermAdd)
+            {
                 folder = Store.MakeFolder(owner.Id, folderTarget.Path, r.User.Id, true);
-            if (folder == null || !folder.IsFolder) return Fail(13, "The folder does not exist.");
+            }
+            if (folder == null || !folder.IsFolder)
+            {
+                return Fail(13, "The folder does not exist.");
+            }
             string path = Store.Combine(folder.Path, name);
             var target = new Target { Owner = owner, Path = path, Perm = folderTarget.Perm };
             byte[] data = r.FileData;
@@ -420,26 +595,53 @@ namespace CloudStub
                 data = plain.ToArray();
             }
             long offset = r.Long("offset"), total = r.Has("fileSize0") ? r.Long("fileSize0") : offset + data.Length;
-            if (offset < 0 || offset + data.Length > total) return Fail(2, "The block lies outside the file.");
+            if (offset < 0 || offset + data.Length > total)
+            {
+                return Fail(2, "The block lies outside the file.");
+            }
             var existing = Store.Get(owner.Id, path);
-            if (existing != null && existing.IsFolder) return Fail(4, "A folder of that name exists.");
-            if (existing != null && !r.Flag("overwrite")) return Fail(8, "The file exists.");
+            if (existing != null && existing.IsFolder)
+            {
+                return Fail(4, "A folder of that name exists.");
+            }
+            if (existing != null && !r.Flag("overwrite"))
+            {
+                return Fail(8, "The file exists.");
+            }
             if (existing == null ? target.Perm < PermAdd : target.Perm < PermEdit || LockedByOther(target, r.User))
+            {
                 return Fail(10, "No permission to write this file.");
+            }
             var prev = ParseDate(r["previousModifyTime0"]);
             if (existing != null && prev != DateTime.MinValue && Math.Abs((existing.Modified - prev).TotalSeconds) >= 1)
+            {
                 return Fail(9, "The file was changed on the server.");
-            if (Store.Used(owner.Id) - (existing?.Size ?? 0) + total > owner.MaxSpace) return Fail(7, "Not enough space.");
+            }
+            if (Store.Used(owner.Id) - (existing?.Size ?? 0) + total > owner.MaxSpace)
+            {
+                return Fail(7, "Not enough space.");
+            }
 
             string key = owner.Id + "|" + path.ToLowerInvariant();
-            if (offset == 0) parts[key] = new PartFile { Total = total };
-            if (!parts.TryGetValue(key, out var part)) return Fail(21, "The .part file has been deleted");
-            if (part.Total != total) return Fail(2, "The file size differs from the earlier blocks.");
+            if (offset == 0)
+            {
+                parts[key] = new PartFile { Total = total };
+            }
+            if (!parts.TryGetValue(key, out var part))
+            {
+                return Fail(21, "The .part file has been deleted");
+            }
+            if (part.Total != total)
+            {
+                return Fail(2, "The file size differs from the earlier blocks.");
+            }
             part.Data.Position = offset;
             part.Data.Write(data);
             part.Ranges.Add((offset, offset + data.Length));
             if (part.Covered() < total)
+            {
                 return offset + data.Length == total ? Fail(4, "Blocks are missing before the last one.") : Ok().Add("FILEID", 0);
+            }
             parts.Remove(key);
             var bytes = part.Data.ToArray();
             Array.Resize(ref bytes, (int)total);
@@ -447,8 +649,14 @@ namespace CloudStub
             var modified = ParseDate(r["modifyTime0"]);
             var n = Store.PutFile(owner.Id, path, bytes, r.User.Id,
                 created == DateTime.MinValue ? DateTime.UtcNow : created, modified == DateTime.MinValue ? DateTime.UtcNow : modified);
-            if (r.Has("fileCaption0")) n.Caption = r["fileCaption0"];
-            if (r.Has("fileDescr0")) n.Descr = r["fileDescr0"];
+            if (r.Has("fileCaption0"))
+            {
+                n.Caption = r["fileCaption0"];
+            }
+            if (r.Has("fileDescr0"))
+            {
+                n.Descr = r["fileDescr0"];
+            }
             return Ok().Add("FILEID", n.Id);
         }
 
@@ -458,17 +666,26 @@ namespace CloudStub
         {
             var t = Resolve(r.User, r["filePath"]);
             var n = NodeOf(t);
-            if (n == null || n.IsFolder) return Fail(2, "The file does not exist.");
+            if (n == null || n.IsFolder)
+            {
+                return Fail(2, "The file does not exist.");
+            }
             return Bytes(Store.Read(n), r.Range);
         }
 
         static Answer Bytes(byte[] all, string range)
         {
             var m = Regex.Match(range ?? "", @"bytes=(\d+)-(\d*)");
-            if (!m.Success) return new Answer(0, "Successful") { Raw = all };
+            if (!m.Success)
+            {
+                return new Answer(0, "Successful") { Raw = all };
+            }
             long from = long.Parse(m.Groups[1].Value), to = m.Groups[2].Length > 0 ? long.Parse(m.Groups[2].Value) : all.Length - 1;
             to = Math.Min(to, all.Length - 1);
-            if (from > to) return new Answer(0, "Successful") { Raw = new byte[0], Code = 206 };
+            if (from > to)
+            {
+                return new Answer(0, "Successful") { Raw = new byte[0], Code = 206 };
+            }
             return new Answer(0, "Successful") { Raw = all.AsSpan((int)from, (int)(to - from + 1)).ToArray(), Code = 206, ContentRange = $"bytes {from}-{to}/{all.Length}" };
         }
 
@@ -480,7 +697,10 @@ namespace CloudStub
             var n = owner == null ? null : Store.Get(owner.Id, Store.Norm(string.Join("\\", seg.Skip(4))));
             bool published = n != null && Store.Data.Shares.Any(s => s.IsPublish && s.OwnerId == owner.Id &&
                 Store.GetById(s.NodeId) is Node pn && Store.IsUnder(n.Path, pn.Path));
-            if (!published || n.IsFolder) return new Answer(2, "Not published.") { Code = 404 };
+            if (!published || n.IsFolder)
+            {
+                return new Answer(2, "Not published.") { Code = 404 };
+            }
             return Bytes(Store.Read(n), r.Range);
         }
 
@@ -495,7 +715,10 @@ namespace CloudStub
             foreach (var d in Store.Data.DropBoxes.Where(d => d.OwnerId == r.User.Id))
             {
                 var n = Store.GetById(d.NodeId);
-                if (n == null || t == null || t.Share != null || !Store.IsUnder(n.Path, t.Path)) continue;
+                if (n == null || t == null || t.Share != null || !Store.IsUnder(n.Path, t.Path))
+                {
+                    continue;
+                }
                 var kids = Store.Children(n.OwnerId, n.Path).ToList();
                 recs.Add(new (string, object)[]
                 {
@@ -515,8 +738,14 @@ namespace CloudStub
         {
             var t = Resolve(r.User, r.Any("path", "folderPath"));
             var n = NodeOf(t);
-            if (n == null || !n.IsFolder) return Fail(2, "The folder does not exist.");
-            if (t.Share != null) return Fail(4, "Only the owner can make a drop box.");
+            if (n == null || !n.IsFolder)
+            {
+                return Fail(2, "The folder does not exist.");
+            }
+            if (t.Share != null)
+            {
+                return Fail(4, "Only the owner can make a drop box.");
+            }
             var d = Store.Data.DropBoxes.FirstOrDefault(x => x.NodeId == n.Id);
             if (d == null)
             {

@@ -48,15 +48,24 @@ namespace CloudStub
             var me = r.User;
             var t = Resolve(me, r.Any("filePath", "path", "objPath"));
             var n = NodeOf(t);
-            if (n == null) return Fail(31, "The path does not exist.");
+            if (n == null)
+            {
+                return Fail(31, "The path does not exist.");
+            }
             var l = Store.FindLock(t.Owner.Id, t.Path);
             bool isLock = !string.Equals(r["action"], "unlock", StringComparison.OrdinalIgnoreCase);
             if (isLock)
             {
-                if (t.Perm < PermEdit) return Fail(8, "No permission to lock this file.");
+                if (t.Perm < PermEdit)
+                {
+                    return Fail(8, "No permission to lock this file.");
+                }
                 long minutes = r.Long(r.Has("duration") ? "duration" : "expiration");
                 var expires = DateTime.UtcNow.AddMinutes(minutes > 0 ? minutes : DefaultLockMinutes);
-                if (l != null && l.LockedById != me.Id) return WithLock(Fail(28, "The file is locked by another user."), l, t);
+                if (l != null && l.LockedById != me.Id)
+                {
+                    return WithLock(Fail(28, "The file is locked by another user."), l, t);
+                }
                 if (l != null)
                 {
                     l.Expires = expires;
@@ -73,9 +82,14 @@ namespace CloudStub
                 Store.Dirty = true;
                 return WithLock(Ok(), l, t);
             }
-            if (l == null) return Fail(29, "The file is not locked.");
+            if (l == null)
+            {
+                return Fail(29, "The file is not locked.");
+            }
             if (l.LockedById != me.Id && !(r.Flag("force") && t.Owner.Id == me.Id))
+            {
                 return WithLock(Fail(28, "The file is locked by another user."), l, t);
+            }
             Store.Data.Locks.Remove(l);
             Store.Dirty = true;
             return Ok();
@@ -85,8 +99,14 @@ namespace CloudStub
         Answer LockList(Req r)
         {
             var t = Resolve(r.User, r["parentPath"]);
-            if (t == null) return Fail(2, "The folder does not exist.");
-            if (t.Virtual) return Ok();
+            if (t == null)
+            {
+                return Fail(2, "The folder does not exist.");
+            }
+            if (t.Virtual)
+            {
+                return Ok();
+            }
             bool deep = r.Flag("isRecursive");
             Store.FindLock(0, "");   // drops expired locks
             var recs = Store.Data.Locks

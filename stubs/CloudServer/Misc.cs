@@ -75,7 +75,10 @@ namespace CloudStub
 
         Answer DeviceAuthCode(Req r)
         {
-            if (!r.Has("ClientID")) return Fail(2, "No client ID.");
+            if (!r.Has("ClientID"))
+            {
+                return Fail(2, "No client ID.");
+            }
             var d = DeviceOf(r);
             d.Name = r["DeviceName"];
             d.Descr = r["Descr"];
@@ -84,7 +87,10 @@ namespace CloudStub
 
         Answer UpdateDeviceInfo(Req r)
         {
-            if (!r.Has("ClientID")) return Fail(2, "No client ID.");
+            if (!r.Has("ClientID"))
+            {
+                return Fail(2, "No client ID.");
+            }
             var d = DeviceOf(r);
             d.Name = r["DeviceName"];
             d.Descr = r["DeviceDescr"];

@@ -16,8 +16,14 @@ namespace CloudStub
             string data = null;
             for (int i = 0; i + 1 < args.Length; i++)
             {
-                if (args[i] == "--port") port = int.Parse(args[++i]);
-                else if (args[i] == "--data") data = args[++i];
+                if (args[i] == "--port")
+                {
+                    port = int.Parse(args[++i]);
+                }
+                else if (args[i] == "--data")
+                {
+                    data = args[++i];
+                }
             }
             if (port <= 0)
             {

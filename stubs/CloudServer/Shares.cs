@@ -29,8 +29,14 @@ namespace CloudStub
         /// <summary>How a user reaches a node: as its owner, or through a share the user receives.</summary>
         Target TargetOfNode(User u, Node n)
         {
-            if (n == null) return null;
-            if (n.OwnerId == u.Id) return new Target { Owner = u, Path = n.Path, Perm = PermFull };
+            if (n == null)
+            {
+                return null;
+            }
+            if (n.OwnerId == u.Id)
+            {
+                return new Target { Owner = u, Path = n.Path, Perm = PermFull };
+            }
             foreach (var s in SharesFor(u))
             {
                 var root = Store.GetById(s.NodeId);
@@ -64,46 +70,114 @@ namespace CloudStub
             if (r.Long("shareID") > 0)
             {
                 s = Store.Data.Shares.FirstOrDefault(x => x.Id == r.Long("shareID") && !x.IsPublish);
-                if (s == null || !Manages(s, me)) return Fail(2, "The share does not exist.");
+                if (s == null || !Manages(s, me))
+                {
+                    return Fail(2, "The share does not exist.");
+                }
             }
             Target t = null;
-            if (r.Has("folderPath")) t = Resolve(me, r["folderPath"]);
-            if (NodeOf(t) == null && r.Long("folderID") > 0) t = TargetOfNode(me, Store.GetById(r.Long("folderID")));
+            if (r.Has("folderPath"))
+            {
+                t = Resolve(me, r["folderPath"]);
+            }
+            if (NodeOf(t) == null && r.Long("folderID") > 0)
+            {
+                t = TargetOfNode(me, Store.GetById(r.Long("folderID")));
+            }
             var n = NodeOf(t);
             if (s == null)
             {
-                if (n == null) return Fail(4, "The folder does not exist.");
-                if (t.Share != null && t.Share.Reshare <= 0) return Fail(5, "This share may not be shared again.");
+                if (n == null)
+                {
+                    return Fail(4, "The folder does not exist.");
+                }
+                if (t.Share != null && t.Share.Reshare <= 0)
+                {
+                    return Fail(5, "This share may not be shared again.");
+                }
                 s = new Share { OwnerId = n.OwnerId, CreatorId = me.Id, NodeId = n.Id, Created = DateTime.UtcNow, ParentShareId = t.Share?.Id ?? 0 };
             }
             string users = r.P.ContainsKey("users") ? r["users"] : s.Users;
             bool all = r.P.ContainsKey("isShareToAllMembers") ? r.Flag("isShareToAllMembers") : s.AllMembers;
             bool group = r.P.ContainsKey("shareToGroup") ? r.Flag("shareToGroup") : s.ToGroup;
-            if (users is "ALL_MEMBERS" or "GROUP_MEMBERS") users = "";
-            if (Recipients(users).Any(u => u == null)) return Fail(6, "A recipient is not a user of this service.");
+            if (users is "ALL_MEMBERS" or "GROUP_MEMBERS")
+            {
+                users = "";
+            }
+            if (Recipients(users).Any(u => u == null))
+            {
+                return Fail(6, "A recipient is not a user of this service.");
+            }
             string name = r.Has("shareName") ? r["shareName"] : s.Name.Length > 0 ? s.Name : Store.GetById(s.NodeId).Name;
-            if (name.Length == 0) name = me.Name;
+            if (name.Length == 0)
+            {
+                name = me.Name;
+            }
             if (Store.Data.Shares.Any(x => x != s && !x.IsPublish && x.CreatorId == me.Id && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))
+            {
                 return Fail(3, "A share of that name exists.");
+            }
             s.Name = name;
             s.Users = users;
             s.AllMembers = all;
             s.ToGroup = group;
-            if (r.P.ContainsKey("shareDescr")) s.Descr = r["shareDescr"];
-            if (r.P.ContainsKey("sharepassword")) s.Password = r["sharepassword"];
-            if (r.P.ContainsKey("searchable")) s.Searchable = r["searchable"];
-            if (r.Has("permissionID")) s.Permission = r.Dbl("permissionID");
+            if (r.P.ContainsKey("shareDescr"))
+            {
+                s.Descr = r["shareDescr"];
+            }
+            if (r.P.ContainsKey("sharepassword"))
+            {
+                s.Password = r["sharepassword"];
+            }
+            if (r.P.ContainsKey("searchable"))
+            {
+                s.Searchable = r["searchable"];
+            }
+            if (r.Has("permissionID"))
+            {
+                s.Permission = r.Dbl("permissionID");
+            }
             var parent = Store.Data.Shares.FirstOrDefault(x => x.Id == s.ParentShareId);
-            if (parent != null) s.Permission = Math.Min(s.Permission, parent.Permission);
-            if (r.P.ContainsKey("SendChgNotification")) s.ChgNotify = r.Flag("SendChgNotification");
-            if (r.P.ContainsKey("filters")) s.Filters = r["filters"];
-            if (r.P.ContainsKey("DisableComment")) s.DisableComment = r["DisableComment"];
-            if (r.P.ContainsKey("AccessLog")) s.AccessLog = r["AccessLog"];
-            if (r.P.ContainsKey("ResharePermission")) s.Reshare = r.Long("ResharePermission");
-            if (r.P.ContainsKey("expirationDate")) s.Expiration = r["expirationDate"];
-            if (r.P.ContainsKey("catID")) s.CatId = (int)r.Long("catID");
-            if (r.P.ContainsKey("subCatID")) s.SubCatId = (int)r.Long("subCatID");
-            if (r.P.ContainsKey("pricePerFile")) s.Price = r.Dbl("pricePerFile");
+            if (parent != null)
+            {
+                s.Permission = Math.Min(s.Permission, parent.Permission);
+            }
+            if (r.P.ContainsKey("SendChgNotification"))
+            {
+                s.ChgNotify = r.Flag("SendChgNotification");
+            }
+            if (r.P.ContainsKey("filters"))
+            {
+                s.Filters = r["filters"];
+            }
+            if (r.P.ContainsKey("DisableComment"))
+            {
+                s.DisableComment = r["DisableComment"];
+            }
+            if (r.P.ContainsKey("AccessLog"))
+            {
+                s.AccessLog = r["AccessLog"];
+            }
+            if (r.P.ContainsKey("ResharePermission"))
+            {
+                s.Reshare = r.Long("ResharePermission");
+            }
+            if (r.P.ContainsKey("expirationDate"))
+            {
+                s.Expiration = r["expirationDate"];
+            }
+            if (r.P.ContainsKey("catID"))
+            {
+                s.CatId = (int)r.Long("catID");
+            }
+            if (r.P.ContainsKey("subCatID"))
+            {
+                s.SubCatId = (int)r.Long("subCatID");
+            }
+            if (r.P.ContainsKey("pricePerFile"))
+            {
+                s.Price = r.Dbl("pricePerFile");
+            }
             s.Modified = DateTime.UtcNow;
             if (s.Id == 0)
             {
@@ -117,8 +191,14 @@ namespace CloudStub
         Answer DeleteShare(Req r)
         {
             var s = Store.Data.Shares.FirstOrDefault(x => x.Id == r.Long("ShareID"));
-            if (s == null) return Fail(3, "ShareID is invalid.");
-            if (!Manages(s, r.User)) return Fail(2, "Failed to delete.");
+            if (s == null)
+            {
+                return Fail(3, "ShareID is invalid.");
+            }
+            if (!Manages(s, r.User))
+            {
+                return Fail(2, "Failed to delete.");
+            }
             Store.Data.Shares.RemoveAll(x => x == s || x.ParentShareId == s.Id);
             Store.Dirty = true;
             return Ok();
@@ -134,7 +214,10 @@ namespace CloudStub
         Answer ShareDetails(Req r)
         {
             var s = ShareFor(r, "ShareID");
-            if (s == null) return Fail(2, "The share does not exist.");
+            if (s == null)
+            {
+                return Fail(2, "The share does not exist.");
+            }
             return Ok().Add("SHARENAME", s.Name).Add("SHAREDESCR", s.Descr).Add("SHAREPASSWORD", s.Password).Add("SEARCHABLE", s.Searchable)
                 .Add("USERS", ShareUsers(s)).Add("CATID", s.CatId).Add("SUBCATID", s.SubCatId).Add("PRICEPERFILE", s.Price)
                 .Add("FOLDERID", s.NodeId).Add("PERMISSIONID", s.Permission).Add("ISSHARETOALLMEMBER", s.AllMembers ? "Y" : "N")
@@ -166,7 +249,10 @@ namespace CloudStub
         Answer ShareMoreInfo(Req r)
         {
             var s = ShareFor(r, "shareID");
-            if (s == null) return Fail(2, "The share does not exist.");
+            if (s == null)
+            {
+                return Fail(2, "The share does not exist.");
+            }
             return Ok().Add("SHAREPASSWORD", s.Password).Add("USERS", ShareUsers(s)).Add("RESHARE", s.Reshare).Add("FOLDERPATH", SharePath(s, r.User));
         }
 

@@ -128,18 +128,26 @@ namespace CloudStub
         public Store(string dataDir = null)
         {
             dir = dataDir;
-            if (dir == null) return;
+            if (dir == null)
+            {
+                return;
+            }
             Directory.CreateDirectory(Path.Combine(dir, "blobs"));
             string file = Path.Combine(dir, "store.json");
             if (File.Exists(file))
+            {
                 Data = JsonSerializer.Deserialize<StoreData>(File.ReadAllText(file), JsonOpts);
+            }
             foreach (var n in Data.Nodes) index[Key(n.OwnerId, n.Path)] = n;
         }
 
         public void Save()
         {
             Dirty = false;
-            if (dir == null) return;
+            if (dir == null)
+            {
+                return;
+            }
             string file = Path.Combine(dir, "store.json");
             File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(Data, JsonOpts));
             File.Move(file + ".tmp", file, true);
@@ -225,7 +233,10 @@ namespace CloudStub
                     var now = Sec(DateTime.UtcNow);
                     f.Modified = now > f.Modified ? now : f.Modified.AddSeconds(1);
                 }
-                if (p == "\\") break;
+                if (p == "\\")
+                {
+                    break;
+                }
             }
             Dirty = true;
         }
@@ -235,10 +246,19 @@ namespace CloudStub
         public Node MakeFolder(long owner, string path, long creator, bool parents)
         {
             var n = Get(owner, path);
-            if (n != null) return n.IsFolder ? n : null;
+            if (n != null)
+            {
+                return n.IsFolder ? n : null;
+            }
             var parent = Get(owner, Parent(path));
-            if (parent == null && parents) parent = MakeFolder(owner, Parent(path), creator, true);
-            if (parent == null || !parent.IsFolder) return null;
+            if (parent == null && parents)
+            {
+                parent = MakeFolder(owner, Parent(path), creator, true);
+            }
+            if (parent == null || !parent.IsFolder)
+            {
+                return null;
+            }
             path = Combine(parent.Path, path.Substring(path.LastIndexOf('\\') + 1));
             var now = DateTime.UtcNow;
             n = new Node { Id = NewId(), OwnerId = owner, CreatorId = creator, Path = path, IsFolder = true, Created = now, Modified = Sec(now) };
@@ -261,15 +281,24 @@ namespace CloudStub
             n.Size = content.Length;
             n.Modified = modified;
             n.Md5 = Convert.ToHexString(MD5.HashData(content)).ToLowerInvariant();
-            if (dir == null) blobs[n.Id] = content;
-            else File.WriteAllBytes(Path.Combine(dir, "blobs", n.Id.ToString()), content);
+            if (dir == null)
+            {
+                blobs[n.Id] = content;
+            }
+            else
+            {
+                File.WriteAllBytes(Path.Combine(dir, "blobs", n.Id.ToString()), content);
+            }
             Touch(owner, Parent(path));
             return n;
         }
 
         public byte[] Read(Node n)
         {
-            if (dir == null) return blobs.TryGetValue(n.Id, out var b) ? b : new byte[0];
+            if (dir == null)
+            {
+                return blobs.TryGetValue(n.Id, out var b) ? b : new byte[0];
+            }
             string f = Path.Combine(dir, "blobs", n.Id.ToString());
             return File.Exists(f) ? File.ReadAllBytes(f) : new byte[0];
         }
@@ -285,7 +314,10 @@ namespace CloudStub
                 Data.Nodes.Remove(g);
                 index.Remove(Key(g.OwnerId, g.Path));
                 blobs.Remove(g.Id);
-                if (dir != null) File.Delete(Path.Combine(dir, "blobs", g.Id.ToString()));
+                if (dir != null)
+                {
+                    File.Delete(Path.Combine(dir, "blobs", g.Id.ToString()));
+                }
             }
             var ids = new HashSet<long>(gone.Select(g => g.Id));
             Data.Shares.RemoveAll(s => ids.Contains(s.NodeId));
