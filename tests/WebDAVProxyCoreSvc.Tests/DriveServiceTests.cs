@@ -696,6 +696,39 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
+        public void ANewFileAtTheOldNameOfAMovedOpenFileIsLockedWhileOpenAndUnlockedOnClose()
+        {
+            svc.Map("K:");
+            using (var first = Process.Start("sleep", "30"))
+            using (var second = Process.Start("sleep", "30"))
+            {
+                try
+                {
+                    Driver.WriteNew("K:", "\\outline.txt", "p", first.Id);
+                    IntPtr moved = Driver.DokanStubCreateFile("K:", "\\outline.txt", Driver.GenericWrite | Driver.Delete, 0x80, 7, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)first.Id, out int status);
+                    Assert.Equal(0, status);
+                    Assert.True(WaitFor(() => CloudLocked("\\outline.txt"), 8000), "no cloud lock while open");
+                    Assert.Equal(0, Driver.DokanStubMoveFile(moved, "\\outline-final.txt", 0));
+
+                    Driver.WriteNew("K:", "\\outline.txt", "new", second.Id);
+                    IntPtr created = Driver.DokanStubCreateFile("K:", "\\outline.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)second.Id, out status);
+                    Assert.Equal(0, status);
+                    Assert.True(WaitFor(() => CloudLocked("\\outline.txt"), 8000), "the new file at the old name is not locked while open");
+                    Driver.DokanStubCloseHandle(created);
+                    Assert.True(WaitFor(() => !CloudLocked("\\outline.txt"), 10000), "the new file's lock kept after it closed");
+                    Assert.True(CloudLocked("\\outline-final.txt"));
+                    Driver.DokanStubCloseHandle(moved);
+                }
+                finally
+                {
+                    first.Kill();
+                    second.Kill();
+                }
+            }
+            svc.Unmap("K:");
+        }
+
+        [Fact]
         public void LogoffReleasesTheUsersCloudLocks()
         {
             svc.Map("R:");

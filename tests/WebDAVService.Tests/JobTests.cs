@@ -342,6 +342,29 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Execute_LockAction_FromAUserWithNoEarlierRequest_UnlocksThatUsersOwnFile()
+        {
+            string settings = Path.Combine(s.Root, "4000Settings.bin");
+            File.WriteAllText(settings, "Username=bob\nPassword=pw\n");
+            lock (s.Cloud.Store)
+            {
+                s.Cloud.Store.PutFile(s.Bob.Id, "\\s2.docx", Encoding.UTF8.GetBytes("s2"), s.Bob.Id, DateTime.UtcNow, DateTime.UtcNow);
+                s.Cloud.Store.Data.Locks.Add(new FileLock { OwnerId = s.Bob.Id, LockedById = s.Bob.Id, Path = "\\s2.docx", Type = "W", Scope = "E",
+                    Token = "opaquelocktoken:s2", Time = DateTime.UtcNow, Expires = DateTime.UtcNow.AddHours(1) });
+            }
+            try
+            {
+                Assert.Contains("\"Result\":true", Text(s.Dav("EXECUTE", "/LOCKACTION", "\\s2.docx", "x-WinSSID", "4000")));
+                lock (s.Cloud.Store)
+                    Assert.Null(s.Cloud.Store.FindLock(s.Bob.Id, "\\s2.docx"));
+            }
+            finally
+            {
+                File.Delete(settings);
+            }
+        }
+
+        [Fact]
         public void Execute_Logoff_CleansUp_AndTheNextRequestLogsOnAgain()
         {
             s.Dav("PUT", "/lo.docx", "lo");

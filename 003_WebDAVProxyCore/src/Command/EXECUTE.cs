@@ -42,10 +42,19 @@ namespace WebDAVProxyCore.Command
             string method = (request.RequestPath ?? "").Trim('/').ToUpperInvariant();
             string body = request.ReadWholeBodyContent();
             string winSSID;
+            ConstructDataSet userDS;
             if (!request.Headers.TryGetValue(HttpServer.WinSSIDHeader, out winSSID) || string.IsNullOrEmpty(winSSID))
             {
-                request.GetConstructDataSet(request.WindowsSSID);
+                userDS = request.GetConstructDataSet(request.WindowsSSID);
                 winSSID = request.WindowsSSID;
+            }
+            else
+            {
+                userDS = request.GetConstructDataSet(winSSID);
+            }
+            if (string.IsNullOrEmpty(userDS.sessionID) && userDS.IsNameOrPasswordExist)
+            {
+                userDS.login();
             }
             LogUtil.LogInfo($"[EXECUTE] - {method}, winSSID={winSSID}");
 

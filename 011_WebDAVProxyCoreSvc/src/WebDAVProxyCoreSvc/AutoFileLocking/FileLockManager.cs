@@ -1063,6 +1063,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - MigratePath(openInstances), {inst.OpenId}, {inst.NormalizedPath}->{newPath}");
                     inst.NormalizedPath = newPath;
                     MigrateLocalLockRow(p, newPath, inst.CustomerId);
+                    MoveLockedFile(p, newPath, inst);
                 }
                 else if (openId == inst.OpenId && prefix != null && p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
@@ -1070,9 +1071,29 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - MigratePath(openInstances), {inst.OpenId}, {inst.NormalizedPath}->{nnn}");
                     inst.NormalizedPath = nnn;
                     MigrateLocalLockRow(p, nnn, inst.CustomerId);
+                    MoveLockedFile(p, nnn, inst);
                 }
             }
             MigratePendingSignals(oldPath, newPath, prefix, openId);
+        }
+
+        //move the handle's record of its locked file to the renamed path
+        private void MoveLockedFile(string oldLockPath, string newLockPath, OpenInstance inst)
+        {
+            if (!_lockedFiles.TryGetValue(oldLockPath, out var list))
+            {
+                return;
+            }
+            bool recorded;
+            lock (list)
+            {
+                recorded = list.Any(x => x.OpenId == inst.OpenId);
+            }
+            if (recorded)
+            {
+                RemoveLockedFile(oldLockPath, inst.OpenId);
+                RecordLockedFile(newLockPath, inst.OpenId, inst.ProcessId);
+            }
         }
 
         private void MigratePendingSignals(string oldPath, string newPath, string prefix, Guid openId)
