@@ -365,7 +365,7 @@ namespace WebDAVProxyCoreSvc.Tests
                     IntPtr h = Driver.DokanStubCreateFile("Q:", "\\gone.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
                     Assert.Equal(0, status);
                     Assert.True(WaitFor(() => CloudLocked("\\gone.txt"), 8000), "no cloud lock while open");
-                    Assert.NotNull(WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance.GetLockListWithPath("\\gone.txt", svc.CustomerID));
+                    Assert.True(WaitFor(() => WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance.GetLockListWithPath("\\gone.txt", svc.CustomerID) != null, 8000), "no local lock row while open");
                     lock (svc.Cloud.Store)
                     {
                         svc.Cloud.Store.Delete(svc.Cloud.Store.Get(svc.CustomerID, "\\gone.txt"));
