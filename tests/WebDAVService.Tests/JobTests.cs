@@ -110,6 +110,21 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Put_SendsProgressToTheApp_WhichStopsIt()
+        {
+            const int size = 8 * 1024 * 1024;
+            Assert.Equal(201, Code(s.Dav("PUT", "/ps.txt", "AAAA")));
+            System.Threading.Tasks.Task<HttpResponseMessage> put = System.Threading.Tasks.Task.Run(() => s.Dav("PUT", "/ps.txt", new string('B', size)));
+
+            dynamic progress = s.App.Next(i => i.ObjPath == "/ps.txt" && i.Action.ToString() == "File" && i.ObjSize == size);
+            Assert.NotNull(progress);
+            s.App.StopTransfer((string)progress.TransferItemID);
+
+            Assert.Equal(503, Code(put.Result));
+            Assert.Equal("AAAA", s.CloudText("\\ps.txt"));
+        }
+
+        [Fact]
         public void Requests_WithoutAValidLogon_GetTheHandlersAnswers_UntilTheSettingsAreRight()
         {
             s.CloudPut("\\seen\\seen.txt", Encoding.UTF8.GetBytes("seen"));

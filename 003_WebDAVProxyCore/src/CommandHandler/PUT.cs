@@ -39,18 +39,35 @@ namespace WebDAVProxyCore.CommandHandler
             }
 
             string uploadID = Utility.GetGUIDString();
+            bool toStop = false;
+            NotifyManager.Instance.RegisterStopTransferHandler(uploadID, obj =>
+            {
+                toStop = true;
+            });
             Progress progress = new Progress(0);
             progress.UploadFirstBlock();
             bool ok;
-            using (body)
+            try
             {
-                ok = storageProvider.Put(requestPath, body, p =>
+                using (body)
                 {
-                    progress.TotalSize = p.TotalSize;
-                    progress.Increase(p.DoneThisTime);
-                    progress.LastSendTime = DateTime.Now;
-                    NotifyManager.Instance.UpdateProgress(progress, _request.WindowsSSID, requestPath, uploadID);
-                });
+                    // a throw from the progress callback cancels the upload: it then fails as any other
+                    ok = storageProvider.Put(requestPath, body, p =>
+                    {
+                        if (toStop)
+                        {
+                            throw new OperationCanceledException("The transfer has been stopped.");
+                        }
+                        progress.TotalSize = p.TotalSize;
+                        progress.Increase(p.DoneThisTime);
+                        progress.LastSendTime = DateTime.Now;
+                        NotifyManager.Instance.UpdateProgress(progress, _request.WindowsSSID, requestPath, uploadID);
+                    });
+                }
+            }
+            finally
+            {
+                NotifyManager.Instance.UnregisterStopTransferHandler(uploadID);
             }
             if (!ok)
             {
