@@ -96,8 +96,15 @@ namespace TALRORO
 
                 LockCloudFileDB lockCloudFileDB = new LockCloudFileDB();
                 lockCloudFileDB.OpenDB();
-                LockCloudFileDB.ENUM_LOCK_TYPE lockType = lockCloudFileDB.GetLockType(path);
-                lockCloudFileDB.CloseDB();
+                LockCloudFileDB.ENUM_LOCK_TYPE lockType;
+                try
+                {
+                    lockType = lockCloudFileDB.GetLockType(path);
+                }
+                finally
+                {
+                    lockCloudFileDB.CloseDB();
+                }
 
                 // Only show for lockedByOther
                 if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockedByOther)
