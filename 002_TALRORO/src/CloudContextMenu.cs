@@ -297,7 +297,7 @@ namespace TALRORO
 
                 // Convert to premultiplied BGRA format
                 Rectangle rect = new Rectangle(0, 0, 16, 16);
-                BitmapData bmpData = originalBmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
+                BitmapData bmpData = originalBmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 try
                 {
                     int size = 16 * 16 * 4;
@@ -366,6 +366,11 @@ namespace TALRORO
                 }
             }
             bitmapHandles.Clear();
+        }
+
+        ~CloudContextMenu()
+        {
+            ClearBitmapHandles();
         }
 
         #region Registration
