@@ -25,15 +25,21 @@ namespace TALRORO
             {
                 var lockDB = new LockCloudFileDB();
                 lockDB.OpenDB();
-                var ret = lockDB.GetLockInfo(this.localPath);
-                this.lockType = ret.Item1;
-                this.FileOwner = ret.Item2;
-                this.LockBy = ret.Item3;
-                this.CurrentUser = ret.Item4;
-                bool bFileLocked = ret.Item5;
-                this.IsStoragePath = ret.Item6;
-                lockDB.CloseDB();
-                return bFileLocked;
+                try
+                {
+                    var ret = lockDB.GetLockInfo(this.localPath);
+                    this.lockType = ret.Item1;
+                    this.FileOwner = ret.Item2;
+                    this.LockBy = ret.Item3;
+                    this.CurrentUser = ret.Item4;
+                    bool bFileLocked = ret.Item5;
+                    this.IsStoragePath = ret.Item6;
+                    return bFileLocked;
+                }
+                finally
+                {
+                    lockDB.CloseDB();
+                }
             }
             catch(Exception ex)
             {
