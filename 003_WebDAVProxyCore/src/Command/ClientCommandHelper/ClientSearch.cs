@@ -37,6 +37,8 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
             catch (Exception ex)
             {
                 LogUtil.LogError(ex.Message);
+                _response.HttpStatusCode = 500;
+                _response.HttpStatusDescription = "Internal Server Error";
             }
             
             byte[] searchData = System.Text.Encoding.UTF8.GetBytes(content);
