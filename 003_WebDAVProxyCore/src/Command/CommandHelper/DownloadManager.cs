@@ -150,6 +150,11 @@ namespace WebDAVProxyCore.Command.CommandHelper
                         }
                         exception = new Exception(exceptionDescription);
                     }
+                    MaxConcurrentConnNum = dynamicConnManager.GetConcurrentConnsNum();
+                    if (exception != null)
+                    {
+                        throw exception;
+                    }
                     return;
                 }
 
@@ -278,6 +283,10 @@ namespace WebDAVProxyCore.Command.CommandHelper
                                     if (elapsedTime > waitTime //if timeout
                                         || !_response.IsConnected)//if client has closed the connection
                                     {
+                                        if (exception == null && elapsedTime > waitTime)
+                                        {
+                                            exception = new TimeoutException("Downloading timed out");
+                                        }
                                         reqClientClosed = true;
                                         toStop = true;
                                         break;
@@ -482,7 +491,7 @@ namespace WebDAVProxyCore.Command.CommandHelper
                 string message = "";
                 try
                 {
-                    if (start + outputStream.Length == end)
+                    if (start + outputStream.Length > end)
                         break;
                     if (DownloadFileTask(start + outputStream.Length, end, outputStream, out httpResponse))
                     {
@@ -717,7 +726,7 @@ namespace WebDAVProxyCore.Command.CommandHelper
                 }
                 catch (Exception) 
                 {
-                    continue;
+                    throw;
                 }
                 return isModified;
             }
