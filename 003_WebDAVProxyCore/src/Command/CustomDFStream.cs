@@ -24,11 +24,11 @@ namespace WebDAVProxyCore.Command
             _dictCache = dictCache;
         }
 
-        public override bool CanRead => throw new NotSupportedException();
+        public override bool CanRead => false;
 
-        public override bool CanSeek => throw new NotSupportedException();
+        public override bool CanSeek => false;
 
-        public override bool CanWrite => throw new NotSupportedException();
+        public override bool CanWrite => true;
 
         public override long Length => length;
 
