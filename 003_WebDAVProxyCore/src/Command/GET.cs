@@ -389,8 +389,8 @@ namespace WebDAVProxyCore.Command
         /// <summary>
         /// Reads only a Range header of the form bytes=start-end. For "bytes=100-199" it yields 100
         /// and 199. A suffix form such as "bytes=-500" does not match and leaves both at -1. With
-        /// "bytes=100-" the end group is empty, and SendCacheByRange reads an end of 0 as running
-        /// to the last byte.
+        /// "bytes=100-" the end group is empty, the end stays -1, and SendCacheByRange reads a
+        /// negative end as running to the last byte.
         /// </summary>
         private void GetRequestRange(out Int64 startRange, out Int64 endRange)
         {
@@ -408,7 +408,7 @@ namespace WebDAVProxyCore.Command
                 if (str.Success)
                 {
                     startRange = StringUtil.StrToLong(str.Groups[1].Value);
-                    endRange = StringUtil.StrToLong(str.Groups[2].Value);
+                    endRange = StringUtil.StrToLong(str.Groups[2].Value, -1);
 
                 }
             }
@@ -439,9 +439,9 @@ namespace WebDAVProxyCore.Command
                 // The body length is the file length minus the header bytes just consumed.
                 Int64 contentlenght = cachestream.Length-cachestream.Position;
 
-                // An end of 0 means "to the end": with a 1000-byte body, bytes=200- becomes
+                // A negative end means "to the end": with a 1000-byte body, bytes=200- becomes
                 // 200-999.
-                if(endRange==0)
+                if(endRange<0)
                 {
                     endRange = contentlenght - 1;
                 }
@@ -472,7 +472,7 @@ namespace WebDAVProxyCore.Command
                 {
                     // Reads at most one buffer per pass. For range 200-999 the first pass asks for
                     // 800 bytes. A zero-byte read ends the loop before the range is complete.
-                    int required = (int)((endRange-remaining)+1);
+                    int required = (int)Math.Min((endRange-remaining)+1, (Int64)buffer.Length);
                     if (required > buffer.Length)
                         required = buffer.Length;
 
