@@ -110,6 +110,7 @@ namespace WebDAVProxyCore.Command
 
                     string headerstr = _request.ConstructDFReqHeader(_request);
 
+                    try
                     {
                         try
                         {
@@ -183,6 +184,12 @@ namespace WebDAVProxyCore.Command
                         fs.Close();
                         relay.Finish();
                     }
+                    catch
+                    {
+                        fs.Close();
+                        relay.Close();
+                        throw;
+                    }
                 }
 
                 {
@@ -232,7 +239,7 @@ namespace WebDAVProxyCore.Command
         /// <summary>
         /// Reached when the source is a system file. If the destination is not a system file and a
         /// local copy exists, the copy is compressed and uploaded by PUT, the server's reply is
-        /// read and discarded, and the local copy is deleted. A 201 is sent on every path that does
+        /// read, and the local copy is deleted if the server accepted it. A 201 is sent on every path that does
         /// not throw.
         /// </summary>
         protected override void ProcessSystemFile()
@@ -241,7 +248,7 @@ namespace WebDAVProxyCore.Command
 
             string dest = _request.Headers["Destination"];
 
-            Uri destUri = new Uri(dest);
+            Uri destUri = new Uri(dest, UriKind.RelativeOrAbsolute);
 
             if (!IsSystemFile(dest))
             {
@@ -250,10 +257,11 @@ namespace WebDAVProxyCore.Command
                 if (cacheFile != null && cacheFile.Exists)
                 {
                     byte[] buf = null;
+                    bool uploaded = false;
                     using (FileStream fs = new FileStream(cacheFile.FullName, FileMode.Open, FileAccess.Read))
                     {
                         MemoryStream ms = new MemoryStream();
-                        using (GZipStream outputStream = new GZipStream(ms, CompressionMode.Compress))
+                        using (GZipStream outputStream = new GZipStream(ms, CompressionMode.Compress, true))
                         {
                             byte[] tmpbyte = new byte[2 * 131072];
 
@@ -265,6 +273,7 @@ namespace WebDAVProxyCore.Command
                                 outputStream.Write(tmpbyte, 0, read);
                             }
 
+                            outputStream.Close();
                             // The whole compressed file is held in memory, and its length feeds
                             // the upload header.
                             buf = new byte[ms.Length];
@@ -287,6 +296,8 @@ namespace WebDAVProxyCore.Command
 
                         Relay relay = new Relay();
                         relay.ConnectTo();
+                        try
+                        {
 
                         // The PUT header carries both the original file length and the compressed
                         // length.
@@ -296,6 +307,7 @@ namespace WebDAVProxyCore.Command
                             relay.SendDataToRemote(buf, 0, buf.Length);
 
                             string readheader = relay.ReadHeader();
+                            uploaded = relay.GetResponseCode() >= 200 && relay.GetResponseCode() < 300;
 
                             byte[] buffer = new byte[2 * 65536];
                             int sz = 0;
@@ -318,10 +330,19 @@ namespace WebDAVProxyCore.Command
                         }
 
                         relay.Finish();
+                        }
+                        catch
+                        {
+                            relay.Close();
+                            throw;
+                        }
                     }
 
-                    // The local system-file copy is deleted once the upload exchange completes.
-                    sysCache.Delete();
+                    // The local system-file copy is deleted once the server accepts the upload.
+                    if (uploaded)
+                    {
+                        sysCache.Delete();
+                    }
 
                 }
             }
