@@ -11,11 +11,14 @@ using System.Net.Sockets;
 using System.Text;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Security;
 
 namespace WebDAVProxyCore.Command
 {
     public class PROPFIND : CommandBase
     {
+        private bool _responded;
+
         protected override void Process()
         {
             string agentString = "";
@@ -100,9 +103,10 @@ namespace WebDAVProxyCore.Command
             if (cache.Status == CacheStatus.Cached)
             {
                 LogUtil.LogInfo("--hit cache!--");
-                _request.ReadWholeBodyContent();
                 FileStream fs = new FileStream(cache.File.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 BinaryReader br = new BinaryReader(fs);
+                try
+                {
                 WebDAVProxyCore.Http.HttpRequest Req = new WebDAVProxyCore.Http.HttpRequest(br);
                 Req.ParseHttpCommand();
                 Req.ReadHeader();
@@ -119,6 +123,7 @@ namespace WebDAVProxyCore.Command
 
                 if (!string.IsNullOrEmpty(body))
                 {
+                    _request.ReadWholeBodyContent();
                     string response = _response.ConstructPROPResHeader(len, "HTTP/1.1 207 Multi-Status", true);
                     byte[] prefix = Encoding.UTF8.GetBytes(response);
                     _response.Send(prefix, 0, prefix.Length);
@@ -129,6 +134,12 @@ namespace WebDAVProxyCore.Command
                 }
                 br.Close();
                 fs.Close();
+                }
+                finally
+                {
+                    br.Close();
+                    fs.Close();
+                }
             }
 
 
@@ -146,6 +157,7 @@ namespace WebDAVProxyCore.Command
                     reqBody.Write(reqBuf, 0, reqBytesRead);
                 }
             }
+            _responded = false;
             for (int ti = 0; ti < 5; ti++)
             {
                 MemoryStream memCache = new MemoryStream();
@@ -168,6 +180,7 @@ namespace WebDAVProxyCore.Command
                     byte[] prefix = Encoding.UTF8.GetBytes(response);
                     _response.Send(prefix, 0, prefix.Length);
                     _response.Send(bodyBuf, 0, bodyBuf.Length);
+                    _responded = true;
                     break;
                 }
                 catch (ServerDisconnectException ex)
@@ -187,6 +200,10 @@ namespace WebDAVProxyCore.Command
                 catch (Exception ex)
                 {
                     LogUtil.LogError(ex.Message + " " + ex.StackTrace);
+                    if (_responded)
+                    {
+                        break;
+                    }
                     continue;
                 }
                 finally
@@ -195,12 +212,18 @@ namespace WebDAVProxyCore.Command
                         memCache.Close();
                 }
             }
+            if (!_responded)
+            {
+                _response.Output404();
+            }
         }
 
         string Relay(MemoryStream outputStream, Stream reqBody)
         {
             Util.Relay relay = new Util.Relay();
             relay.ConnectTo();
+            try
+            {
 
             
 
@@ -259,6 +282,7 @@ namespace WebDAVProxyCore.Command
                 WellaNoSystem.Instance.SessionID = null;
                 _request.GetConstructDataSet(_request.WindowsSSID).sessionID = null;
                 this.ReturnEmpty();
+                _responded = true;
                 throw new Exception("Your username or password is incorrect.");
             }
 
@@ -307,6 +331,12 @@ namespace WebDAVProxyCore.Command
             }
 
             return statusCode;
+            }
+            catch
+            {
+                try { relay.Finish(); } catch { }
+                throw;
+            }
         }
 
         public override bool ReturnEmpty()
@@ -314,9 +344,9 @@ namespace WebDAVProxyCore.Command
             StringBuilder result = new StringBuilder();
             result.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n");
             result.Append("<D:multistatus xmlns:b=\"urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/ \" xmlns:D=\"DAV:\"><D:response>");
-            result.Append("<D:href>http://" + _request.CustDomain + "/" + _request.RequestPath + "</D:href>");
+            result.Append("<D:href>http://" + _request.CustDomain + "/" + SecurityElement.Escape(_request.RequestPath) + "</D:href>");
             result.Append("<D:propstat><D:status>HTTP/1.1 200 OK</D:status><D:prop><D:getcontentlength>0</D:getcontentlength>");
-            result.Append("<D:creationdate b:dt=\"dateTime.rfc1123\">" + Utility.GetUTCDateString(DateTime.Now) + "</D:creationdate><D:displayname>" + _request.RequestPath + "</D:displayname><D:getetag>\"158509090e9bc31:4cfe\"</D:getetag>");
+            result.Append("<D:creationdate b:dt=\"dateTime.rfc1123\">" + Utility.GetUTCDateString(DateTime.Now) + "</D:creationdate><D:displayname>" + SecurityElement.Escape(_request.RequestPath) + "</D:displayname><D:getetag>\"158509090e9bc31:4cfe\"</D:getetag>");
             result.Append("<D:getlastmodified b:dt=\"dateTime.rfc1123\">" + Utility.GetUTCDateString(DateTime.Now) + "</D:getlastmodified><D:resourcetype><D:collection/></D:resourcetype>");
             result.Append("<D:supportedlock/><D:ishidden b:dt=\"boolean\">0</D:ishidden><D:iscollection b:dt=\"boolean\">1</D:iscollection>");
             result.Append("<D:getcontenttype>application/octet-stream</D:getcontenttype></D:prop></D:propstat></D:response></D:multistatus>");
@@ -324,10 +354,11 @@ namespace WebDAVProxyCore.Command
             StringBuilder headerBuf = new StringBuilder();
             headerBuf.StandardAppendLine("HTTP/1.1 207 Multi Status");
             headerBuf.StandardAppendLine("Date:" + Utility.GetGMTDateString(DateTime.Now));
-            headerBuf.StandardAppendLine("Content-Length: " + result.Length);
+            byte[] resultBuf = Encoding.UTF8.GetBytes(result.ToString());
+            headerBuf.StandardAppendLine("Content-Length: " + resultBuf.Length);
             headerBuf.StandardAppendLine("");
             _response.Send(headerBuf.ToString());
-            _response.Send(result.ToString());
+            _response.Send(resultBuf, 0, resultBuf.Length);
             return true;
         }
 
@@ -365,7 +396,7 @@ namespace WebDAVProxyCore.Command
             result.StandardAppendLine("xmlns:c=\"xml:\" xmlns:a=\"DAV:\" xmlns:D=\"DAV:\">");
             result.StandardAppendLine("<a:response xmlns:d=\"urn:schemas-microsoft-com:\">");
 
-            result.StandardAppendLine("<a:href>http://" + _request.CustDomain + "/" + _request.RequestPath + "</a:href>");
+            result.StandardAppendLine("<a:href>http://" + _request.CustDomain + "/" + SecurityElement.Escape(_request.RequestPath) + "</a:href>");
 
             result.StandardAppendLine("<a:propstat>");
             result.StandardAppendLine("<a:status>HTTP/1.1 200 OK</a:status>");
@@ -391,13 +422,14 @@ namespace WebDAVProxyCore.Command
             StringBuilder headerBuf = new StringBuilder();
             headerBuf.StandardAppendLine("HTTP/1.1 207 Multi Status");
             headerBuf.StandardAppendLine("Date:" + Utility.GetGMTDateString(DateTime.Now));
-            headerBuf.StandardAppendLine("Content-Length: " + result.Length.ToString());
+            byte[] resultBuf = Encoding.UTF8.GetBytes(result.ToString());
+            headerBuf.StandardAppendLine("Content-Length: " + resultBuf.Length.ToString());
             headerBuf.StandardAppendLine("Content-Type:xml");
             headerBuf.StandardAppendLine("Connection: keep-alive");
             headerBuf.StandardAppendLine("");
 
             _response.Send(headerBuf.ToString());
-            _response.Send(result.ToString());
+            _response.Send(resultBuf, 0, resultBuf.Length);
         }
     }
 }
