@@ -52,7 +52,7 @@ namespace WebDAVProxyCore.Command.PROPFINDHelper
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("<a:response xmlns:d=\"urn:schemas-microsoft-com:\">");
-            sb.AppendLine("<a:href>" + this.baseURL + "/" + fi.Name + "</a:href>");
+            sb.AppendLine("<a:href>" + this.baseURL + "/" + Uri.EscapeDataString(fi.Name) + "</a:href>");
             sb.AppendLine("<a:propstat>");
             sb.AppendLine("<a:status>HTTP/1.1 200 OK</a:status>");
             sb.AppendLine("<a:prop>");
@@ -62,7 +62,7 @@ namespace WebDAVProxyCore.Command.PROPFINDHelper
             sb.AppendLine("<a:getcontentlength b:dt=\"int\">" + fi.Length.ToString() + "</a:getcontentlength>");
             sb.AppendLine("<a:creationdate b:dt=\"dateTime.tz\">" + WebDAVProxyCore.Util.Utility.GetUTCDateString(fi.CreationTime) + "</a:creationdate>");
             sb.AppendLine("<a:displayname><![CDATA[" + fi.Name + "]]></a:displayname>");
-            sb.AppendLine("<a:getetag>636397932853130000</a:getetag>");
+            sb.AppendLine("<a:getetag>" + fi.LastWriteTimeUtc.Ticks.ToString() + "</a:getetag>");
             sb.AppendLine("<a:getlastmodified b:dt=\"dateTime.rfc1123\">" + WebDAVProxyCore.Util.Utility.GetGMTDateString(fi.LastWriteTime) + "</a:getlastmodified>");
             sb.AppendLine("<a:resourcetype />");
             sb.AppendLine("<a:supportedlock>");
