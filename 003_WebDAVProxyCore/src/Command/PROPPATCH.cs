@@ -23,11 +23,11 @@ namespace WebDAVProxyCore.Command
             SysFileCache cache = new SysFileCache(_reqCache);
             FileInfo fi = cache.GetCacheFile();
             string path = null;
+            StringBuilder xmlBuf = new StringBuilder();
             #region
             if (fi.Exists)
             {
                 path = fi.FullName;
-                StringBuilder xmlBuf = new StringBuilder();
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                 string requestBody = this._request.ReadWholeBodyContent();
                 if (!string.IsNullOrEmpty(requestBody))
@@ -79,10 +79,8 @@ namespace WebDAVProxyCore.Command
                                         }
                                         int hexAttributes = Convert.ToInt32(att, 16);
                                         hidden = (hexAttributes & 2) == 2;//FileAttributes.hiden
-                                        if (hidden)
-                                        {
-                                            System.IO.File.SetAttributes(path, FileAttributes.Hidden);
-                                        }
+                                        FileAttributes current = System.IO.File.GetAttributes(path);
+                                        System.IO.File.SetAttributes(path, hidden ? (current | FileAttributes.Hidden) : (current & ~FileAttributes.Hidden));
                                     }
                                 }
                                 catch (Exception ioe)
@@ -118,9 +116,10 @@ namespace WebDAVProxyCore.Command
             #endregion
             StringBuilder content = new StringBuilder();
             content.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
-            content.Append("<D:multistatus xmlns:D=\"DAV:\"><D:response xmlns:n3=\"urn:schemas-microsoft-com:\">");
-            content.Append("<D:href>http://" + this._request.CustDomain + "/" + this._request.RequestPath + "</D:href>");
-            content.Append("<D:propstat><D:status>HTTP/1.1 200 OK</D:status><D:prop><n3:Win32LastModifiedTime/><n3:Win32FileAttributes/></D:prop></D:propstat></D:response></D:multistatus>");
+            content.Append("<a:multistatus xmlns:a=\"DAV:\" xmlns:b=\"urn:schemas-microsoft-com:\"><a:response>");
+            content.Append("<a:href>http://" + this._request.CustDomain + "/" + this._request.RequestPath + "</a:href>");
+            content.Append(xmlBuf.ToString());
+            content.Append("</a:response></a:multistatus>");
 
             StringBuilder header = new StringBuilder();
             header.StandardAppendLine("HTTP/1.1 207 Multi Status");
