@@ -77,6 +77,10 @@ namespace WebDAVProxyCore.Command
                     exception = new Exception(error);
                     _response.Output(response.httpFirstLine);
                 }
+                else if (stopped)
+                {
+                    _response.Output503();
+                }
                 else
                 {
                     if (!string.IsNullOrEmpty(sdtmodify))
@@ -236,7 +240,7 @@ namespace WebDAVProxyCore.Command
                 long originalLen = 0;
 
                 //this is for smoothly change the number of concurrent conn, improve the stable
-                if (originalLen + filePartSize >= filesize)
+                if (offset + filePartSize >= filesize)
                 {
                     SpinWait.SpinUntil(
                         () =>
@@ -383,7 +387,13 @@ namespace WebDAVProxyCore.Command
                                 }
                                 else
                                 {
-                                    theResponse = response;
+                                    lock (locker)
+                                    {
+                                        if (theResponse == null || theResponse.HttpCode < 300)
+                                        {
+                                            theResponse = response;
+                                        }
+                                    }
                                 }
                             }
                         }
@@ -596,12 +606,18 @@ namespace WebDAVProxyCore.Command
             Stream sysCacheStream = _sysCache.CreateCache();
             int ctr = 0;
             byte[] buffer = new byte[1024 * 128];
-            while ((ctr = _request.ReadBodyContent(buffer, 0, buffer.Length, true)) > 0)
+            try
             {
-                sysCacheStream.Write(buffer, 0, ctr);
+                while ((ctr = _request.ReadBodyContent(buffer, 0, buffer.Length, true)) > 0)
+                {
+                    sysCacheStream.Write(buffer, 0, ctr);
+                }
             }
-            sysCacheStream.Close();
-            sysCacheStream.Dispose();
+            finally
+            {
+                sysCacheStream.Close();
+                sysCacheStream.Dispose();
+            }
 
             StringBuilder sb = new StringBuilder();
             if (_request.ContentLength > 0)
