@@ -61,10 +61,11 @@ namespace WebDAVProxyCore.Command.StreamHelper
                 {
                     return 1;
                 }
-                else
+                else if (a.CreationTime < b.CreationTime)
                 {
                     return -1;
                 }
+                return 0;
             });
                     
             foreach (var file in fis)
@@ -112,6 +113,11 @@ namespace WebDAVProxyCore.Command.StreamHelper
                                 r = _request.ReadBodyContent(tmp1, 0, tmp1.Length, true);
                             }
 
+                            if (r <= 0)
+                            {
+                                break;
+                            }
+
                             posr += r;
 
                             if (posr == _request.TotalFileSize)
@@ -120,6 +126,7 @@ namespace WebDAVProxyCore.Command.StreamHelper
                         catch (Exception e)
                         {
                             LogUtil.LogError(e);
+                            break;
                         }
                     }
                 }
