@@ -18,8 +18,10 @@ namespace WebDAVProxyCore.CommandHandler
             switch (result)
             {
                 case EnumCreateDirResult.SystemReserved:
-                case EnumCreateDirResult.Conflict:
                     _response.Output404();
+                    return;
+                case EnumCreateDirResult.Conflict:
+                    _response.Output409();
                     return;
                 case EnumCreateDirResult.Successful:
                     //Success
