@@ -123,7 +123,7 @@ namespace WebDAVProxyCore.CommandHandler
                 xmlDoc.LoadXml(postData);
 
                 XmlNodeList nlist = xmlDoc.GetElementsByTagName("propfind", "DAV:");
-                propFindNode = nlist.Item(0).ChildNodes.Item(0).FirstChild;
+                propFindNode = nlist.Item(0)?.ChildNodes.Item(0)?.FirstChild;
 
             }
 
@@ -230,11 +230,13 @@ namespace WebDAVProxyCore.CommandHandler
                 if (bFolder)
                 {
                     this.namesExceedingLimit.Add(name);
+                    this.pathsExceedingLimit.Add(path);
                     LogUtil.LogInfo($"[PROPFIND] - The folder path length has reached the operating system limit of 260: {path}, {srchost}, {name}, {bFolder}");
                 }
                 else
                 {
                     this.namesExceedingLimit.Add(name);
+                    this.pathsExceedingLimit.Add(path);
                     LogUtil.LogInfo($"[PROPFIND] - The file path length has reached the operating system limit of 262: {path}, {srchost}, {name}, {bFolder}");
                 }
             }
