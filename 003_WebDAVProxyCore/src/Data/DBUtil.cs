@@ -45,6 +45,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
 
@@ -91,6 +92,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return result;
         }
 
@@ -121,6 +123,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
         public FuncResult<ObjItemBase> GetObjItemByRowIdSync(long rowId)
@@ -133,6 +136,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
 
@@ -151,6 +155,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
 
@@ -170,6 +175,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
 
@@ -190,6 +196,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             }, topX, searchPattern);
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
         public FuncResult<List<ObjItemBase>> GetObjItemsByPathSync(string path, int topx)
@@ -202,6 +209,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
         public void GetObjItemByObjID(long lnObjID, Action<FuncResult<ObjItemBase>> completeCallBack)
@@ -286,6 +294,7 @@ namespace WebDAVProxyCore.Data
                 mre.Set();
             });
             mre.WaitOne();
+            mre.Dispose();
             return ret;
         }
 
