@@ -92,7 +92,7 @@ namespace WebDAVProxyCore.Http
                 
                 if(nRead == 0)
                 {
-                    break;
+                    throw new EndOfStreamException(@"Connection closed before chunk was fully read");
                 }
 
                 chunkStream.Write(readBuffer, 0, nRead);
