@@ -37,7 +37,7 @@ namespace WebDAVProxyCore.Http
 		public HttpParser(BinaryReader reader)
 		{
 			sReader = reader;
-			Headers = new Dictionary<string, string>();
+			Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             HeaderBlock = new StringBuilder();
         }
 		public bool ParseHttpCommand()
@@ -161,7 +161,11 @@ namespace WebDAVProxyCore.Http
 								val = val.Substring(bytes.Length);
 							int pos = val.IndexOf("/");
 							string totalLen = val.Substring(pos + 1);
-							TotalFileSize = long.Parse(totalLen);
+							long parsedTotal;
+							if (long.TryParse(totalLen, out parsedTotal))
+							{
+								TotalFileSize = parsedTotal;
+							}
 
 							//parse the range start-end index
 							totalLen = val.Substring(0, pos);
@@ -170,10 +174,13 @@ namespace WebDAVProxyCore.Http
 									'-'
 								};
 							string[] values = totalLen.Split(separator);
-							long dataRangeStart = StringUtil.StrToLong(values[0]);
-							long dataRangeEnd = StringUtil.StrToLong(values[1]);
+							if (values.Length == 2)
+							{
+								long dataRangeStart = StringUtil.StrToLong(values[0]);
+								long dataRangeEnd = StringUtil.StrToLong(values[1]);
 
-							ContentLength = dataRangeEnd - dataRangeStart + 1;
+								ContentLength = dataRangeEnd - dataRangeStart + 1;
+							}
 						}
 						if (String.Compare(key, "Content-Encoding", true) == 0)
 						{
@@ -358,7 +365,7 @@ namespace WebDAVProxyCore.Http
 					//all chunk data read
 					return 0;
 				}
-				System.Buffer.BlockCopy(data, 0, buffer, 0, data.Length);
+				System.Buffer.BlockCopy(data, 0, buffer, offset, data.Length);
 				return data.Length;
 			}
 			return ReadBodyContent(buffer, offset, count);
@@ -483,7 +490,7 @@ namespace WebDAVProxyCore.Http
             var ds = req.GetConstructDataSet(req.WindowsSSID);
             bool isUserStoredinWindowsCredentialManager = ds.IsNameOrPasswordExist;
 			StringBuilder reqHeader = new StringBuilder();
-            reqHeader.StandardAppendLine("GET " + Uri.EscapeUriString(req.RequestPath) + "  HTTP/1.1");
+            reqHeader.StandardAppendLine("GET " + Uri.EscapeUriString(req.RequestPath) + " HTTP/1.1");
 			reqHeader.StandardAppendLine("Host: webdav.wellano.com");
 			ds.login();
             string SessionID = ds.sessionID;
