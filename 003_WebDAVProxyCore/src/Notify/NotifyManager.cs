@@ -50,10 +50,16 @@ namespace WebDAVProxyCore.Notify
         {
             try
             {
-                subscriber.Add(client);
+                lock (subscriber)
+                {
+                    subscriber.Add(client);
+                }
                 client.RemoteClosedHandler += () =>
                 {
-                    subscriber.Remove(client);
+                    lock (subscriber)
+                    {
+                        subscriber.Remove(client);
+                    }
                 };
                 client.StopTransferHandler += (StopTransfer stopTransfer) => {
                     string transID = stopTransfer.TransferItemID;
@@ -74,6 +80,13 @@ namespace WebDAVProxyCore.Notify
             {
                 client.RemoteClosedHandler += () =>
                 {
+                    lock (this)
+                    {
+                        if (subscriberDic.TryGetValue(ssid, out NotifyClient current) && current == client)
+                        {
+                            subscriberDic.TryRemove(ssid, out _);
+                        }
+                    }
                     LogUtil.LogInfo(@"Target SSID:" + ssid + " is removed.");
                 };
 
@@ -115,9 +128,17 @@ namespace WebDAVProxyCore.Notify
             return null;
         }
 
+        private NotifyClient[] SnapshotSubscribers()
+        {
+            lock (subscriber)
+            {
+                return subscriber.ToArray();
+            }
+        }
+
         public void Send(CommandBase command)
         {
-            foreach (var nc in subscriber)
+            foreach (var nc in SnapshotSubscribers())
             {
                 nc.SendMessage(command);
             }
@@ -127,7 +148,7 @@ namespace WebDAVProxyCore.Notify
         {
             try
             {
-                foreach (var nc in subscriber)
+                foreach (var nc in SnapshotSubscribers())
                 {
                     nc.SendMessageAsync(command);
                 }
