@@ -128,6 +128,7 @@ namespace WebDAVProxyCore.Util
                                                  catch (Exception ex)
                                                  {
                                                      LogUtil.LogError(ex.Message + "  --  " + ex.StackTrace);
+                                                     continue;
                                                  }
                                                  if (totalsize > 0)
                                                  {
@@ -274,6 +275,7 @@ namespace WebDAVProxyCore.Util
                     catch (Exception ex)
                     {
                         LogUtil.LogError(ex.Message + "  -- " + ex.StackTrace);
+                        continue;
                     }
                     totalSize += fileinfo.Size;
                 }
