@@ -59,7 +59,7 @@ namespace WebDAVProxyCore.Util
                         var loginUserName = kv.Value.configHelper.GetValue("loginusername");
                         if (string.Compare(curUserName, userName, true) == 0 || string.Compare(loginUserName, userName, true) == 0)
                         {
-                            if (string.Compare(curPassword, password, true) == 0)
+                            if (string.Compare(curPassword, password, false) == 0)
                             {
                                 NotifyManager.Instance.SendNotification(DataContract.Command.TransferAction.Disconnect, 100, Utility.GetGUIDString(),
                                     "", Localizer.T("UsernameOrPasswordIncorrect"), kv.Value.SSID);
@@ -227,7 +227,7 @@ namespace WebDAVProxyCore.Util
                         Singleton<ApiUtil>.Instance.AddFileSecurity(file, ApiUtil.LOCALSERVICEACCOUNT, FileSystemRights.FullControl, AccessControlType.Allow);
                     }
 
-                    var current = WindowsIdentity.GetCurrent();
+                    using var current = WindowsIdentity.GetCurrent();
                     // 给MicrosoftAccount添加授权
                     foreach (var group in current.Groups)
                     {
