@@ -143,14 +143,15 @@ namespace WebDAVProxyCore.Util
         }
 
         /// <summary>
-        /// Applies the source's times to the copy through SetLastWriteTimeEx; any exception returns
+        /// Applies the source's times to the copy through File.SetCreationTime, then SetLastWriteTimeEx
+        /// (where no creation time is stored, setting it moves the write time); any exception returns
         /// false and leaves the copy in place.
         /// </summary>
         private bool SetFileTime()
         {
             try
             {
-                LongFile.SetLastWriteTimeEx(tmpFile, oriFile.CreationTime);
+                File.SetCreationTime(tmpFile, oriFile.CreationTime);
                 LongFile.SetLastWriteTimeEx(tmpFile, oriFile.LastModifyTime);
             }
             catch (Exception)
