@@ -32,6 +32,7 @@ namespace WebDAVProxyCore.Util
             }
             catch
             {
+                sslStream = null;
                 return null;
             }
             return sslStream;
