@@ -89,9 +89,9 @@ namespace WebDAVProxyCore.Util.Encryption
             // copy user material bytes into temporary ints
             for (i = 0, j = 0; i < KC && j < k.Length; )
                 tk[i++] = (k[j++] & 0xff) << 24 |
-                          (k[j++] & 0xff) << 16 |
-                          (k[j++] & 0xff) << 8 |
-                          (k[j++] & 0xff);
+                          (j < k.Length ? k[j++] & 0xff : 0) << 16 |
+                          (j < k.Length ? k[j++] & 0xff : 0) << 8 |
+                          (j < k.Length ? k[j++] & 0xff : 0);
 
             // copy values into round key arrays
             for (j = 0, i = 0; j < KC && i < ROUND_KEY_COUNT; j++, i++)
