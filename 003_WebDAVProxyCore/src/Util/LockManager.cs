@@ -27,7 +27,7 @@ namespace WebDAVProxyCore.Util
             if (!sdLockInfo.TryGetValue(_custID, out dictLockPaths))
             {
                 dictLockPaths = new ConcurrentDictionary<string, LockInfo>();
-                sdLockInfo.TryAdd(_custID, dictLockPaths);
+                dictLockPaths = sdLockInfo.GetOrAdd(_custID, dictLockPaths);
             }
         }
 
