@@ -282,7 +282,7 @@ namespace WebDAVProxyCore.Util
             long custId = WellaNoSystem.Instance.Customer.CustomerID;
             string volumePath = String.Format(parentPath, username, custId);
 
-            if (!localPath.StartsWith(volumePath, StringComparison.OrdinalIgnoreCase))
+            if (!localPath.StartsWith(volumePath, StringComparison.OrdinalIgnoreCase) || localPath.Length <= volumePath.Length)
                 return localPath;
 
             String filepath = localPath.Substring(volumePath.Length + 1);
@@ -354,7 +354,7 @@ namespace WebDAVProxyCore.Util
                     child = child.Replace("#WellaNo#", "-");
                     if (cloudFilePath.StartsWith(child + "/", StringComparison.OrdinalIgnoreCase))
                     {
-                        string str1 = cloudFilePath.Replace(child, "");
+                        string str1 = cloudFilePath.Substring(child.Length);
                         if (str1.StartsWith("/"))
                         {
                             str1 = str1.Substring(1);
