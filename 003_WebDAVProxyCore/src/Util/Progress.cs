@@ -127,12 +127,13 @@ namespace WebDAVProxyCore.Util
         public Int64 GetRemainingTime()
         {
             Int64 iTime;
-            if (this.conSpeed.Count > 0)
+            Double speed = this.GetSpeedInDouble();
+            if (speed > 0)
             {
-                iTime = (Int64)((this.TotalSize - this.lastDone) / this.conSpeed.Average());
+                iTime = (Int64)((this.TotalSize - this.lastDone) / speed);
             }
             else
-                iTime = (Int64)((this.TotalSize - this.lastDone) / this.lastSpeed);
+                iTime = 0;
             return iTime;
         }
 
