@@ -746,7 +746,7 @@ namespace WebDAVProxyCore.Util
                 string restoredSeg;
                 restoredSeg = _shortNameConverter.RestoreLongName(scopePath, shortSeg);
 
-                if (i > 0 || prefix.Length == 0)
+                if (i > 0)
                 {
                     restored.Append(@"\");
                 }
