@@ -244,6 +244,11 @@ namespace ShellServerRegistrationManager
             {
                 return null;
             }
+            finally
+            {
+                if (theKey != null)
+                    theKey.Close();
+            }
             return objValue.ToString();
         }
         public void RegisterDll(string fileName)
