@@ -80,13 +80,19 @@ namespace TALRORO
 
                 LockCloudFileDB lockCloudFileDB = new LockCloudFileDB();
                 lockCloudFileDB.OpenDB();
-                var lockType = lockCloudFileDB.GetLockType(path);
-                lockCloudFileDB.CloseDB();
-
-                if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.By_OWNER_LOCK)
+                try
                 {
-                    LogShellWrHelper.shellLogWriter.SaveLogEx("LockByOwner find that \"" + path + "\" is locked by owner.", true, true);
-                    return true;
+                    var lockType = lockCloudFileDB.GetLockType(path);
+
+                    if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.By_OWNER_LOCK)
+                    {
+                        LogShellWrHelper.shellLogWriter.SaveLogEx("LockByOwner find that \"" + path + "\" is locked by owner.", true, true);
+                        return true;
+                    }
+                }
+                finally
+                {
+                    lockCloudFileDB.CloseDB();
                 }
             }
             catch (Exception ex)
