@@ -105,8 +105,15 @@ namespace TALRORO
                 DropBoxContentMenuDB shellDB = new DropBoxContentMenuDB();
                 shellDB.OpenDB();
 
-                bool dropBoxOverlayFlag = shellDB.IsDropBoxFolder(path);
-                shellDB.CloseDB();
+                bool dropBoxOverlayFlag;
+                try
+                {
+                    dropBoxOverlayFlag = shellDB.IsDropBoxFolder(path);
+                }
+                finally
+                {
+                    shellDB.CloseDB();
+                }
 
                 if (dropBoxOverlayFlag)
                 {
