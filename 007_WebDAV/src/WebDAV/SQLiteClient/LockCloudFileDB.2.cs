@@ -107,9 +107,10 @@ namespace WebDAV.SQLiteClient
                         // run on two objects.
                         if (lockCloudFileDB == null)
                         {
-                            lockCloudFileDB = new LockCloudFileDB();
-                            lockCloudFileDB.OpenDB();
-                            lockCloudFileDB.CreateTable();
+                            LockCloudFileDB db = new LockCloudFileDB();
+                            db.OpenDB();
+                            db.CreateTable();
+                            lockCloudFileDB = db;
                         }
                     }
                 }
@@ -140,8 +141,9 @@ namespace WebDAV.SQLiteClient
                         {
                             // This is a different LockCloudFileDB from the one Instance returns;
                             // only OpenDB is called on it.
-                            lockCloudFileDBReader = new LockCloudFileDB();
-                            lockCloudFileDBReader.OpenDB();
+                            LockCloudFileDB reader = new LockCloudFileDB();
+                            reader.OpenDB();
+                            lockCloudFileDBReader = reader;
                         }
                     }
                 }
