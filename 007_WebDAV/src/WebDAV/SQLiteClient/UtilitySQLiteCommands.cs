@@ -203,11 +203,7 @@ namespace WebDAV.SQLiteClient
                 if (data != null)
                 {
                     //ConvertSqlStatementToStrValue               
-                    foreach (var row in data)
-                    {
-                        sql = sql.Replace(row.Key,
-                            ConvertSqlStatementToStrValue(row.Value?.ToString() ?? "") ?? "");
-                    }
+                    sql = ReplaceParameters(sql, data);
 
                     comm.CommandText = sql;
                 }
@@ -241,6 +237,40 @@ namespace WebDAV.SQLiteClient
             }
 
             return (-1);
+        }
+
+        private static string ReplaceParameters(string sql, IDictionary<string, object> data)
+        {
+            var sb = new System.Text.StringBuilder();
+            int i = 0;
+            while (i < sql.Length)
+            {
+                string matchKey = null;
+                object matchValue = null;
+                foreach (var row in data)
+                {
+                    if (!string.IsNullOrEmpty(row.Key)
+                        && (matchKey == null || row.Key.Length > matchKey.Length)
+                        && i + row.Key.Length <= sql.Length
+                        && string.CompareOrdinal(sql, i, row.Key, 0, row.Key.Length) == 0)
+                    {
+                        matchKey = row.Key;
+                        matchValue = row.Value;
+                    }
+                }
+
+                if (matchKey == null)
+                {
+                    sb.Append(sql[i]);
+                    i++;
+                }
+                else
+                {
+                    sb.Append(ConvertSqlStatementToStrValue(matchValue?.ToString() ?? "") ?? "");
+                    i += matchKey.Length;
+                }
+            }
+            return sb.ToString();
         }
 
         private void ProcessSQLiteException(SQLiteException sep, string sql)
