@@ -199,7 +199,7 @@ namespace TALRORO.DriveMapping.Code.ActivatorClass
                     {
                         TALRORO.Common.Util.LogUtil.LogInfo($"[Activator Office] - Re-add: {itemKey}, {processID}, {serverPath}");
                         FileIsClosedBase officeFileIsClosed = new OfficeFileIsClosed(sleepSeconds, processID, serverPath, itemKey);
-                        _activatorObjectDict.TryAdd(processID, officeFileIsClosed);
+                        _activatorObjectDict.TryAdd(itemKey, officeFileIsClosed);
                         Task.Run(() =>
                         {
                             officeFileIsClosed.Scan();
