@@ -161,6 +161,10 @@ namespace CloudDriveSvc
                 else
                 {
                     rrr = new DirectoryInfo(localPath);
+                    if (!rrr.Exists)
+                    {
+                        throw new FileNotFoundException("Doesn't exist", localPath);
+                    }
                 }
                 // Length is read only when the entry is a file; a directory always reports 0.
                 fileInfo = new ByHandleFileInformation()
