@@ -171,7 +171,16 @@ namespace DokanFS
                         });
                     
                     // Build a new Dokan instance for this drive
-                    var instance = instanceBuilder.Build(mirrorOperations);
+                    DokanInstance instance;
+                    try
+                    {
+                        instance = instanceBuilder.Build(mirrorOperations);
+                    }
+                    catch
+                    {
+                        dokan.Dispose();
+                        throw;
+                    }
                     
                     // Store the instance with its mount point and cloud path
                     _dokanInstances.Add((instance, mountPoint, cloudPath, dokan, mirrorOperations, driveInfo.WindowSSID ?? string.Empty));
@@ -247,7 +256,14 @@ namespace DokanFS
                         if (repairResult == DokanRepairResult.Success)
                         {
                             LogUtil.LogInfo("[DokanManager] - Dokan repair successful, retrying mount");
-                            return MountDrive(driveInfo.Value);
+                            try
+                            {
+                                return MountDriveInternal(driveInfo.Value);
+                            }
+                            catch (DokanException retryEx)
+                            {
+                                return HandleDokanException(retryEx, null);
+                            }
                         }
                         else
                         {
@@ -370,7 +386,7 @@ namespace DokanFS
             try
             {
                 // Check if the Dokan2 service registry has DeleteFlag
-                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Services\Dokan2"))
+                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Dokan2"))
                 {
                     if (key != null)
                     {
@@ -447,14 +463,14 @@ namespace DokanFS
                 // Stop the dokan2 service
                 string stopCommand = "sc stop dokan2";
                 LogUtil.LogInfo("[DokanManager] - Executing: " + stopCommand);
-                var stopProcess = System.Diagnostics.Process.Start("cmd.exe", "/c " + stopCommand);
+                using var stopProcess = System.Diagnostics.Process.Start("cmd.exe", "/c " + stopCommand);
                 stopProcess.WaitForExit();
                 LogUtil.LogInfo($"[DokanManager] - Stop dokan2 service completed with exit code: {stopProcess.ExitCode}");
 
                 // Delete the dokan2 service
                 string deleteCommand = "sc delete dokan2";
                 LogUtil.LogInfo("[DokanManager] - Executing: " + deleteCommand);
-                var deleteProcess = System.Diagnostics.Process.Start("cmd.exe", "/c " + deleteCommand);
+                using var deleteProcess = System.Diagnostics.Process.Start("cmd.exe", "/c " + deleteCommand);
                 deleteProcess.WaitForExit();
                 int deleteResult = deleteProcess.ExitCode;
                 LogUtil.LogInfo($"[DokanManager] - Delete dokan2 service completed with exit code: {deleteResult}");
@@ -528,7 +544,7 @@ namespace DokanFS
                 string createArguments = $"create dokan2 binPath= \"{driverPath}\" type= filesys start= demand error= normal DisplayName= Dokan2";
                 string createCommand = "sc " + createArguments;
                 LogUtil.LogInfo("[DokanManager] - Executing: " + createCommand);
-                var createProcess = System.Diagnostics.Process.Start("sc.exe", createArguments);
+                using var createProcess = System.Diagnostics.Process.Start("sc.exe", createArguments);
                 createProcess.WaitForExit();
                 LogUtil.LogInfo($"[DokanManager] - InstallDokanService completed with exit code: {createProcess.ExitCode}");
 
@@ -592,7 +608,7 @@ namespace DokanFS
                 // Start the dokan2 service
                 string startCommand = "sc start dokan2";
                 LogUtil.LogInfo("[DokanManager] - Executing: " + startCommand);
-                var startProcess = System.Diagnostics.Process.Start("cmd.exe", "/c " + startCommand);
+                using var startProcess = System.Diagnostics.Process.Start("cmd.exe", "/c " + startCommand);
                 startProcess.WaitForExit();
                 LogUtil.LogInfo($"[DokanManager] - StartDokanService completed with exit code: {startProcess.ExitCode}");
                 return startProcess.ExitCode == 0;
@@ -618,7 +634,7 @@ namespace DokanFS
                     CreateNoWindow = true
                 };
                 
-                var process = new System.Diagnostics.Process();
+                using var process = new System.Diagnostics.Process();
                 process.StartInfo = startInfo;
                 process.Start();
                 
@@ -653,7 +669,7 @@ namespace DokanFS
                     CreateNoWindow = true
                 };
                 
-                var process = new System.Diagnostics.Process();
+                using var process = new System.Diagnostics.Process();
                 process.StartInfo = startInfo;
                 process.Start();
                 
@@ -703,7 +719,7 @@ namespace DokanFS
                     CreateNoWindow = true
                 };
                 
-                var process = new System.Diagnostics.Process();
+                using var process = new System.Diagnostics.Process();
                 process.StartInfo = startInfo;
                 process.Start();
                 
@@ -1071,7 +1087,7 @@ namespace DokanFS
             catch (Exception ex)
             {
                 LogUtil.LogError($"[DokanManager] - {ex.Message} {ex.StackTrace}, config file path={_filePath}");
-                return new List<DriveInfo>();
+                return ReadBakXML(_filePath);
             }
 
             XmlNodeList driveNodes = xmlDoc.SelectNodes("/Drives/Drive");
