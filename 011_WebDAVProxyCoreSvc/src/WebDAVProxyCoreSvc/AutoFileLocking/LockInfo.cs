@@ -109,7 +109,11 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 return false;
             }
 
-            return other.GetHashCode() == GetHashCode();
+            return string.Equals(other.FileName, FileName) && string.Equals(other.ProcessName, ProcessName) &&
+                other.ProcessID == ProcessID && string.Equals(other.opcodeName, opcodeName) &&
+                string.Equals(other.createOptions, createOptions) && string.Equals(other.shareAccess, shareAccess) &&
+                string.Equals(other.FileAttributes, FileAttributes) && other.fileIOEvent.ToString() == fileIOEvent.ToString() &&
+                other.EventTimeout.ToString() == EventTimeout.ToString() && other.FileID == FileID && other.NeedDelete == NeedDelete;
         }
 
         public override int GetHashCode()
