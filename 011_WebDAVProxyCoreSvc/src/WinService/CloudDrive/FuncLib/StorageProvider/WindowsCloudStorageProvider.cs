@@ -314,10 +314,12 @@ namespace WinService.CloudDrive.FuncLib.StorageProvider
                         var localObjInfo = this.fileDBUtil.GetObjItemByPathSync(currCloudPath);
                         if (localObjInfo != null && localObjInfo.ObjValue != null)
                         {
-                            LogUtil.LogInfo($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")} [WriteFast] - found existing object-update, delete it; path={currCloudPath}, insertObj.SyncStatus={insertObj.SyncStatus}");
-                            this.fileDBUtil.DeleteItemByPath(currCloudPath, null);
+                            LogUtil.LogInfo($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")} [WriteFast] - found existing object, keep it; path={currCloudPath}, insertObj.SyncStatus={insertObj.SyncStatus}");
                         }
-                        this.fileDBUtil.AddObjItem(insertObj, re => { });
+                        else
+                        {
+                            this.fileDBUtil.AddObjItem(insertObj, re => { });
+                        }
                     }
 
                     if (offset > item.FileStream.Length && !bPagingIo)
