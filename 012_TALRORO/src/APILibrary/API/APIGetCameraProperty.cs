@@ -34,6 +34,7 @@ namespace TALRORO.APILibrary.API
                     if (status != "0")
                     {
                         fRet.Result = false;
+                        retObj.Result = false;
                         if (status == "1")
                         {
                             fRet.Description = DictUtil.GetResource("API.LogonFailed");
@@ -50,6 +51,7 @@ namespace TALRORO.APILibrary.API
                         {
                             fRet.Description = DictUtil.GetResource("API.NoCamera");
                         }
+                        retObj.Description = fRet.Description;
                     }
                     else
                     {
@@ -59,7 +61,7 @@ namespace TALRORO.APILibrary.API
                 else
                 {
                     retObj.Result = false;
-                    fRet.Description = DictUtil.GetResource("API.ServerUnknowError");
+                    retObj.Description = DictUtil.GetResource("API.ServerUnknowError");
                 }
             }
             else
