@@ -65,7 +65,12 @@ namespace TALRORO.APILibrary.API
 								WellaNoSystem.Instance.Customer = cust;
 							}
 						}
-						catch { }
+						catch
+						{
+							fRet.Result = false;
+							fRet.ObjValue = false;
+							fRet.Description = DictUtil.GetResource("API.Error");
+						}
 					}
 				}
 				else
