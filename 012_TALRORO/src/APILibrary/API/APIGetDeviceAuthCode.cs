@@ -43,6 +43,7 @@ namespace TALRORO.APILibrary.API
                     {
                         fRet.Result = false;
                         fRet.Description = mapResults["RETURN_STATUSDESCR"];
+                        finalResult.Description = fRet.Description;
                     }
                     else
                     {
