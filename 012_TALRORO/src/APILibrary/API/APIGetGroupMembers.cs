@@ -52,6 +52,12 @@ namespace TALRORO.APILibrary.API
                     fRet.Description = DictUtil.GetResource("API.Error");
                 }
             }
+            result.status = fRet.status;
+            if (fRet.Result != true)
+            {
+                result.Result = false;
+                result.Description = fRet.Description;
+            }
             if (ActionCallback != null)
             {
                 ActionCallback(result);
@@ -109,6 +115,7 @@ namespace TALRORO.APILibrary.API
                     item.EmailAddress = mapResults[prefix + "EMAIL" + _retrunIndex];
                     item.ParentID = StringUtil.StrToLong(mapResults[prefix + "PARENTID" + _retrunIndex]);
                     item.SubGroupID = StringUtil.StrToLong(mapResults[prefix + "SUBGROUPID" + _retrunIndex]);
+                    ls.Add(item);
                 }
                 catch (Exception ex)
                 {                    
@@ -117,7 +124,6 @@ namespace TALRORO.APILibrary.API
                 }
                 finally
                 {
-                    ls.Add(item);
                 }
             }
             fres.ObjValue = ls;
