@@ -31,8 +31,8 @@ namespace TALRORO.APILibrary.API
                     fRet.status = int.Parse(status);
                     if (status != "0")
                     {
-                        fRet.Result = false;
-                        fRet.Description = DictUtil.GetResource("API.NotLogOn");
+                        aRet.Result = false;
+                        aRet.Description = DictUtil.GetResource("API.NotLogOn");
                         
                     }
                     else
