@@ -119,15 +119,12 @@ namespace TALRORO.APILibrary.API
                         item.ObjOwnerName = mapResults["RETURN_OBJOWNERNAME" + _retrunIndex];
                         item.ObjLockType = mapResults["RETURN_OBJLOCKTYPE" + _retrunIndex];
                         item.ObjLockScope = mapResults["RETURN_OBJLOCKSCROPE" + _retrunIndex];
+                        ls.Add(item);
                     }
                     catch (Exception ex)
                     {
                         LogUtil.LogError(ex);
                         continue;
-                    }
-                    finally
-                    {
-                        ls.Add(item);
                     }
                 }
             }
