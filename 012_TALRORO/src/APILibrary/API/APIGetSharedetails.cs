@@ -43,8 +43,8 @@ namespace TALRORO.APILibrary.API
 
                     if (status != "0")
                     {
-                        fRet.Result = false;
-                        fRet.Description = TALRORO.Common.Util.DictUtil.GetResource("API.NotLogOn");
+                        result.Result = false;
+                        result.Description = TALRORO.Common.Util.DictUtil.GetResource("API.NotLogOn");
                     }
                     else
                     {
@@ -121,9 +121,9 @@ namespace TALRORO.APILibrary.API
                     fRet.status = int.Parse(status);
                     if (status != "0")
                     {
-                        fRet.Result = false;
+                        result.Result = false;
 
-                        fRet.Description = TALRORO.Common.Util.DictUtil.GetResource("API.NotLogOn");
+                        result.Description = TALRORO.Common.Util.DictUtil.GetResource("API.NotLogOn");
                     }
                     else
                     {
