@@ -23,8 +23,8 @@ namespace TALRORO.APILibrary.API
         {
             string url = GetBaseUrlWithSessionID(APIURLsPool.API_NewEditFile, false);
             string sString = string.Format("filePath={0}&fileName={1}&fileDescr={2}&fileCaption={3}&modifytime={4}&createtime={5}&overwrite={6}",
-                System.Uri.EscapeDataString(editObj.ObjPath), System.Uri.EscapeDataString(NewName), editObj.ObjDescr,
-                editObj.ObjCaption, StringUtil.DateToStringUSFormat(editObj.ModifyTime.ToUniversalTime()), "", sOverwrite);
+                System.Uri.EscapeDataString(editObj.ObjPath), System.Uri.EscapeDataString(NewName), System.Uri.EscapeDataString(editObj.ObjDescr ?? ""),
+                System.Uri.EscapeDataString(editObj.ObjCaption ?? ""), StringUtil.DateToStringUSFormat(editObj.ModifyTime.ToUniversalTime()), "", sOverwrite);
             BeginSendRequest(url + "&" + sString, "",null, null, null,"");
         }
 
