@@ -25,7 +25,7 @@ namespace TALRORO.APILibrary.API
         public override void SendRequestToServer()
         {
             string url = GetUrlWithSessionID(APIURLsPool.API_PostComments, false);
-            url += "&Rating=" + Rating + "&Alias=" + Name + "&WebsiteURL=" + Url+"&Publish="+Publish.ToString()+"&EmailAddress=" + WellaNoSystem.Instance.EmailAddress;
+            url += "&Rating=" + Rating + "&Alias=" + UriUtil.EscapeDataString(Name ?? "") + "&WebsiteURL=" + UriUtil.EscapeDataString(Url ?? "")+"&Publish="+Publish.ToString()+"&EmailAddress=" + UriUtil.EscapeDataString(WellaNoSystem.Instance.EmailAddress ?? "");
             BeginSendRequest(url, "comments=" + UriUtil.EscapeDataString(Comments), null, null, null,"");
         }
         protected override void EndRequestToServer(FuncResult<bool> fRet)
