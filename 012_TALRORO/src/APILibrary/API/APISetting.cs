@@ -36,7 +36,7 @@ namespace TALRORO.APILibrary.API
             }
             else
             {
-                fRet.Description = DictUtil.GetResource("API.Network.Error");
+                objRet.Description = DictUtil.GetResource("API.Network.Error");
             }
             if (ActionCallback != null)
                 this.ActionCallback(objRet);
