@@ -38,7 +38,7 @@ namespace TALRORO.APILibrary.API
             var uploadFileInfo = files[0];
 
             var apiPath = APIURLsPool.API_Uploadtodropbox + "?sesID=" + WellaNoSystem.Instance.SessionID
-                + "&dropboxID=" + appName + "&Name=VSS" + "&Subfolder=" + mParentPath + "&uniqueID=" + "YOUR_UNIQUE_ID"
+                + "&dropboxID=" + appName + "&Name=VSS" + "&Subfolder=" + Uri.EscapeDataString(mParentPath ?? string.Empty) + "&uniqueID=" + "YOUR_UNIQUE_ID"
                                          + "&t=" + DateTime.Now.Ticks.ToString()
                                          + "&overwrite=" + overwrite.ToString().ToLower()
                      + "&offset=" + uploadFileInfo.Offset.ToString()
