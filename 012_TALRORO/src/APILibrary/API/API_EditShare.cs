@@ -16,13 +16,13 @@ namespace TALRORO.APILibrary.API {
             string url = GetUrlWithSessionID(APIURLsPool.API_GetEditShare, false);
 
             url += "&shareID=0";
-            url += "&shareName=" + _shareListDetail.ShareName;
-            url += "&shareDescr=" + _shareListDetail.ShareDescr;
-            url += "&sharepassword=" + _shareListDetail.SharePassword;
+            url += "&shareName=" + _shareListDetail.ShareName.EscapeDataString();
+            url += "&shareDescr=" + _shareListDetail.ShareDescr.EscapeDataString();
+            url += "&sharepassword=" + _shareListDetail.SharePassword.EscapeDataString();
 
             url += "&searchable=" + _shareListDetail.searchAble;
 
-            url += "&users=" + _shareListDetail.toUsers;
+            url += "&users=" + _shareListDetail.toUsers.EscapeDataString();
             url += string.Format("&catID={0}", _shareListDetail.catID);
             url += string.Format("&subCatID={0}", _shareListDetail.subCatID);
             url += string.Format("&pricePerFile={0}", _shareListDetail.priceperfile);
