@@ -32,8 +32,8 @@ namespace TALRORO.APILibrary.API
                     fRet.status = int.Parse(strStatus);
                     if (strStatus != "0")
                     {
-                        fRet.Result = false;
-                        fRet.Description = DictUtil.GetResource("API.NotLogOn");
+                        retObj.Result = false;
+                        retObj.Description = DictUtil.GetResource("API.NotLogOn");
                     }
                     else
                     {
@@ -92,8 +92,8 @@ namespace TALRORO.APILibrary.API
                     fRet.status = int.Parse(strStatus);
                     if (strStatus != "0")
                     {
-                        fRet.Result = false;
-                        fRet.Description = DictUtil.GetResource("API.NotLogOn");
+                        retObj.Result = false;
+                        retObj.Description = DictUtil.GetResource("API.NotLogOn");
                     }
                     else if (mapResults.Count <= 3)
                     {
@@ -197,8 +197,8 @@ namespace TALRORO.APILibrary.API
                     fRet.status = int.Parse(strStatus);
                     if (strStatus != "0")
                     {
-                        fRet.Result = false;
-                        fRet.Description = DictUtil.GetResource("API.NotLogOn");
+                        retObj.Result = false;
+                        retObj.Description = DictUtil.GetResource("API.NotLogOn");
                     }
                     else if (mapResults.Count <= 3)
                     {
