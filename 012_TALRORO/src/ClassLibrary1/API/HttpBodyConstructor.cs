@@ -41,6 +41,7 @@ namespace ClassLibrary1.API
         {
 
             StringBuilder sbParams = new StringBuilder();
+            this.totalSize = 0;
 
             Action<string, string> setPostValueFunc = (key, value) =>
             {
@@ -198,6 +199,7 @@ namespace ClassLibrary1.API
                     {
                         TALRORO.Common.Util.LogUtil.LogError(ex);
                         TALRORO.Common.Util.LogUtil.LogError(ex.Message + " " + ex.StackTrace);
+                        throw;
                     }
 
 
