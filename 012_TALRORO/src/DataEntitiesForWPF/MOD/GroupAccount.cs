@@ -30,6 +30,7 @@ namespace DataEntitiesForWPF.MOD
             get { return this.totalDownloadBytes; }
             set { 
                 this.SetProperty( ref totalDownloadBytes ,value, "TotalDownloadBytes");
+                this.NotifyPropertyChange(strFormatedTotalDownloadBytes);
                
             }
 
@@ -48,6 +49,7 @@ namespace DataEntitiesForWPF.MOD
             get { return this.usedDownloadbtyes; }
             set { 
                 this.SetProperty( ref usedDownloadbtyes ,value, "UsedDownloadBytes");
+                this.NotifyPropertyChange(strFormatedUsedDownloadBytes);
                 
             }
 
@@ -88,6 +90,7 @@ namespace DataEntitiesForWPF.MOD
             get { return this.totalspace; }
             set { 
                 this.SetProperty(ref totalspace, value, "TotalSpace");
+                this.NotifyPropertyChange(strFormatedTotalSpace);
                  
             }
         }
@@ -107,6 +110,7 @@ namespace DataEntitiesForWPF.MOD
             get { return this.usedspace; }
             set { 
                 this.SetProperty(ref usedspace, value, "UsedSpace");
+                this.NotifyPropertyChange(strFormatedUsedSpace);
                  
             }
         }
@@ -123,6 +127,7 @@ namespace DataEntitiesForWPF.MOD
             get { return filespace; }
             set {
                 this.SetProperty(ref filespace, value, "FileSpace");
+                this.NotifyPropertyChange(strFormatedFileSpace);
                 
             }
         }
@@ -143,6 +148,7 @@ namespace DataEntitiesForWPF.MOD
             get { return this.messagespace; }
             set {
                 this.SetProperty(ref messagespace, value, "MessageSpace");
+                this.NotifyPropertyChange(strFormatedMessageSpace);
                  
             }
         }
