@@ -130,7 +130,7 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         {
             get
             {
-                return (this.CellPhoneNumber == "") ? "none" : this.CellPhoneNumber;
+                return string.IsNullOrEmpty(this.CellPhoneNumber) ? "none" : this.CellPhoneNumber;
             }
         }
 
