@@ -79,7 +79,7 @@ public class DomainItem : BindableBase
         }
         set
         {
-            this.SetProperty(ref deepIndex, value, strDeepIndex);
+            this.SetProperty(ref deepIndex, value, "TypeId");
             this.NotifyPropertyChange(strImageIcon);
         }
     }
