@@ -571,12 +571,14 @@ public class ObjItemBase : BindableBase
             outItem.Md5Code = this.Md5Code;
             outItem.RefTime = this.RefTime;
             outItem.CreatorID = this.CreatorID;
+            outItem.SourceType = this.SourceType;
             outItem.FileFormat = this.FileFormat;
             outItem.Uid = this.Uid;
 
             outItem.attributes = this.attributes;
             outItem.fileMask = this.fileMask;
             outItem.SyncStatus = this.SyncStatus;
+            outItem.RowId = this.RowId;
         }
     }
 
