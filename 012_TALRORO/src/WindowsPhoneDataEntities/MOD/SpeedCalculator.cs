@@ -35,7 +35,7 @@ public class SpeedCalculator
         {//第一个
             needCalSpeed = true;
         }
-        else if (Done == TotalSize)
+        else if (Done + blockSize == TotalSize)
         {//最后一个
             needCalSpeed = true;
         }
