@@ -117,14 +117,14 @@ namespace WebDAVProxyCore.Command
             StringBuilder content = new StringBuilder();
             content.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
             content.Append("<a:multistatus xmlns:a=\"DAV:\" xmlns:b=\"urn:schemas-microsoft-com:\"><a:response>");
-            content.Append("<a:href>http://" + this._request.CustDomain + "/" + this._request.RequestPath + "</a:href>");
+            content.Append("<a:href>http://" + this._request.CustDomain + "/" + Utility.EncodingXMLContent(this._request.RequestPath) + "</a:href>");
             content.Append(xmlBuf.ToString());
             content.Append("</a:response></a:multistatus>");
 
             StringBuilder header = new StringBuilder();
             header.StandardAppendLine("HTTP/1.1 207 Multi Status");
             header.StandardAppendLine("Content-Type: text/xml");
-            header.StandardAppendLine("Content-Length: " + content.Length);
+            header.StandardAppendLine("Content-Length: " + Encoding.UTF8.GetByteCount(content.ToString()));
             header.StandardAppendLine("Date: " + Utility.GetGMTDateString(DateTime.Now));
             header.StandardAppendLine("");
             this._response.Send(header.ToString());
