@@ -29,12 +29,12 @@ namespace WebDAVProxyCore.Command
             bufferResult.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
             bufferResult.Append("<D:prop xmlns:D=\"DAV:\"><D:lockdiscovery><D:activelock><D:locktype><D:write/></D:locktype><D:lockscope><D:exclusive/></D:lockscope><D:depth>0</D:depth><D:owner><D:href></D:href></D:owner><D:timeout>Second-3600</D:timeout>");
             bufferResult.Append("<D:locktoken><D:href>" + opaquelocktoken + "</D:href></D:locktoken><D:lockroot>");
-            bufferResult.Append("<D:href>http://" + _request.CustDomain + "/" + _request.RequestPath + "</D:href></D:lockroot></D:activelock></D:lockdiscovery></D:prop>");
+            bufferResult.Append("<D:href>http://" + _request.CustDomain + "/" + Utility.EncodingXMLContent(_request.RequestPath) + "</D:href></D:lockroot></D:activelock></D:lockdiscovery></D:prop>");
 
             StringBuilder bufferFirst = new StringBuilder();
             bufferFirst.StandardAppendLine("HTTP/1.1 200 OK");
             bufferFirst.StandardAppendLine("Lock-Token: " + opaquelocktoken);
-            bufferFirst.StandardAppendLine("Content-Length: " + bufferResult.Length);
+            bufferFirst.StandardAppendLine("Content-Length: " + Encoding.UTF8.GetByteCount(bufferResult.ToString()));
             bufferFirst.StandardAppendLine("Date: " + Utility.GetGMTDateString(DateTime.Now));
             bufferFirst.StandardAppendLine("");
             _response.Send(bufferFirst.ToString());
