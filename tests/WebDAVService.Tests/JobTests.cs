@@ -253,6 +253,18 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Propfind_OfAFolderHoldingAPathPastTheLimit_TellsTheAppThatPath()
+        {
+            string folder = "/lp/" + new string('f', 200), file = folder + "/" + new string('n', 60) + ".txt";
+            s.CloudPut(file.Replace('/', '\\'), Encoding.UTF8.GetBytes("x"));
+
+            Assert.Equal(207, Code(s.Dav("PROPFIND", folder, null, "Depth", "1")));
+
+            Assert.True(s.App.LongPaths.TryTake(out dynamic msg, TimeSpan.FromSeconds(10)));
+            Assert.Contains(file, (System.Collections.Generic.List<string>)msg.PathList);
+        }
+
+        [Fact]
         public void Proppatch_SetsTheTimesAndTheHiddenAttribute()
         {
             s.Dav("PUT", "/p.docx", "p");

@@ -159,11 +159,13 @@ namespace WebDAVService.Tests
         private readonly dynamic client = Activator.CreateInstance(Contract.GetType("DataContract.NotifyClient"));
         public readonly BlockingCollection<dynamic> Items = new BlockingCollection<dynamic>();
         public readonly ConcurrentQueue<string> KeyPrompts = new ConcurrentQueue<string>();
+        public readonly BlockingCollection<dynamic> LongPaths = new BlockingCollection<dynamic>();
         public string Key;
 
         public App(int port)
         {
             On("NewTransferItemHandler", item => Items.Add(item));
+            On("LongPathMessageHandler", msg => LongPaths.Add(msg));
             On("EnterEncKeyHandler", msg =>
             {
                 KeyPrompts.Enqueue((string)msg.FileName);
