@@ -120,14 +120,20 @@ namespace TALRORO
         {
             LockCloudFileDB lockDbHelper = new LockCloudFileDB();
             lockDbHelper.OpenDB();
-            var result = lockDbHelper.GetLockInfo(localPath);
-            lockType = result.Item1;
-            FileOwner = result.Item2;
-            LockBy = result.Item3;
-            CurrentUser = result.Item4;
-            _bShowLockMenu = result.Item5;
-            this._bSharePath = result.Item6;
-            lockDbHelper.CloseDB();
+            try
+            {
+                var result = lockDbHelper.GetLockInfo(localPath);
+                lockType = result.Item1;
+                FileOwner = result.Item2;
+                LockBy = result.Item3;
+                CurrentUser = result.Item4;
+                _bShowLockMenu = result.Item5;
+                this._bSharePath = result.Item6;
+            }
+            finally
+            {
+                lockDbHelper.CloseDB();
+            }
 
             LogShellWrHelper.shellLogWriter.SaveLogEx($"CheckFileLock:{localPath}, {_bShowLockMenu}, {_bSharePath}", true, true);
         }
