@@ -495,6 +495,18 @@ namespace WebDAVProxyCoreSvc.Tests
             Assert.Contains("RUNNING", Sc("query dokan2"));
         }
 
+        [Fact]
+        public void ACorruptDriveRecordIsReadFromItsBackup()
+        {
+            string folder = Path.Combine(svc.CacheRoot, "Records" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string record = Path.Combine(folder, svc.CustomerID + "DriveRecord.xml");
+            File.WriteAllText(record, "<Drives><Drive><DriveLetter>M:");
+            File.WriteAllText(record + ".bak", "<Drives><Drive><DriveLetter>M:</DriveLetter><DriveName>Cloud</DriveName><CloudPath>\\</CloudPath></Drive></Drives>");
+            var drives = new DokanManager(svc.CustomerID).ReadXML(record);
+            Assert.Equal("M:", Assert.Single(drives).driveLetter);
+        }
+
         private static string Sc(string arguments)
         {
             using (var sc = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "sc.exe"), arguments) { RedirectStandardOutput = true }))
