@@ -42,7 +42,7 @@ namespace TALRORO.APILibrary.API
             var firstFile = mFiles[0];
             string appName = "YOUR_DROPBOX_ID";
             var apiPath = APIURLsPool.API_Uploadtodropbox + "?sesID=" + WellaNoSystem.Instance.SessionID
-                + "&dropboxID=" + appName + "&Name=" + mappName + "&Subfolder=" + mParentPath + "&uniqueID=" + "YOUR_UNIQUE_ID"
+                + "&dropboxID=" + appName + "&Name=" + mappName + "&Subfolder=" + Uri.EscapeDataString(mParentPath ?? string.Empty) + "&uniqueID=" + "YOUR_UNIQUE_ID"
                                          + "&t=" + DateTime.Now.Ticks.ToString()
                                          + "&overwrite=" + overwrite.ToString().ToLower()
                      + "&offset=" + firstFile.Offset.ToString()
