@@ -206,6 +206,17 @@ namespace CloudApi.Tests
         }
 
         [Fact]
+        public void EditedFileKeepsADescriptionWithAnAmpersand()
+        {
+            Logon("ann", "pw1");
+            Assert.True(Upload("\\", "x.txt", Bytes(10)).Result);
+            var file = api.GetFileDetail("\\x.txt").ObjValue;
+            file.ObjDescr = "R&D notes";
+            Assert.True(Run(new APINewEditFile(file, "x.txt")).Result);
+            Assert.Equal("R&D notes", api.GetFileDetail("\\x.txt").ObjValue.ObjDescr);
+        }
+
+        [Fact]
         public void BlockUploadResumesAfterStopAndDownloads()
         {
             Logon("ann", "pw1");
