@@ -300,6 +300,16 @@ namespace CloudApi.Tests
         }
 
         [Fact]
+        public void ShareNameWithAnAmpersandIsKeptWhole()
+        {
+            Logon("ann", "pw1");
+            api.SyncAPINewEditFolder(new ObjItem { ObjPath = "\\" }, "team");
+            var made = api.EditShare(new ShareListDetail { ObjPath = "\\team", ShareName = "R&D", toUsers = "bob", permissionID = 7 });
+            Assert.True(made.Result, made.Description);
+            Assert.Equal("R&D", api.SyncAPIGetsharedetails(made.ObjValue).ObjValue.ShareName);
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task PublishUrlAndQuickLinkServeTheFileWithoutLogon()
         {
             Logon("ann", "pw1");
