@@ -273,6 +273,17 @@ namespace CloudApi.Tests
         }
 
         [Fact]
+        public void DropBoxUploadIntoASubfolderWithAnAmpersandLandsThere()
+        {
+            Logon("ann", "pw1");
+            api.SyncAPINewEditFolder(new ObjItem { ObjPath = "\\" }, "inbox");
+            Assert.True(api.CreateFileDropBox("\\inbox").Result);
+            var up = Wait<long>(cb => api.APIUploadFilesToDropbox("inbox", "Q&A", new List<UploadFileInfo> { FileOf("note.txt", Bytes(20)) }, null, false, cb));
+            Assert.True(up.Result, up.Description);
+            Assert.Equal(Bytes(20), Download("\\inbox\\Q&A\\note.txt"));
+        }
+
+        [Fact]
         public void ShareIsCreatedEditedInspectedAndDeleted()
         {
             Logon("ann", "pw1");
