@@ -193,6 +193,14 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Mkcol_OnAnExistingFolderOrUnderAMissingParent_IsAConflict()
+        {
+            s.Dav("MKCOL", "/mk");
+            Assert.Equal(409, Code(s.Dav("MKCOL", "/mk")));
+            Assert.Equal(409, Code(s.Dav("MKCOL", "/no-such/mk")));
+        }
+
+        [Fact]
         public void MkcolCopyMove_WithAndWithoutOverwrite_AndTheConflictAnswer()
         {
             Assert.Equal(201, Code(s.Dav("MKCOL", "/cm")));
