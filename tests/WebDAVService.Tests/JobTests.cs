@@ -201,6 +201,22 @@ namespace WebDAVService.Tests
         }
 
         [Fact]
+        public void Put_ChunkedBodyCutMidChunk_StoresNothing()
+        {
+            using TcpClient client = new TcpClient();
+            client.Connect("127.0.0.1", s.Port);
+            NetworkStream net = client.GetStream();
+            net.ReadTimeout = 20000;
+            byte[] req = Encoding.ASCII.GetBytes("PUT /cut.txt HTTP/1.1\r\nHost: 127.0.0.1\r\nTransfer-Encoding: chunked\r\n\r\na\r\nhello");
+            net.Write(req, 0, req.Length);
+            client.Client.Shutdown(SocketShutdown.Send);
+            string answer = new StreamReader(net).ReadToEnd();
+
+            Assert.DoesNotContain(" 201 ", answer);
+            Assert.Null(s.CloudNode("\\cut.txt"));
+        }
+
+        [Fact]
         public void MkcolCopyMove_WithAndWithoutOverwrite_AndTheConflictAnswer()
         {
             Assert.Equal(201, Code(s.Dav("MKCOL", "/cm")));
