@@ -1,4 +1,4 @@
-/* Stand-in for the two Windows GDI functions (gdi32.dll) that the context menu (002 CloudContextMenu)
+/* Stand-in for the two Windows GDI functions (gdi32.dll) that the context menu (CloudContextMenu)
    calls to hand its 16x16 menu icons to Explorer: CreateDIBSection makes a device-independent bitmap
    in memory (the handle owns the pixel buffer it returns through ppvBits), DeleteObject frees it.
    Built as libgdi32.so beside TALRORO.ShellExtensionMenu.dll; its .dll.config points Mono's

@@ -1,4 +1,4 @@
-// Stand-in for the Windows program regsvr32.exe, for TorveRia (004), which points at it with the
+// Stand-in for the Windows program regsvr32.exe, for TorveRia, which points at it with the
 // environment variable REGSVR32_PATH. Usage: regsvr32 [/s] [/u] <dll>.
 // It registers a .NET COM server DLL the way regsvr32 does with the DLL's COM host (X.comhost.dll,
 // which serves the managed X.dll beside it) and the way RegAsm does for a managed DLL: it loads the

@@ -64,7 +64,7 @@ namespace WebDAV.Tests
         }
 
         /// <summary>
-        /// 012's folder listing, given the server's answer as its HTTP call fills it in.
+        /// TALRORO's folder listing, given the server's answer as its HTTP call fills it in.
         /// </summary>
         private class Listing : APIGetFileFolderList
         {

@@ -149,7 +149,7 @@ namespace WebDAVService.Tests
     }
 
     /// <summary>
-    /// The desktop app's end of the notify channel: 008's NotifyClient, loaded a second time so that it has
+    /// The desktop app's end of the notify channel: DataContract's NotifyClient, loaded a second time so that it has
     /// statics of its own, as it has in the app's own process (here the app and the service share one).
     /// It keeps the transfer items it gets and answers the encryption-key prompt with Key.
     /// </summary>
@@ -196,7 +196,7 @@ namespace WebDAVService.Tests
             return null;
         }
 
-        /// <summary>008 with its own protobuf-net, which finds the message types by name in its own context.</summary>
+        /// <summary>DataContract with its own protobuf-net, which finds the message types by name in its own context.</summary>
         private sealed class OwnContext : AssemblyLoadContext
         {
             protected override Assembly Load(AssemblyName name)
