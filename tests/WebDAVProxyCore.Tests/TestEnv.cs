@@ -10,7 +10,7 @@ namespace WebDAVProxyCore.Tests
 {
     /// <summary>
     /// A private data folder and a cloud address on this machine (never used by these tests), set before
-    /// any test runs; a helper that reads a request through the first commit's parser.
+    /// any test runs; a helper that reads a request through the service's own parser (HttpRequest).
     /// </summary>
     internal static class TestEnv
     {
