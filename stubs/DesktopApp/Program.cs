@@ -18,9 +18,8 @@ namespace DesktopApp
             string[] pipeNames = args.Length > 0 ? args : new[] { "ShellExtensionMenu" };
             foreach (string pipeName in pipeNames)
             {
-                string name = pipeName;
-                new Thread(() => Listen(name)) { IsBackground = true }.Start();
-                Console.WriteLine("DesktopApp stand-in listening on pipe " + name);
+                new Thread(() => Listen(pipeName)) { IsBackground = true }.Start();
+                Console.WriteLine("DesktopApp stand-in listening on pipe " + pipeName);
             }
             Thread.Sleep(Timeout.Infinite);
         }
