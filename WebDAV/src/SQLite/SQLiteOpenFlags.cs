@@ -21,4 +21,4 @@ namespace SQLite
 		ProtectionNone = 0x00400000
 	}
 #pragma warning restore 1591 // XML Doc Comments
-} // ~nS SQLite
+} // namespace SQLite

@@ -567,13 +567,13 @@ namespace WebDAV.SQLiteClient
         /// <summary>
         /// 带搜索条件的列表查询
         /// </summary>
-        /// <param OName="path">当前路径</param>
-        /// <param OName="searchName">搜索查询字符xx*</param>
-        /// <param OName="minSize">最小文件</param>
-        /// <param OName="maxSize">最大文件</param>
-        /// <param OName="ModifyTimeStart">最小修改时间 格式 yyyy-MM-dd hh:mm:ss.SSS</param> 
-        /// <param OName="ModifyTimeEnd">最大修改时间 格式 yyyy-MM-dd hh:mm:ss.SSS</param>
-        /// <param OName="callback"></param>
+        /// <param name="path">当前路径</param>
+        /// <param name="searchName">搜索查询字符xx*</param>
+        /// <param name="minSize">最小文件</param>
+        /// <param name="maxSize">最大文件</param>
+        /// <param name="ModifyTimeStart">最小修改时间 格式 yyyy-MM-dd hh:mm:ss.SSS</param> 
+        /// <param name="ModifyTimeEnd">最大修改时间 格式 yyyy-MM-dd hh:mm:ss.SSS</param>
+        /// <param name="callback"></param>
         public void GetObjItmesByConditions(
             string path, string searchName,
             int minSize, int maxSize,
