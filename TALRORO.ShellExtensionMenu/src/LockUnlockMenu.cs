@@ -99,28 +99,28 @@ namespace TALRORO
         private void LockFileAction()
         {
             int iCmdType = 1;
-            SendCommandBase.SendCommand(((int)iCmdType).ToString(), this.localPath, "ShellExtensionMenu");
+            SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath, "ShellExtensionMenu");
         }
 
         private void UnlockFileOwnerAction()
         {
             int iCmdType = 2;
 
-            SendCommandBase.SendCommand(((int)iCmdType).ToString(), this.localPath + "|" + this.LockBy, "ShellExtensionMenu");
+            SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath + "|" + this.LockBy, "ShellExtensionMenu");
         }
 
         private void UnlockFileByOterhAction()
         {
             int iCmdType = 3;
 
-            SendCommandBase.SendCommand(((int)iCmdType).ToString(), this.localPath + "|" + this.LockBy, "ShellExtensionMenu");
+            SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath + "|" + this.LockBy, "ShellExtensionMenu");
         }
 
         private void ShowLockListhAction()
         {
             int iCmdType = 4;
 
-            SendCommandBase.SendCommand(((int)iCmdType).ToString(), this.localPath, "ShellExtensionMenu");
+            SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath, "ShellExtensionMenu");
         }
     }
 }

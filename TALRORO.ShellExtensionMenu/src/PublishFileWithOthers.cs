@@ -74,7 +74,7 @@ namespace TALRORO
                         szMoreData = "0|" + this.localPath;
                     }
 
-                    SendCommandBase.SendCommand(((int)ipublishType).ToString(), szMoreData, "ShellExtensionMenu");
+                    SendCommandBase.SendCommand(ipublishType.ToString(), szMoreData, "ShellExtensionMenu");
                 }
             }
             catch(Exception ex)

@@ -76,7 +76,7 @@ namespace TALRORO
                     {
                         szMoreData = "0" + "|" + this._permission + "|" + this._objID + "|" + safeParam2;
                     }
-                    SendCommandBase.SendCommand(((int)iShareType).ToString(), szMoreData, "ShellExtensionMenu");
+                    SendCommandBase.SendCommand(iShareType.ToString(), szMoreData, "ShellExtensionMenu");
                 }
             }
             catch(Exception ex)

@@ -70,7 +70,7 @@ namespace TALRORO
                     {
                         szMoreData = "0" + "|" + this.localPath;
                     }
-                    SendCommandBase.SendCommand(((int)iShareType).ToString(), szMoreData, "ShellExtensionMenu");
+                    SendCommandBase.SendCommand(iShareType.ToString(), szMoreData, "ShellExtensionMenu");
                 }
             }
             catch(Exception ex)
