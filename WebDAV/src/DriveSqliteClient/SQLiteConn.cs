@@ -101,9 +101,9 @@ namespace DriveSqliteClient
                                 System.IO.File.SetAttributes(_dbName, attributes);
                                 break;
                             }
-                            catch (Exception eepp)
+                            catch (Exception ex)
                             {
-                                LogUtil.LogError(eepp.Message + " " + eepp.StackTrace + " db=" + _dbName);
+                                LogUtil.LogError(ex.Message + " " + ex.StackTrace + " db=" + _dbName);
                                 Thread.Sleep(1000);
                             }
                             var endT = DateTime.Now;
@@ -259,7 +259,7 @@ namespace DriveSqliteClient
             }
             LogUtil.LogInfo("Start checking database files.");
             var sqlcheck = "PRAGMA quick_check;";
-            var bok = true;
+            var bDamaged = true;
             try
             {
                 Dictionary<int, List<object>> result = null;
@@ -284,7 +284,7 @@ namespace DriveSqliteClient
                                 // only the inner loop.
                                 if (string.Compare(obj.ToString(), "ok", true) == 0)
                                 {
-                                    bok = false;
+                                    bDamaged = false;
                                     break;
                                 }
                             }
@@ -302,7 +302,7 @@ namespace DriveSqliteClient
                 LogUtil.LogError(err);
             }
             LogUtil.LogInfo("Finish checking database files.");
-            return bok;
+            return bDamaged;
         }
 
 

@@ -83,10 +83,10 @@ namespace WebDAV.SQLiteClient
                 {
                     if (row != null && row.GetType().IsGenericType)
                     {
-                        foreach (var ros in row)
+                        foreach (var cell in row)
                         {
-                            if (ros.GetType() == typeof(System.String)
-                                && string.Compare(ros.ToString(), columnName, true) == 0)
+                            if (cell.GetType() == typeof(System.String)
+                                && string.Compare(cell.ToString(), columnName, true) == 0)
                             {
                                 return true;
                             }
