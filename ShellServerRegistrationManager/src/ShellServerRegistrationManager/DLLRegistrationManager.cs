@@ -374,13 +374,13 @@ namespace ShellServerRegistrationManager
             }
             //-------------------------restart
             LogWriterHelper.logWriter.SaveLog("Restarting the shell.");
-            string systemFolder = string.Format("{0}\\{1}", Environment.GetEnvironmentVariable("WINDIR"), "explorer.exe");
+            string explorerPath = string.Format("{0}\\{1}", Environment.GetEnvironmentVariable("WINDIR"), "explorer.exe");
 
-            System.Diagnostics.Process process2 = new System.Diagnostics.Process();
-            process2.StartInfo.FileName = systemFolder;
-            process2.StartInfo.UseShellExecute = true;
-            process2.Start();
-            process2.WaitForExit(2000);
+            System.Diagnostics.Process explorerProcess = new System.Diagnostics.Process();
+            explorerProcess.StartInfo.FileName = explorerPath;
+            explorerProcess.StartInfo.UseShellExecute = true;
+            explorerProcess.Start();
+            explorerProcess.WaitForExit(2000);
         }
         /// <summary>
         /// RestartExplorerFun

@@ -230,16 +230,16 @@ namespace DriveSqliteClient
                 // TALROROWebDAV.sqlite, TALROROWebDAVv1.sqlite and TALROROWebDAVv2.sqlite.
                 for (int i = 0; i < DBHelper.dbFileVersion; i++)
                 {
-                    var dfName = $"TALROROWebDAVv{i}.sqlite";
+                    var oldDbFileName = $"TALROROWebDAVv{i}.sqlite";
                     if (i == 0)
                     {
-                        dfName = "TALROROWebDAV.sqlite";
+                        oldDbFileName = "TALROROWebDAV.sqlite";
                     }
                     var dbPath = Path.GetDirectoryName(_dbName);
-                    var df = Path.Combine(dbPath, dfName);
-                    if (File.Exists(df))
+                    var oldDbFile = Path.Combine(dbPath, oldDbFileName);
+                    if (File.Exists(oldDbFile))
                     {
-                        FileSystemUtil.DeleteFile(df);
+                        FileSystemUtil.DeleteFile(oldDbFile);
                     }
                 }
             }
