@@ -2,8 +2,8 @@ namespace const_value
 {
     /// <summary>
     /// Command numbers the context menu sends to the desktop app (see ShellCommandSender).
-    /// The older menu classes send the same numbers as literals (1-4 lock, 7/8 manage shares and
-    /// publishes, 10 search, 11-14 publish/share, 15 link with permission and object ID).
+    /// The older menu classes send these too, and a few numbers without a name here as literals
+    /// (5/6 share and publish a path; 16, ResharePathMenu's link command for a share it edits).
     /// </summary>
     public enum ShellCommand : int
     {

@@ -98,27 +98,27 @@ namespace TALRORO
 
         private void LockFileAction()
         {
-            int iCmdType = 1;
+            int iCmdType = (int)const_value.ShellCommand.Shell_Lock;
             SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath, "ShellExtensionMenu");
         }
 
         private void UnlockFileOwnerAction()
         {
-            int iCmdType = 2;
+            int iCmdType = (int)const_value.ShellCommand.Shell_Unlock_Owner;
 
             SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath + "|" + this.LockBy, "ShellExtensionMenu");
         }
 
         private void UnlockFileByOterhAction()
         {
-            int iCmdType = 3;
+            int iCmdType = (int)const_value.ShellCommand.Shell_Unlock_Other;
 
             SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath + "|" + this.LockBy, "ShellExtensionMenu");
         }
 
         private void ShowLockListhAction()
         {
-            int iCmdType = 4;
+            int iCmdType = (int)const_value.ShellCommand.Shell_ManageLock;
 
             SendCommandBase.SendCommand(iCmdType.ToString(), this.localPath, "ShellExtensionMenu");
         }

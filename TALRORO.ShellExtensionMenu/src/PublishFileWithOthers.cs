@@ -56,11 +56,11 @@ namespace TALRORO
             {
                 if (!string.IsNullOrEmpty(this.localPath))
                 {
-                    int ipublishType = 11;
+                    int ipublishType = (int)const_value.ShellCommand.Shell_PublishFile;
 
                     if (bPublishedPath)
                     {
-                        ipublishType = 12;
+                        ipublishType = (int)const_value.ShellCommand.Shell_EditPublishFile;
                     }
 
                     string szMoreData = "";

@@ -58,7 +58,7 @@ namespace TALRORO
             {
                 if (!string.IsNullOrEmpty(this.localPath))
                 {
-                    int iShareType = 15;
+                    int iShareType = (int)const_value.ShellCommand.Shell_CopyShareLink;
 
                     if (this.bEditShare)
                     {

@@ -40,7 +40,7 @@ namespace TALRORO
             {
                 if (!string.IsNullOrEmpty(this.backgroundPath))
                 {
-                    SendCommandBase.SendCommand(10.ToString(), this.backgroundPath, "ShellExtensionMenu");
+                    SendCommandBase.SendCommand(((int)const_value.ShellCommand.Shell_Search).ToString(), this.backgroundPath, "ShellExtensionMenu");
                 }
             }
             catch(Exception ex)

@@ -53,11 +53,11 @@ namespace TALRORO
             {
                 if (!string.IsNullOrEmpty(this.localPath))
                 {
-                    int iShareType = 13;
+                    int iShareType = (int)const_value.ShellCommand.Shell_ShareFile;
 
                     if (this.bEditShare)
                     {
-                        iShareType = 14;
+                        iShareType = (int)const_value.ShellCommand.Shell_EditShareFile;
                     }
 
                     string szMoreData = "";

@@ -74,12 +74,12 @@ namespace TALRORO
 
         public void ManageSharesAction()
         {
-            SendCommandBase.SendCommand(7.ToString(), this.localPath, "ShellExtensionMenu");
+            SendCommandBase.SendCommand(((int)const_value.ShellCommand.Shell_ManageShare).ToString(), this.localPath, "ShellExtensionMenu");
         }
 
         public void ManagePublishesAction()
         {
-            SendCommandBase.SendCommand(8.ToString(), this.localPath, "ShellExtensionMenu");
+            SendCommandBase.SendCommand(((int)const_value.ShellCommand.Shell_ManagePublish).ToString(), this.localPath, "ShellExtensionMenu");
         }
     }
 }
