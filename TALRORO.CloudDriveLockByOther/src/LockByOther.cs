@@ -35,24 +35,24 @@ namespace TALRORO
             {
                 if (this.CanShowOverlay(pwszPath))
                 {
-                    return 0;
+                    return (int)TortoiseShellEnum.S_OK;
                 }
                 else
                 {
-                    return 1;
+                    return (int)TortoiseShellEnum.S_FALSE;
                 }
             }
             catch (Exception ex)
             {
                 LogShellWrHelper.shellLogWriter.SaveLog("LockByOther ex: " + ex.Message, true);
-                return 1;
+                return (int)TortoiseShellEnum.S_FALSE;
             }
         }
 
         public int GetOverlayInfo(IntPtr pwszIconFile, int cchMax, out int pIndex, out uint pdwFlags)
         {
             pIndex = 0;
-            pdwFlags = 0x00000001; // ISIOI_ICONFILE
+            pdwFlags = (uint)TortoiseShellEnum.ISIOI_ICONFILE;
 
             try
             {
@@ -60,7 +60,7 @@ namespace TALRORO
                 char[] chars = iconPath.ToCharArray();
                 if (chars.Length + 1 > cchMax)
                 {
-                    return unchecked((int)0x80004005); // E_FAIL
+                    return (int)TortoiseShellEnum.E_FAIL;
                 }
 
                 for (int i = 0; i < chars.Length; i++)
@@ -69,19 +69,19 @@ namespace TALRORO
                 }
                 Marshal.WriteInt16(pwszIconFile, chars.Length * 2, 0);
 
-                return 0;
+                return (int)TortoiseShellEnum.S_OK;
             }
             catch (Exception ex)
             {
                 LogShellWrHelper.shellLogWriter.SaveLog("LockByOther overlay icon ex: " + ex.Message, true);
-                return unchecked((int)0x80004005); // E_FAIL
+                return (int)TortoiseShellEnum.E_FAIL;
             }
         }
 
         public int GetPriority(out int pPriority)
         {
             pPriority = 90;
-            return 0; // S_OK
+            return (int)TortoiseShellEnum.S_OK;
         }
 
         private bool CanShowOverlay(string path)
