@@ -311,8 +311,7 @@ namespace DataContract
             {
                 ms.Write(data, 0, data.Length);
                 ms.Seek(0, SeekOrigin.Begin);
-                var ret = Serializer.DeserializeWithLengthPrefix<DataContract.Command.CommandBase>(ms, PrefixStyle.Fixed32);
-                return ret;
+                return Serializer.DeserializeWithLengthPrefix<DataContract.Command.CommandBase>(ms, PrefixStyle.Fixed32);
             }
         }
 

@@ -28,8 +28,7 @@ namespace WebDAV.SQLiteClient
 
         public static string GetDbFileName()
         {
-            string fileName = string.Format(_dbTmpName, SvcID);
-            return fileName;
+            return string.Format(_dbTmpName, SvcID);
         }
 
         public DBHelper() : this(false)
@@ -50,8 +49,7 @@ namespace WebDAV.SQLiteClient
             {
                 Directory.CreateDirectory(dbFolder);
             }
-            string fName = Path.Combine(dbFolder, filename);
-            return fName;
+            return Path.Combine(dbFolder, filename);
         }
 
         public SQLiteConnection Open()
@@ -146,8 +144,7 @@ namespace WebDAV.SQLiteClient
                         LogUtil.LogPerf($"DBHelper ExecuteReader SQL={sql}, affectedRows={(dict != null ? dict.Count : 0)} cost={diff.TotalMilliseconds}ms");
                     }
                 }
-                List<List<object>> rst = dict == null ? new List<List<object>>() : new List<List<object>>(dict.Values);
-                return rst;
+                return dict == null ? new List<List<object>>() : new List<List<object>>(dict.Values);
             }
         }
 

@@ -324,8 +324,7 @@ namespace WebDAV.SQLiteClient
                 Directory.CreateDirectory(cacheRootPath);
             }
 
-            string filePath = Path.Combine(cacheRootPath, filename);
-            return filePath;
+            return Path.Combine(cacheRootPath, filename);
         }
 
         public static int CompareTimesIgnoreMilliseconds(DateTime t1, DateTime t2)
