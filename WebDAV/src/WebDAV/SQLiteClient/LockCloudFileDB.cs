@@ -231,8 +231,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -323,8 +323,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -380,8 +380,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -448,8 +448,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -509,9 +509,9 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogShellWrHelper.shellLogWriter.SaveLog(err, false);
+                LogUtil.LogError(err);
             }
             return null;
         }
@@ -569,9 +569,9 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogShellWrHelper.shellLogWriter.SaveLog(err, false);
+                LogUtil.LogError(err);
             }
             return null;
         }
@@ -632,10 +632,10 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogShellWrHelper.shellLogWriter.SaveLog(err, false);
 
-                LogUtil.LogError(sqlTemp);
+                LogUtil.LogError(err);
             }
             return null;
         }
@@ -696,10 +696,10 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogShellWrHelper.shellLogWriter.SaveLog(err, false);
 
-                LogUtil.LogError(sqlTemp);
+                LogUtil.LogError(err);
             }
             return null;
         }
@@ -760,10 +760,10 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogShellWrHelper.shellLogWriter.SaveLog(err, false);
 
-                LogUtil.LogError(sqlTemp);
+                LogUtil.LogError(err);
             }
             return null;
         }
@@ -944,9 +944,9 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogShellWrHelper.shellLogWriter.SaveLog(err, false);
+                LogUtil.LogError(err);
                 readFromDB = false;
             }
 
@@ -971,8 +971,8 @@ namespace WebDAV.SQLiteClient
                 }
                 catch (Exception ex)
                 {
-                    String sqlTemp = ex.Message + " " + ex.StackTrace;
-                    LogUtil.LogError(sqlTemp);
+                    String err = ex.Message + " " + ex.StackTrace;
+                    LogUtil.LogError(err);
                 }
             }
         }
@@ -987,8 +987,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1003,8 +1003,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1018,8 +1018,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1034,8 +1034,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1057,8 +1057,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1073,8 +1073,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1089,8 +1089,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1105,8 +1105,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1125,8 +1125,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1140,8 +1140,8 @@ namespace WebDAV.SQLiteClient
             }
             catch (Exception ex)
             {
-                String sqlTemp = ex.Message + " " + ex.StackTrace;
-                LogUtil.LogError(sqlTemp);
+                String err = ex.Message + " " + ex.StackTrace;
+                LogUtil.LogError(err);
             }
         }
 
@@ -1283,8 +1283,8 @@ namespace WebDAV.SQLiteClient
                 }
                 catch (Exception ex)
                 {
-                    String sqlTemp = ex.Message + " " + ex.StackTrace;
-                    LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
+                    String err = ex.Message + " " + ex.StackTrace;
+                    LogShellWrHelper.shellLogWriter.SaveLog(err, false);
                     LogUtil.LogError(ex);
                     return false;
                 }
@@ -1301,7 +1301,7 @@ namespace WebDAV.SQLiteClient
                 }
                 catch (Exception ex)
                 {
-                    String sqlTemp = ex.Message + " " + ex.StackTrace;
+                    String err = ex.Message + " " + ex.StackTrace;
                     LogUtil.LogError(ex);
                 }
             }
@@ -1341,8 +1341,8 @@ namespace WebDAV.SQLiteClient
                 }
                 catch (Exception ex)
                 {
-                    String sqlTemp = ex.Message + " " + ex.StackTrace;
-                    LogShellWrHelper.shellLogWriter.SaveLog(sqlTemp, false);
+                    String err = ex.Message + " " + ex.StackTrace;
+                    LogShellWrHelper.shellLogWriter.SaveLog(err, false);
                     LogUtil.LogError(ex);
                 }
             }
