@@ -274,7 +274,7 @@ public class ObjItemBase : BindableBase
 
         set
         {
-            this.permission = (double)((int)value/ 10.0);
+            this.permission = (int)value/ 10.0;
         }
     }
 
