@@ -106,15 +106,13 @@ namespace ClassLibrary1.API
 
         public byte[] GetLineEnd()
         {
-            String sbFile = lineEnd;
-            return Encoding.UTF8.GetBytes(sbFile);
+            return Encoding.UTF8.GetBytes(lineEnd);
         }
 
 
         public byte[] GetFilePostFooter()
         {
-            string sb = this.twoHyphens + this.tag + this.twoHyphens + this.lineEnd;
-            return Encoding.UTF8.GetBytes(sb);
+            return Encoding.UTF8.GetBytes(this.twoHyphens + this.tag + this.twoHyphens + this.lineEnd);
         }
 
 
@@ -191,8 +189,7 @@ namespace ClassLibrary1.API
                         retLength += fileNameData.Length;
                         retLength += fileinfo.FileStreamReader.Length;
                         //Line End
-                        String lineEnds = lineEnd;
-                        byte[] lineEndsData = Encoding.UTF8.GetBytes(lineEnds);
+                        byte[] lineEndsData = Encoding.UTF8.GetBytes(lineEnd);
                         retLength += lineEndsData.Length;
                     }
                     catch (Exception ex)

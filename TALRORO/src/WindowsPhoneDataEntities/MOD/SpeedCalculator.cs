@@ -84,8 +84,7 @@ public class SpeedCalculator
         }
         else
         {
-            double dblspeed = GetAverageSpeedValue();
-            return StringUtil.FormatSize(StringUtil.StrToLong(dblspeed, 0), "B") + "/S";
+            return StringUtil.FormatSize(StringUtil.StrToLong(GetAverageSpeedValue(), 0), "B") + "/S";
         }
     }
 
@@ -117,8 +116,7 @@ public class SpeedCalculator
         }
         else
         {
-            double dblspeed = GetAverageSpeedValue();
-            return dblspeed;
+            return GetAverageSpeedValue();
         }
     }
 
