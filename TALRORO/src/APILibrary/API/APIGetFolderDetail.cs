@@ -74,7 +74,7 @@ namespace TALRORO.APILibrary.API
                         item.ObjSize = StringUtil.StrToLong(mapResults["RETURN_FOLDERSIZE"]);
                         item.ParentID = FileSystemUtil.GetParnetFolderPath(FolderPath).ToLower().GetStableHashCode();
                         item.ObjPath = FolderPath;
-                        item.ObjType = 0;
+                        item.ObjType = (int)ObjTypeEnum.Folder;
                         item.CreatorID = StringUtil.StrToLong(mapResults["RETURN_CREATORID"]);
                         item.SubFilesCount = StringUtil.StrToInt(mapResults["RETURN_SUBFILESCOUNT"]);
                         item.SubFolderCount = StringUtil.StrToInt(mapResults["RETURN_SUBFOLDERSCOUNT"]);

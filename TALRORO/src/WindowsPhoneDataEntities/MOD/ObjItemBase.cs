@@ -1,5 +1,7 @@
 namespace TALRORO.WindowsPhoneDataEntities.MOD;
 
+using TALRORO.Common;
+using TALRORO.Common.Encryption;
 using TALRORO.Common.Util;
 using System;
 using System.Collections.Generic;
@@ -172,7 +174,7 @@ public class ObjItemBase : BindableBase
         {
             if (this.IsEncrypted)
             {
-                return this.objSize - 128;
+                return this.objSize - DecStream.HeaderSize;
             }
             else
             {
@@ -407,7 +409,7 @@ public class ObjItemBase : BindableBase
     {
         get
         {
-            if (ObjType == 0)
+            if (ObjType == (int)ObjectType.FTP_FOLDER)
             {
                 return string.Format("Folders:{0}, Files:{1}", SubFolderCount, SubFilesCount);
             }
@@ -422,7 +424,7 @@ public class ObjItemBase : BindableBase
     {
         get
         {
-            if (ObjType == 0)
+            if (ObjType == (int)ObjectType.FTP_FOLDER)
             {
                 return string.Format("{0}/{1}", SubFilesCount, SubFolderCount);
             }
