@@ -21,12 +21,12 @@ namespace TALRORO.APILibrary.API
         {
             string url = GetBaseUrlWithSessionID(APIURLsPool.API_VerfiyDevicePermission, false);
 
-            string baseUrl = string.Format("SrcAuthCode={0}&SrcSesID={1}&DstAuthCode={2}", 
+            string query = string.Format("SrcAuthCode={0}&SrcSesID={1}&DstAuthCode={2}", 
                 UriUtil.EscapeDataString(SrcAuthCode),
                 UriUtil.EscapeDataString(SrcSesID),
                 UriUtil.EscapeDataString(DstAuthCode));
 
-            BeginSendRequest(url + "&" + baseUrl, "");
+            BeginSendRequest(url + "&" + query, "");
         }
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)

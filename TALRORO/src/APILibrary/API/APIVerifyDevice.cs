@@ -22,8 +22,8 @@ namespace TALRORO.APILibrary.API
         public override void SendRequestToServer()
         {
             string url = GetBaseUrlWithSessionID(APIURLsPool.API_VerifyDevice, true);
-            string baseUrl = "DeviceID=" + DeviceID;
-            BeginSendRequest(url + "&" + baseUrl, "");
+            string query = "DeviceID=" + DeviceID;
+            BeginSendRequest(url + "&" + query, "");
         }
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)

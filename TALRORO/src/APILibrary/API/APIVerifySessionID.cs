@@ -38,9 +38,9 @@ namespace TALRORO.APILibrary.API
         {
             string url = GetBaseUrlWithoutSessionID(APIURLsPool.API_GetCustomerInfo, false);
 
-            string baseUrl = "action=refresh&sesID=" + _sesID;
+            string query = "action=refresh&sesID=" + _sesID;
 
-            BeginSendRequest(url + "&" + baseUrl, "");
+            BeginSendRequest(url + "&" + query, "");
         }
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)

@@ -19,9 +19,9 @@ namespace TALRORO.APILibrary.API
         public override void SendRequestToServer()
         {
             string url = GetBaseUrlWithSessionID("/api/secure/comparepassword.aspx", false);
-            string baseUrl = string.Format("type={0}&password={1}"
+            string query = string.Format("type={0}&password={1}"
                  , UriUtil.EscapeDataString(psdtype, psd));
-            BeginSendRequest(url + "&" + baseUrl, "");
+            BeginSendRequest(url + "&" + query, "");
         }
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)

@@ -21,9 +21,9 @@ namespace TALRORO.APILibrary.API
         public override void SendRequestToServer()
         {
             string url = GetBaseUrlWithSessionID(APIURLsPool.API_UpdatePassword, false);
-            string baseUrl = string.Format("type={0}&NewPassword={1}&OldPassword={2}"
+            string query = string.Format("type={0}&NewPassword={1}&OldPassword={2}"
                  , UriUtil.EscapeDataString(psdtype, psd, oldPSW));
-            BeginSendRequest(url + "&" + baseUrl, "");
+            BeginSendRequest(url + "&" + query, "");
         }
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)
