@@ -99,10 +99,10 @@ public class SpeedCalculator
         float percent = 1.0f;
         foreach (double item in this.conSpeed)
         {
-            float tempp = percent * 0.4f;
-            sigspeed = sigspeed + item * tempp;
+            float weight = percent * 0.4f;
+            sigspeed = sigspeed + item * weight;
             count++;
-            percent = percent - tempp;
+            percent = percent - weight;
         }
 
         return sigspeed;
