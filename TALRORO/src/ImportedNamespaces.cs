@@ -1,5 +1,5 @@
 /*
- * Namespaces that this part's files import but take no type from (the files compile against the
+ * Namespaces that this project's files import but take no type from (the files compile against the
  * types of other namespaces). Declared here so that those using directives resolve.
  */
 namespace TALRORO.Common.Enum { }
