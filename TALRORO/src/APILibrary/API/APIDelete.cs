@@ -29,54 +29,54 @@ namespace TALRORO.APILibrary.API
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)
         {
-            FuncResult<bool> fres2 = new FuncResult<bool>();
+            FuncResult<bool> fres = new FuncResult<bool>();
             if (fRet.Result)
             {
                 string ret = "";
                 if (this.mapResults.TryGetValue("RETURN_STATUS", out ret))
                 {
-                    fres2.status = int.Parse(ret);
+                    fres.status = int.Parse(ret);
                     fRet.status = int.Parse(ret);
                     if (ret != "0")
                     {
-                        fres2.Result = false;
+                        fres.Result = false;
                         if (ret == "1")
                         {
-                            fres2.Description = DictUtil.GetResource("API.NotLogOn");
+                            fres.Description = DictUtil.GetResource("API.NotLogOn");
                         }
                         else if (ret == "2")
                         {
-                            fres2.Description = DictUtil.GetResource("API.Delete_NotFind");
+                            fres.Description = DictUtil.GetResource("API.Delete_NotFind");
                         }
                         else if (ret == "3")
                         {
-                            fres2.Description = DictUtil.GetResource("API.Delete_Failed");
+                            fres.Description = DictUtil.GetResource("API.Delete_Failed");
                         }
                         else if (ret == "4")
                         {
-                            fres2.Description = DictUtil.GetResource("API.Permission");
+                            fres.Description = DictUtil.GetResource("API.Permission");
                         }
                     }
                     else
                     {
-                        fres2.Result = true;
-                        fres2.Description = DictUtil.GetResource("API.Successful");
+                        fres.Result = true;
+                        fres.Description = DictUtil.GetResource("API.Successful");
                     }
                 }
                 else
                 {
-                    fres2.Result = false;
-                    fres2.Description = DictUtil.GetResource("API.Error");
+                    fres.Result = false;
+                    fres.Description = DictUtil.GetResource("API.Error");
                 }
             }
             else
             {
-                fres2.Description = fRet.Description;
-                fres2.Result = false;
+                fres.Description = fRet.Description;
+                fres.Result = false;
             }
             if (this.ActionCallback != null)
             {
-                this.ActionCallback(fres2);
+                this.ActionCallback(fres);
             }
         }
     }

@@ -22,50 +22,50 @@ namespace TALRORO.APILibrary.API
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)
         {
-            FuncResult<DeleteShare> fres2 = new FuncResult<DeleteShare>();
+            FuncResult<DeleteShare> fres = new FuncResult<DeleteShare>();
             if (fRet.Result)
             {
                 string ret = "";
                 if (this.mapResults.TryGetValue("RETURN_STATUS", out ret))
                 {
-                    fres2.status = int.Parse(ret);
+                    fres.status = int.Parse(ret);
                     fRet.status = int.Parse(ret);
                     if (ret == "1")
                     {
-                        fres2.Result = false;
-                        fres2.Description = DictUtil.GetResource("API.NotLogOn");
+                        fres.Result = false;
+                        fres.Description = DictUtil.GetResource("API.NotLogOn");
                     }
                     else if (ret == "2")
                     {
-                        fres2.Result = false;
-                        fres2.Description = "Failed to delete.";
+                        fres.Result = false;
+                        fres.Description = "Failed to delete.";
                     }
                     else if (ret == "3")
                     {
-                        fres2.Result = false;
-                        fres2.Description = "ShareID is invalid.";
+                        fres.Result = false;
+                        fres.Description = "ShareID is invalid.";
                     }
                     else
                     {
                         DeleteShare value = new DeleteShare();
-                        fres2.Result = true;
-                        fres2.ObjValue = value;
+                        fres.Result = true;
+                        fres.ObjValue = value;
                     }
                 }
                 else
                 {
-                    fres2.Result = false;
-                    fres2.Description = DictUtil.GetResource("API.Error");
+                    fres.Result = false;
+                    fres.Description = DictUtil.GetResource("API.Error");
                 }
             }
             else
             {
-                fres2.Result = false;
-                fres2.Description = fRet.Description;
+                fres.Result = false;
+                fres.Description = fRet.Description;
             }
             if (this.ActionCallback != null)
             {
-                this.ActionCallback(fres2);
+                this.ActionCallback(fres);
             }
         }
     }

@@ -73,19 +73,19 @@ namespace TALRORO.APILibrary.API
 
         protected override void EndRequestToServer(FuncResult<bool> fRet)
         {
-            FuncResult<ObjItemBase> fres2 = new FuncResult<ObjItemBase> { ObjValue = this.reulstObj };
+            FuncResult<ObjItemBase> fres = new FuncResult<ObjItemBase> { ObjValue = this.reulstObj };
             string ret = "";
             if (fRet.Result && !this.mapResults.TryGetValue("RETURN_STATUS", out ret))
             {
-                fres2.Result = true;
-                fres2.Description = DictUtil.GetResource("API.Successful");
+                fres.Result = true;
+                fres.Description = DictUtil.GetResource("API.Successful");
             }
             else
             {
-                fres2.Result = false;
+                fres.Result = false;
                 if (!string.IsNullOrEmpty(ret))
                 {
-                    fres2.status = int.Parse(ret);
+                    fres.status = int.Parse(ret);
                     fRet.status = int.Parse(ret);
                     string des = "";
                     this.mapResults.TryGetValue("RETURN_STATUSDESCR", out des);
@@ -93,18 +93,18 @@ namespace TALRORO.APILibrary.API
                     {
                         des = fRet.Description;
                     }
-                    fres2.Description = des;
+                    fres.Description = des;
                 }
                 else
                 {
-                    fres2.status = fRet.status;
-                    fres2.Description = fRet.Description;
+                    fres.status = fRet.status;
+                    fres.Description = fRet.Description;
                 }
             }
 
             if (this.ActionCallback != null)
             {
-                this.ActionCallback(fres2);
+                this.ActionCallback(fres);
             }
             else
             {
