@@ -23,10 +23,10 @@ namespace TALRORO.APILibrary.API
                 if (mapResults.TryGetValue("RETURN_WEBAPPURL", out strValue))
                 {
                     string host = string.Empty;
-                    int i2 = strValue.IndexOf("://");
-                    if (i2 > 0)
+                    int schemeEnd = strValue.IndexOf("://");
+                    if (schemeEnd > 0)
                     {
-                        host = strValue.Substring(i2 + 3);
+                        host = strValue.Substring(schemeEnd + 3);
                     }
                     else
                     {

@@ -338,12 +338,12 @@ namespace TALRORO.APILibrary.API
                     mReqCancellation.ThrowIfCancellationRequested();
                     return uploadThdCount == 0;
                 });
-                List<UploadFileInfo> outP1 = null;
-                while (uploadBlockQueue.TryDequeue(out outP1))
+                List<UploadFileInfo> queuedBlock = null;
+                while (uploadBlockQueue.TryDequeue(out queuedBlock))
                 {
-                    if (outP1[0].FileStreamReader != null)
+                    if (queuedBlock[0].FileStreamReader != null)
                     {
-                        outP1[0].FileStreamReader.Close();
+                        queuedBlock[0].FileStreamReader.Close();
                     }
                 }
             }
