@@ -126,7 +126,7 @@ namespace WebDAVProxyCore.Command
         protected void startProcess()
         {
             CacheFile cachefile = _reqCache.GetCachedFile();
-            string hlmsiStr = "If-Modified-Since";
+            string imsStr = "If-Modified-Since";
             string inmStr = "If-None-Match";
             string ifrStr = "If-Range";
             bool modified = false;
@@ -194,9 +194,9 @@ namespace WebDAVProxyCore.Command
                     // If-None-Match sets clientLastTime; with none of them it stays
                     // DateTime.MinValue.
                     string clientModifyStr = "";
-                    if (_request.Headers.ContainsKey(hlmsiStr))
+                    if (_request.Headers.ContainsKey(imsStr))
                     {
-                        clientModifyStr = hlmsiStr;
+                        clientModifyStr = imsStr;
                         clientLastTime = StringUtil.UTCStringFullToDate(_request.Headers[clientModifyStr]).ToUniversalTime();
                     }
                     else if (_request.Headers.ContainsKey(ifrStr))

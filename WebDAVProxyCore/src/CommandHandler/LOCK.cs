@@ -130,13 +130,13 @@ namespace WebDAVProxyCore.CommandHandler
 
             LockInfo lkInfo = new LockInfo();
 
-            string rns = this._request.ReadWholeBodyContent();
+            string requestBody = this._request.ReadWholeBodyContent();
             LogPerf("file="+ absPath + ", requestContent");
             string owner = "";
-            if (!string.IsNullOrEmpty(rns))
+            if (!string.IsNullOrEmpty(requestBody))
             {
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(rns);
+                doc.LoadXml(requestBody);
 
                 XmlNodeList xnl1 = doc.GetElementsByTagName("lockinfo", "DAV:");
                 if (xnl1 != null && xnl1.Count > 0)

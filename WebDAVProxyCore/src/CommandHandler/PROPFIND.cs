@@ -303,9 +303,9 @@ namespace WebDAVProxyCore.CommandHandler
 
         public StringBuilder OutputWebdavFile(ObjItem file, string fileURL, bool returnLockInfo)
         {
-            LockInfo lock1 = null;
+            LockInfo fileLock = null;
             //Only PROPFIND folo will return token information;
-            lock1 = storageProvider.GetLock(file.ObjPath, this.lockdiscovery);
+            fileLock = storageProvider.GetLock(file.ObjPath, this.lockdiscovery);
             bool isConvertAI = false;
             string extension = System.IO.Path.GetExtension(file.ObjPath);
             if (!string.IsNullOrEmpty(extension) &&
@@ -351,7 +351,7 @@ namespace WebDAVProxyCore.CommandHandler
                 }
                 else
                 {
-                    if (lock1 != null && !lock1.IsExpired)
+                    if (fileLock != null && !fileLock.IsExpired)
                     {
                         string curExtension = System.IO.Path.GetExtension(file.ObjName);
                         if (file.ObjName.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase) ||
@@ -366,9 +366,9 @@ namespace WebDAVProxyCore.CommandHandler
                             }
 
                             if (!String.IsNullOrEmpty(currentOwner) &&
-                                String.Compare(currentOwner, lock1.LockOwner, true) != 0)
+                                String.Compare(currentOwner, fileLock.LockOwner, true) != 0)
                             {
-                                LogUtil.LogInfo("PROPFIND add read only, currrent user name:" + currentOwner + ", lock owner:" + lock1.LockOwner);
+                                LogUtil.LogInfo("PROPFIND add read only, currrent user name:" + currentOwner + ", lock owner:" + fileLock.LockOwner);
                                 prop.Append(verifystring);
                             }
 
@@ -426,17 +426,17 @@ namespace WebDAVProxyCore.CommandHandler
                     this.IsSystemFile(file.ObjPath) +
                     "</D:ishidden><D:iscollection b:dt=\"boolean\">0</D:iscollection>");
 
-                if (lock1 != null && !lock1.IsExpired)
+                if (fileLock != null && !fileLock.IsExpired)
                 {
                     //Add lock info - discoverlock
                     //locktype: Transaction, Write
                     //lockscope: Shared, Exclusive
-                    prop.Append("<D:lockdiscovery><D:activelock><D:locktype><D:" + lock1.LockTypeFullName + "/></D:locktype><D:lockscope><D:" + lock1.LockScopeFullName + "/></D:lockscope><D:depth>" + "0");
+                    prop.Append("<D:lockdiscovery><D:activelock><D:locktype><D:" + fileLock.LockTypeFullName + "/></D:locktype><D:lockscope><D:" + fileLock.LockScopeFullName + "/></D:lockscope><D:depth>" + "0");
 
-                    prop.Append("</D:depth>" + "<D:owner><D:href>" + lock1.LockOwner);
+                    prop.Append("</D:depth>" + "<D:owner><D:href>" + fileLock.LockOwner);
 
-                    prop.Append("</D:href></D:owner><D:timeout>Second-" + lock1.ExpirationInSecond.ToString());
-                    prop.Append("</D:timeout><D:locktoken><D:href>opaquelocktoken:" + lock1.LockToken);
+                    prop.Append("</D:href></D:owner><D:timeout>Second-" + fileLock.ExpirationInSecond.ToString());
+                    prop.Append("</D:timeout><D:locktoken><D:href>opaquelocktoken:" + fileLock.LockToken);
                     prop.Append("</D:href></D:locktoken><D:lockroot><D:href>");
                     prop.Append(_fileURL);
                     prop.Append("</D:href></D:lockroot></D:activelock></D:lockdiscovery>");

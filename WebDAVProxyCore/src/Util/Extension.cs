@@ -29,10 +29,10 @@ namespace WebDAVProxyCore.Util
         /// </summary>
         public static TcpState GetState(this TcpClient tcpClient)
         {
-            var foo = IPGlobalProperties.GetIPGlobalProperties()
+            var connection = IPGlobalProperties.GetIPGlobalProperties()
               .GetActiveTcpConnections()
               .FirstOrDefault(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint));
-            return foo != null ? foo.State : TcpState.Unknown;
+            return connection != null ? connection.State : TcpState.Unknown;
         }
         /// <summary>
         /// Requires both endpoints to match; a missing entry yields 0 (Unknown), so only
@@ -40,12 +40,12 @@ namespace WebDAVProxyCore.Util
         /// </summary>
         public static bool SocketConnected(this TcpClient tcpClient)
         {
-            var foo = IPGlobalProperties.GetIPGlobalProperties()
+            var connection = IPGlobalProperties.GetIPGlobalProperties()
                  .GetActiveTcpConnections()
                  .FirstOrDefault(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint)
                                    && x.RemoteEndPoint.Equals(tcpClient.Client.RemoteEndPoint));
           
-            TcpState stateOfConnection = foo != null ? foo.State : 0;
+            TcpState stateOfConnection = connection != null ? connection.State : 0;
             return stateOfConnection == TcpState.Established;
         }
         public static string HashCode(this string str)

@@ -60,7 +60,7 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
                 return "";
             }
 
-            DateTime startTime123 = DateTime.Now;
+            DateTime startTime = DateTime.Now;
 
             LogUtil.LogInfo("[ClientSearch] - Start getting search");
 
@@ -123,11 +123,11 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
                 long UserId = this._request.ReqUserID;
 
                 DBUtil db = new DBUtil(UserId);
-                FuncResult<List<ObjItemBase>> rr = db.GetObjItmesByConditions(SearchFolderPath, SearchName, SearchMinSize, SearchMaxSize, SearchModifyTimeStart, SearchModifyTimeEnd);
+                FuncResult<List<ObjItemBase>> dbResult = db.GetObjItmesByConditions(SearchFolderPath, SearchName, SearchMinSize, SearchMaxSize, SearchModifyTimeStart, SearchModifyTimeEnd);
 
-                TimeSpan span123 = DateTime.Now.Subtract(startTime123);
+                TimeSpan dbSpan = DateTime.Now.Subtract(startTime);
 
-                LogUtil.LogInfo("[ClientSearch] - Finished getting search results from the database file. Cost=" + span123.TotalMilliseconds.ToString() + "ms");
+                LogUtil.LogInfo("[ClientSearch] - Finished getting search results from the database file. Cost=" + dbSpan.TotalMilliseconds.ToString() + "ms");
 
                 LogUtil.LogInfo("[ClientSearch] - Start combining response data.");
 
@@ -140,14 +140,14 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
 
                 int fileCount = 0;
 
-                if (rr.ObjValue != null && rr.ObjValue.Count() > 0)
+                if (dbResult.ObjValue != null && dbResult.ObjValue.Count() > 0)
                 {
-                    int count = rr.ObjValue.Count();
+                    int count = dbResult.ObjValue.Count();
                     fileCount = count;//for log - file count;
 
                     sb.AppendLine("<p>RETURN_STATUS=0</p>");
 
-                    foreach (ObjItemBase obj in rr.ObjValue)
+                    foreach (ObjItemBase obj in dbResult.ObjValue)
                     {
                         SearchResultInfo searchResult = new SearchResultInfo();
                         searchResult.ITotal = count;
@@ -184,7 +184,7 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
 
                 sb.AppendLine("</HTML>");
 
-                TimeSpan span = DateTime.Now.Subtract(startTime123);
+                TimeSpan span = DateTime.Now.Subtract(startTime);
 
                 LogUtil.LogInfo("[ClientSearch] - Finished combining response data. Cost=" + span.TotalMilliseconds.ToString() + "ms");
 
@@ -193,7 +193,7 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
 
                 return CompressionHelper.ZipStringToBase64(sb.ToString());
             }
-            TimeSpan span1 = DateTime.Now.Subtract(startTime123);
+            TimeSpan span1 = DateTime.Now.Subtract(startTime);
 
             LogUtil.LogInfo("[ClientSearch] - Finished getting search. Path=" + path + "; cost=" + span1.TotalMilliseconds.ToString() + "ms");
 
