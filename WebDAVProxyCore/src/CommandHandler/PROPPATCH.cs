@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Text;
+using TALRORO.Common;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 
 namespace WebDAVProxyCore.CommandHandler { 
@@ -59,7 +60,7 @@ namespace WebDAVProxyCore.CommandHandler {
                         }
 
                         var info = storageProvider.GetInfoWithCache(_request.RequestPath);
-                        if (info.ObjType == 1)
+                        if (info.ObjType == (int)ObjectType.FTP_FILE)
                         {
                             storageProvider.UpdateFile(_request.RequestPath, creationTime, lastWriteTime, isReadOnlyFile);
                             launchTime = new DateTime(lastWriteTime.Year, lastWriteTime.Month, lastWriteTime.Day,

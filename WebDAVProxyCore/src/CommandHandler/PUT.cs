@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using TALRORO.Common;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.Http;
 using WebDAVProxyCore.Notify;
@@ -16,7 +17,7 @@ namespace WebDAVProxyCore.CommandHandler
             LogUtil.LogInfo("PUT " + requestPath);
 
             ObjItem existing = storageProvider.GetInfoWithCache(requestPath);
-            if (existing != null && existing.ObjType == 0)
+            if (existing != null && existing.ObjType == (int)ObjectType.FTP_FOLDER)
             {
                 _response.Output409("Cannot write a folder");
                 return;

@@ -205,7 +205,7 @@ namespace WebDAVProxyCore.StorageProvider
                 root.ObjPath = cloudPath;
                 root.CloudPath = cloudPath;
                 root.ObjName = "";
-                root.ObjType = 0;
+                root.ObjType = (int)ObjectType.FTP_FOLDER;
                 root.ModifyTime = DateTime.Now;
                 root.CreateTime = DateTime.Now;
                 root.Permission = 7;
@@ -282,7 +282,7 @@ namespace WebDAVProxyCore.StorageProvider
             item.ObjPath = cloudPath;
             item.CloudPath = cloudPath;
             item.ObjName = CloudName(cloudPath);
-            item.ObjType = 1;
+            item.ObjType = (int)ObjectType.FTP_FILE;
             item.CustomerID = custID;
             item.CreateTime = DateTime.Now;
             item.ModifyTime = DateTime.Now;
@@ -485,7 +485,7 @@ namespace WebDAVProxyCore.StorageProvider
             }
             string parentCloud = ToCloudPath(parentPath);
             ObjItem parent = FindInCloud(parentCloud, true);
-            if (parent == null || parent.ObjType != 0)
+            if (parent == null || parent.ObjType != (int)ObjectType.FTP_FOLDER)
             {
                 return EnumCreateDirResult.Conflict;
             }
@@ -525,7 +525,7 @@ namespace WebDAVProxyCore.StorageProvider
             {
                 return false;
             }
-            FuncResult<bool> ret = svcAPI.APIDelete(cloudPath, item.ObjType == 0);
+            FuncResult<bool> ret = svcAPI.APIDelete(cloudPath, item.ObjType == (int)ObjectType.FTP_FOLDER);
             InvalidateFolderListCache(CloudParent(cloudPath));
             if (ret == null || !ret.Result)
             {
@@ -534,7 +534,7 @@ namespace WebDAVProxyCore.StorageProvider
             fileDBUtil.DeleteItemByPath(cloudPath, r => { });
             new LockManager(custID).Remove(cloudPath);
             string localPath = GetLocalPath(cloudPath);
-            if (item.ObjType == 0)
+            if (item.ObjType == (int)ObjectType.FTP_FOLDER)
             {
                 InvalidateFolderListCache(cloudPath);
                 if (Directory.Exists(localPath))
@@ -569,7 +569,7 @@ namespace WebDAVProxyCore.StorageProvider
             {
                 return false;
             }
-            bool isFolder = src.ObjType == 0;
+            bool isFolder = src.ObjType == (int)ObjectType.FTP_FOLDER;
             string srcParent = CloudParent(srcCloud);
             string destParent = CloudParent(destCloud);
             if (string.Compare(srcCloud, destCloud, true) != 0 && FindInCloud(destCloud, false) != null && !overwrite)
@@ -658,7 +658,7 @@ namespace WebDAVProxyCore.StorageProvider
                 return false;
             }
             bool ok = true;
-            if (modifyUTCDate > DateTime.MinValue && item.ObjType == 1)
+            if (modifyUTCDate > DateTime.MinValue && item.ObjType == (int)ObjectType.FTP_FILE)
             {
                 ObjItemBase obj = new ObjItemBase();
                 obj.ObjPath = cloudPath;
@@ -868,7 +868,7 @@ namespace WebDAVProxyCore.StorageProvider
             q.CloudPath = cloudPath;
             q.LocalPath = GetLocalCachePath(item);
             q.CurrentUserID = custID;
-            q.ObjType = 1;
+            q.ObjType = (int)ObjectType.FTP_FILE;
             q.ProcessID = processId;
             q.ProcessName = processName;
             q.Parameters = new LockInfo { LockType = "W", LockOwner = CurrentUserName(), ExpirationInSecond = 300 };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using TALRORO.Common;
 using TALRORO.Common.Util.LongFile;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.CommandHandler.Entity;
@@ -145,7 +146,7 @@ namespace WebDAVProxyCore.StorageProvider
             item.ObjPath = Normalize(path);
             item.CloudPath = item.ObjPath;
             item.ObjName = Utility.GetThisName(item.ObjPath);
-            item.ObjType = 1;
+            item.ObjType = (int)ObjectType.FTP_FILE;
             item.CreateTime = DateTime.Now;
             item.ModifyTime = DateTime.Now;
             item.LocalPath = GetLocalPath(path);

@@ -1,3 +1,4 @@
+using TALRORO.Common;
 using TALRORO.Common.Util;
 using WebDAVProxyCore.CommandHandler;
 using WebDAVProxyCore.Data;
@@ -155,7 +156,7 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
                         searchResult.ObjPath = obj.ObjPath;
                         searchResult.ObjName = obj.ObjName;
 
-                        if (obj.ObjType == 1)
+                        if (obj.ObjType == (int)ObjectType.FTP_FILE)
                         {
                             searchResult.IsFolder = false;
                         }
