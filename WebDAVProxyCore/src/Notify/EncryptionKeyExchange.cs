@@ -22,7 +22,7 @@ namespace WebDAVProxyCore.Notify
             command.Result = retEncKey ? @"OK" : @"Failed";
             EncryptionKeyMessage ek = null;
 
-            int timeout = (int)(2 * 60 * 1000);
+            int timeout = 2 * 60 * 1000;
             if (retEncKey)
             {
                 timeout = 0;        // 0 means wait forever

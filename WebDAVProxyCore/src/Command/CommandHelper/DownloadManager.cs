@@ -104,8 +104,8 @@ namespace WebDAVProxyCore.Command.CommandHelper
                         {
                             tempSendData = new byte[retFileStream.Length];
                             retFileStream.Seek(0, SeekOrigin.Begin);
-                            retFileStream.Read(tempSendData, 0, (int)tempSendData.Length);
-                            _response.Send(tempSendData, 0, (int)tempSendData.Length);
+                            retFileStream.Read(tempSendData, 0, tempSendData.Length);
+                            _response.Send(tempSendData, 0, tempSendData.Length);
                         }
                     }
                     else if (realResponse.HttpCode == 401)
@@ -198,12 +198,12 @@ namespace WebDAVProxyCore.Command.CommandHelper
                 string tempStr = realResponse.ConstructDFReqHeader(totalSize, false, LastModify);
 
                 tempSendData = System.Text.Encoding.UTF8.GetBytes(tempStr);
-                _response.Send(tempSendData, 0, (int)tempSendData.Length);
+                _response.Send(tempSendData, 0, tempSendData.Length);
 
                 tempSendData = new byte[retFileStream.Length];
                 retFileStream.Seek(0, SeekOrigin.Begin);
-                retFileStream.Read(tempSendData, 0, (int)tempSendData.Length);
-                _response.Send(tempSendData, 0, (int)tempSendData.Length);
+                retFileStream.Read(tempSendData, 0, tempSendData.Length);
+                _response.Send(tempSendData, 0, tempSendData.Length);
 
                 cacheLen = retFileStream.Length;
 
