@@ -561,8 +561,7 @@ namespace WebDAVProxyCore.CommandHandler
 
         String RFCDateTime(DateTime dtLocal)
         {
-            String mydt = dtLocal.ToUniversalTime().ToString("s") + "Z";
-            return mydt;
+            return dtLocal.ToUniversalTime().ToString("s") + "Z";
         }
         String IsSystemFile(string requestPath)
         {

@@ -398,8 +398,7 @@ namespace WebDAVProxyCore.Http
 			if (idx <= 0) return null;
 			string left = line.Substring(0, idx).Trim();
 			string right = line.Substring(idx + 1).Trim();
-			Tuple<string, string> kvtuple = new Tuple<string, string>(left, right);
-			return kvtuple;
+			return new Tuple<string, string>(left, right);
 		}
 
 

@@ -152,8 +152,7 @@ namespace WebDAVProxyCore.Http
 
         public ConstructDataSet GetConstructDataSet()
         {
-            var ds = this.GetConstructDataSet(WindowsSSID);
-            return ds;
+            return this.GetConstructDataSet(WindowsSSID);
         }
 
         public ConstructDataSet GetConstructDataSet(string ssid)

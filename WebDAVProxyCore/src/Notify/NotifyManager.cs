@@ -121,8 +121,7 @@ namespace WebDAVProxyCore.Notify
         {
             if (subscriberDic.TryGetValue(ssID, out NotifyClient nc))
             {
-                CommandBase reCommand = nc.SendMessageWithAnswer(command, command.SesID, timeout);
-                return reCommand;
+                return nc.SendMessageWithAnswer(command, command.SesID, timeout);
             }
             LogUtil.LogError(@"NotifyManager, ssID-notifyClient is null, ssID=" + ssID);
             return null;
