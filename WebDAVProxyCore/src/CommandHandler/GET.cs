@@ -75,17 +75,17 @@ namespace WebDAVProxyCore.CommandHandler
                 }
             }
 
-            long startRange2 = -1L;
+            long requestStartRange = -1L;
             long endRange = -1L;
-            this.GetRequestRange(out startRange2, out endRange);
+            this.GetRequestRange(out requestStartRange, out endRange);
 
-            if (startRange2 >= 0 && (endRange < 0 || endRange >= obj.ObjSize))
+            if (requestStartRange >= 0 && (endRange < 0 || endRange >= obj.ObjSize))
             {
                 endRange = obj.ObjSize - 1;
             }
-            if (startRange2 >= 0)
+            if (requestStartRange >= 0)
             {
-                startRange = startRange2;
+                startRange = requestStartRange;
                 countRange = endRange - startRange + 1;
             }
 
@@ -133,12 +133,12 @@ namespace WebDAVProxyCore.CommandHandler
                     Cached = "Cache";
                 }
                 long length = stream.Length;
-                Stream stream2 = this._response.OutputStream;
+                Stream outputStream = this._response.OutputStream;
                 if (obj.IsEncrypted)
                 {
                     EncryptionKeyExchange EncKeyHandler = new EncryptionKeyExchange(_request.WindowsSSID, obj.ObjPath, 1);
-                    DecStream stream3 = new DecStream(stream2, new Func<bool, string>(EncKeyHandler.RequireNewKey));
-                    stream2 = stream3;
+                    DecStream stream3 = new DecStream(outputStream, new Func<bool, string>(EncKeyHandler.RequireNewKey));
+                    outputStream = stream3;
                     length -= 128L;
                 }
 
@@ -164,9 +164,9 @@ namespace WebDAVProxyCore.CommandHandler
                     this.AddLastModifiedHeader(obj.ModifyTime, this._request.RequestPath);
                     LogUtil.LogInfo("Get " + hrefPath + " set cookie: last modified.");
                 }
-                LogUtil.LogInfo($"GET {hrefPath} original startRange:{startRange2} endRange:{endRange} " +
+                LogUtil.LogInfo($"GET {hrefPath} original startRange:{requestStartRange} endRange:{endRange} " +
                     $"obj.size:{obj.ObjSize} this time download size:{length};" +
-                    $"endRange-startRange={endRange - startRange2}");
+                    $"endRange-startRange={endRange - requestStartRange}");
 
                 try
                 {
@@ -196,7 +196,7 @@ namespace WebDAVProxyCore.CommandHandler
                     DateTime timeStart = DateTime.Now;
                     try
                     {
-                        stream2.Write(buf, 0, readbytes);
+                        outputStream.Write(buf, 0, readbytes);
                         done += readbytes;
                         progress.Increase(readbytes);
 
@@ -210,9 +210,9 @@ namespace WebDAVProxyCore.CommandHandler
                         throw new ClientDisconnectException("The data was successfully downloaded from WellaNo, but WebClient service refused to write data to your local disk. \r\n\r\n" + ex.Message + "\r\n");
                     }
                 }
-                if (stream2 is DecStream)
+                if (outputStream is DecStream)
                 {
-                    stream2.Close();
+                    outputStream.Close();
                 }
                 LogUtil.LogInfo($"file={obj.ObjName}, obj.ObjSize={obj.ObjSize}, readsize={done}; rangeCount={countRange}");
             }

@@ -17,7 +17,7 @@ namespace WebDAVProxyCore.CommandHandler
 {
     public class LOCK : CommandHandlerBase
     {
-        private DateTime dt0 = DateTime.Now;
+        private DateTime lastPerfTime = DateTime.Now;
      
 
 
@@ -203,9 +203,9 @@ namespace WebDAVProxyCore.CommandHandler
         }
         private void LogPerf(string msg)
         {
-            TimeSpan ts1 = DateTime.Now.Subtract(dt0);
+            TimeSpan ts1 = DateTime.Now.Subtract(lastPerfTime);
             double ms1 = ts1.TotalMilliseconds;
-            dt0 = DateTime.Now;
+            lastPerfTime = DateTime.Now;
         }
         private void OutputLock(LockInfo lkInfo)
         {

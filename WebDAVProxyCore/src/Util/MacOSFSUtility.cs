@@ -354,12 +354,12 @@ namespace WebDAVProxyCore.Util
                     child = child.Replace("#WellaNo#", "-");
                     if (cloudFilePath.StartsWith(child + "/", StringComparison.OrdinalIgnoreCase))
                     {
-                        string str1 = cloudFilePath.Substring(child.Length);
-                        if (str1.StartsWith("/"))
+                        string relativePath = cloudFilePath.Substring(child.Length);
+                        if (relativePath.StartsWith("/"))
                         {
-                            str1 = str1.Substring(1);
+                            relativePath = relativePath.Substring(1);
                         }
-                        strLocalPath = System.IO.Path.Combine(folder, str1);
+                        strLocalPath = System.IO.Path.Combine(folder, relativePath);
                     }
                 }
             }
