@@ -77,7 +77,7 @@ namespace WebDAVProxyCore.CommandHandler
                         {
                             LogUtil.LogInfo("LOCK " + absPath + ", check cookie: last modified");
 
-                            string lastModifyCheckString = this._request.GetCookieValue("LastModified");
+                            string lastModifyCheckString = this._request.GetCookieValue(LastModifiedCookie);
                             LogUtil.LogInfo("LOCK " + absPath + ", check cookie: last modified, cloud time:" + item.ModifyTime.ToString());
                             if (!string.IsNullOrEmpty(lastModifyCheckString))
                             {

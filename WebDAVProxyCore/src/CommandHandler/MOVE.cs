@@ -75,7 +75,7 @@ namespace WebDAVProxyCore.CommandHandler
                         //Because Move without parameter If-match, in stand alone mode, the cloud file might be changed since the last PROPFIND, but the client later on move the file
                         
                         LogUtil.LogInfo(String.Format("Move {0}, check cookie: last modified",destinationPath));
-                        string cookievalue = _request.GetCookieValue("LastModified");
+                        string cookievalue = _request.GetCookieValue(LastModifiedCookie);
                         if (!String.IsNullOrEmpty(cookievalue))
                         {
                             DateTime cookieDT = StringUtil.UTCStringFullToDate(cookievalue);
