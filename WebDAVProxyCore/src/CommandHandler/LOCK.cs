@@ -138,31 +138,31 @@ namespace WebDAVProxyCore.CommandHandler
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(requestBody);
 
-                XmlNodeList xnl1 = doc.GetElementsByTagName("lockinfo", "DAV:");
-                if (xnl1 != null && xnl1.Count > 0)
+                XmlNodeList lockInfoNodes = doc.GetElementsByTagName("lockinfo", "DAV:");
+                if (lockInfoNodes != null && lockInfoNodes.Count > 0)
                 {
-                    lockInfoNode = xnl1.Item(0);
+                    lockInfoNode = lockInfoNodes.Item(0);
                 }
 
-                XmlNodeList xnl2 = doc.GetElementsByTagName("lockscope", "DAV:");
-                if (xnl2 != null && xnl2.Count > 0)
+                XmlNodeList lockScopeNodes = doc.GetElementsByTagName("lockscope", "DAV:");
+                if (lockScopeNodes != null && lockScopeNodes.Count > 0)
                 {
-                    scope = xnl2.Item(0).FirstChild.LocalName; ;
+                    scope = lockScopeNodes.Item(0).FirstChild.LocalName; ;
                     scope = scope.ToLower();
                     lkInfo.LockScope = scope;
                 }
 
-                XmlNodeList xnl3 = doc.GetElementsByTagName("locktype", "DAV:");
-                if (xnl3 != null && xnl3.Count > 0)
+                XmlNodeList lockTypeNodes = doc.GetElementsByTagName("locktype", "DAV:");
+                if (lockTypeNodes != null && lockTypeNodes.Count > 0)
                 {
-                    type = xnl3.Item(0).FirstChild.LocalName; ;
+                    type = lockTypeNodes.Item(0).FirstChild.LocalName; ;
                     type = type.ToLower();
                     lkInfo.LockType = type;
                 }
-                XmlNodeList xnl4 = doc.GetElementsByTagName("owner", "DAV:");
-                if (xnl4 != null && xnl4.Count > 0)
+                XmlNodeList ownerNodes = doc.GetElementsByTagName("owner", "DAV:");
+                if (ownerNodes != null && ownerNodes.Count > 0)
                 {
-                    owner = xnl4.Item(0).InnerText.Trim();
+                    owner = ownerNodes.Item(0).InnerText.Trim();
                     lkInfo.LockOwner = owner;
                 }
 
