@@ -137,8 +137,7 @@ namespace WebDAVProxyCore.CommandHandler
                 if (obj.IsEncrypted)
                 {
                     EncryptionKeyExchange EncKeyHandler = new EncryptionKeyExchange(_request.WindowsSSID, obj.ObjPath, 1);
-                    DecStream stream3 = new DecStream(outputStream, new Func<bool, string>(EncKeyHandler.RequireNewKey));
-                    outputStream = stream3;
+                    outputStream = new DecStream(outputStream, new Func<bool, string>(EncKeyHandler.RequireNewKey));
                     length -= 128L;
                 }
 

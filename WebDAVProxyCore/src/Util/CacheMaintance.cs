@@ -62,8 +62,7 @@ namespace WebDAVProxyCore.Util
                              {
                                  try
                                  {
-                                     long maxsize = GetMaxCacheSize(req);
-                                     maxCacheStorage = maxsize;
+                                     maxCacheStorage = GetMaxCacheSize(req);
                                      long totalsize = 0;
                                      List<CustFileInfo> fileList = new List<CustFileInfo>();
                                      if (LongDirectory.Exists(appCacheRoot))

@@ -701,8 +701,7 @@ namespace WebDAVProxyCore.Command.CommandHelper
                 bool isModified;
                 try
                 {
-                    bool ret = DownloadFileToCheckModification(lastModifyTimeUtc, out httpResponse);
-                    isModified = ret;
+                    isModified = DownloadFileToCheckModification(lastModifyTimeUtc, out httpResponse);
                 }
                 catch (System.IO.IOException ex)
                 {
