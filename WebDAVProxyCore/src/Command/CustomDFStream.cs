@@ -59,9 +59,9 @@ namespace WebDAVProxyCore.Command
         /// </summary>
         public override void Write(byte[] buffer, int offset, int count)
         {
-            byte[] lw = new byte[count];
-            Array.Copy(buffer, offset, lw, 0, count);
-            _dictCache.TryAdd(_start + index, lw);
+            byte[] slice = new byte[count];
+            Array.Copy(buffer, offset, slice, 0, count);
+            _dictCache.TryAdd(_start + index, slice);
             index += count;
             length += count;
         }

@@ -194,9 +194,9 @@ namespace WebDAVProxyCore.Command.ClientCommandHelper
 
                 return CompressionHelper.ZipStringToBase64(sb.ToString());
             }
-            TimeSpan span1 = DateTime.Now.Subtract(startTime);
+            TimeSpan totalSpan = DateTime.Now.Subtract(startTime);
 
-            LogUtil.LogInfo("[ClientSearch] - Finished getting search. Path=" + path + "; cost=" + span1.TotalMilliseconds.ToString() + "ms");
+            LogUtil.LogInfo("[ClientSearch] - Finished getting search. Path=" + path + "; cost=" + totalSpan.TotalMilliseconds.ToString() + "ms");
 
             return "";
         }

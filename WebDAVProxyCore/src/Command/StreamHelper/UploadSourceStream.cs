@@ -97,7 +97,7 @@ namespace WebDAVProxyCore.Command.StreamHelper
                 readingTask = Task.Factory.StartNew(() =>
                 {
                     byte[] tmp = new byte[1024];
-                    byte[] tmp1 = new byte[512 * 1024];
+                    byte[] fastEndBuffer = new byte[512 * 1024];
                     long posr = 0;
                     while (!WellaNoSystem.Instance.IsShuttingDown)
                     {
@@ -110,7 +110,7 @@ namespace WebDAVProxyCore.Command.StreamHelper
                             }
                             else
                             {
-                                r = _request.ReadBodyContent(tmp1, 0, tmp1.Length, true);
+                                r = _request.ReadBodyContent(fastEndBuffer, 0, fastEndBuffer.Length, true);
                             }
 
                             if (r <= 0)
