@@ -47,14 +47,14 @@ namespace CloudDriveSvc
                         LogUtil.LogInfo(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff") + " " + "[WinFSTestHelper]" + " - " + "TestFileAttributes" + " " + "error: Doesn't exist");
                     }
                 }
-                var aa = attributes;
+                var adjusted = attributes;
                 // Example: a request of Normal alone becomes Archive, and ReadOnly|Normal becomes
                 // ReadOnly|Archive; Normal means no other attributes, so it cannot stay once
                 // Archive is added.
-                aa |= FileAttributes.Archive;
-                aa &= ~FileAttributes.Normal;
+                adjusted |= FileAttributes.Archive;
+                adjusted &= ~FileAttributes.Normal;
                 // Stored as an int on the item before UpdateAttributes receives that item.
-                item.Attributes = (int)aa;
+                item.Attributes = (int)adjusted;
                 storageProvider.UpdateAttributes(item);
                 return true;
             }
@@ -151,17 +151,17 @@ namespace CloudDriveSvc
             {
                 var localPath = storageProvider.GetLocalCachePath(item);
                 var info = new FileInfo(localPath);
-                FileSystemInfo rrr;
+                FileSystemInfo entry;
                 // A directory at the path fails this check, so its attributes and times come from
                 // DirectoryInfo instead.
                 if (info.Exists)
                 {
-                    rrr = info;
+                    entry = info;
                 }
                 else
                 {
-                    rrr = new DirectoryInfo(localPath);
-                    if (!rrr.Exists)
+                    entry = new DirectoryInfo(localPath);
+                    if (!entry.Exists)
                     {
                         throw new FileNotFoundException("Doesn't exist", localPath);
                     }
@@ -169,11 +169,11 @@ namespace CloudDriveSvc
                 // Length is read only when the entry is a file; a directory always reports 0.
                 fileInfo = new ByHandleFileInformation()
                 {
-                    Attributes = rrr.Attributes,
-                    CreationTime = rrr.CreationTime,
-                    LastAccessTime = rrr.LastAccessTime,
-                    LastWriteTime = rrr.LastWriteTime,
-                    Length = (rrr as FileInfo)?.Length ?? 0,
+                    Attributes = entry.Attributes,
+                    CreationTime = entry.CreationTime,
+                    LastAccessTime = entry.LastAccessTime,
+                    LastWriteTime = entry.LastWriteTime,
+                    Length = (entry as FileInfo)?.Length ?? 0,
                 };
                 LogUtil.LogInfo($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")} " +
                                     $"[WinFSTestHelper]" +

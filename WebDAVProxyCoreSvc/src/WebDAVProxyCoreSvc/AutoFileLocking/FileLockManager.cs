@@ -1067,11 +1067,11 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 }
                 else if (openId == inst.OpenId && prefix != null && p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
-                    string nnn = newPath + p.Substring(oldPath.Length);
-                    LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - MigratePath(openInstances), {inst.OpenId}, {inst.NormalizedPath}->{nnn}");
-                    inst.NormalizedPath = nnn;
-                    MigrateLocalLockRow(p, nnn, inst.CustomerId);
-                    MoveLockedFile(p, nnn, inst);
+                    string newChildPath = newPath + p.Substring(oldPath.Length);
+                    LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - MigratePath(openInstances), {inst.OpenId}, {inst.NormalizedPath}->{newChildPath}");
+                    inst.NormalizedPath = newChildPath;
+                    MigrateLocalLockRow(p, newChildPath, inst.CustomerId);
+                    MoveLockedFile(p, newChildPath, inst);
                 }
             }
             MigratePendingSignals(oldPath, newPath, prefix, openId);
