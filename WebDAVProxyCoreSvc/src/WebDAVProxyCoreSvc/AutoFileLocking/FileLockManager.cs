@@ -26,7 +26,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         private const int SignalDelayMs = 1 * 1000; 
         private const int MaxLockRetryAttempts = 3;
         private const int MaxUnlockRetryAttempts = 8;
-        private const int MaxSiblingRechecks = 30;
+        private const int LockDurationMinutes = 30;
         private const int MaxDelayUnlockTimeSpan = 3; //3 secs
         private const int retryTimeSpanMs = 3 * 1000; // first retry 3s, then 6s, then 9s
         private const DokanNet.FileAccess ReadAccessMask = FileAccess.GenericRead | FileAccess.ReadData;
@@ -416,7 +416,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 else
                 {
                     RemoveLockedFilesForProcess(sig.NormalizedPath, sig.ProcessId);
-                    if (AllowToUnlockFile(sig.NormalizedPath))
+                    if (HasOtherLockHolders(sig.NormalizedPath))
                     {
                         LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - skip unlock, other lock holders:{sig.OpenId}, {sig.NormalizedPath}, {sig.ProcessId}");
                         return;
@@ -490,7 +490,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         {
             transportError = false;
             string action = isLock ? "lock" : "unlock";
-            int duration = isLock ? MaxSiblingRechecks : 0;
+            int duration = isLock ? LockDurationMinutes : 0;
             try
             {
                 FuncResult<LockItemInfo> result = svcAPI.APIEditLockUnlockFileEx(action, path, "W", "E", duration, "", "", "true");
@@ -765,7 +765,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         /// <summary>
         /// True when other handles still hold a recorded lock on the path; the cloud unlock is then skipped.
         /// </summary>
-        private bool AllowToUnlockFile(string lockPath)
+        private bool HasOtherLockHolders(string lockPath)
         {
             if (string.IsNullOrEmpty(lockPath)) return false;
 
