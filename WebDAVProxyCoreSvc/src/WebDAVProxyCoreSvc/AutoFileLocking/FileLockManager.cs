@@ -493,8 +493,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
             int duration = isLock ? LockDurationMinutes : 0;
             try
             {
-                FuncResult<LockItemInfo> result = svcAPI.APIEditLockUnlockFileEx(action, path, "W", "E", duration, "", "", "true");
-                return result;
+                return svcAPI.APIEditLockUnlockFileEx(action, path, "W", "E", duration, "", "", "true");
             }
             catch (Exception ex)
             {

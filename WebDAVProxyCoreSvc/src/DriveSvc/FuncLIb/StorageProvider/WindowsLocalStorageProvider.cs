@@ -119,7 +119,7 @@ namespace DriveSvc.FuncLIb.StorageProvider
 
         void DoWrite(SafeFileHandle handle, IntPtr buffer, int bufferLength, out int bytesWritten, long offset)
         {
-            var pointer = Extensions.SetFilePointer(handle, offset, SeekOrigin.Begin);
+            Extensions.SetFilePointer(handle, offset, SeekOrigin.Begin);
             Extensions.WriteFile(handle, buffer, (uint)bufferLength, out bytesWritten);
         }
 

@@ -181,7 +181,7 @@ namespace WinService.CloudDrive.FuncLib.StorageProvider
 
         void DoWrite(SafeFileHandle handle, IntPtr buffer, int bufferLength, out int bytesWritten, long offset)
         {
-            var pointer = Extensions.SetFilePointer(handle, offset, SeekOrigin.Begin);
+            Extensions.SetFilePointer(handle, offset, SeekOrigin.Begin);
             Extensions.WriteFile(handle, buffer, (uint)bufferLength, out bytesWritten);
         }
 
