@@ -337,7 +337,7 @@ namespace WinService.CloudDrive.FuncLib.StorageProvider
                         item.ObjSize = item.FileStream.Length;
                         item.ModifyTime = DateTime.Now;
                        
-                        if ((int)item.SyncStatus != (int)SyncStatus.WRITING)
+                        if (item.SyncStatus != SyncStatus.WRITING)
                         {
                             LogUtil.LogInfo($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")} [WriteFast] - Update the status of {currCloudPath} to \"WRITING\", old status:{item.SyncStatus}");
                             item.SyncStatus = SyncStatus.WRITING;
