@@ -1640,29 +1640,29 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         {
             if (activatorAdobeProcessNames.IsEmpty)
             {
-                var strfileName = DictUtil.GetValue("ActivatorAdobeProcessNames");
-                if (!string.IsNullOrEmpty(strfileName))
+                var processNames = DictUtil.GetValue("ActivatorAdobeProcessNames");
+                if (!string.IsNullOrEmpty(processNames))
                 {
-                    var temps2 = strfileName.Split('|');
+                    var temps2 = processNames.Split('|');
                     foreach (var s2 in temps2)
                     {
                         activatorAdobeProcessNames.Add(s2);
                     }
-                    WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - Activator adobe process names: {strfileName}");
+                    WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - Activator adobe process names: {processNames}");
                 }
             }
 
             if (activatorOfficeProcessNames.IsEmpty)
             {
-                var strfileName = DictUtil.GetValue("ActivatorOfficeProcessNames");
-                if (!string.IsNullOrEmpty(strfileName))
+                var processNames = DictUtil.GetValue("ActivatorOfficeProcessNames");
+                if (!string.IsNullOrEmpty(processNames))
                 {
-                    var temps2 = strfileName.Split('|');
+                    var temps2 = processNames.Split('|');
                     foreach (var s2 in temps2)
                     {
                         activatorOfficeProcessNames.Add(s2);
                     }
-                    WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - Activator office process names: {strfileName}");
+                    WebDAVProxyCore.Util.LogUtil.LogInfo($"[Monitor] - Activator office process names: {processNames}");
                 }
             }
 
