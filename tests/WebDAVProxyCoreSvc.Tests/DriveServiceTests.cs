@@ -726,6 +726,8 @@ namespace WebDAVProxyCoreSvc.Tests
                     IntPtr created = Driver.DokanStubCreateFile("K:", "\\outline.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)second.Id, out status);
                     Assert.Equal(0, status);
                     Assert.True(WaitFor(() => CloudLocked("\\outline.txt"), 8000), "the new file at the old name is not locked while open");
+                    // the open's own delayed lock is taken before the close; else the close only cancels it and the older engine's lock stays until its next poll
+                    Thread.Sleep(1500);
                     Driver.DokanStubCloseHandle(created);
                     Assert.True(WaitFor(() => !CloudLocked("\\outline.txt"), 10000), "the new file's lock kept after it closed");
                     Assert.True(CloudLocked("\\outline-final.txt"));
