@@ -619,8 +619,8 @@ namespace TALRORO.APILibrary.API
         /// <summary>
         /// Returns false when both loops have already finished. Otherwise it cancels the token. If
         /// only one loop has started, it signals twice on behalf of the other, then waits until the
-        /// count reaches zero; if neither has started, it only cancels. It then clears the
-        /// in-flight count so that Start is accepted.
+        /// count reaches zero; if neither has started, it only cancels. The in-flight count falls as
+        /// the cancelled blocks end, and Start is refused until it is zero.
         /// </summary>
         public bool Stop()
         {
@@ -663,7 +663,6 @@ namespace TALRORO.APILibrary.API
                     SpinWait.SpinUntil(() => { return mCountdEvt.CurrentCount == 0; });
                 }
             }
-            uploadThdCount = 0;
             return true;
         }
 
