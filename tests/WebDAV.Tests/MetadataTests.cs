@@ -63,6 +63,19 @@ namespace WebDAV.Tests
             Assert.Empty(Children(new DBObjItem(8), "\\docs"));
         }
 
+        [Fact]
+        public void Renaming_a_folder_moves_its_own_rows_and_no_sibling_that_starts_with_its_name()
+        {
+            TestRoot.Use();
+            DBObjItem db = new DBObjItem(11);
+            db.AddDBObjItems(new List<ObjItemBase> { Item(11, "\\docs", 0), Item(11, "\\docs\\docs.txt", 1), Item(11, "\\docsold", 0), Item(11, "\\docsold\\a.txt", 1) }, false, null);
+            ObjItemBase renamed = Item(11, "\\docs", 0);
+            renamed.ObjName = "papers";
+            db.UpdateParentPath(renamed);
+            Assert.Equal(new[] { "\\papers\\docs.txt" }, Children(db, "\\papers"));
+            Assert.Equal(new[] { "\\docsold\\a.txt" }, Children(db, "\\docsold"));
+        }
+
         /// <summary>
         /// TALRORO's folder listing, given the server's answer as its HTTP call fills it in.
         /// </summary>

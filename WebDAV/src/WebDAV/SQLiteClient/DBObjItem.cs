@@ -1238,12 +1238,12 @@ namespace WebDAV.SQLiteClient
 
             string sql = string.Format("Select {0} from {1} where ObjPath like {2} and currentUserID = {3}", QUERY_FIELD, DATABASE_NAME, DBHelper.ToSqlStrValue(OriginPrexPath + "%"), custID);
 
-            List<ObjItemBase> items = GetListByCommand(sql);
+            List<ObjItemBase> items = GetListByCommand(sql).FindAll(i => i.ObjPath.Equals(OriginPrexPath, StringComparison.OrdinalIgnoreCase) || i.ObjPath.StartsWith(OriginPrexPath + @"\", StringComparison.OrdinalIgnoreCase));
             foreach (ObjItemBase item in items)
             {
                 if (!item.ObjPath.Equals(destPrexPath))
                 {
-                    item.ObjPath = item.ObjPath.Replace(OriginPrexPath, destPrexPath);
+                    item.ObjPath = destPrexPath + item.ObjPath.Substring(OriginPrexPath.Length);
                     item.ParentID = FileSystemUtil.GetParnetFolderPath(item.ObjPath).ToLower().GetStableHashCode();
                 }
 
