@@ -31,6 +31,13 @@ namespace WebDAV.Tests
             return paths;
         }
 
+        private static List<string> ChildrenByParentID(DBObjItem db, string folder)
+        {
+            List<string> paths = null;
+            db.GetObjItemsByParentId(folder.ToLower().GetStableHashCode(), r => paths = r.ObjValue.Select(i => i.ObjPath).ToList());
+            return paths;
+        }
+
         private static ObjItemBase Find(DBObjItem db, string path)
         {
             ObjItemBase item = null;
@@ -74,6 +81,17 @@ namespace WebDAV.Tests
             db.UpdateParentPath(renamed);
             Assert.Equal(new[] { "\\papers\\docs.txt" }, Children(db, "\\papers"));
             Assert.Equal(new[] { "\\docsold\\a.txt" }, Children(db, "\\docsold"));
+        }
+
+        [Fact]
+        public void A_moved_folder_and_the_rows_under_it_are_found_by_their_new_parent_id()
+        {
+            TestRoot.Use();
+            DBObjItem db = new DBObjItem(12);
+            db.AddDBObjItems(new List<ObjItemBase> { Item(12, "\\in", 0), Item(12, "\\in\\docs", 0), Item(12, "\\in\\docs\\a.txt", 1), Item(12, "\\out", 0) }, false, null);
+            db.UpdatePathByPath("\\in\\docs", "\\out\\papers", r => Assert.True(r.Result));
+            Assert.Equal(new[] { "\\out\\papers" }, ChildrenByParentID(db, "\\out"));
+            Assert.Equal(new[] { "\\out\\papers\\a.txt" }, ChildrenByParentID(db, "\\out\\papers"));
         }
 
         /// <summary>

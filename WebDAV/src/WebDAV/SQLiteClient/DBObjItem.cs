@@ -1308,6 +1308,13 @@ namespace WebDAV.SQLiteClient
                         this.dbHelper.ExecuteSQLWithParameters("Update " + DATABASE_NAME + " set ObjPath=@destPath where ObjPath=@oriPath and currentUserID=@currentUserID",
                             new Dictionary<string, object> { { "@destPath", destParentPath }, { "@oriPath", oriParenPath }, { "@currentUserID", this.custID } });
                     }
+                    // Each moved row takes the ParentID of the folder it is now in.
+                    foreach (ObjItemBase item in GetListByCommand("select " + QUERY_FIELD + " from " + DATABASE_NAME + " where (ObjPath=@destPath or ObjPath like @destChildren) and currentUserID=@currentUserID",
+                        new Dictionary<string, object> { { "@destPath", destParentPath }, { "@destChildren", destParentPath + appendPath + "%" }, { "@currentUserID", this.custID } }))
+                    {
+                        this.dbHelper.ExecuteSQLWithParameters("Update " + DATABASE_NAME + " set ParentID=@ParentID where ObjPath=@ObjPath and currentUserID=@currentUserID",
+                            new Dictionary<string, object> { { "@ParentID", FileSystemUtil.GetParnetFolderPath(item.ObjPath).ToLower().GetStableHashCode() }, { "@ObjPath", item.ObjPath }, { "@currentUserID", this.custID } });
+                    }
                     result.Result = true;
                 }
                 catch (Exception ex)
