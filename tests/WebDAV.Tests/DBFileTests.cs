@@ -28,5 +28,42 @@ namespace WebDAV.Tests
             writer.Close();
             reader.Close();
         }
+
+        /// <summary>
+        /// How many times this process has the program's DB file open: once for each open connection.
+        /// </summary>
+        private static int OpenConnections()
+        {
+            int count = 0;
+            foreach (string fd in Directory.GetFiles("/proc/self/fd"))
+            {
+                try
+                {
+                    if (new FileInfo(fd).LinkTarget?.EndsWith(DBHelper.GetDbFileName()) == true)
+                    {
+                        count++;
+                    }
+                }
+                catch (IOException)
+                {
+                    // the listing's own handle, closed by now
+                }
+            }
+            return count;
+        }
+
+        [Fact]
+        public void A_statement_that_fails_gives_its_connection_back()
+        {
+            TestRoot.Use();
+            DBHelper db = new DBHelper();
+            db.ExecuteSQL("create table if not exists Words (w primary key); insert or ignore into Words values ('a')");
+            int open = OpenConnections();
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.Equal(-1, db.ExecuteSQL("insert into Words values ('a')"));
+            }
+            Assert.Equal(open, OpenConnections());
+        }
     }
 }

@@ -154,14 +154,14 @@ namespace WebDAV.SQLiteClient
             {
                 DateTime dtBegin = DateTime.Now;
                 int rVal = 0;
+                SQLiteConnection db = null;
+                BaseSQLiteCommand cmd = null;
                 try
                 {
-                    SQLiteConnection db = Open();
-                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
+                    db = Open();
+                    cmd = new BaseSQLiteCommand(db);
                     cmd.CommandText = sql;
                     rVal = StringUtil.StrToInt(cmd.ExecuteNonQuery(), 0);
-                    cmd.Dispose();
-                    Close(db);
                     return rVal;
                 }
                 catch (SQLiteException sep)
@@ -177,6 +177,8 @@ namespace WebDAV.SQLiteClient
                 }
                 finally
                 {
+                    cmd?.Dispose();
+                    Close(db);
                     var diff = DateTime.Now.Subtract(dtBegin);
                     if (diff.TotalMilliseconds > logPerfDuration)
                     {
