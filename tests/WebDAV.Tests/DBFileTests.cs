@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using DriveSqliteClient;
 using SQLite;
@@ -62,6 +63,7 @@ namespace WebDAV.Tests
             for (int i = 0; i < 10; i++)
             {
                 Assert.Equal(-1, db.ExecuteSQL("insert into Words values ('a')"));
+                Assert.Equal(-1, db.ExecuteSQLWithParameters("insert into Words values (@w)", new Dictionary<string, object> { { "@w", "a" } }));
             }
             Assert.Equal(open, OpenConnections());
         }

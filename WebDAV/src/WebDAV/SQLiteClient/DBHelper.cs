@@ -194,10 +194,12 @@ namespace WebDAV.SQLiteClient
             {
                 DateTime dtBegin = DateTime.Now;
                 int rVal = 0;
+                SQLiteConnection db = null;
+                BaseSQLiteCommand cmd = null;
                 try
                 {
-                    SQLiteConnection db = Open();
-                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
+                    db = Open();
+                    cmd = new BaseSQLiteCommand(db);
                     if (data != null)
                     {
                         sql = SubstituteValues(sql, data);
@@ -208,8 +210,6 @@ namespace WebDAV.SQLiteClient
                         cmd.CommandText = sql;
                     }
                     rVal = cmd.ExecuteNonQuery();
-                    cmd.Dispose();
-                    Close(db);
                     return rVal;
                 }
                 catch (SQLiteException sep)
@@ -225,6 +225,8 @@ namespace WebDAV.SQLiteClient
                 }
                 finally
                 {
+                    cmd?.Dispose();
+                    Close(db);
                     var diff = DateTime.Now.Subtract(dtBegin);
                     if (diff.TotalMilliseconds > logPerfDuration)
                     {
