@@ -54,7 +54,7 @@ namespace WebDAV.Tests
         }
 
         [Fact]
-        public void A_statement_that_fails_gives_its_connection_back()
+        public void A_statement_that_fails_or_finds_no_row_gives_its_connection_back()
         {
             TestRoot.Use();
             DBHelper db = new DBHelper();
@@ -64,6 +64,7 @@ namespace WebDAV.Tests
             {
                 Assert.Equal(-1, db.ExecuteSQL("insert into Words values ('a')"));
                 Assert.Equal(-1, db.ExecuteSQLWithParameters("insert into Words values (@w)", new Dictionary<string, object> { { "@w", "a" } }));
+                Assert.Null(db.ExecuteScalar("select w from Words where w = 'b'"));
             }
             Assert.Equal(open, OpenConnections());
         }

@@ -241,10 +241,12 @@ namespace WebDAV.SQLiteClient
             lock (dbLock)
             {
                 DateTime dtBegin = DateTime.Now;
+                SQLiteConnection db = null;
+                BaseSQLiteCommand cmd = null;
                 try
                 {
-                    SQLiteConnection db = Open();
-                    BaseSQLiteCommand cmd = new BaseSQLiteCommand(db);
+                    db = Open();
+                    cmd = new BaseSQLiteCommand(db);
                     cmd.CommandText = sql;
                     Dictionary<int, List<object>> dict = cmd.ExecuteQuery();
 
@@ -253,8 +255,6 @@ namespace WebDAV.SQLiteClient
                     {
                         v = dict[0][0];
                     }
-                    cmd.Dispose();
-                    Close(db);
                     return v;
                 }
                 catch (SQLiteException sep)
@@ -270,6 +270,8 @@ namespace WebDAV.SQLiteClient
                 }
                 finally
                 {
+                    cmd?.Dispose();
+                    Close(db);
                     var diff = DateTime.Now.Subtract(dtBegin);
                     if (diff.TotalMilliseconds > logPerfDuration)
                     {
