@@ -251,7 +251,7 @@ namespace WebDAV.SQLiteClient
 
         public void CreateShareRootFile()
         {
-            ObjItemBase rootfile = SearchFolderByNamePath("My Storage", @"\\");
+            ObjItemBase rootfile = SearchFolderByNamePath("WellaNoShare", @"\\");
             if (rootfile != null)
             {
                 return;
