@@ -322,6 +322,32 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
+        public void WithAutoLockOffAFileClosedByARunningEditorIsNotLockedAgain()
+        {
+            // no auto-lock setting: the open handle is locked, the editor's whole run is not
+            Assert.True(svc.WebDAV("PUT", "/idea.txt", "i").IsSuccessStatusCode);
+            svc.Map("J:");
+            using (var editor = Process.Start("sleep", "30"))
+            {
+                try
+                {
+                    IntPtr h = Driver.DokanStubCreateFile("J:", "\\idea.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)editor.Id, out int status);
+                    Assert.Equal(0, status);
+                    Assert.True(WaitFor(() => CloudLocked("\\idea.txt"), 8000), "no cloud lock while open");
+                    Thread.Sleep(1500);
+                    Driver.DokanStubCloseHandle(h);
+                    Thread.Sleep(12000);
+                    Assert.False(CloudLocked("\\idea.txt"), "cloud lock kept for the running editor");
+                }
+                finally
+                {
+                    editor.Kill();
+                }
+            }
+            svc.Unmap("J:");
+        }
+
+        [Fact]
         public void ACloudLockHeldByTwoProcessesIsReleasedWhenBothClose()
         {
             svc.Map("S:");

@@ -673,6 +673,12 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     }
                 }
 
+                // Auto-lock off, or a type not in the lock list
+                if (bCheckLockFileType && !AllowToLockFile(extension))
+                {
+                    return false;
+                }
+
                 // If we reach here, file should be added to monitoring
                 return true;
             }
