@@ -380,6 +380,40 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
+        public void ACloudLockHeldByTwoProcessesThatCloseTogetherIsReleased()
+        {
+            Assert.True(svc.WebDAV("PUT", "/both.txt", "b").IsSuccessStatusCode);
+            svc.Map("H:");
+            using (var first = Process.Start("sleep", "30"))
+            using (var second = Process.Start("sleep", "30"))
+            {
+                try
+                {
+                    IntPtr a = Driver.DokanStubCreateFile("H:", "\\both.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)first.Id, out int status);
+                    Assert.Equal(0, status);
+                    IntPtr b = Driver.DokanStubCreateFile("H:", "\\both.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)second.Id, out status);
+                    Assert.Equal(0, status);
+                    Assert.True(WaitFor(() => CloudLocked("\\both.txt"), 8000), "no cloud lock while open");
+                    Thread.Sleep(1500);
+                    // both close within the unlock delay; the second opens the file again for a moment, as a save does
+                    Driver.DokanStubCloseHandle(a);
+                    Driver.DokanStubCloseHandle(b);
+                    b = Driver.DokanStubCreateFile("H:", "\\both.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)second.Id, out status);
+                    Assert.Equal(0, status);
+                    Thread.Sleep(1500);
+                    Driver.DokanStubCloseHandle(b);
+                    Assert.True(WaitFor(() => !CloudLocked("\\both.txt"), 12000), "cloud lock kept after both closed");
+                }
+                finally
+                {
+                    first.Kill();
+                    second.Kill();
+                }
+            }
+            svc.Unmap("H:");
+        }
+
+        [Fact]
         public void ALockedFileDeletedInTheCloudLeavesNoLocalLockRowAfterClose()
         {
             svc.Map("Q:");

@@ -850,7 +850,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
             string dropLog = null;
             LockSignals(list =>
             {
-                // a fresh lock defers the pending unlock of the path and removes duplicate unlocks
+                // a fresh lock defers the pending unlock of the path and removes its duplicates (unlocks of the same process)
                 if (sig.Kind == SignalKind.CloudLock && sig.Attempt == 0) //the lock signal from Open event handler
                 {
                     DelayedSignal pendingUnlock = null;
@@ -861,7 +861,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                         if (x.Kind == SignalKind.CloudUnlock && x.PathHash == sig.PathHash && x.NormalizedPath == sig.NormalizedPath)
                         {
                             if (pendingUnlock == null) pendingUnlock= x;
-                            else
+                            else if (x.ProcessId == pendingUnlock.ProcessId)
                             {
                                 list.RemoveAt(i);
                                 removedDups++;
@@ -917,8 +917,8 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     }
                     else
                     {
-                        // a fresh unlock replaces the unlocks still waiting for the path
-                        int removed = list.RemoveAll(x => x.Kind == SignalKind.CloudUnlock && x.PathHash == sig.PathHash && x.NormalizedPath == sig.NormalizedPath);
+                        // a fresh unlock replaces the unlocks of its process still waiting for the path
+                        int removed = list.RemoveAll(x => x.Kind == SignalKind.CloudUnlock && x.PathHash == sig.PathHash && x.NormalizedPath == sig.NormalizedPath && x.ProcessId == sig.ProcessId);
                         if (removed > 0)
                         {
                             LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - replace unlock, removed:{removed}, {sig.NormalizedPath}, incoming unlock:{sig.OpenId}");
