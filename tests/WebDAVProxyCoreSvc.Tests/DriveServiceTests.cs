@@ -414,6 +414,42 @@ namespace WebDAVProxyCoreSvc.Tests
         }
 
         [Fact]
+        public void ACloudLockIsReleasedWhenAProcessClosesTwoHandlesBeforeAnotherClosesItsOwn()
+        {
+            Assert.True(svc.WebDAV("PUT", "/twice.txt", "t").IsSuccessStatusCode);
+            svc.Map("G:");
+            using (var first = Process.Start("sleep", "30"))
+            using (var second = Process.Start("sleep", "30"))
+            {
+                try
+                {
+                    IntPtr OpenBy(Process process)
+                    {
+                        IntPtr h = Driver.DokanStubCreateFile("G:", "\\twice.txt", Driver.GenericWrite, 0x80, 3, Driver.FileOpen, Driver.NonDirectoryFile | Driver.SynchronousIo, (uint)process.Id, out int status);
+                        Assert.Equal(0, status);
+                        return h;
+                    }
+                    IntPtr a = OpenBy(first), a2 = OpenBy(first), b = OpenBy(second);
+                    Assert.True(WaitFor(() => CloudLocked("\\twice.txt"), 8000), "no cloud lock while open");
+                    Thread.Sleep(1500);
+                    // the first process closes both its handles while the second still holds the file
+                    Driver.DokanStubCloseHandle(a2);
+                    Driver.DokanStubCloseHandle(a);
+                    Thread.Sleep(5000);
+                    Assert.True(CloudLocked("\\twice.txt"));
+                    Driver.DokanStubCloseHandle(b);
+                    Assert.True(WaitFor(() => !CloudLocked("\\twice.txt"), 12000), "cloud lock kept after all closed");
+                }
+                finally
+                {
+                    first.Kill();
+                    second.Kill();
+                }
+            }
+            svc.Unmap("G:");
+        }
+
+        [Fact]
         public void ALockedFileDeletedInTheCloudLeavesNoLocalLockRowAfterClose()
         {
             svc.Map("Q:");

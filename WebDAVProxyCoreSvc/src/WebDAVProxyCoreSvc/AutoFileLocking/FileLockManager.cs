@@ -341,6 +341,9 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     if (sig.SiblingRecheck == 0 || sig.SiblingRecheck % 10 == 0)
                         LogUtil.FileLock($"{DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss:ffff")}, [FileLock] - skip unlock, sibling handle alive:{sig.OpenId}, {sig.NormalizedPath}, {sig.ProcessId}, recheck:{sig.SiblingRecheck}");
                     RemoveLockedFile(sig.NormalizedPath, sig.OpenId);
+                    sig.SiblingRecheck++;
+                    sig.DueAtUtc = DateTime.UtcNow.AddSeconds(MaxDelayUnlockTimeSpan);
+                    EnqueueSignal(sig);
                     return;
                 }
                 if (TryDeferUnlockForQueueBusy(sig)) return;
