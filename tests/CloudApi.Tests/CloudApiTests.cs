@@ -321,6 +321,17 @@ namespace CloudApi.Tests
         }
 
         [Fact]
+        public void ShareOfAFolderGetsTheChosenPermission()
+        {
+            Logon("ann", "pw1");
+            api.SyncAPINewEditFolder(new ObjItem { ObjPath = "\\" }, "team");
+            long folder = api.GetFolderDetail("\\team").ObjValue.ObjID;
+            var made = Run(new APIShare(folder, "team", "", 7, "", "\\team", "false", "bob", "N", "N"));
+            Assert.True(made.Result, made.Description);
+            Assert.Equal(7, Assert.Single(api.APIGetShareListDetail("\\").ObjValue).permissionID);
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task PublishUrlAndQuickLinkServeTheFileWithoutLogon()
         {
             Logon("ann", "pw1");

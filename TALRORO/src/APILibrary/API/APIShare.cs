@@ -35,9 +35,9 @@ namespace TALRORO.APILibrary.API
         {
             string url = GetBaseUrlWithSessionID(APIURLsPool.API_Share);
 
-            string postString = string.Format("folderID={0}&shareName={1}&shareDescr={2}&sharepassword={3}&searchable={4}&isShareToAllMembers={5}&users={6}&shareToGroup={7}&SendChgNotification={8}",
+            string postString = string.Format("folderID={0}&shareName={1}&shareDescr={2}&sharepassword={3}&searchable={4}&isShareToAllMembers={5}&users={6}&shareToGroup={7}&SendChgNotification={8}&permissionID={9}",
                 FolderID, ShareName.EscapeDataString(), ShareDescription.EscapeDataString(), SharePassword.EscapeDataString(), "",
-                IsShareToAllMembers.EscapeDataString(), Users.EscapeDataString(), ShareToGroup.EscapeDataString(), SendChgNotification.EscapeDataString());
+                IsShareToAllMembers.EscapeDataString(), Users.EscapeDataString(), ShareToGroup.EscapeDataString(), SendChgNotification.EscapeDataString(), PermissionID);
             BeginSendRequest(url, postString);
         }
 
