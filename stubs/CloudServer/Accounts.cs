@@ -16,6 +16,7 @@ namespace CloudStub
             Map("/api/secure/SSOlogonPublicProvider.aspx", r => Fail(2, "Sign-in through a public provider is not available on this server."), false);
             Map("/API/secure/createuser.aspx", CreateOrUpdateUser, false);
             Map("/API/secure/CustomerInfo.aspx", CustomerInfo);
+            Map("/API/Secure/APIUpdateCustInfo.aspx", UpdateCustInfo);
             Map("/api/secure/updatepassword.aspx", UpdatePassword);
             Map("/api/secure/comparepassword.aspx", ComparePassword);
             Map("/API/secure/AccountBalance.aspx", AccountBalance);
@@ -70,17 +71,7 @@ namespace CloudStub
                     }
                     me.Password = r["password"];
                 }
-                if (r.Has("email"))
-                {
-                    me.Email = r["email"];
-                }
-                foreach (var k in new[] { "firstname", "lastname", "addressline1", "addressline2", "city", "stateID", "zip", "countryID", "homePhoneNumber", "cellPhoneNumber", "site" })
-                    if (r.P.ContainsKey(k))
-                    {
-                        me.Profile[k.ToLowerInvariant()] = r[k];
-                    }
-                Store.Dirty = true;
-                return Ok();
+                return UpdateProfile(me, r);
             }
             string name = r.Any("username", "user");
             if (name.Length == 0 || !r.Has("password") || !r.Has("email"))
@@ -95,6 +86,25 @@ namespace CloudStub
             u.DeviceId = r["DeviceID"];
             return Ok().Add("CUSTOMERID", u.Id).Add("NEEDCONFIRM", false);
         }
+
+        /// <summary>Sets the e-mail and the profile fields sent.</summary>
+        Answer UpdateProfile(User me, Req r)
+        {
+            if (r.Has("email"))
+            {
+                me.Email = r["email"];
+            }
+            foreach (var k in new[] { "firstname", "lastname", "addressline1", "addressline2", "city", "stateID", "zip", "countryID", "homePhoneNumber", "cellPhoneNumber", "site" })
+                if (r.P.ContainsKey(k))
+                {
+                    me.Profile[k.ToLowerInvariant()] = r[k];
+                }
+            Store.Dirty = true;
+            return Ok();
+        }
+
+        /// <summary>APIUpdateCustInfo.aspx updates the caller's profile.</summary>
+        Answer UpdateCustInfo(Req r) => UpdateProfile(r.User, r);
 
         Answer CustomerInfo(Req r)
         {

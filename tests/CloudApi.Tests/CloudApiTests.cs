@@ -156,6 +156,17 @@ namespace CloudApi.Tests
         }
 
         [Fact]
+        public void CustomerInfoUpdateStoresTheChangedProfile()
+        {
+            Logon("ann", "pw1");
+            Assert.True(api.SyncAPIGetCustomerInfo());
+            WellaNoSystem.Instance.Customer.City = "Oslo";
+            Assert.True(Wait<bool>(cb => api.APIUpdateCustomerInfo(cb)).Result);
+            Assert.True(api.SyncAPIGetCustomerInfo());
+            Assert.Equal("Oslo", WellaNoSystem.Instance.Customer.City);
+        }
+
+        [Fact]
         public void ListSearchAndDetails()
         {
             Logon("ann", "pw1");

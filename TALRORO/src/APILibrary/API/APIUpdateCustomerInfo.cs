@@ -14,7 +14,8 @@ namespace TALRORO.APILibrary.API
 
         public override void SendRequestToServer()
         {
-            string url = GetBaseUrlWithSessionID(APIURLsPool.API_CreatNewUser);
+            ICustomers cust = WellaNoSystem.Instance.Customer;
+            string url = GetBaseUrlWithSessionID(APIURLsPool.API_UpdateCustInfo) + "&" + string.Format("customerID={0}&username={1}&email={2}&firstname={3}&lastname={4}&addressline1={5}&addressline2={6}&city={7}&stateID={8}&zip={9}&countryID={10}&homePhoneNumber={11}&cellPhoneNumber={12}&site={13}", UriUtil.EscapeDataString(new object[] { cust.CustomerID, cust.Username, cust.EmailAddress, cust.FirstName, cust.LastName, cust.AddressLine1, cust.AddressLine2, cust.City, cust.Stated, cust.Zip, cust.CountryID, cust.HomePhoneNumber, cust.CellPhoneNumber, cust.Site }));
 
             //postString为主文体,其他参数都包含在url里面
             string postString = "";
