@@ -251,6 +251,38 @@ namespace CloudApi.Tests
             Assert.Equal(data, Download("\\big\\data.bin"));
         }
 
+        /// <summary>A file whose reads fail from the first MiB on, as on a disk error, once blocks are being sent.</summary>
+        private class FailingStream : MemoryStream
+        {
+            private readonly ManualResetEventSlim sending;
+
+            public FailingStream(byte[] data, ManualResetEventSlim sending) : base(data)
+            {
+                this.sending = sending;
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Position >= 1024 * 1024)
+                {
+                    sending.Wait(20000);
+                    throw new IOException("read error");
+                }
+                return base.Read(buffer, offset, count);
+            }
+        }
+
+        [Fact]
+        public void BlockUploadFailsWhenTheFileCannotBeReadToTheEnd()
+        {
+            Logon("ann", "pw1");
+            byte[] data = Bytes(3 * 1024 * 1024);
+            var file = FileOf("data.bin", data);
+            var sending = new ManualResetEventSlim();
+            file.FileStreamReader = new FailingStream(data, sending);
+            Assert.False(Run(new APIUploadPartOfFile("\\", new List<UploadFileInfo> { file }, p => sending.Set(), false, CancellationToken.None)).Result);
+        }
+
         [Fact]
         public void BlockUploadOfAGzippedFileCountsItsUncompressedBytes()
         {

@@ -386,6 +386,13 @@ namespace TALRORO.APILibrary.API
                     fRet = new FuncResult<long>();
                     fRet.Result = true;
                 }
+                // A read or compress error in the reader task fails the upload, whatever the
+                // last block's result.
+                if (errMsg.Length > 0)
+                {
+                    fRet = new FuncResult<long>();
+                    fRet.Description = errMsg;
+                }
                 ActionCallback(fRet);
             }
         }
