@@ -87,5 +87,22 @@ namespace WebDAVProxyCore.Tests
             Assert.Equal("2024-01-02T03:04:05.0000000Z", req.GetCookieValue("LastModified"));
             Assert.Null(req.GetCookieValue("missing"));
         }
+
+        [Fact]
+        public void TripleDES_EncryptsWithAKeyFromThePassword()
+        {
+            Assert.Equal(Encrypt("pass1", "hello"), Encrypt("pass1", "hello"));
+            Assert.NotEqual(Encrypt("pass1", "hello"), Encrypt("pass2", "hello"));
+        }
+
+        private static byte[] Encrypt(string password, string text)
+        {
+            MemoryStream ms = new MemoryStream();
+            var encryptor = new WebDAVProxyCore.Util.Encryption.TripleDES(ms, password);
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            encryptor.Encrypt(data, 0, data.Length);
+            encryptor.Close();
+            return ms.ToArray();
+        }
     }
 }

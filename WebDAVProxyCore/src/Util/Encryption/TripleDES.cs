@@ -16,10 +16,12 @@ namespace WebDAVProxyCore.Util.Encryption
         {
             tdes = new TripleDESCryptoServiceProvider();
 
-            byte[] encryptKey = null;
-            byte[] encryptIV = null;
+            byte[] encryptKey = new byte[16];
+            byte[] encryptIV = new byte[8];
 
             Tuple<int[,], int[,]> key = makeKey(System.Text.Encoding.UTF8.GetBytes(password), 16, 16);
+            Buffer.BlockCopy(key.Item1, 0, encryptKey, 0, encryptKey.Length);
+            Buffer.BlockCopy(key.Item1, encryptKey.Length, encryptIV, 0, encryptIV.Length);
             encStream = new CryptoStream(outStream, tdes.CreateEncryptor(encryptKey, encryptIV), CryptoStreamMode.Write);
 
         }
