@@ -89,6 +89,14 @@ namespace WebDAVProxyCore.Tests
         }
 
         [Fact]
+        public void Cookie_ValueKeepsItsEqualsSigns()
+        {
+            HttpRequest req = TestEnv.Request("GET / HTTP/1.1\r\nHost: h\r\nCookie: sid=YWJjZA==; b=2\r\n\r\n");
+
+            Assert.Equal("YWJjZA==", req.GetCookieValue("sid"));
+        }
+
+        [Fact]
         public void TripleDES_EncryptsWithAKeyFromThePassword()
         {
             Assert.Equal(Encrypt("pass1", "hello"), Encrypt("pass1", "hello"));

@@ -228,7 +228,7 @@ namespace WebDAVProxyCore.Http
             dictCookies = new Dictionary<string, string>();
             for (int i = 0; i < arrs.Length; i++)
             {
-                string[] keyValue = WebDAVProxyCore.Util.StringUtil.StrToStrArray(arrs[i], '=');
+                string[] keyValue = arrs[i].Split(new char[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 if (keyValue != null && keyValue.Length >= 2)
                 {
                     dictCookies[keyValue[0]] = keyValue[1];
