@@ -139,13 +139,14 @@ namespace WebDAVProxyCore.Command
                         }
 
                         int responsecode = relay.GetResponseCode();
-                        // A non-200 answer removes the half-written file and returns without
-                        // answering the client, clearing caches or sending the final notification.
+                        // A non-200 answer removes the half-written file and answers the client
+                        // with 404, without clearing caches or sending the final notification.
                         if (responsecode != 200)
                         {
                             relay.Close();
                             fs.Close();
                             Utility.DeleteFile(destfile);
+                            _response.Output404();
                             return;
                         }
 
