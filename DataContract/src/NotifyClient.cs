@@ -206,9 +206,9 @@ namespace DataContract
         {
             if (connMessageQueue == null)
             {
-                connMessageQueue = new ConcurrentQueue<T>();
+                connMessageQueue = new ConcurrentQueue<DataContract.Command.CommandBase>();
             }
-            (connMessageQueue as ConcurrentQueue<T>).Enqueue(t);
+            (connMessageQueue as ConcurrentQueue<DataContract.Command.CommandBase>).Enqueue(t);
             if (!startSendingThread)
             {
                 lock (this)
@@ -220,13 +220,13 @@ namespace DataContract
                         {
                             try
                             {
-                                ConcurrentQueue<T> msgList = connMessageQueue as ConcurrentQueue<T>;
+                                ConcurrentQueue<DataContract.Command.CommandBase> msgList = connMessageQueue as ConcurrentQueue<DataContract.Command.CommandBase>;
                                 while (msgList.IsEmpty == false)
                                 {
-                                    T tMsg;
+                                    DataContract.Command.CommandBase tMsg;
                                     if (msgList.TryDequeue(out tMsg))
                                     {
-                                        SendMessage<T>(tMsg);
+                                        SendMessage(tMsg);
                                     }
                                 }
                                 startSendingThread = false;

@@ -70,6 +70,31 @@ namespace DataContract.Tests
         }
 
         [Fact]
+        public void SendMessageAsync_SendsMessagesOfDifferentCommandTypes()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var item = new TaskCompletionSource<TransferItem>();
+                var stop = new TaskCompletionSource<StopTransfer>();
+                var app = new NotifyClient { NewTransferItemHandler = t => item.TrySetResult(t), StopTransferHandler = s => stop.TrySetResult(s) };
+                app.ConnectToProxy("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+                NotifyClient service = AcceptNotify(listener);
+
+                service.SendMessageAsync(new TransferItem { TransferItemID = "t1" });
+                service.SendMessageAsync(new StopTransfer { TransferItemID = "t1" });
+
+                Assert.True(item.Task.Wait(Wait));
+                Assert.True(stop.Task.Wait(Wait));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void SendMessageWithAnswer_TimesOutOrWaitsForTheReplyWithItsSession()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
