@@ -221,15 +221,30 @@ namespace DataContract
                             try
                             {
                                 ConcurrentQueue<DataContract.Command.CommandBase> msgList = connMessageQueue as ConcurrentQueue<DataContract.Command.CommandBase>;
-                                while (msgList.IsEmpty == false)
+                                bool resend;
+                                do
                                 {
-                                    DataContract.Command.CommandBase tMsg;
-                                    if (msgList.TryDequeue(out tMsg))
+                                    while (msgList.IsEmpty == false)
                                     {
-                                        SendMessage(tMsg);
+                                        DataContract.Command.CommandBase tMsg;
+                                        if (msgList.TryDequeue(out tMsg))
+                                        {
+                                            SendMessage(tMsg);
+                                        }
+                                    }
+                                    startSendingThread = false;
+                                    // A message enqueued after the empty check saw the flag still set and
+                                    // started no worker, so the queue is looked at again once it is cleared.
+                                    lock (this)
+                                    {
+                                        resend = !msgList.IsEmpty && !startSendingThread;
+                                        if (resend)
+                                        {
+                                            startSendingThread = true;
+                                        }
                                     }
                                 }
-                                startSendingThread = false;
+                                while (resend);
                             }
                             catch (Exception ex)
                             {
