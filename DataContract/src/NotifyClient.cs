@@ -61,6 +61,7 @@ namespace DataContract
         private bool initialized = false;
         private Object connMessageQueue = null;
         private bool startSendingThread = false;
+        private Object writeLocker = new Object();
 
         #endregion private properties
 
@@ -159,8 +160,13 @@ namespace DataContract
             var byts = SerializeToArr<BinaryMessage>(binBaseMessage);
             try
             {
-                RemoteWriter.Write(byts);
-                RemoteWriter.Flush();
+                // The async worker, direct sends and session sends share one stream; a frame is
+                // written whole before the next one starts.
+                lock (writeLocker)
+                {
+                    RemoteWriter.Write(byts);
+                    RemoteWriter.Flush();
+                }
             }
             catch (Exception)
             {
@@ -190,8 +196,11 @@ namespace DataContract
             var byts = SerializeToArr<BinaryMessage>(binBaseMessage);
             try
             {
-                RemoteWriter.Write(byts);
-                RemoteWriter.Flush();
+                lock (writeLocker)
+                {
+                    RemoteWriter.Write(byts);
+                    RemoteWriter.Flush();
+                }
             }
             catch (Exception)
             {
