@@ -215,7 +215,7 @@ namespace DataContract
         {
             if (connMessageQueue == null)
             {
-                connMessageQueue = new ConcurrentQueue<DataContract.Command.CommandBase>();
+                Interlocked.CompareExchange(ref connMessageQueue, new ConcurrentQueue<DataContract.Command.CommandBase>(), null);
             }
             (connMessageQueue as ConcurrentQueue<DataContract.Command.CommandBase>).Enqueue(t);
             if (!startSendingThread)
